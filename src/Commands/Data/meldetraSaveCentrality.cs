@@ -1,0 +1,47 @@
+using System;
+using Rhino;
+using Rhino.Commands;
+using Eto.Drawing;
+using Newtonsoft.Json;
+namespace LANMEREN.Commands.Data
+{
+    /// <summary>
+    /// Copies each access point's reach, gravity, straightness and betweenness values into a
+    /// duplicate of its object attributes.
+    /// </summary>
+    public class meldetraSaveCentrality : Command
+    {
+        public meldetraSaveCentrality()
+        {
+            Instance = this;
+        }
+
+        public static meldetraSaveCentrality Instance { get; private set; }
+
+        public override string EnglishName => "meldetraSaveCentrality";
+
+        protected override Result RunCommand(RhinoDoc doc, RunMode mode)
+        {
+            foreach(var a in NetworkAnalyst.net.AccessPoints)
+            {
+                Guid id = a.Key;
+                AccessPoint ap = a.Value;
+                // Values are set on a copy. The object's own attributes stay unchanged here.
+                var atts = ap.objRef.Object().Attributes.Duplicate();
+                // Each group is written only when it has been computed.
+                if (ap.HasCentrality)
+                {
+                    atts.SetUserString(NetworkAnalyst.net.key_name_reach, ap.Reach.ToString());
+                    atts.SetUserString(NetworkAnalyst.net.key_name_gravity, ap.Gravity.ToString());
+                    atts.SetUserString(NetworkAnalyst.net.key_name_straightness, ap.Straightness.ToString());
+                }
+                if (ap.HasBetweenness)
+                {
+                    atts.SetUserString(NetworkAnalyst.net.MELDETRAAttributeNames[3], ap.Betweenness.ToString());
+                }
+            }
+
+            return Result.Success;
+        }
+    }
+}
