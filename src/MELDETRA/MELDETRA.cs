@@ -1,7 +1,6 @@
 using Rhino;
 using Rhino.Commands;
 using Rhino.DocObjects;
-using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.PlugIns;
 using Rhino.UI;
