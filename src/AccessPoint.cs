@@ -535,7 +535,7 @@ namespace LANMEREN
                 var userobject = point_ref.Object();
 
                 _Flags.Clear();
-                foreach (var key in userobject.Attributes.GetUserStrings().Keys) {
+                foreach (string key in userobject.Attributes.GetUserStrings().Keys) {
                     // Substring(0, 1) throws on an empty key; the catch then makes the whole parse
                     // return false with no names.
                     if (key.Substring(0, 1) == "_") continue;

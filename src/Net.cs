@@ -24,7 +24,18 @@ namespace LANMEREN {
             Straightness,
             Betweenness,
             RedundancyIndex,
-            RedundancyCount
+            RedundancyCount,
+            Paths
+        }
+
+        /// <summary>
+        /// Distance decay of gravity, in the order of the Mode option lists.
+        /// </summary>
+        public enum _betweeness_decay_mode
+        {
+            Exponential,
+            Logistic,
+            Linear
         }
     }
 

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Rhino;
-using Rhino.FileIO;
 using Rhino.Geometry;
 using Rhino.DocObjects;
 using Rhino.Collections;
@@ -221,7 +220,7 @@ namespace LANMEREN
         {
           // Sorting puts min and max at the ends of the list.
           listIndex.Sort();
-          Statistics idxStats;
+          Statistics idxStats = new Statistics();
           idxStats.Min = listIndex.First();
           idxStats.Max = listIndex.Last();
           idxStats.Average = listIndex.Average();
@@ -300,7 +299,7 @@ namespace LANMEREN
         if (listIndex.Count > 0)
         {
           listIndex.Sort();
-          Statistics idxStats;
+          Statistics idxStats = new Statistics();
           idxStats.Min = listIndex.First();
           idxStats.Max = listIndex.Last();
           idxStats.Average = listIndex.Average();
@@ -519,7 +518,7 @@ namespace LANMEREN
         if (listIndex.Count > 0)
         {
           listIndex.Sort();
-          Statistics idxStats;
+          Statistics idxStats = new Statistics();
           idxStats.Min = listIndex.First();
           idxStats.Max = listIndex.Last();
           idxStats.Average = listIndex.Average();
@@ -572,7 +571,7 @@ namespace LANMEREN
         foreach (KeyValuePair<Guid, Path> key_value_pair in _AccessPoints[originGuid].ShortestPaths)
         {
           Guid destinationAccessPointID = key_value_pair.Key;
-          Tuple<double, int> result = PathsBetweenOrignAndDestination(originGuid, destinationAccessPointID, ref list_a_paths, false, zero_turn_angle: 45, iterations: 10);
+          Tuple<double, int> result = PathsBetweenOrignAndDestination(originGuid, destinationAccessPointID, ref list_a_paths, false, 45, 10);
           double path_count = result.Item1;
 
           // Adds up over all runs, as it is never reset here.
@@ -967,7 +966,7 @@ namespace LANMEREN
       MELDETRAIndexStatistics.Remove(5);
       if (listBuildStats.Count > 0)
       {
-        Statistics b;
+        Statistics b = new Statistics();
         b.Min = listBuildStats.First();
         b.Max = listBuildStats.Last();
         b.Average = listBuildStats.Average();
@@ -982,12 +981,12 @@ namespace LANMEREN
       {
         listVizPaths.Sort();
 
-        Statistics pathStat;
+        Statistics pathStat = new Statistics();
         pathStat.Min = listVizPaths.First();
         pathStat.Max = listVizPaths.Last();
         pathStat.Average = listVizPaths.Average();
         pathStat.StandardDeviation = pathStat.buildSampleStandardDeviation(listVizPaths.ToArray(), pathStat.Average);
-        MELDETRAIndexStatistics[(int)_analytic_indicies.Paths] = pathStat;
+        MELDETRAIndexStatistics[(int)MELDETRAIndices.Paths] = pathStat;
 
       }
 

@@ -1,3 +1,6 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
 using Rhino;
 using Rhino.DocObjects;
 using Rhino.Geometry;
@@ -5,11 +8,8 @@ using LANMEREN.Core.Utilities;
 using System.Diagnostics;
 using System.Data.SQLite;
 using Newtonsoft.Json;
-using LANMEREN.Instances;
 using Rhino.Display;
-using LANMEREN.Instances.Drawing;
 using LANMEREN.Core.Utilities.Visualization;
-using LANMEREN.Rhino.Labs;
 
 namespace LANMEREN
 {

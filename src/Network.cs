@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using Rhino;
 using Rhino.Geometry;
 using Rhino.Input;
 using LANMEREN.Core;

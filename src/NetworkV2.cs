@@ -1,4 +1,3 @@
-using LANMEREN.Core.Graphics;
 using Rhino;
 using Rhino.Collections;
 using Rhino.Commands;
@@ -7,7 +6,6 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Rhino.Render.DataSources;
 using Rhino.UI;
 using System;
 using System.Collections.Concurrent;
@@ -20,9 +18,7 @@ using LANMEREN;
 using System.Xml.Linq;
 using LANMEREN.Core.Utilities.Visualization;
 using LANMEREN.Core;
-using LANMEREN.Core.Graphics.Display;
 using static LANMEREN.sDebug;
-using LANMEREN.Core.DBIO;
 using LANMEREN.Commands.Interfaces;
 
 namespace LANMEREN
@@ -802,6 +798,70 @@ namespace LANMEREN
 
         /* Access Function to be used in Rhino3D */
         public Dictionary<Guid, AccessPoint> AccessPoints { get { return _AccessPoints; } }
+        public Dictionary<Guid, NetworkEdge> Edges { get { return _Edges; } }
+        public Dictionary<int, NetworkNode> Nodes { get { return _Nodes; } }
+        public HashSet<Guid> Origins { get { return _Origins; } }
+        public HashSet<Guid> Destinations { get { return _Destinations; } }
+        public HashSet<Guid> Observers { get { return _Observers; } }
+        /// <summary>
+        /// The weight names in the order they were first registered; "Count" is always first.
+        /// </summary>
+        public List<string> WeightNames { get { return _WeightNames.ToList(); } }
+
+        public bool IsNetworkDirty { get { return _IsNetworkDirty; } set { _IsNetworkDirty = value; } }
+        public bool IsConnectionDirty { get { return _IsConnectionDirty; } set { _IsConnectionDirty = value; } }
+        public bool IsAdjacencyDirty { get { return _IsAdjacencyDirty; } set { _IsAdjacencyDirty = value; } }
+
+        /// <summary>
+        /// Every analysis result is stale once the access points or their adjacency change.
+        /// </summary>
+        public void SetCalculationsDirty()
+        {
+            IsCentralityDirty = true;
+            IsRedundancyDirty = true;
+            IsBetweennessDirty = true;
+        }
+
+        /// <summary>
+        /// Makes weight_name the displayed weight: its statistics over the points (and/or edges)
+        /// that carry it give the gradient range, and each of them gets its value and colour.
+        /// </summary>
+        public void BuildActiveWeightGradient(string weight_name, bool update_statistics, bool update_colors, bool points, bool edges)
+        {
+            var values = new List<double>();
+            if (points && WeightPointMembers.ContainsKey(weight_name))
+                foreach (var id in WeightPointMembers[weight_name]) values.Add(_AccessPoints[id].Weight(weight_name));
+            if (edges && WeightEdgeMembers.ContainsKey(weight_name))
+                foreach (var id in WeightEdgeMembers[weight_name]) values.Add(_Edges[id].Weight(weight_name));
+            if (values.Count == 0) return;
+
+            if (update_statistics)
+            {
+                ActiveWeightStatistics.Min = values.Min();
+                ActiveWeightStatistics.Max = values.Max();
+                ActiveWeightStatistics.Average = values.Average();
+                ActiveWeightStatistics.BuildSum(values.ToArray());
+                ActiveWeightStatistics.IsEmpty = false;
+                ActiveGradient = new ColorGradient(VisualizationColorSchemeIndex, ActiveWeightStatistics.Min, ActiveWeightStatistics.Max);
+            }
+            if (!update_colors || ActiveGradient == null) return;
+            if (points && WeightPointMembers.ContainsKey(weight_name))
+                foreach (var id in WeightPointMembers[weight_name])
+                {
+                    var access = _AccessPoints[id];
+                    access.ActiveWeightName = weight_name;
+                    access.ActiveWeight = access.Weight(weight_name);
+                    access.ActiveColor = ActiveGradient.Color(access.ActiveWeight);
+                }
+            if (edges && WeightEdgeMembers.ContainsKey(weight_name))
+                foreach (var id in WeightEdgeMembers[weight_name])
+                {
+                    var edge = _Edges[id];
+                    edge.ActiveWeightName = weight_name;
+                    edge.ActiveWeight = edge.Weight(weight_name);
+                    edge.ActiveColor = ActiveGradient.Color(edge.ActiveWeight);
+                }
+        }
 
 
         // manages weights
@@ -1234,6 +1294,14 @@ namespace LANMEREN
             // A forced full collection releases the cleared geometry at once; this blocks for the
             // duration of the collection.
             GC.Collect(2, GCCollectionMode.Forced);
+        }
+
+        /// <summary>
+        /// Releases the network's elements.
+        /// </summary>
+        public void Dispose()
+        {
+            CleanNetwork();
         }
     }
  

@@ -325,7 +325,7 @@ namespace LANMEREN.Core{
                 {
                     // Live edge colouring only applies to betweenness. Other variables colour the
                     // access points further down.
-                    if (NetworkAnalyst.net.VisualizationIndex == (int)SpaceSyntaxVariables.Betweenness)
+                    if (NetworkAnalyst.net.VisualizationIndex == (int)Network.MELDETRAIndices.Betweenness)
                     {
                         foreach (KeyValuePair<Guid, NetworkEdge> edgepair in NetworkAnalyst.net.Edges)
                         {
@@ -374,12 +374,12 @@ namespace LANMEREN.Core{
             double d = 0.0;
 
             int vi = NetworkAnalyst.net.VisualizationIndex;
-            int rc = (int)SpaceSyntaxVariables.Reach;
-            int gc = (int)SpaceSyntaxVariables.Gravity;
-            int sc = (int)SpaceSyntaxVariables.Straightness;
-            int bc = (int)SpaceSyntaxVariables.Betweenness;
-            int tc = (int)SpaceSyntaxVariables.Redundancy;
-            int tcs = (int)SpaceSyntaxVariables.RedundancySpd;
+            int rc = (int)Network.MELDETRAIndices.Reach;
+            int gc = (int)Network.MELDETRAIndices.Gravity;
+            int sc = (int)Network.MELDETRAIndices.Straightness;
+            int bc = (int)Network.MELDETRAIndices.Betweenness;
+            int tc = (int)Network.MELDETRAIndices.RedundancyIndex;
+            int tcs = (int)Network.MELDETRAIndices.RedundancyCount;
 
             if (meldetraGraphicsSettings.UseLiveResults)
             {

@@ -11,7 +11,6 @@ using Rhino.Input.Custom;
 using Rhino.DocObjects;
 using Rhino.UI;
 using System.Collections;
-using Rhino.UI.Controls;
 using Newtonsoft.Json.Linq;
 
 namespace LANMEREN.Core

@@ -61,8 +61,25 @@ namespace Rhino.PlugIns
     }
 }
 
+namespace Rhino
+{
+    public static class RhinoMath
+    {
+        public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
+        public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
+    }
+}
+
 namespace Rhino.UI
 {
+    /// <summary>Rhino's progress meter; nothing is shown here.</summary>
+    public static class StatusBar
+    {
+        public static int ShowProgressMeter(int lowerLimit, int upperLimit, string label, bool embedLabel, bool showPercentComplete) => 1;
+        public static int UpdateProgressMeter(int position, bool absolute) => 1;
+        public static void HideProgressMeter() { }
+    }
+
     public static class RhinoEtoApp
     {
         /// <summary>Rhino's main window; there is none here.</summary>

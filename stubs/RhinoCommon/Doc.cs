@@ -276,6 +276,8 @@ namespace Rhino.DocObjects.Tables
         public int Count => _names.Count;
         public int Add(string name) { _names.Add(name); return _names.Count - 1; }
         public int Add() => Add("Group" + _names.Count);
+        /// <summary>The index of the group with this name, or -1.</summary>
+        public int Find(string name, bool ignoreDeletedGroups) => _names.IndexOf(name);
         public Group FindName(string name) { int i = _names.IndexOf(name); return i < 0 ? null : new Group(name, i); }
         public Group FindIndex(int index) => index >= 0 && index < _names.Count ? new Group(_names[index], index) : null;
     }

@@ -255,6 +255,7 @@ namespace Rhino.Geometry
             Max = new Point3d(Math.Max(Max.X, other.Max.X), Math.Max(Max.Y, other.Max.Y), Math.Max(Max.Z, other.Max.Z));
         }
         public void Union(Point3d p) => Union(new BoundingBox(p, p));
+        public Point3d Corner(bool minX, bool minY, bool minZ) => new Point3d(minX ? Min.X : Max.X, minY ? Min.Y : Max.Y, minZ ? Min.Z : Max.Z);
         internal bool Overlaps(BoundingBox o) => Min.X <= o.Max.X && Max.X >= o.Min.X && Min.Y <= o.Max.Y && Max.Y >= o.Min.Y && Min.Z <= o.Max.Z && Max.Z >= o.Min.Z;
     }
 
@@ -313,11 +314,18 @@ namespace Rhino.Geometry
         public PointCloud() { _points = new List<Point3d>(); }
         public PointCloud(IEnumerable<Point3d> points) { _points = points.ToList(); }
         public int Count => _points.Count;
+        public PointCloudItem this[int index] => new PointCloudItem { Location = _points[index] };
         public void Add(Point3d p) => _points.Add(p);
         public Point3d[] GetPoints() => _points.ToArray();
         public override GeometryBase Duplicate() => new PointCloud(_points);
         public override bool Transform(Transform xform) { for (int i = 0; i < _points.Count; i++) _points[i] = xform * _points[i]; return true; }
         public override BoundingBox GetBoundingBox(bool accurate) => _points.Count == 0 ? BoundingBox.Empty : new BoundingBox(_points);
+    }
+
+    public class PointCloudItem
+    {
+        public Point3d Location { get; internal set; }
+        public System.Drawing.Color Color { get; internal set; } = System.Drawing.Color.Black;
     }
 
     public class TextDot : GeometryBase
@@ -548,5 +556,16 @@ namespace Rhino.Geometry
             }
             return list.Count > 0;
         }
+    }
+}
+
+namespace Rhino.Geometry
+{
+    public struct Rectangle3d
+    {
+        public Plane Plane { get; }
+        public Point3d Corner0 { get; }
+        public Point3d Corner2 { get; }
+        public Rectangle3d(Plane plane, Point3d cornerA, Point3d cornerB) { Plane = plane; Corner0 = cornerA; Corner2 = cornerB; }
     }
 }

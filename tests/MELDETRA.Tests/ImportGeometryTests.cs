@@ -1,0 +1,65 @@
+using LANMEREN.Core.Utilities;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+
+namespace MELDETRA.Tests
+{
+    public class ImportGeometryTests
+    {
+        [Fact]
+        public void ImportsFeaturesWithTheirProperties()
+        {
+            string output = HostRun.Run(HostRun.Import("streets.geojson", HostRun.Streets) + "What\n", out var doc);
+            Assert.Contains("5 object(s)", output);
+            var objects = doc.Objects.ToList();
+            Assert.Equal(3, objects.Count(o => o.ObjectType == ObjectType.Curve));
+            var b = objects.Single(o => o.Attributes.GetUserString("name") == "B");
+            Assert.Equal("50", b.Attributes.GetUserString("speed"));
+            Assert.Equal(100, ((Curve)b.Geometry).GetLength(), 6);
+            var pop = objects.Single(o => o.Attributes.GetUserString("pop") == "10");
+            Assert.Equal(new Point3d(10, 5, 0), ((Point)pop.Geometry).Location);
+        }
+
+        [Fact]
+        public void WithoutAFileThereIsNothingToImport()
+        {
+            Assert.Contains("There is no file to import", HostRun.Run("meldetraImportGeometry\n\n"));
+        }
+
+        [Fact]
+        public void GeoJsonRules()
+        {
+            const string json = @"{""type"":""FeatureCollection"",""features"":[
+{""type"":""Feature"",""properties"":{""k"":1},""geometry"":{""type"":""MultiLineString"",""coordinates"":[[[0,0,5],[10,0,5]],[[0,10,5],[10,10,5]]]}},
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""GeometryCollection"",""geometries"":[]}}
+]}";
+            // Attributes off: no user strings; Flat on (the default): Z is dropped.
+            string output = HostRun.Run(HostRun.Import("multi.geojson", json, "Attributes=Off\n"), out var doc);
+            Assert.Contains("Geometry type GeometryCollection is not supported", output);
+            var curves = doc.Objects.Select(o => (Curve)o.Geometry).ToList();
+            Assert.Equal(2, curves.Count);
+            Assert.All(curves, c => Assert.Equal(0, c.PointAtStart.Z));
+            Assert.All(doc.Objects, o => Assert.Equal(0, o.Attributes.UserStringCount));
+
+            // Flat off keeps Z.
+            HostRun.Run(HostRun.Import("multi.geojson", json, "Flat=Off\n"), out doc);
+            Assert.All(doc.Objects, o => Assert.Equal(5, ((Curve)o.Geometry).PointAtStart.Z));
+        }
+
+        [Theory]
+        [InlineData("pop", true)]
+        [InlineData(" pop ", true)]
+        [InlineData("_edge", false)]
+        [InlineData("two words", false)]
+        [InlineData("Count", false)]
+        [InlineData("none", false)]
+        [InlineData("12.5", false)]
+        [InlineData("", false)]
+        public void WeightNameRules(string name, bool valid)
+        {
+            Assert.Equal(valid, IO.TryWeightName(name, out string weightName));
+            if (valid) Assert.Equal("pop", weightName);
+        }
+    }
+}
