@@ -813,6 +813,18 @@ namespace LANMEREN
         public bool IsAdjacencyDirty { get { return _IsAdjacencyDirty; } set { _IsAdjacencyDirty = value; } }
 
         /// <summary>
+        /// Prints the adjacency table: for each origin, its neighbouring destinations and their
+        /// network distance, nearest first.
+        /// </summary>
+        public void plotdAdjacencyTable()
+        {
+            RhinoApp.WriteLine("Origin\tDestination\tDistance");
+            foreach (var origin in _Origins)
+                foreach (var neighbor in _AccessPoints[origin].Neighbors.OrderBy(n => n.Value))
+                    RhinoApp.WriteLine("{0}\t{1}\t{2}", origin, neighbor.Key, neighbor.Value);
+        }
+
+        /// <summary>
         /// Every analysis result is stale once the access points or their adjacency change.
         /// </summary>
         public void SetCalculationsDirty()

@@ -144,12 +144,13 @@ namespace Rhino.DocObjects
         public ObjRef(Guid id) { ObjectId = id; _object = RhinoDoc.ActiveDoc?.Objects.Find(id); }
         public ObjRef(RhinoDoc doc, Guid id) { ObjectId = id; _object = doc.Objects.Find(id); }
 
-        public RhinoObject Object() => _object;
-        public GeometryBase Geometry() => _object?.Geometry;
-        public Curve Curve() => _object?.Geometry as Curve;
-        public Point Point() => _object?.Geometry as Point;
-        public PointCloud PointCloud() => _object?.Geometry as PointCloud;
-        public TextDot TextDot() => _object?.Geometry as TextDot;
+        /// <summary>The object with this id now in the document (a replaced object has a new one), else the one referred to.</summary>
+        public RhinoObject Object() => _object?.Doc?.Objects.Find(ObjectId) ?? _object;
+        public GeometryBase Geometry() => Object()?.Geometry;
+        public Curve Curve() => Object()?.Geometry as Curve;
+        public Point Point() => Object()?.Geometry as Point;
+        public PointCloud PointCloud() => Object()?.Geometry as PointCloud;
+        public TextDot TextDot() => Object()?.Geometry as TextDot;
     }
 
     public class Layer
@@ -210,6 +211,7 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
         public bool Delete(ObjRef objref, bool quiet) => Delete(objref.ObjectId, quiet);
+        public int Delete(IEnumerable<Guid> objectIds, bool quiet) => objectIds.ToList().Count(id => Delete(id, quiet));
 
         /// <summary>Replaces an object's geometry, keeping its id: raises replace, delete and add, as Rhino does.</summary>
         public bool Replace(Guid id, GeometryBase geometry)

@@ -166,10 +166,15 @@ namespace Rhino.Input.Custom
         public CommandLineOption Option() => _option;
         public int OptionIndex() => _option?.Index ?? -1;
         public string StringResult() => _string;
-        public Result CommandResult() => Result.Success;
+        public Rhino.Commands.Result CommandResult() => Rhino.Commands.Result.Success;
+        /// <summary>The kind of the last answer.</summary>
+        public GetResult Result() => _result;
+        GetResult _result = GetResult.NoResult;
 
         /// <summary>Reads lines until one is an answer: Cancel at the end of input, Nothing for an empty line, Option for an option.</summary>
-        protected GetResult Read(Func<string, GetResult?> value)
+        protected GetResult Read(Func<string, GetResult?> value) => _result = ReadAnswer(value);
+
+        GetResult ReadAnswer(Func<string, GetResult?> value)
         {
             _option = null;
             string shown = _prompt + (_promptDefault != null ? $" <{_promptDefault}>" : "");

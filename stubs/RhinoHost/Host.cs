@@ -89,8 +89,9 @@ namespace RhinoHost
             foreach (var o in doc.Objects)
             {
                 var a = o.Attributes;
+                string color = a.ColorSource == ObjectColorSource.ColorFromObject ? $" color={a.ObjectColor.R},{a.ObjectColor.G},{a.ObjectColor.B}" : "";
                 string text = o.Geometry is TextDot d ? $" text=\"{d.Text}\"" : o.Geometry is TextEntity te ? $" text=\"{te.PlainText}\"" : "";
-                output.WriteLine($"{o.Id} {o.ObjectType} layer={doc.Layers[a.LayerIndex].Name} name={a.Name}{text}{(o.IsSelected(false) > 0 ? " selected" : "")}");
+                output.WriteLine($"{o.Id} {o.ObjectType} layer={doc.Layers[a.LayerIndex].Name} name={a.Name}{color}{text}{(o.IsSelected(false) > 0 ? " selected" : "")}");
                 output.WriteLine("  points " + string.Join(" ", Points(o.Geometry)));
                 var strings = a.GetUserStrings();
                 foreach (string key in strings.AllKeys) output.WriteLine($"  {key}={strings[key]}");

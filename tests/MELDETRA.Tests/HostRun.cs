@@ -1,3 +1,4 @@
+using System.Text.RegularExpressions;
 using Rhino;
 using Xunit;
 
@@ -9,13 +10,50 @@ namespace MELDETRA.Tests
     /// <summary>Runs typed lines through the host's own command line.</summary>
     public static class HostRun
     {
-        public static string Run(string lines) => Run(lines, out _);
+        public static string Run(params object[] lines) => Run(out _, lines);
 
-        public static string Run(string lines, out RhinoDoc doc)
+        /// <summary>
+        /// Each item is typed lines, or a step run against the document at that point of the
+        /// script (its answer is typed as a line). In lines, {key} stands for the ids of the
+        /// objects that carry the user string key.
+        /// </summary>
+        public static string Run(out RhinoDoc doc, params object[] lines)
         {
             var output = new StringWriter();
-            doc = RhinoHost.Host.Run(new StringReader(lines), output);
+            doc = RhinoHost.Host.Run(new Script(lines), output);
             return output.ToString();
+        }
+
+        public static string Run(string lines, out RhinoDoc doc) => Run(out doc, lines);
+
+        /// <summary>A step of a script: its answer is typed as a line.</summary>
+        public static Func<RhinoDoc, string> Step(Func<RhinoDoc, string> step) => step;
+
+        /// <summary>A step that checks the document or the network at that point and types an empty line.</summary>
+        public static Func<RhinoDoc, string> Check(Action<RhinoDoc> check) => doc => { check(doc); return ""; };
+
+        /// <summary>The id of the one object that carries the user string key.</summary>
+        public static Guid Id(RhinoDoc doc, string key) => doc.Objects.Single(o => o.Attributes.GetUserString(key) != null).Id;
+
+        class Script : TextReader
+        {
+            readonly Queue<object> _items = new Queue<object>();
+
+            public Script(object[] items)
+            {
+                foreach (var item in items)
+                    if (item is string s) foreach (var line in (s.EndsWith('\n') ? s[..^1] : s).Split('\n')) _items.Enqueue(line);
+                    else _items.Enqueue(item);
+            }
+
+            public override string ReadLine()
+            {
+                if (_items.Count == 0) return null;
+                var doc = RhinoDoc.ActiveDoc;
+                var item = _items.Dequeue();
+                string line = item is Func<RhinoDoc, string> step ? step(doc) : (string)item;
+                return Regex.Replace(line, @"\{(\w+)\}", m => string.Join(" ", doc.Objects.Where(o => o.Attributes.GetUserString(m.Groups[1].Value) != null).Select(o => o.Id)));
+            }
         }
 
         /// <summary>Writes a file of the test's own into a temporary folder and returns its path.</summary>

@@ -157,7 +157,7 @@ namespace LANMEREN.Commands.Interfaces
         {
             try
             {
-                foreach (var key in rhino_object.Attributes.GetUserStrings().Keys)
+                foreach (string key in rhino_object.Attributes.GetUserStrings().Keys)
                 {
                     string pName = "";
                     if (!Core.Utilities.IO.TryWeightName(key, out pName))

@@ -10,7 +10,6 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.Display;
 using Rhino.DocObjects.Tables;
-using Rhino.Runtime;
 using MELDETRA.Core;
 
 namespace LANMEREN.Commands.Solvers

@@ -231,9 +231,7 @@ namespace LANMEREN.Commands.Solvers
 								if (idModeChoice == index)
 								{
 									gravityMode = gs.Option().CurrentListOptionIndex;
-									// This writes through the command's own settings under a
-									// different key from the document setting read above.
-									base.Settings.SetInteger("GravityMode_index", gravityMode);
+									MELDETRA.Core.Settings.SetInteger(doc, "MELDETRA.SolveCentrality_GravityMode_index", gravityMode);
 								}
 							}
 						}

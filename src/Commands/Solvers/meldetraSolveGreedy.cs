@@ -6,14 +6,12 @@ using Rhino.Display;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Rhino.UI.Controls;
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using MELDETRA.Core;
-using VolumeFlow;
 
 namespace LANMEREN.Commands.Solvers
 {

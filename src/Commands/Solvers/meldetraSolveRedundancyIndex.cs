@@ -8,7 +8,6 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using MELDETRA.Core;
-using VolumeFlow;
 
 namespace LANMEREN.Commands.Solvers
 {
@@ -209,7 +208,7 @@ namespace LANMEREN.Commands.Solvers
             NetworkAnalyst.net.BuildAdjacencyDev(maxDistance * DetourRatio, true, false, TurnEnabled, turnAngle, turnPenalty);
 
             var circles = new List<Path>();
-            var edges = NetworkAnalyst.net.BuildRedundancyIndex_wShortesPath(DetourRatio, TurnEnabled, turnAngle, turnPenalty, DetourRatio, SearchMode == 1);
+            NetworkAnalyst.net.BuildRedundancyIndex_wShortesPath(DetourRatio, TurnEnabled, turnAngle, turnPenalty, DetourRatio, SearchMode == 1);
 
             NetworkAnalyst.e.IgnoreResults = false;
             doc.Views.Redraw();

@@ -1,0 +1,116 @@
+using LANMEREN;
+using Xunit;
+using static MELDETRA.Tests.HostRun;
+
+namespace MELDETRA.Tests
+{
+    /// <summary>Building, editing and drawing the network.</summary>
+    public class NetworkTests
+    {
+        /// <summary>Streets as network curves, the pop point an origin, the jobs point a destination.</summary>
+        public static string Network => HostRun.Import("streets.geojson", HostRun.Streets)
+            + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{pop}\n\nmeldetraAddNDestinations\n{jobs}\n\n";
+
+        static Network Net => NetworkAnalyst.net;
+
+        [Fact]
+        public void AddCurvesOriginsAndDestinations()
+        {
+            string output = HostRun.Run(Network + "meldetraGraphics\n\n", Check(doc =>
+            {
+                Assert.Equal(3, Net.Edges.Count);
+                Assert.Equal(4, Net.Nodes.Count);
+                Assert.Equal(new[] { Id(doc, "pop") }, Net.Origins);
+                Assert.Equal(new[] { Id(doc, "jobs") }, Net.Destinations);
+                Assert.Equal(new Rhino.Geometry.Point3d(10, 0, 0), Net.AccessPoints[Id(doc, "pop")].PointOnEdge);
+                Assert.Equal(10, Net.AccessPoints[Id(doc, "pop")].Weight("pop"));
+            }));
+            Assert.Contains("3 curves added to network", output);
+            // On redraw the network draws its connections: origins blue, destinations red.
+            Assert.Contains("draw line 10,0,0 10,5,0 Blue", output);
+            Assert.Contains("draw line 190,0,0 190,5,0 Red", output);
+        }
+
+        [Fact]
+        public void AddPointObservers()
+        {
+            HostRun.Run(Network + "meldetraAddPointObservers\nall\n\n", Check(doc => Assert.Equal(2, Net.Observers.Count)));
+        }
+
+        [Fact]
+        public void RemoveOriginsDestinationsObservers()
+        {
+            HostRun.Run(Network + "meldetraAddPointObservers\nall\n\nmeldetraRemoveOrigins\nall\nmeldetraRemoveDestinations\nall\n",
+                Check(doc =>
+                {
+                    Assert.Empty(Net.Origins);
+                    Assert.Empty(Net.Destinations);
+                    Assert.Equal(2, Net.AccessPoints.Count);
+                }),
+                "meldetraRemoveObservers\nall\n",
+                Check(doc => Assert.Empty(Net.AccessPoints)));
+        }
+
+        [Fact]
+        public void RemoveCurvesAndNetwork()
+        {
+            HostRun.Run(Network + "meldetraRemoveNCurves\n{speed}\n",
+                Check(doc => Assert.Single(Net.Edges)),
+                "meldetraRemoveNetwork\n",
+                Check(doc => Assert.Empty(Net.Edges)));
+        }
+
+        [Fact]
+        public void EditedCurvesUpdateTheNetwork()
+        {
+            Guid c = Guid.Empty;
+            string output = HostRun.Run(Network,
+                HostRun.Step(doc => { c = doc.Objects.Single(o => o.Attributes.GetUserString("name") == "C").Id; return "Move"; }),
+                HostRun.Step(doc => $"{c} {Id(doc, "jobs")}"), "0,10,0",
+                Check(doc =>
+                {
+                    Assert.Equal(3, Net.Edges.Count);
+                    // The moved curve no longer meets the others.
+                    Assert.Equal(5, Net.Nodes.Count);
+                    Assert.Equal(new Rhino.Geometry.Point3d(190, 10, 0), Net.AccessPoints[Id(doc, "jobs")].PointOnEdge);
+                }),
+                "Delete", HostRun.Step(doc => c.ToString()),
+                Check(doc => Assert.Equal(2, Net.Edges.Count)));
+            Assert.Contains("draw line 190,10,0 190,15,0 Red", output);
+        }
+
+        [Fact]
+        public void RebuildAndSaveAllWeights()
+        {
+            static void SetPop(Rhino.RhinoDoc doc, string value) => doc.Objects.Find(Id(doc, "pop")).Attributes.SetUserString("pop", value);
+            HostRun.Run(Network,
+                Check(doc => SetPop(doc, "25")), "meldetraRebuildWeights",
+                Check(doc =>
+                {
+                    Assert.Equal(25, Net.AccessPoints[Id(doc, "pop")].Weight("pop"));
+                    SetPop(doc, "99");
+                }),
+                "meldetraSaveAllWeights",
+                Check(doc => Assert.Equal("25", doc.Objects.Find(Id(doc, "pop")).Attributes.GetUserString("pop"))));
+        }
+
+        [Fact]
+        public void SaveResultAsWeightGraphicsAndBakeColors()
+        {
+            string output = HostRun.Run(out var doc, Network + "meldetraSolveCentrality\nall\nall\n1000\n"
+                + "meldetraSaveAsWeight\nall\nreached\nmeldetraGraphics\nMode=PointWeight\nWeight=pop\nColor=RedToBlue\n\nmeldetraBakeWeightColor\n");
+            var pop = doc.Objects.Single(o => o.Attributes.GetUserString("pop") != null);
+            // One destination is within reach of the origin.
+            Assert.Equal("1", pop.Attributes.GetUserString("reached"));
+            Assert.Equal(System.Drawing.Color.Red.ToArgb(), pop.Attributes.ObjectColor.ToArgb());
+            Assert.Contains("draw point 10,5,0 #FF0000", output);
+        }
+
+        [Fact]
+        public void BuildAndPlotAdjacency()
+        {
+            string output = HostRun.Run(Network + "meldetraBuildAdjacency\n1000\nmeldetraPlotAdjacency\n");
+            Assert.Matches(@"[0-9a-f-]{36}\t[0-9a-f-]{36}\t180\b", output);
+        }
+    }
+}
