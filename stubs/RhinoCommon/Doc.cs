@@ -96,6 +96,7 @@ namespace Rhino.DocObjects
         }
         public string GetUserString(string key) => _strings[key];
         public NameValueCollection GetUserStrings() => new NameValueCollection(_strings);
+        public void DeleteAllUserStrings() => _strings.Clear();
         public bool DeleteUserString(string key) { bool had = _strings[key] != null; _strings.Remove(key); return had; }
         public void AddToGroup(int groupIndex) { if (!_groups.Contains(groupIndex)) _groups.Add(groupIndex); }
         public int[] GetGroupList() => _groups.Count == 0 ? null : _groups.ToArray();
@@ -157,7 +158,9 @@ namespace Rhino.DocObjects
     {
         public string Name { get; set; }
         public int Index { get; internal set; }
+        public int LayerIndex => Index;
         public Guid Id { get; } = Guid.NewGuid();
+        public Guid ParentLayerId { get; set; }
         public System.Drawing.Color Color { get; set; } = System.Drawing.Color.Black;
         public override string ToString() => Name;
     }
@@ -264,11 +267,11 @@ namespace Rhino.DocObjects.Tables
 
         public int Add(string name, System.Drawing.Color color)
         {
-            if (FindName(name) != null) return -1;
+            if (_layers.Any(l => l.Name == name && l.ParentLayerId == Guid.Empty)) return -1;
             _layers.Add(new Layer { Name = name, Color = color, Index = _layers.Count });
             return _layers.Count - 1;
         }
-        public int Add(Layer layer) { if (FindName(layer.Name) != null) return -1; layer.Index = _layers.Count; _layers.Add(layer); return layer.Index; }
+        public int Add(Layer layer) { if (_layers.Any(l => l.Name == layer.Name && l.ParentLayerId == layer.ParentLayerId)) return -1; layer.Index = _layers.Count; _layers.Add(layer); return layer.Index; }
         public Layer FindName(string name) => _layers.FirstOrDefault(l => string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase));
     }
 

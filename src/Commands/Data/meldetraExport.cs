@@ -6,7 +6,6 @@ using Rhino.DocObjects;
 using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
-using Rhino.Runtime.InteropWrappers;
 using Rhino.UI;
 using System;
 using System.Collections.Generic;
@@ -15,10 +14,7 @@ using System.Linq;
 using System.Text;
 using Eto.Forms;
 using Eto.Drawing;
-using Rhino.Geometry.Collections;
-using Rhino.ApplicationSettings;
 using Rhino.Display;
-using LANMEREN.UI;
 using Line = Rhino.Geometry.Line;
 using System.IO;
 
@@ -209,7 +205,7 @@ namespace LANMEREN.Commands.Data
                     if (dlg.ShowDialog(owner) == Eto.Forms.DialogResult.Ok)
                     {
                         _Path = dlg.FileName;
-                        _FileName = Path.GetFileName(_Path);
+                        _FileName = System.IO.Path.GetFileName(_Path);
                     }
                     else
                         return Rhino.Commands.Result.Cancel;
@@ -739,11 +735,11 @@ namespace LANMEREN.Commands.Data
                         // example, "roads.txt" with csv is written as "roads.csv" in the same
                         // folder. The "exported to" message prints _Path as it came from the
                         // dialog, not this name.
-                        _FileName = Path.GetFileNameWithoutExtension(_Path) + extension;
+                        _FileName = System.IO.Path.GetFileNameWithoutExtension(_Path) + extension;
 
 
 
-                        File.WriteAllText(Path.Combine(Path.GetDirectoryName(_Path), _FileName), content);
+                        File.WriteAllText(System.IO.Path.Combine(System.IO.Path.GetDirectoryName(_Path), _FileName), content);
 
                         RhinoApp.WriteLine("{0:0} rows were exported to {1}", objRefs.Length, _Path);
                         if (progressBar == 1) StatusBar.UpdateProgressMeter(1, true);

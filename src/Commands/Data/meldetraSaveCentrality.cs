@@ -26,7 +26,7 @@ namespace LANMEREN.Commands.Data
             {
                 Guid id = a.Key;
                 AccessPoint ap = a.Value;
-                // Values are set on a copy. The object's own attributes stay unchanged here.
+                // Values are set on a copy, which is then written back to the object.
                 var atts = ap.objRef.Object().Attributes.Duplicate();
                 // Each group is written only when it has been computed.
                 if (ap.HasCentrality)
@@ -39,6 +39,7 @@ namespace LANMEREN.Commands.Data
                 {
                     atts.SetUserString(NetworkAnalyst.net.MELDETRAAttributeNames[3], ap.Betweenness.ToString());
                 }
+                doc.Objects.ModifyAttributes(id, atts, true);
             }
 
             return Result.Success;

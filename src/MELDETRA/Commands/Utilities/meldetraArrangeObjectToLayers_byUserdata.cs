@@ -12,11 +12,8 @@ using Rhino.Display;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using MELDETRA.Core;
-using Rhino.Geometry.Intersect;
-using Rhino.Geometry.Collections;
 using Rhino.Collections;
 using Newtonsoft.Json.Linq;
-using Rhino.ApplicationSettings;
 
 namespace MELDETRA.Commands.Utilities
 {

@@ -1,0 +1,39 @@
+using System;
+using System.Linq;
+using Rhino;
+using Rhino.DocObjects;
+
+namespace LANMEREN.Core.Utilities
+{
+    /// <summary>
+    /// Layer helpers over the Rhino document.
+    /// </summary>
+    public static class RhinoInterface
+    {
+        /// <summary>
+        /// The index of the layer with this name (under parent_name, when given), created if it
+        /// does not exist yet.
+        /// </summary>
+        public static int Layer(RhinoDoc doc, string name, string parent_name = null)
+        {
+            Guid parent_id = parent_name == null ? Guid.Empty : doc.Layers[Layer(doc, parent_name)].Id;
+            var layer = doc.Layers.FirstOrDefault(l => l.Name == name && l.ParentLayerId == parent_id);
+            if (layer != null) return layer.Index;
+            return doc.Layers.Add(new Rhino.DocObjects.Layer { Name = name, ParentLayerId = parent_id });
+        }
+
+        /// <summary>
+        /// Moves the object onto the layer; redraw redraws the views after.
+        /// </summary>
+        public static bool ObjectLayer(RhinoDoc doc, Guid id, int layer_index, bool redraw)
+        {
+            var obj = doc.Objects.Find(id);
+            if (obj == null) return false;
+            var attributes = obj.Attributes.Duplicate();
+            attributes.LayerIndex = layer_index;
+            bool done = doc.Objects.ModifyAttributes(id, attributes, true);
+            if (redraw) doc.Views.Redraw();
+            return done;
+        }
+    }
+}

@@ -1,0 +1,128 @@
+using LANMEREN;
+using Rhino.DocObjects;
+using Rhino.Geometry;
+using Xunit;
+using static MELDETRA.Tests.HostRun;
+
+namespace MELDETRA.Tests
+{
+    /// <summary>Tags, weights, text, import, merge and export.</summary>
+    public class DataTests
+    {
+        /// <summary>Two points from a table: x, y, pop and zone columns.</summary>
+        static string Points => "meldetraImportPoints\nFile\n" + File("pts.tsv", "x\ty\tz\tpop\tzone\n1\t2\t0\t5\tA\n3\t4\t0\t7\tB\n") + "\n\nX=x\nY=y\nLayer=zone\n\n";
+
+        static RhinoObject Zone(Rhino.RhinoDoc doc, string zone) => doc.Objects.Single(o => o.Attributes.GetUserString("zone") == zone);
+
+        [Fact]
+        public void ImportPointsFromATable()
+        {
+            HostRun.Run(out var doc, Points);
+            var a = Zone(doc, "A");
+            Assert.Equal(new Point3d(1, 2, 0), ((Point)a.Geometry).Location);
+            Assert.Equal("5", a.Attributes.GetUserString("pop"));
+            // The layer column puts each point on a layer of that name under the import layer.
+            var layer = doc.Layers[a.Attributes.LayerIndex];
+            Assert.Equal("A", layer.Name);
+            Assert.Equal(doc.Layers.FindName("MELDETRA_Point_Import").Id, layer.ParentLayerId);
+            Assert.NotEqual(a.Attributes.LayerIndex, Zone(doc, "B").Attributes.LayerIndex);
+        }
+
+        [Fact]
+        public void AddTagWeightAndText()
+        {
+            string output = HostRun.Run(out var doc, Points + "meldetraAddTag\nall\nshop\n\nmeldetraAddWeight\nall\nbad name\narea\n12.5\nmeldetraAddText\nall\nlabel\nhello\n");
+            Assert.Contains("bad name is not a valid name.", output);
+            Assert.All(doc.Objects, o =>
+            {
+                Assert.Equal("true", o.Attributes.GetUserString("shop"));
+                Assert.Equal("12.5", o.Attributes.GetUserString("area"));
+                Assert.Equal("hello", o.Attributes.GetUserString("label"));
+            });
+        }
+
+        [Fact]
+        public void ExportToFileAndToMemory()
+        {
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "meldetra-tests", "out.tsv");
+            System.IO.File.Delete(path);
+            string output = HostRun.Run(out var doc, Points + $"meldetraExport\nall\nExportType=file\nFormat=tsv\n\n{path}\nmeldetraExport\nall\nExportType=memory\nFormat=geojson\n\n");
+            var rows = System.IO.File.ReadAllLines(path);
+            Assert.Equal("__GUID\tpop\tz\tzone", rows[0]);
+            Assert.Contains($"{Zone(doc, "B").Id}\t7\t0\tB", rows);
+            // GeoJSON goes to the clipboard.
+            Assert.Contains("\"type\": \"FeatureCollection\"", output);
+            Assert.Contains("2 rows were copied to memory", output);
+        }
+
+        [Fact]
+        public void MergeDataByGuid()
+        {
+            string path = "";
+            HostRun.Run(out var doc, Points,
+                Step(d =>
+                {
+                    path = File("merge.tsv", $"__GUID\tjobs\t_hidden\n{Zone(d, "A").Id}\t40\tx\n{Guid.NewGuid()}\t50\tx\n");
+                    return "meldetraMergeData";
+                }),
+                "File", Step(d => path), "", "");
+            Assert.Equal("40", Zone(doc, "A").Attributes.GetUserString("jobs"));
+            Assert.Null(Zone(doc, "A").Attributes.GetUserString("_hidden"));
+            Assert.Null(Zone(doc, "B").Attributes.GetUserString("jobs"));
+        }
+
+        [Fact]
+        public void UserStringsToUserDataAndBack()
+        {
+            HostRun.Run(out var doc, Points + "meldetraUserString2UserData\nall\n",
+                Check(d =>
+                {
+                    // Numbers become numbers; the user strings are gone.
+                    Assert.Equal(7.0, d.Objects.Last().Attributes.UserDictionary["pop"]);
+                    Assert.Equal(0, d.Objects.Last().Attributes.UserStringCount);
+                }),
+                "meldetraUserData2UserString\nall\n");
+            Assert.Equal("7", Zone(doc, "B").Attributes.GetUserString("pop"));
+            Assert.Empty(Zone(doc, "B").Attributes.UserDictionary.Keys);
+        }
+
+        [Fact]
+        public void RemoveAttributeFromUserData()
+        {
+            string output = HostRun.Run(out var doc, Points + "meldetraUserString2UserData\nall\nmeldetraRemoveAttribute\nall\npop\n");
+            Assert.Contains("Attribute pop is removed from 2 objects.", output);
+            Assert.All(doc.Objects, o => Assert.False(o.Attributes.UserDictionary.ContainsKey("pop")));
+        }
+
+        [Fact]
+        public void ArrangeObjectsToLayersByUserString()
+        {
+            HostRun.Run(out var doc, Points + "meldetraArrangeObjectToLayers_byUserdata\nall\nAttribute=pop\nL-\n");
+            Assert.Equal("L-5", doc.Layers[Zone(doc, "A").Attributes.LayerIndex].Name);
+            Assert.Equal("L-7", doc.Layers[Zone(doc, "B").Attributes.LayerIndex].Name);
+        }
+
+        [Fact]
+        public void FindByGuidThenMarkAndCopyGuid()
+        {
+            string output = HostRun.Run(out var doc, Points,
+                Step(d => "meldetraFindObjectByGUID"), Step(d => Zone(d, "B").Id.ToString()),
+                "meldetraMarker\nMarked\nmeldetraCopyGUID\n");
+            var b = Zone(doc, "B");
+            var text = (TextEntity)doc.Objects.Single(o => o.Geometry is TextEntity).Geometry;
+            Assert.Equal("Marked", text.PlainText);
+            Assert.Equal(new Point3d(3, 4, 0), text.Plane.Origin);
+            // CopyGUID takes the selection too.
+            Assert.Contains($"Clipboard: {b.Id}", output);
+            Assert.Contains("There is no object with GUID", HostRun.Run($"meldetraFindObjectByGUID\n{Guid.NewGuid()}\n"));
+        }
+
+        [Fact]
+        public void SaveCentralityToUserStrings()
+        {
+            HostRun.Run(out var doc, NetworkTests.Network + "meldetraSolveCentrality\nall\nall\n1000\nmeldetraSaveCentrality\n");
+            var pop = doc.Objects.Single(o => o.Attributes.GetUserString("pop") != null);
+            Assert.Equal("1", pop.Attributes.GetUserString(NetworkAnalyst.net.key_name_reach));
+        }
+    }
+}
