@@ -120,7 +120,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void SaveCentralityToUserStrings()
         {
-            HostRun.Run(out var doc, NetworkTests.Network + "meldetraSolveCentrality\nall\nall\n1000\nmeldetraSaveCentrality\n");
+            HostRun.Run(out var doc, NetworkTests.Network + "meldetraSolveCentrality\nall\nall\nWeight=Count\n1000\nmeldetraSaveCentrality\n");
             var pop = doc.Objects.Single(o => o.Attributes.GetUserString("pop") != null);
             Assert.Equal("1", pop.Attributes.GetUserString(NetworkAnalyst.net.key_name_reach));
         }

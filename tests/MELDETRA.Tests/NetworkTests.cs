@@ -97,7 +97,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void SaveResultAsWeightGraphicsAndBakeColors()
         {
-            string output = HostRun.Run(out var doc, Network + "meldetraSolveCentrality\nall\nall\n1000\n"
+            string output = HostRun.Run(out var doc, Network + "meldetraSolveCentrality\nall\nall\nWeight=Count\n1000\n"
                 + "meldetraSaveAsWeight\nall\nreached\nmeldetraGraphics\nMode=PointWeight\nWeight=pop\nColor=RedToBlue\n\nmeldetraBakeWeightColor\n");
             var pop = doc.Objects.Single(o => o.Attributes.GetUserString("pop") != null);
             // One destination is within reach of the origin.

@@ -1,0 +1,128 @@
+using LANMEREN;
+using Xunit;
+using static MELDETRA.Tests.HostRun;
+
+namespace MELDETRA.Tests
+{
+    /// <summary>
+    /// Solvers on a grid small enough to work out by hand: streets A (0,0)-(100,0), B (100,0)-(200,0),
+    /// C (0,0)-(0,100), D (0,100)-(100,100), E (100,0)-(100,100). Origins o1 on A at 10, o2 on C at 50;
+    /// destinations d1 on B at 190 (jobs 100), d2 on D at 60 (jobs 50). Network distances:
+    /// o1-d1 180, o1-d2 170, o2-d1 240, o2-d2 110.
+    /// </summary>
+    public class SolverTests
+    {
+        public const string GridJson = @"{""type"":""FeatureCollection"",""features"":[
+{""type"":""Feature"",""properties"":{""name"":""A""},""geometry"":{""type"":""LineString"",""coordinates"":[[0,0],[100,0]]}},
+{""type"":""Feature"",""properties"":{""name"":""B""},""geometry"":{""type"":""LineString"",""coordinates"":[[100,0],[200,0]]}},
+{""type"":""Feature"",""properties"":{""name"":""C""},""geometry"":{""type"":""LineString"",""coordinates"":[[0,0],[0,100]]}},
+{""type"":""Feature"",""properties"":{""name"":""D""},""geometry"":{""type"":""LineString"",""coordinates"":[[0,100],[100,100]]}},
+{""type"":""Feature"",""properties"":{""name"":""E""},""geometry"":{""type"":""LineString"",""coordinates"":[[100,0],[100,100]]}},
+{""type"":""Feature"",""properties"":{""o1"":1,""pop"":10},""geometry"":{""type"":""Point"",""coordinates"":[10,-5]}},
+{""type"":""Feature"",""properties"":{""o2"":1,""pop"":30},""geometry"":{""type"":""Point"",""coordinates"":[-5,50]}},
+{""type"":""Feature"",""properties"":{""d1"":1,""jobs"":100},""geometry"":{""type"":""Point"",""coordinates"":[190,5]}},
+{""type"":""Feature"",""properties"":{""d2"":1,""jobs"":50},""geometry"":{""type"":""Point"",""coordinates"":[60,105]}}
+]}";
+
+        public static string Grid => Import("grid.geojson", GridJson)
+            + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{o1} {o2}\n\nmeldetraAddNDestinations\n{d1} {d2}\n\n";
+
+        static AccessPoint Point(Rhino.RhinoDoc doc, string key) => NetworkAnalyst.net.AccessPoints[Id(doc, key)];
+
+        [Fact]
+        public void BuildAdjacencyFindsNetworkDistances()
+        {
+            HostRun.Run(Grid + "meldetraBuildAdjacency\n1000\n", Check(doc =>
+            {
+                Assert.Equal(180, Point(doc, "o1").Neighbors[Id(doc, "d1")], 6);
+                Assert.Equal(170, Point(doc, "o1").Neighbors[Id(doc, "d2")], 6);
+                Assert.Equal(240, Point(doc, "o2").Neighbors[Id(doc, "d1")], 6);
+                Assert.Equal(110, Point(doc, "o2").Neighbors[Id(doc, "d2")], 6);
+            }));
+            // A radius below 170 leaves o1 without neighbours.
+            HostRun.Run(Grid + "meldetraBuildAdjacency\n150\n", Check(doc => Assert.Empty(Point(doc, "o1").Neighbors)));
+        }
+
+        [Fact]
+        public void BuildShortestPaths()
+        {
+            Assert.Contains("There are no origins", HostRun.Run("meldetraBuildShortestPaths\n"));
+            // The last origin's paths are printed: o2 reaches d2 from the end of its own street.
+            string output = HostRun.Run(Grid + "meldetraBuildAdjacency\n1000\nmeldetraBuildShortestPaths\n");
+            Assert.Contains("110.00 \t (distance)", output);
+        }
+
+        [Fact]
+        public void SolveAStarAndGreedyPrintEachPairsDistance()
+        {
+            foreach (var command in new[] { "meldetraSolveAStar", "meldetraSolveGreedy" })
+            {
+                string output = HostRun.Run(Grid + $"{command}\n1000\n");
+                var distances = output.Split('\n').Select(l => l.Trim()).Where(l => l is "180" or "170" or "240" or "110").ToList();
+                Assert.Equal(new[] { "180", "170", "240", "110" }, distances);
+            }
+        }
+
+        [Fact]
+        public void SolveCentralityReachAndGravity()
+        {
+            HostRun.Run(Grid + "meldetraSolveCentrality\n{o1} {o2}\n{d1} {d2}\nWeight=jobs\n1000\n", Check(doc =>
+            {
+                Assert.Equal(150, Point(doc, "o2").Reach);
+                // Exponential decay, beta 0.001: 100 e^-0.24 + 50 e^-0.11.
+                Assert.Equal(100 * Math.Exp(-0.24) + 50 * Math.Exp(-0.11), Point(doc, "o2").Gravity, 9);
+            }));
+            // Only d2 lies within 150 of o2.
+            HostRun.Run(Grid + "meldetraSolveCentrality\n{o1} {o2}\n{d1} {d2}\nWeight=jobs\n150\n", Check(doc => Assert.Equal(50, Point(doc, "o2").Reach)));
+        }
+
+        [Fact]
+        public void SolvePartialGravityProbabilities()
+        {
+            HostRun.Run(Grid + "meldetraSolvePartialGrevity\nWeight=jobs\n1000\n", Check(doc =>
+            {
+                // The command passes no decay mode, so each destination draws by its jobs alone.
+                Assert.Equal(100.0 / 150, Point(doc, "o2").PartialProbability[Id(doc, "d1")], 9);
+                Assert.Equal(1, Point(doc, "o1").PartialProbability.Values.Sum(), 9);
+            }));
+        }
+
+        [Fact]
+        public void FindClosestFacilityCountsOrigins()
+        {
+            HostRun.Run(out var doc, Grid + "meldetraFindClosestFacility\n{o1} {o2}\n{d1} {d2}\n1000\n");
+            // Both origins are nearest to d2 (170 and 110).
+            Assert.Equal("2", doc.Objects.Find(Id(doc, "d2")).Attributes.GetUserString("SumCount"));
+            Assert.Equal("0", doc.Objects.Find(Id(doc, "d1")).Attributes.GetUserString("SumCount"));
+        }
+
+        [Fact]
+        public void RedundancyIndexCountsDetours()
+        {
+            HostRun.Run(Grid + "meldetraRedundancyIndex\n{o1} {o2}\n{d1} {d2}\nSearch=Radius\n1000\nDetourRatio=1.5\n\n", Check(doc =>
+            {
+                // o1 has a second way to d2 within 1.5 x 170 (230, round the block); o2 has none.
+                Assert.True(Point(doc, "o1").RedundancyIndex > 1);
+                Assert.Equal(1, Point(doc, "o2").RedundancyIndex);
+            }));
+        }
+
+        [Fact]
+        public void DistributeWeightsAlongPaths()
+        {
+            // Three streets in a line; the observer on the middle one lies on the only path.
+            const string line = @"{""type"":""FeatureCollection"",""features"":[
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[0,0],[100,0]]}},
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[100,0],[200,0]]}},
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[200,0],[300,0]]}},
+{""type"":""Feature"",""properties"":{""o"":1,""pop"":10},""geometry"":{""type"":""Point"",""coordinates"":[10,-5]}},
+{""type"":""Feature"",""properties"":{""d"":1},""geometry"":{""type"":""Point"",""coordinates"":[290,5]}},
+{""type"":""Feature"",""properties"":{""v"":1},""geometry"":{""type"":""Point"",""coordinates"":[150,5]}}
+]}";
+            HostRun.Run(out var doc, Import("line.geojson", line)
+                + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{o}\n\nmeldetraAddNDestinations\n{d}\n\n"
+                + "meldetraDistribureWeights\n{o}\n{d}\n{v}\nOriginsWeights=pop\n1000\n");
+            Assert.Equal("10", doc.Objects.Find(Id(doc, "v")).Attributes.GetUserString("pop"));
+        }
+    }
+}
