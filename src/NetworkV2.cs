@@ -825,6 +825,166 @@ namespace LANMEREN
         }
 
         /// <summary>
+        /// Every key found on the access points: weights, flags and other keys, with "Count".
+        /// </summary>
+        public List<string> AllNames { get { return _AllKeys.ToList(); } }
+
+        /// <summary>
+        /// Prints each access point: its roles, its edge, and its distances along and from it.
+        /// </summary>
+        public void plotAccessNodes()
+        {
+            RhinoApp.WriteLine("Point\tOrigin\tDestination\tObserver\tEdge\tAlongEdge\tFromEdge");
+            foreach (var access in _AccessPoints)
+                RhinoApp.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}", access.Key, access.Value.IsOrigin, access.Value.IsDestination,
+                    access.Value.IsObserver, access.Value.Edge, access.Value.NetworkDistanceAlongEdge, access.Value.DistanceFromEdge);
+        }
+
+        /// <summary>
+        /// Adds the boundary of each node's box in the spatial index to the document.
+        /// </summary>
+        public void drawSpatialIndex(RhinoDoc doc)
+        {
+            foreach (var boundary in _SpatialIndexBoundary)
+                doc.Objects.AddPolyline(boundary.ToPolyline());
+            doc.Views.Redraw();
+        }
+
+        /// <summary>
+        /// Writes on each network curve the sum of weight_name ("Count": the number) over the
+        /// access points on it that lie within max_distance of it. With keep_existing, a curve
+        /// that already holds the key keeps its value. group_name "_Empty" means no grouping.
+        /// </summary>
+        public void SumWeightsBySegment(string weight_name, string group_name, RhinoDoc doc, bool keep_existing, double max_distance)
+        {
+            foreach (var edge in _Edges)
+            {
+                double sum = 0;
+                foreach (Guid id in edge.Value.AccessKeys)
+                {
+                    if (_AccessPoints[id].DistanceFromEdge > max_distance) continue;
+                    sum += weight_name == "Count" ? 1 : _AccessPoints[id].Weight(weight_name);
+                }
+                var attributes = doc.Objects.Find(edge.Key).Attributes.Duplicate();
+                if (keep_existing && attributes.GetUserString(weight_name) != null) continue;
+                attributes.SetUserString(weight_name, sum.ToString());
+                doc.Objects.ModifyAttributes(edge.Key, attributes, true);
+            }
+        }
+
+        /// <summary>
+        /// Clusters the origins by density: an origin with at least min_points destinations
+        /// (itself included) within radius starts or grows a cluster, and every such destination
+        /// joins it. Returns the members by cluster id; mark saves the id as the weight "Cluster".
+        /// </summary>
+        public Dictionary<int, HashSet<Guid>> BuildClusters(RhinoDoc doc, HashSet<Guid> origins, HashSet<Guid> destinations, double radius, int min_points, bool mark)
+        {
+            var clusters = new Dictionary<int, HashSet<Guid>>();
+            var cluster_of = new Dictionary<Guid, int>();
+            HashSet<Guid> around(Guid id)
+            {
+                var near = new HashSet<Guid> { id };
+                foreach (var neighbor in _AccessPoints[id].Neighbors)
+                    if (neighbor.Value <= radius && destinations.Contains(neighbor.Key)) near.Add(neighbor.Key);
+                return near;
+            }
+            foreach (Guid id in origins)
+            {
+                if (cluster_of.ContainsKey(id) || around(id).Count < min_points) continue;
+                int cluster = clusters.Count;
+                clusters[cluster] = new HashSet<Guid>();
+                var queue = new Queue<Guid>();
+                queue.Enqueue(id);
+                while (queue.Count > 0)
+                {
+                    Guid p = queue.Dequeue();
+                    if (cluster_of.ContainsKey(p)) continue;
+                    cluster_of[p] = cluster;
+                    clusters[cluster].Add(p);
+                    var near = around(p);
+                    if (near.Count >= min_points && origins.Contains(p))
+                        foreach (Guid q in near) if (!cluster_of.ContainsKey(q)) queue.Enqueue(q);
+                }
+            }
+            if (mark)
+                foreach (var member in cluster_of) _AccessPoints[member.Key].SetWeight("Cluster", member.Value);
+            return clusters;
+        }
+
+        /// <summary>
+        /// The visits one origin sends to each destination: its weight (1 without
+        /// apply_origin_weight) times the destination's share. With apply_impedance the share is the
+        /// partial gravity probability; without, destinations share by their weight to the power
+        /// alpha (weight_patronage) or equally. Destinations come from the partial gravity
+        /// (use_partial_gravity) or from the neighbours. normalize divides the visits by their sum;
+        /// save_results adds them to each destination's "Patronage" weight; verbose prints them.
+        /// </summary>
+        public Dictionary<Guid, double> SolvePatronageByOrigin(Guid origin_id, string origin_weight_name, string destination_weight_name, bool weight_patronage, double alpha,
+            bool save_results, bool use_partial_gravity, bool normalize, bool apply_impedance, bool apply_origin_weight, bool verbose)
+        {
+            var origin = _AccessPoints[origin_id];
+            var destinations = (use_partial_gravity ? origin.PartialProbability.Keys : origin.Neighbors.Keys).Where(d => _Destinations.Contains(d)).ToList();
+            double attraction(Guid d) => weight_patronage && destination_weight_name != "Count" ? Math.Pow(_AccessPoints[d].Weight(destination_weight_name, 0), alpha) : 1;
+            double total_attraction = destinations.Sum(attraction);
+            double origin_weight = apply_origin_weight ? origin.Weight(origin_weight_name, 0) : 1;
+
+            var visits = new Dictionary<Guid, double>();
+            foreach (Guid d in destinations)
+            {
+                double share = apply_impedance ? origin.PartialProbability.GetValueOrDefault(d) : (total_attraction > 0 ? attraction(d) / total_attraction : 0);
+                visits[d] = origin_weight * share;
+            }
+            double sum = visits.Values.Sum();
+            if (normalize && sum > 0)
+                foreach (Guid d in destinations) visits[d] /= sum;
+            foreach (var visit in visits)
+            {
+                if (save_results) _AccessPoints[visit.Key].AddWeight("Patronage", visit.Value);
+                if (verbose) RhinoApp.WriteLine("{0}\t{1}\t{2}", origin_id, visit.Key, visit.Value);
+            }
+            return visits;
+        }
+
+        /// <summary>
+        /// The patronage of each destination: the visits of all origins summed (see
+        /// SolvePatronageByOrigin), divided by their sum with normalize. save_results keeps them as
+        /// the weight "Patronage"; copy_to_memory puts a table of them on the clipboard; verbose
+        /// prints it. Returns their statistics.
+        /// </summary>
+        public Statistics SolvePatronage(RhinoDoc doc, string origin_weight_name, string destination_weight_name, bool weight_patronage, double alpha,
+            bool copy_to_memory, bool save_results, bool normalize, bool apply_impedance, bool apply_origin_weight, bool verbose)
+        {
+            var patronage = _Destinations.ToDictionary(d => d, d => 0.0);
+            foreach (Guid origin_id in _Origins)
+                foreach (var visit in SolvePatronageByOrigin(origin_id, origin_weight_name, destination_weight_name, weight_patronage, alpha, false, true, false, apply_impedance, apply_origin_weight, false))
+                    patronage[visit.Key] += visit.Value;
+            double sum = patronage.Values.Sum();
+            if (normalize && sum > 0)
+                foreach (Guid d in patronage.Keys.ToList()) patronage[d] /= sum;
+
+            var table = new System.Text.StringBuilder("GUID\tPatronage\n");
+            foreach (var p in patronage)
+            {
+                table.AppendFormat("{0}\t{1}\n", p.Key, p.Value);
+                if (!save_results) continue;
+                _AccessPoints[p.Key].SetWeight("Patronage", p.Value);
+                AddWeightName("Patronage");
+                if (!WeightPointMembers.ContainsKey("Patronage")) WeightPointMembers["Patronage"] = new HashSet<Guid>();
+                WeightPointMembers["Patronage"].Add(p.Key);
+            }
+            if (verbose) RhinoApp.Write(table.ToString());
+            if (copy_to_memory) new Eto.Forms.Clipboard().Text = table.ToString();
+
+            var statistics = new Statistics();
+            if (patronage.Count == 0) { statistics.IsEmpty = true; return statistics; }
+            statistics.Min = patronage.Values.Min();
+            statistics.Max = patronage.Values.Max();
+            statistics.Average = patronage.Values.Average();
+            statistics.BuildSum(patronage.Values.ToArray());
+            return statistics;
+        }
+
+        /// <summary>
         /// Every analysis result is stale once the access points or their adjacency change.
         /// </summary>
         public void SetCalculationsDirty()

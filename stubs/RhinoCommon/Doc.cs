@@ -60,6 +60,9 @@ namespace Rhino.DocObjects
         Annotation = 0x200, TextDot = 0x2000, PointCloud = PointSet, AnyObject = 0xFFFFFFFF
     }
 
+    [Flags]
+    public enum ObjectDecoration { None = 0, StartArrowhead = 8, EndArrowhead = 16, BothArrowhead = 24 }
+
     public enum ObjectColorSource { ColorFromLayer = 0, ColorFromObject = 1, ColorFromMaterial = 2, ColorFromParent = 3 }
 
     public class RhinoObjectEventArgs : EventArgs
@@ -85,6 +88,7 @@ namespace Rhino.DocObjects
         public string Name { get; set; } = "";
         public System.Drawing.Color ObjectColor { get; set; } = System.Drawing.Color.Black;
         public ObjectColorSource ColorSource { get; set; }
+        public ObjectDecoration ObjectDecoration { get; set; }
         public Rhino.Collections.ArchivableDictionary UserDictionary { get; private set; } = new Rhino.Collections.ArchivableDictionary();
         public int UserStringCount => _strings.Count;
 
@@ -199,6 +203,7 @@ namespace Rhino.DocObjects.Tables
         public Guid AddCurve(Curve curve, ObjectAttributes attributes = null) => Add(curve, attributes);
         public Guid AddLine(Line line, ObjectAttributes attributes = null) => Add(new LineCurve(line), attributes);
         public Guid AddLine(Point3d from, Point3d to) => AddLine(new Line(from, to));
+        public Guid AddArc(Arc arc, ObjectAttributes attributes = null) => Add(new ArcCurve(arc), attributes);
         public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes = null) => Add(new PolylineCurve(points), attributes);
         public Guid AddTextDot(string text, Point3d location, ObjectAttributes attributes = null) => Add(new TextDot(text, location), attributes);
         public Guid AddText(string text, Plane plane, double height, string fontName, bool bold, bool italic, ObjectAttributes attributes = null)

@@ -567,5 +567,108 @@ namespace Rhino.Geometry
         public Point3d Corner0 { get; }
         public Point3d Corner2 { get; }
         public Rectangle3d(Plane plane, Point3d cornerA, Point3d cornerB) { Plane = plane; Corner0 = cornerA; Corner2 = cornerB; }
+        /// <summary>The four corners and the first again, on the plane's height (a world XY plane here).</summary>
+        public Polyline ToPolyline()
+        {
+            double z = Plane.Origin.Z;
+            return new Polyline { new Point3d(Corner0.X, Corner0.Y, z), new Point3d(Corner2.X, Corner0.Y, z), new Point3d(Corner2.X, Corner2.Y, z), new Point3d(Corner0.X, Corner2.Y, z), new Point3d(Corner0.X, Corner0.Y, z) };
+        }
+    }
+}
+
+namespace Rhino.Geometry.Intersect
+{
+    public class IntersectionEvent
+    {
+        public Point3d PointA { get; internal set; }
+        public Point3d PointB { get; internal set; }
+        public double ParameterA { get; internal set; }
+        public double ParameterB { get; internal set; }
+    }
+
+    public class CurveIntersections : List<IntersectionEvent> { }
+
+    public static class Intersection
+    {
+        /// <summary>Where two piecewise linear curves meet: segment against segment, within the tolerance.</summary>
+        public static CurveIntersections CurveCurve(Curve curveA, Curve curveB, double tolerance, double overlapTolerance)
+        {
+            var result = new CurveIntersections();
+            double tol = Math.Max(tolerance, 1e-9);
+            var a = curveA.Vertices; var b = curveB.Vertices;
+            for (int i = 0; i < a.Count - 1; i++)
+                for (int j = 0; j < b.Count - 1; j++)
+                {
+                    if (!ClosestParameters(new Line(a[i], a[i + 1]), new Line(b[j], b[j + 1]), out double s, out double t)) continue;
+                    var pa = a[i] + (a[i + 1] - a[i]) * s; var pb = b[j] + (b[j + 1] - b[j]) * t;
+                    if (pa.DistanceTo(pb) > tol || result.Exists(e => e.PointA.DistanceTo(pa) <= tol)) continue;
+                    curveA.ClosestPoint(pa, out double ta); curveB.ClosestPoint(pb, out double tb);
+                    result.Add(new IntersectionEvent { PointA = pa, PointB = pb, ParameterA = ta, ParameterB = tb });
+                }
+            return result;
+        }
+
+        /// <summary>The parameters (0 to 1) of the closest points of two segments; false for parallel ones.</summary>
+        static bool ClosestParameters(Line p, Line q, out double s, out double t)
+        {
+            Vector3d d1 = p.Direction, d2 = q.Direction, r = p.From - q.From;
+            double a = d1 * d1, e = d2 * d2, b = d1 * d2, c = d1 * r, f = d2 * r, denom = a * e - b * b;
+            s = t = 0;
+            if (Math.Abs(denom) < 1e-12 * a * e) return false;
+            s = Math.Max(0, Math.Min(1, (b * f - c * e) / denom));
+            t = Math.Max(0, Math.Min(1, (b * s + f) / e));
+            s = Math.Max(0, Math.Min(1, (b * t - c) / a));
+            return true;
+        }
+    }
+}
+
+namespace Rhino.Geometry
+{
+    /// <summary>A circular arc through three points.</summary>
+    public struct Arc
+    {
+        public Point3d Center { get; }
+        public double Radius { get; }
+        public Point3d StartPoint { get; }
+        public Point3d MidPoint { get; }
+        public Point3d EndPoint { get; }
+        public bool IsValid => Radius > 0 && !double.IsInfinity(Radius);
+
+        public Arc(Point3d startPoint, Point3d pointOnInterior, Point3d endPoint)
+        {
+            StartPoint = startPoint; MidPoint = pointOnInterior; EndPoint = endPoint;
+            // The centre is where the perpendicular bisectors of the two chords meet.
+            Vector3d a = startPoint - pointOnInterior, b = endPoint - pointOnInterior, n = Vector3d.CrossProduct(a, b);
+            double n2 = n * n;
+            if (n2 == 0) { Center = Point3d.Unset; Radius = double.PositiveInfinity; return; }
+            Vector3d c = (Vector3d.CrossProduct(n, a) * (b * b) + Vector3d.CrossProduct(b, n) * (a * a)) / (2 * n2);
+            Center = pointOnInterior + c;
+            Radius = c.Length;
+        }
+
+        /// <summary>Points along the arc from start to end, through the interior point.</summary>
+        public IEnumerable<Point3d> Points(int count)
+        {
+            var center = Center;
+            Vector3d u = StartPoint - center, n = Vector3d.CrossProduct(u, MidPoint - center);
+            n.Unitize();
+            Vector3d v = Vector3d.CrossProduct(n, u);
+            double end = Math.Atan2((EndPoint - center) * v, (EndPoint - center) * u);
+            if (end <= 0) end += 2 * Math.PI;
+            for (int i = 0; i <= count; i++)
+            {
+                double t = end * i / count;
+                yield return center + u * Math.Cos(t) + v * Math.Sin(t);
+            }
+        }
+    }
+
+    /// <summary>An arc held, like every curve here, as a polyline through 32 points of it.</summary>
+    public class ArcCurve : Curve
+    {
+        public ArcCurve(Arc arc) : base(arc.IsValid ? arc.Points(32) : new[] { arc.StartPoint, arc.EndPoint }, null) { }
+        ArcCurve(IEnumerable<Point3d> points) : base(points, null) { }
+        public override GeometryBase Duplicate() => Copy(new ArcCurve(_points));
     }
 }

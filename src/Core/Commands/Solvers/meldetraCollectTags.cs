@@ -7,10 +7,7 @@ using Rhino.Input;
 using Rhino.Input.Custom;
 using Rhino.DocObjects;
 using Rhino.UI;
-using Rhino.UI.Controls;
-using Rhino.UI.Gumball;
 using LANMEREN.Commands.Interfaces;
-using Rhino.NodeInCode;
 using Newtonsoft.Json;
 
 namespace LANMEREN.Core.Commands.Solvers

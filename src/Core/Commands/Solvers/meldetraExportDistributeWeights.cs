@@ -81,7 +81,7 @@ namespace LANMEREN.Core.Commands.Solvers
             doc.Objects.UnselectAll();
             // Set before origin and destination picking; every early return after this point has
             // to reset it together with IgnoreResults.
-            NetworkAnalyst.EventHandlers.InSelection = true;
+            NetworkAnalyst.e.InSelection = true;
 
             // Get Origins
             if (!CommandHelper.ReplaceOrigins(doc, ref builtIn)) return Result.Success;
@@ -89,7 +89,7 @@ namespace LANMEREN.Core.Commands.Solvers
             // Get Destines
             if (!CommandHelper.ReplaceDestinations(doc, ref builtIn)) return Result.Success;
 
-            NetworkAnalyst.EventHandlers.DrawObserversPreselection = true;
+            NetworkAnalyst.e.DrawObserversPreselection = true;
             doc.Views.Redraw();
             ObjRef[] objResults2;
             var objs = new List<ObjRef>();
@@ -97,8 +97,8 @@ namespace LANMEREN.Core.Commands.Solvers
             rc = RhinoGet.GetMultipleObjects("Select Observers or accept preselection", true, ObjectType.Point, out objResults2);
             if (rc == Result.Cancel)
             {
-                NetworkAnalyst.EventHandlers.DrawObserversPreselection = false;
-                NetworkAnalyst.EventHandlers.InSelection = false;
+                NetworkAnalyst.e.DrawObserversPreselection = false;
+                NetworkAnalyst.e.InSelection = false;
                 doc.Views.Redraw();
                 return Result.Success;
             }
@@ -123,8 +123,8 @@ namespace LANMEREN.Core.Commands.Solvers
                         if (!LANMEREN.Core.Utilities.Geometry.PopulatePoints(selection.ToArray(), dDistance, doc, out sortedNetworkItems, int.MaxValue, true, true))
                         {
                             RhinoApp.WriteLine($"@meldetraDistributeWeight: Error on populating points on edge");
-                            NetworkAnalyst.EventHandlers.InSelection = false;
-                            NetworkAnalyst.EventHandlers.IgnoreResults = false;
+                            NetworkAnalyst.e.InSelection = false;
+                            NetworkAnalyst.e.IgnoreResults = false;
                             doc.Views.Redraw();
                             return Result.Success;
                         }
@@ -150,11 +150,11 @@ namespace LANMEREN.Core.Commands.Solvers
                 }
             }
 
-            NetworkAnalyst.EventHandlers.DrawObserversPreselection = false;
-            NetworkAnalyst.EventHandlers.InSelection = false;
+            NetworkAnalyst.e.DrawObserversPreselection = false;
+            NetworkAnalyst.e.InSelection = false;
             // Keeps the display from drawing results while the parameters are asked and the
             // analysis runs; every exit after this point resets it to false.
-            NetworkAnalyst.EventHandlers.IgnoreResults = true;
+            NetworkAnalyst.e.IgnoreResults = true;
             doc.Views.Redraw();
 
             // Ask Parameters
@@ -186,7 +186,7 @@ namespace LANMEREN.Core.Commands.Solvers
                 var gsRC = gs.Get();
                 if (gsRC == GetResult.Cancel)
                 {
-                    NetworkAnalyst.EventHandlers.IgnoreResults = false;
+                    NetworkAnalyst.e.IgnoreResults = false;
                     doc.Views.Redraw();
                     return Result.Success;
                 }
@@ -277,12 +277,12 @@ namespace LANMEREN.Core.Commands.Solvers
                 }
             }
             // The chosen file's folder is stored so the next export opens in the same place.
-            MELDETRA.Core.Settings.SetString(doc, "MELDETRA.ExportDistributeWeights_root_path", Path.GetDirectoryName(path));
+            MELDETRA.Core.Settings.SetString(doc, "MELDETRA.ExportDistributeWeights_root_path", System.IO.Path.GetDirectoryName(path));
 
             if (NetworkAnalyst.net.Origins.Count == 0)
             {
                 RhinoApp.WriteLine("Origins are missing");
-                NetworkAnalyst.EventHandlers.IgnoreResults = false;
+                NetworkAnalyst.e.IgnoreResults = false;
                 doc.Views.Redraw();
                 return Result.Success;
 
@@ -290,7 +290,7 @@ namespace LANMEREN.Core.Commands.Solvers
             if (NetworkAnalyst.net.Destinations.Count == 0)
             {
                 RhinoApp.WriteLine("Destinations are missing");
-                NetworkAnalyst.EventHandlers.IgnoreResults = false;
+                NetworkAnalyst.e.IgnoreResults = false;
                 doc.Views.Redraw();
                 return Result.Success;
 
@@ -339,7 +339,7 @@ namespace LANMEREN.Core.Commands.Solvers
             }
             File.WriteAllText(path, sb.ToString());
 
-            NetworkAnalyst.EventHandlers.IgnoreResults = false;
+            NetworkAnalyst.e.IgnoreResults = false;
             doc.Views.Redraw();
             License.Tick("Distribute");
             return Result.Success;

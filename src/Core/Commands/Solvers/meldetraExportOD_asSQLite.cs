@@ -52,7 +52,7 @@ namespace LANMEREN.Core.Commands.Solvers
             // Always false, so an origin that is also a destination gets a zero-length row to
             // itself.
             bool bZeroIntervals = false;
-            NetworkAnalyst.EventHandlers.InSelection = true;
+            NetworkAnalyst.e.InSelection = true;
             doc.Objects.UnselectAll();
             // Get Origins
             if (!CommandHelper.ReplaceOrigins(doc, ref builtIn)) return Result.Success;
@@ -60,8 +60,8 @@ namespace LANMEREN.Core.Commands.Solvers
             // Get Destines
             if (!CommandHelper.ReplaceDestinations(doc, ref builtIn)) return Result.Success;
 
-            NetworkAnalyst.EventHandlers.InSelection = false;
-            NetworkAnalyst.EventHandlers.IgnoreResults = true;
+            NetworkAnalyst.e.InSelection = false;
+            NetworkAnalyst.e.IgnoreResults = true;
             doc.Views.Redraw();
 
             string sWeight = "Count";
@@ -100,7 +100,7 @@ namespace LANMEREN.Core.Commands.Solvers
                 var getNum = getSearch.Get();
                 if (getNum == GetResult.Cancel)
                 {
-                    NetworkAnalyst.EventHandlers.IgnoreResults = false;
+                    NetworkAnalyst.e.IgnoreResults = false;
                     doc.Views.Redraw();
                     return Result.Success;
                 }
@@ -180,7 +180,7 @@ namespace LANMEREN.Core.Commands.Solvers
             if (NetworkAnalyst.net.Origins.Count == 0)
             {
                 RhinoApp.WriteLine("Origins are missing");
-                NetworkAnalyst.EventHandlers.IgnoreResults = false;
+                NetworkAnalyst.e.IgnoreResults = false;
                 doc.Views.Redraw();
                 return Result.Success;
 
@@ -188,7 +188,7 @@ namespace LANMEREN.Core.Commands.Solvers
             if (NetworkAnalyst.net.Destinations.Count == 0)
             {
                 RhinoApp.WriteLine("Destinations are missing");
-                NetworkAnalyst.EventHandlers.IgnoreResults = false;
+                NetworkAnalyst.e.IgnoreResults = false;
                 doc.Views.Redraw();
                 return Result.Success;
 

@@ -7,7 +7,6 @@ using Rhino.Geometry;
 using Rhino.Input;
 using Rhino.Input.Custom;
 using MELDETRA.Core;
-using MELDETRA.Geometry;
 
 namespace LANMEREN.Core.Commands.Solvers
 {

@@ -337,7 +337,7 @@ namespace LANMEREN.Core.Commands.Solvers
                 // The gradient is built from the statistics of the visualization index just set,
                 // so it spans the new straightness range.
                 stats = NetworkAnalyst.net.MELDETRAIndexStatistics[NetworkAnalyst.net.VisualizationIndex];
-                NetworkAnalyst.net.VisualizationGradient = new Utilities.Visualization.ColorGradient(NetworkAnalyst.net.VisualizationColorSchemeIndex, stats.Min, stats.Max);
+                NetworkAnalyst.net.VisualizationGradient = new Core.Utilities.Visualization.ColorGradient(NetworkAnalyst.net.VisualizationColorSchemeIndex, stats.Min, stats.Max);
                 if (NetworkAnalyst.net.MELDETRAIndexStatistics.ContainsKey(2))
                 {
                     LANMEREN.Commands.Interfaces.meldetraGraphicsSettings.UseLiveResults = true;

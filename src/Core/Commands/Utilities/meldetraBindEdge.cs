@@ -6,7 +6,6 @@ using Rhino.Input.Custom;
 using System.Runtime.InteropServices;
 using System;
 using Rhino.DocObjects;
-using Rhino.Runtime;
 
 namespace LANMEREN.Core.Commands.Utilities
 {

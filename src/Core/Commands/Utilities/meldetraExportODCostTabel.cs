@@ -270,13 +270,13 @@ namespace LANMEREN.Core.Commands.Utilities
 			#region Centrality		
 			// Centrality
 			NetworkAnalyst.net.CollectODTabel(
-				source      : NetworkAnalyst.net.Origins,
-				radius      : radius,
-				OriginAttribute  : OriginAttribute,
-				DestinationAttribute : DestinationAttribute,
-				fileName    : sfd_path,
-				costCoef    : costCoef,
-				ntwDist     : ntwDist
+				origins     : NetworkAnalyst.net.Origins,
+				search_distance : radius,
+				origin_attribute : OriginAttribute,
+				destination_attribute : DestinationAttribute,
+				file_path   : sfd_path,
+				coeficent   : costCoef,
+				use_only_network_distance : ntwDist
 			);
 
 			var dtn		= DateTime.Now;
