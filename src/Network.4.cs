@@ -65,9 +65,9 @@ namespace LANMEREN
             }
 
             System.Collections.Generic.List<System.Tuple<Guid, double>> derivative_tuple = new System.Collections.Generic.List<System.Tuple<Guid, double>>();
-            foreach (System.Tuple<Guid, double> tup in derivative_tuple)
+            foreach (System.Collections.Generic.KeyValuePair<Guid, double> tup in destination_ids)
             {
-                destination_ids[tup.Item1] = tup.Item2;
+                derivative_tuple.Add(new System.Tuple<Guid, double>(tup.Key, tup.Value));
             }
 
             //special case for origins/dest which are coleinear with its neighbors.

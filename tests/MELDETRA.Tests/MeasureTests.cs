@@ -1,0 +1,108 @@
+using System.Data.SQLite;
+using LANMEREN;
+using Xunit;
+using static MELDETRA.Tests.HostRun;
+using static MELDETRA.Tests.SolverTests;
+
+namespace MELDETRA.Tests
+{
+    /// <summary>Measures and exports on the grid of SolverTests.</summary>
+    public class MeasureTests
+    {
+        static string Temp(string name)
+        {
+            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "meldetra-tests", name);
+            System.IO.File.Delete(path);
+            return path;
+        }
+
+        static string Of(Rhino.RhinoDoc doc, string key, string name) => doc.Objects.Find(Id(doc, key)).Attributes.GetUserString(name);
+
+        [Fact]
+        public void NeighborsStandardDeviation()
+        {
+            HostRun.Run(out var doc, Grid + "meldetraSolveNSD\nWeight=jobs\nRadius=1000\n\n");
+            // Both destinations (jobs 100 and 50) are in reach of each origin.
+            Assert.Equal("25", Of(doc, "o1", "NSD"));
+        }
+
+        [Fact]
+        public void StraightnessIsCrowFliesOverNetworkDistance()
+        {
+            HostRun.Run(Grid + "meldetraSolveStraightness\n\n\n1000\n", Check(doc =>
+            {
+                double d1 = Math.Sqrt(180 * 180 + 10 * 10) / 180, d2 = Math.Sqrt(50 * 50 + 110 * 110) / 170;
+                Assert.Equal((d1 + d2) / 2, NetworkAnalyst.net.AccessPoints[Id(doc, "o1")].Straightness, 9);
+            }));
+        }
+
+        [Fact]
+        public void OriginGradientLabelsNodeDistances()
+        {
+            Assert.Contains("You need to build centrality first", HostRun.Run(Grid + "meldetraOriginGradient\n1000\n"));
+            HostRun.Run(out var doc, Grid + "meldetraBuildAdjacency\n1000\nmeldetraOriginGradient\n1000\n");
+            var labels = doc.Objects.Select(o => o.Geometry).OfType<Rhino.Geometry.TextDot>().Select(d => d.Text).ToList();
+            // From o1: node (0,0) at 10, (100,0) at 90, (0,100) at 110, (200,0) and (100,100) at 190.
+            Assert.Contains("0 = 10.0", labels);
+            Assert.Contains("3 = 110.0", labels);
+            Assert.Contains("4 = 190.0", labels);
+        }
+
+        [Fact]
+        public void CollectTagsWritesDestinationTagsByOrigin()
+        {
+            string path = Temp("tags.json");
+            HostRun.Run(Grid + $"meldetraCollectTags\nOriginTag=o1\nDestinationTag=jobs\n175\n{path}\n");
+            var tags = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(System.IO.File.ReadAllText(path));
+            // Only d2 (jobs 50) lies within 175 of o1.
+            Assert.Equal(new[] { "50" }, tags["1"]);
+        }
+
+        [Fact]
+        public void ExportOriginDestinationTableAsSQLite()
+        {
+            string path = Temp("od.SQLite");
+            HostRun.Run(Grid + $"meldetraExportOD_asSQLite\n\n\nOriginId=o1\nDestinationId=jobs\n1000\n{path}\n");
+            var rows = new List<(string, string, double)>();
+            using (var con = new SQLiteConnection("Data Source=" + path))
+            {
+                con.Open();
+                using var cmd = new SQLiteCommand("SELECT origin, destination, distance FROM OD ORDER BY distance", con);
+                using var reader = cmd.ExecuteReader();
+                while (reader.Read()) rows.Add((reader.GetString(0), reader.GetString(1), reader.GetDouble(2)));
+            }
+            Assert.Equal(new[] { ("", "50", 110.0), ("1", "50", 170.0), ("1", "100", 180.0), ("", "100", 240.0) }, rows);
+        }
+
+        [Fact]
+        public void ExportDistributeWeightsToObservers()
+        {
+            // One street: the origin (o 7) and destination lie on it, the observer between them.
+            const string street = @"{""type"":""FeatureCollection"",""features"":[
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[0,0],[300,0]]}},
+{""type"":""Feature"",""properties"":{""o"":7},""geometry"":{""type"":""Point"",""coordinates"":[10,-5]}},
+{""type"":""Feature"",""properties"":{""d"":1},""geometry"":{""type"":""Point"",""coordinates"":[290,5]}},
+{""type"":""Feature"",""properties"":{""v"":1},""geometry"":{""type"":""Point"",""coordinates"":[150,5]}}
+]}";
+            string path = Temp("distributed.txt");
+            HostRun.Run(Import("street.geojson", street) + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{o}\n\nmeldetraAddNDestinations\n{d}\n\n"
+                + $"meldetraExportDistributeWeights\n\n\n{{v}}\nOriginID=o\nWeight=o\n\n{path}\n");
+            var rows = System.IO.File.ReadAllLines(path);
+            Assert.Equal("O_GUID\tO_ID\tX\tY\tVal", rows[0]);
+            Assert.EndsWith("\t7\t150\t5\t7", rows[1]);
+        }
+
+        [Fact]
+        public void SolveClustersGroupsPointsInReach()
+        {
+            // All four points are origins and destinations. Within 120: o1-o2 (60) and o2-d2 (110).
+            string all = "{o1} {o2} {d1} {d2}";
+            HostRun.Run(out var doc, Import("grid.geojson", GridJson) + $"meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{all}\n\nmeldetraAddNDestinations\n{all}\n\n"
+                + "meldetraSolveClusters\n\n\nMinClusterSize=2\nGroupAndCopy=On\n120\n");
+            var copies = doc.Objects.Where(o => o.Attributes.GetGroupList() != null).ToList();
+            Assert.Equal(3, copies.Count);
+            Assert.Single(copies.Select(o => o.Attributes.GetGroupList()[0]).Distinct());
+            Assert.DoesNotContain(copies, o => ((Rhino.Geometry.Point)o.Geometry).Location == new Rhino.Geometry.Point3d(190, 5, 0));
+        }
+    }
+}
