@@ -244,7 +244,7 @@ namespace LANMEREN
                     if(!use_only_network_distance)
                     {
                         // When edge offsets are included, the origin's distance from its edge
-                        // seeds the running total before its destinations are visited.
+                        // is added to every destination's distance, with that destination's own.
                         sum_distance += _AccessPoints[k].DistanceFromEdge;
                     }
                     foreach (KeyValuePair<Guid, double> wid in _AccessPoints[k].Neighbors)
@@ -263,8 +263,7 @@ namespace LANMEREN
                             double sum2 = wid.Value;
                             if (!use_only_network_distance)
                             {
-                                sum_distance += _AccessPoints[wid.Key].DistanceFromEdge;
-                                sum2 += sum_distance;
+                                sum2 += sum_distance + _AccessPoints[wid.Key].DistanceFromEdge;
                             }
 
                             

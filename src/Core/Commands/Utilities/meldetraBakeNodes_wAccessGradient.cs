@@ -36,6 +36,11 @@ namespace LANMEREN.Core.Commands.Utilities
             // point ends the command as a cancel.
             if (!NetworkAnalyst.net.AccessPoints.ContainsKey(uuid)) return Result.Cancel;
 
+            // The access gradient writes the point's distance into each node it reaches.
+            var gradient_nodes = new System.Collections.Generic.Dictionary<int, SimpleNode>();
+            var gradient_edges = new System.Collections.Generic.HashSet<Guid>();
+            NetworkAnalyst.net.BuildAccessGradient(uuid, ref gradient_nodes, ref gradient_edges);
+
             foreach (var pair in NetworkAnalyst.net.Nodes)
             {
                 var node = pair.Value;
