@@ -54,25 +54,6 @@ namespace Rhino.Display
         public void Draw2dText(string text, Color color, Point2d screenCoordinate, bool middleJustified) => Draw2dText(text, color, screenCoordinate, middleJustified, 12);
         public void Draw2dText(string text, Color color, Point3d worldCoordinate, bool middleJustified, int height)
             => Out($"text \"{text}\" {P(worldCoordinate)} {C(color)}");
-        public void DrawDot(Point3d point, string text, Color dotColor, Color textColor) => Out($"dot \"{text}\" {P(point)} {C(dotColor)}");
-        public void DrawDot(Point3d point, string text) => Out($"dot \"{text}\" {P(point)}");
-    }
-
-    public abstract class DisplayConduit
-    {
-        bool _enabled;
-        public bool Enabled
-        {
-            get => _enabled;
-            set
-            {
-                if (value == _enabled) return;
-                _enabled = value;
-                if (value) DisplayPipeline.DrawForeground += OnForeground; else DisplayPipeline.DrawForeground -= OnForeground;
-            }
-        }
-        void OnForeground(object sender, DrawEventArgs e) => DrawForeground(e);
-        protected virtual void DrawForeground(DrawEventArgs e) { }
     }
 }
 
