@@ -15,11 +15,9 @@ namespace Rhino
 
         public static event EventHandler Idle;
 
-        public static void WriteLine() => Out.WriteLine();
         public static void WriteLine(string message) => Out.WriteLine(message);
         public static void WriteLine(string format, params object[] args) => Out.WriteLine(string.Format(format, args));
         public static void Write(string message) => Out.Write(message);
-        public static void Write(string format, params object[] args) => Out.Write(string.Format(format, args));
         public static void Wait() { }
 
         /// <summary>Echoes the prompt, reads the next typed line and echoes it; null at end of input.</summary>
@@ -66,7 +64,6 @@ namespace Rhino
     public static class RhinoMath
     {
         public static double ToRadians(double degrees) => degrees * Math.PI / 180.0;
-        public static double ToDegrees(double radians) => radians * 180.0 / Math.PI;
     }
 }
 

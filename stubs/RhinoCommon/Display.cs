@@ -8,7 +8,7 @@ using Rhino.Geometry;
 
 namespace Rhino.Display
 {
-    public enum PointStyle { Simple = 1, ControlPoint = 2, ActivePoint = 3 }
+    public enum PointStyle { Simple = 1, ActivePoint = 3 }
 
     public class DrawEventArgs : EventArgs
     {
@@ -40,20 +40,12 @@ namespace Rhino.Display
         static void Out(string line) => RhinoApp.WriteLine("draw " + line);
 
         public void DrawPoint(Point3d point, PointStyle style, int radius, Color color) => Out($"point {P(point)} {C(color)}");
-        public void DrawPoint(Point3d point, Color color) => Out($"point {P(point)} {C(color)}");
         public void DrawLine(Line line, Color color) => Out($"line {P(line.From)} {P(line.To)} {C(color)}");
-        public void DrawLine(Line line, Color color, int thickness) => DrawLine(line, color);
-        public void DrawLine(Point3d from, Point3d to, Color color) => DrawLine(new Line(from, to), color);
-        public void DrawLine(Point3d from, Point3d to, Color color, int thickness) => DrawLine(new Line(from, to), color);
         public void DrawCurve(Curve curve, Color color, int thickness) => Out($"curve {string.Join(" ", curve.Vertices.Select(P))} {C(color)}");
-        public void DrawCurve(Curve curve, Color color) => DrawCurve(curve, color, 1);
         public void DrawArrowHead(Point3d tip, Vector3d direction, Color color, double screenSize, double worldSize)
             => Out($"arrow {P(tip)} {P(new Point3d(direction.X, direction.Y, direction.Z))} {C(color)}");
         public void Draw2dText(string text, Color color, Point2d screenCoordinate, bool middleJustified, int height)
             => Out(string.Format(CultureInfo.InvariantCulture, "text \"{0}\" {1:0.###},{2:0.###} {3}", text, screenCoordinate.X, screenCoordinate.Y, C(color)));
-        public void Draw2dText(string text, Color color, Point2d screenCoordinate, bool middleJustified) => Draw2dText(text, color, screenCoordinate, middleJustified, 12);
-        public void Draw2dText(string text, Color color, Point3d worldCoordinate, bool middleJustified, int height)
-            => Out($"text \"{text}\" {P(worldCoordinate)} {C(color)}");
     }
 }
 
@@ -63,9 +55,8 @@ namespace Rhino.Collections
     public class ArchivableDictionary
     {
         readonly System.Collections.Generic.Dictionary<string, object> _items = new System.Collections.Generic.Dictionary<string, object>();
-        public int Count => _items.Count;
         public System.Collections.Generic.IEnumerable<string> Keys => _items.Keys.ToList();
-        public object this[string key] { get => _items[key]; set => _items[key] = value; }
+        public object this[string key] => _items[key];
         public bool ContainsKey(string key) => _items.ContainsKey(key);
         public bool Remove(string key) => _items.Remove(key);
         public void Clear() => _items.Clear();
@@ -73,7 +64,6 @@ namespace Rhino.Collections
         public bool Set(string key, int val) { _items[key] = val; return true; }
         public bool Set(string key, string val) { _items[key] = val; return true; }
         public bool Set(string key, Guid val) { _items[key] = val; return true; }
-        public bool TryGetValue(string key, out object value) => _items.TryGetValue(key, out value);
         public ArchivableDictionary Clone()
         {
             var d = new ArchivableDictionary();

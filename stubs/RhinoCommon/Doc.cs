@@ -123,7 +123,6 @@ namespace Rhino.DocObjects
         public Guid Id { get; internal set; }
         public GeometryBase Geometry { get; internal set; }
         public ObjectAttributes Attributes { get; set; }
-        public bool IsDeleted { get; internal set; }
 
         public ObjectType ObjectType => Geometry switch
         {
@@ -137,8 +136,6 @@ namespace Rhino.DocObjects
 
         public int Select(bool on) { Selected = on; return on ? 1 : 0; }
         public int IsSelected(bool checkSubObjects) => Selected ? 2 : 0;
-        /// <summary>Writes changed attributes back to the document.</summary>
-        public bool CommitChanges() => Doc != null && Doc.Objects.ModifyAttributes(Id, Attributes, true);
     }
 
     public class ObjRef
@@ -147,7 +144,6 @@ namespace Rhino.DocObjects
         public Guid ObjectId { get; }
         public ObjRef(RhinoObject o) { _object = o; ObjectId = o.Id; }
         public ObjRef(Guid id) { ObjectId = id; _object = RhinoDoc.ActiveDoc?.Objects.Find(id); }
-        public ObjRef(RhinoDoc doc, Guid id) { ObjectId = id; _object = doc.Objects.Find(id); }
 
         /// <summary>The object with this id now in the document (a replaced object has a new one), else the one referred to.</summary>
         public RhinoObject Object() => _object?.Doc?.Objects.Find(ObjectId) ?? _object;
@@ -155,7 +151,6 @@ namespace Rhino.DocObjects
         public Curve Curve() => Object()?.Geometry as Curve;
         public Point Point() => Object()?.Geometry as Point;
         public PointCloud PointCloud() => Object()?.Geometry as PointCloud;
-        public TextDot TextDot() => Object()?.Geometry as TextDot;
     }
 
     public class Layer
@@ -199,10 +194,8 @@ namespace Rhino.DocObjects.Tables
             return o.Id;
         }
         public Guid AddPoint(Point3d point, ObjectAttributes attributes = null) => Add(new Point(point), attributes);
-        public Guid AddPointCloud(IEnumerable<Point3d> points, ObjectAttributes attributes = null) => Add(new PointCloud(points), attributes);
         public Guid AddCurve(Curve curve, ObjectAttributes attributes = null) => Add(curve, attributes);
         public Guid AddLine(Line line, ObjectAttributes attributes = null) => Add(new LineCurve(line), attributes);
-        public Guid AddLine(Point3d from, Point3d to) => AddLine(new Line(from, to));
         public Guid AddArc(Arc arc, ObjectAttributes attributes = null) => Add(new ArcCurve(arc), attributes);
         public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes = null) => Add(new PolylineCurve(points), attributes);
         public Guid AddTextDot(string text, Point3d location, ObjectAttributes attributes = null) => Add(new TextDot(text, location), attributes);
@@ -214,7 +207,6 @@ namespace Rhino.DocObjects.Tables
             var o = Find(id);
             if (o == null) return false;
             _objects.Remove(o);
-            o.IsDeleted = true;
             _doc.OnDelete(o);
             return true;
         }
@@ -229,7 +221,6 @@ namespace Rhino.DocObjects.Tables
             var o = new RhinoObject { Doc = _doc, Id = id, Geometry = geometry.Duplicate(), Attributes = old.Attributes, Selected = old.Selected };
             _doc.OnReplace(old, o);
             _objects[_objects.IndexOf(old)] = o;
-            old.IsDeleted = true;
             _doc.OnDelete(old);
             _doc.OnAdd(o);
             return true;
@@ -252,7 +243,6 @@ namespace Rhino.DocObjects.Tables
             return true;
         }
         public bool ModifyAttributes(ObjRef objref, ObjectAttributes attributes, bool quiet) => ModifyAttributes(objref.ObjectId, attributes, quiet);
-        public bool ModifyAttributes(RhinoObject obj, ObjectAttributes attributes, bool quiet) => ModifyAttributes(obj.Id, attributes, quiet);
 
         public bool Select(Guid id) { var o = Find(id); if (o == null) return false; o.Selected = true; return true; }
         public int Select(IEnumerable<Guid> ids) => ids.Count(Select);
@@ -265,7 +255,6 @@ namespace Rhino.DocObjects.Tables
         readonly List<Layer> _layers = new List<Layer> { new Layer { Name = "Default", Index = 0 } };
         public int CurrentLayerIndex { get; set; }
         public Layer CurrentLayer => _layers[CurrentLayerIndex];
-        public int Count => _layers.Count;
         public Layer this[int index] => _layers[index];
         public IEnumerator<Layer> GetEnumerator() => _layers.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
@@ -283,19 +272,14 @@ namespace Rhino.DocObjects.Tables
     public class GroupTable
     {
         readonly List<string> _names = new List<string>();
-        public int Count => _names.Count;
         public int Add(string name) { _names.Add(name); return _names.Count - 1; }
-        public int Add() => Add("Group" + _names.Count);
         /// <summary>The index of the group with this name, or -1.</summary>
         public int Find(string name, bool ignoreDeletedGroups) => _names.IndexOf(name);
-        public Group FindName(string name) { int i = _names.IndexOf(name); return i < 0 ? null : new Group(name, i); }
-        public Group FindIndex(int index) => index >= 0 && index < _names.Count ? new Group(_names[index], index) : null;
     }
 
     public class StringTable
     {
         readonly Dictionary<string, string> _values = new Dictionary<string, string>();
-        public int Count => _values.Count;
         public string GetValue(string key) => _values.TryGetValue(key, out var v) ? v : null;
         public string SetString(string key, string value)
         {
@@ -311,15 +295,5 @@ namespace Rhino.DocObjects.Tables
         internal ViewTable(RhinoDoc doc) { _doc = doc; }
         /// <summary>Redraws the views: raises the display pipeline's draw events.</summary>
         public void Redraw() => Rhino.Display.DisplayPipeline.Draw(_doc);
-    }
-}
-
-namespace Rhino.DocObjects
-{
-    public class Group
-    {
-        public string Name { get; }
-        public int Index { get; }
-        internal Group(string name, int index) { Name = name; Index = index; }
     }
 }

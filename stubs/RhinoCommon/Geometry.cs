@@ -30,32 +30,19 @@ namespace Rhino.Geometry
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Point3d(Point3d p) { X = p.X; Y = p.Y; Z = p.Z; }
         public static Point3d Origin => new Point3d(0, 0, 0);
-        public static Point3d Unset => new Point3d(-1.23432101234321e+308, -1.23432101234321e+308, -1.23432101234321e+308);
         public bool IsValid => !double.IsNaN(X) && !double.IsNaN(Y) && !double.IsNaN(Z) && X > -1e308;
         public double DistanceTo(Point3d other) => Math.Sqrt(DistanceToSquared(other));
         public double DistanceToSquared(Point3d o) => (X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z);
-        public bool EpsilonEquals(Point3d other, double epsilon) => Math.Abs(X - other.X) <= epsilon && Math.Abs(Y - other.Y) <= epsilon && Math.Abs(Z - other.Z) <= epsilon;
-        public void Transform(Transform xform) => this = xform * this;
         public static Point3d operator +(Point3d p, Vector3d v) => new Point3d(p.X + v.X, p.Y + v.Y, p.Z + v.Z);
-        public static Point3d operator +(Point3d p, Point3d q) => new Point3d(p.X + q.X, p.Y + q.Y, p.Z + q.Z);
         public static Point3d operator -(Point3d p, Vector3d v) => new Point3d(p.X - v.X, p.Y - v.Y, p.Z - v.Z);
         public static Vector3d operator -(Point3d p, Point3d q) => new Vector3d(p.X - q.X, p.Y - q.Y, p.Z - q.Z);
         public static Point3d operator *(Point3d p, double t) => new Point3d(p.X * t, p.Y * t, p.Z * t);
-        public static Point3d operator *(double t, Point3d p) => p * t;
-        public static Point3d operator /(Point3d p, double t) => new Point3d(p.X / t, p.Y / t, p.Z / t);
         public static bool operator ==(Point3d a, Point3d b) => a.X == b.X && a.Y == b.Y && a.Z == b.Z;
         public static bool operator !=(Point3d a, Point3d b) => !(a == b);
-        public static implicit operator Point3d(Point3f p) => new Point3d(p.X, p.Y, p.Z);
         public bool Equals(Point3d other) => this == other;
         public override bool Equals(object obj) => obj is Point3d p && this == p;
         public override int GetHashCode() => HashCode.Combine(X, Y, Z);
         public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
-    }
-
-    public struct Point3f
-    {
-        public float X, Y, Z;
-        public Point3f(float x, float y, float z) { X = x; Y = y; Z = z; }
     }
 
     public struct Vector3d
@@ -64,14 +51,10 @@ namespace Rhino.Geometry
         public double Y { get; set; }
         public double Z { get; set; }
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public Vector3d(Point3d p) { X = p.X; Y = p.Y; Z = p.Z; }
         public static Vector3d XAxis => new Vector3d(1, 0, 0);
         public static Vector3d YAxis => new Vector3d(0, 1, 0);
         public static Vector3d ZAxis => new Vector3d(0, 0, 1);
-        public static Vector3d Zero => new Vector3d(0, 0, 0);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
-        public bool IsZero => X == 0 && Y == 0 && Z == 0;
-        public bool IsValid => !double.IsNaN(X) && !double.IsNaN(Y) && !double.IsNaN(Z);
         public bool Unitize()
         {
             double l = Length;
@@ -79,7 +62,6 @@ namespace Rhino.Geometry
             X /= l; Y /= l; Z /= l;
             return true;
         }
-        public void Reverse() { X = -X; Y = -Y; Z = -Z; }
         public static Vector3d CrossProduct(Vector3d a, Vector3d b) => new Vector3d(a.Y * b.Z - a.Z * b.Y, a.Z * b.X - a.X * b.Z, a.X * b.Y - a.Y * b.X);
         public static double Multiply(Vector3d a, Vector3d b) => a.X * b.X + a.Y * b.Y + a.Z * b.Z;
         /// <summary>The angle between two vectors, in radians from 0 to pi.</summary>
@@ -89,28 +71,12 @@ namespace Rhino.Geometry
             double d = Math.Max(-1, Math.Min(1, a * b));
             return Math.Acos(d);
         }
-        /// <summary>The angle from a to b seen on the plane, in radians from 0 to 2 pi.</summary>
-        public static double VectorAngle(Vector3d a, Vector3d b, Plane plane)
-        {
-            double ax = a * plane.XAxis, ay = a * plane.YAxis, bx = b * plane.XAxis, by = b * plane.YAxis;
-            double angle = Math.Atan2(by, bx) - Math.Atan2(ay, ax);
-            if (angle < 0) angle += 2 * Math.PI;
-            return angle;
-        }
         public static Vector3d operator +(Vector3d a, Vector3d b) => new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z);
         public static Vector3d operator -(Vector3d a, Vector3d b) => new Vector3d(a.X - b.X, a.Y - b.Y, a.Z - b.Z);
-        public static Vector3d operator -(Vector3d a) => new Vector3d(-a.X, -a.Y, -a.Z);
         public static Vector3d operator *(Vector3d a, double t) => new Vector3d(a.X * t, a.Y * t, a.Z * t);
-        public static Vector3d operator *(double t, Vector3d a) => a * t;
         public static Vector3d operator /(Vector3d a, double t) => new Vector3d(a.X / t, a.Y / t, a.Z / t);
         public static double operator *(Vector3d a, Vector3d b) => Multiply(a, b);
-        public static implicit operator Vector3d(Vector3f v) => new Vector3d(v.X, v.Y, v.Z);
         public override string ToString() => string.Format(System.Globalization.CultureInfo.InvariantCulture, "{0},{1},{2}", X, Y, Z);
-    }
-
-    public struct Vector3f
-    {
-        public float X, Y, Z;
     }
 
     public struct Interval
@@ -118,12 +84,8 @@ namespace Rhino.Geometry
         public double T0 { get; set; }
         public double T1 { get; set; }
         public Interval(double t0, double t1) { T0 = t0; T1 = t1; }
-        public double Min => Math.Min(T0, T1);
-        public double Max => Math.Max(T0, T1);
-        public double Length => T1 - T0;
         public double ParameterAt(double normalized) => T0 + normalized * (T1 - T0);
         public double NormalizedParameterAt(double t) => (T1 == T0) ? 0 : (t - T0) / (T1 - T0);
-        public bool IncludesParameter(double t) => t >= Min && t <= Max;
     }
 
     public struct Line
@@ -131,12 +93,8 @@ namespace Rhino.Geometry
         public Point3d From { get; set; }
         public Point3d To { get; set; }
         public Line(Point3d from, Point3d to) { From = from; To = to; }
-        public Line(Point3d from, Vector3d direction) { From = from; To = from + direction; }
-        public Line(double x0, double y0, double z0, double x1, double y1, double z1) { From = new Point3d(x0, y0, z0); To = new Point3d(x1, y1, z1); }
         public double Length => From.DistanceTo(To);
-        public bool IsValid => From.IsValid && To.IsValid && From != To;
         public Vector3d Direction => To - From;
-        public Vector3d UnitTangent { get { var v = Direction; v.Unitize(); return v; } }
         public Point3d PointAt(double t) => From + (To - From) * t;
         public double ClosestParameter(Point3d p)
         {
@@ -150,31 +108,20 @@ namespace Rhino.Geometry
             if (limitToFiniteSegment) t = Math.Max(0, Math.Min(1, t));
             return PointAt(t);
         }
-        public double DistanceTo(Point3d p, bool limitToFiniteSegment) => ClosestPoint(p, limitToFiniteSegment).DistanceTo(p);
-        public BoundingBox BoundingBox => new BoundingBox(new[] { From, To });
-        public void Flip() { var f = From; From = To; To = f; }
-        public bool Transform(Transform xform) { From = xform * From; To = xform * To; return true; }
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(new[] { From, To }, new[] { 0, Length });
-        public override string ToString() => $"{From} {To}";
     }
 
     public class Polyline : List<Point3d>
     {
         public Polyline() { }
-        public Polyline(int capacity) : base(capacity) { }
         public Polyline(IEnumerable<Point3d> points) : base(points) { }
-        public bool IsValid => Count >= 2 && Length > 0;
         public bool IsClosed => Count > 2 && this[0].DistanceTo(this[Count - 1]) <= 1e-12;
         public int SegmentCount => Math.Max(0, Count - 1);
         public double Length { get { double l = 0; for (int i = 1; i < Count; i++) l += this[i - 1].DistanceTo(this[i]); return l; } }
-        public Point3d First => this[0];
-        public Point3d Last => this[Count - 1];
         public Line SegmentAt(int index) => new Line(this[index], this[index + 1]);
-        public Line[] GetSegments() => Enumerable.Range(0, SegmentCount).Select(SegmentAt).ToArray();
         /// <summary>Parameter i is vertex i; a fraction lies on the segment after it.</summary>
         public Point3d PointAt(double t)
         {
-            if (Count == 0) return Point3d.Unset;
             if (t <= 0) return this[0];
             if (t >= Count - 1) return this[Count - 1];
             int i = (int)Math.Floor(t);
@@ -192,12 +139,6 @@ namespace Rhino.Geometry
             }
             return bestT;
         }
-        public Point3d ClosestPoint(Point3d p) => PointAt(ClosestParameter(p));
-        public BoundingBox BoundingBox => new BoundingBox(this);
-        public PolylineCurve ToPolylineCurve() => new PolylineCurve(this);
-        public NurbsCurve ToNurbsCurve() => new NurbsCurve(this, null);
-        public Polyline Duplicate() => new Polyline(this);
-        public void Transform(Transform xform) { for (int i = 0; i < Count; i++) this[i] = xform * this[i]; }
     }
 
     public struct Plane
@@ -225,7 +166,6 @@ namespace Rhino.Geometry
             var z = Vector3d.CrossProduct(xDirection, yDirection); z.Unitize();
             ZAxis = z;
         }
-        public static Plane WorldXY => new Plane(Point3d.Origin, Vector3d.XAxis, Vector3d.YAxis);
     }
 
     public struct BoundingBox
@@ -233,7 +173,6 @@ namespace Rhino.Geometry
         public Point3d Min { get; set; }
         public Point3d Max { get; set; }
         public BoundingBox(Point3d min, Point3d max) { Min = min; Max = max; }
-        public BoundingBox(double minX, double minY, double minZ, double maxX, double maxY, double maxZ) { Min = new Point3d(minX, minY, minZ); Max = new Point3d(maxX, maxY, maxZ); }
         public BoundingBox(IEnumerable<Point3d> points)
         {
             var list = points.ToList();
@@ -242,19 +181,6 @@ namespace Rhino.Geometry
         }
         public static BoundingBox Empty => new BoundingBox(new Point3d(1, 1, 1), new Point3d(-1, -1, -1));
         public bool IsValid => Min.X <= Max.X && Min.Y <= Max.Y && Min.Z <= Max.Z;
-        public Point3d Center => (Min + Max) * 0.5;
-        public Vector3d Diagonal => Max - Min;
-        public bool Contains(Point3d p) => p.X >= Min.X && p.X <= Max.X && p.Y >= Min.Y && p.Y <= Max.Y && p.Z >= Min.Z && p.Z <= Max.Z;
-        public void Inflate(double amount) { Min = Min - new Vector3d(amount, amount, amount); Max = Max + new Vector3d(amount, amount, amount); }
-        public void Inflate(double x, double y, double z) { Min = Min - new Vector3d(x, y, z); Max = Max + new Vector3d(x, y, z); }
-        public void Union(BoundingBox other)
-        {
-            if (!other.IsValid) return;
-            if (!IsValid) { this = other; return; }
-            Min = new Point3d(Math.Min(Min.X, other.Min.X), Math.Min(Min.Y, other.Min.Y), Math.Min(Min.Z, other.Min.Z));
-            Max = new Point3d(Math.Max(Max.X, other.Max.X), Math.Max(Max.Y, other.Max.Y), Math.Max(Max.Z, other.Max.Z));
-        }
-        public void Union(Point3d p) => Union(new BoundingBox(p, p));
         public Point3d Corner(bool minX, bool minY, bool minZ) => new Point3d(minX ? Min.X : Max.X, minY ? Min.Y : Max.Y, minZ ? Min.Z : Max.Z);
         internal bool Overlaps(BoundingBox o) => Min.X <= o.Max.X && Max.X >= o.Min.X && Min.Y <= o.Max.Y && Max.Y >= o.Min.Y && Min.Z <= o.Max.Z && Max.Z >= o.Min.Z;
     }
@@ -272,16 +198,7 @@ namespace Rhino.Geometry
         double[,] _m;
         double[,] M => _m ??= new double[4, 4] { { 1, 0, 0, 0 }, { 0, 1, 0, 0 }, { 0, 0, 1, 0 }, { 0, 0, 0, 1 } };
         public double this[int row, int column] { get => M[row, column]; set => M[row, column] = value; }
-        public static Transform Identity => new Transform();
         public static Transform Translation(Vector3d motion) { var t = new Transform(); t[0, 3] = motion.X; t[1, 3] = motion.Y; t[2, 3] = motion.Z; return t; }
-        public static Transform Translation(double dx, double dy, double dz) => Translation(new Vector3d(dx, dy, dz));
-        public static Transform Scale(Point3d anchor, double factor)
-        {
-            var t = new Transform();
-            for (int i = 0; i < 3; i++) t[i, i] = factor;
-            t[0, 3] = anchor.X * (1 - factor); t[1, 3] = anchor.Y * (1 - factor); t[2, 3] = anchor.Z * (1 - factor);
-            return t;
-        }
         public static Point3d operator *(Transform t, Point3d p) => new Point3d(
             t[0, 0] * p.X + t[0, 1] * p.Y + t[0, 2] * p.Z + t[0, 3],
             t[1, 0] * p.X + t[1, 1] * p.Y + t[1, 2] * p.Z + t[1, 3],
@@ -293,10 +210,7 @@ namespace Rhino.Geometry
         public virtual bool IsValid => true;
         public abstract GeometryBase Duplicate();
         public abstract bool Transform(Transform xform);
-        public bool Translate(Vector3d v) => Transform(Geometry.Transform.Translation(v));
-        public bool Translate(double x, double y, double z) => Translate(new Vector3d(x, y, z));
         public abstract BoundingBox GetBoundingBox(bool accurate);
-        public Rhino.Collections.ArchivableDictionary UserDictionary { get; } = new Rhino.Collections.ArchivableDictionary();
     }
 
     public class Point : GeometryBase
@@ -315,7 +229,6 @@ namespace Rhino.Geometry
         public PointCloud(IEnumerable<Point3d> points) { _points = points.ToList(); }
         public int Count => _points.Count;
         public PointCloudItem this[int index] => new PointCloudItem { Location = _points[index] };
-        public void Add(Point3d p) => _points.Add(p);
         public Point3d[] GetPoints() => _points.ToArray();
         public override GeometryBase Duplicate() => new PointCloud(_points);
         public override bool Transform(Transform xform) { for (int i = 0; i < _points.Count; i++) _points[i] = xform * _points[i]; return true; }
@@ -375,8 +288,17 @@ namespace Rhino.Geometry
         public Point3d PointAtStart => _points[0];
         public Point3d PointAtEnd => _points[_points.Count - 1];
         public bool IsClosed => _points.Count > 2 && PointAtStart.DistanceTo(PointAtEnd) <= 1e-9;
-        public int SpanCount => _points.Count - 1;
         public double GetLength() { double l = 0; for (int i = 1; i < _points.Count; i++) l += _points[i - 1].DistanceTo(_points[i]); return l; }
+
+        /// <summary>The length of the part of the curve between two parameters.</summary>
+        public double GetLength(Interval subdomain) => Math.Abs(LengthTo(subdomain.T1) - LengthTo(subdomain.T0));
+        double LengthTo(double t)
+        {
+            int i = Span(t);
+            double l = 0;
+            for (int k = 0; k < i; k++) l += _points[k].DistanceTo(_points[k + 1]);
+            return l + _points[i].DistanceTo(PointAt(t));
+        }
 
         int Span(double t)
         {
@@ -389,9 +311,6 @@ namespace Rhino.Geometry
             double f = (_t[i + 1] == _t[i]) ? 0 : (t - _t[i]) / (_t[i + 1] - _t[i]);
             return _points[i] + (_points[i + 1] - _points[i]) * Math.Max(0, Math.Min(1, f));
         }
-        public Vector3d TangentAt(double t) { int i = Span(t); var v = _points[i + 1] - _points[i]; v.Unitize(); return v; }
-        public Vector3d TangentAtStart => TangentAt(Domain.T0);
-        public Vector3d TangentAtEnd => TangentAt(Domain.T1);
 
         public bool ClosestPoint(Point3d testPoint, out double t)
         {
@@ -405,22 +324,7 @@ namespace Rhino.Geometry
             }
             return _points.Count > 1;
         }
-        public bool ClosestPoint(Point3d testPoint, out double t, double maximumDistance)
-            => ClosestPoint(testPoint, out t) && (maximumDistance <= 0 || PointAt(t).DistanceTo(testPoint) <= maximumDistance);
 
-        /// <summary>The length from the start to parameter t.</summary>
-        public double GetLength(Interval subdomain)
-        {
-            double a = Math.Min(subdomain.T0, subdomain.T1), b = Math.Max(subdomain.T0, subdomain.T1);
-            return LengthTo(b) - LengthTo(a);
-        }
-        double LengthTo(double t)
-        {
-            int i = Span(t);
-            double l = 0;
-            for (int k = 0; k < i; k++) l += _points[k].DistanceTo(_points[k + 1]);
-            return l + _points[i].DistanceTo(PointAt(t));
-        }
         /// <summary>The parameter at a length from the start.</summary>
         public bool LengthParameter(double segmentLength, out double t)
         {
@@ -439,64 +343,29 @@ namespace Rhino.Geometry
             t = _t[0];
             return false;
         }
-        public bool NormalizedLengthParameter(double s, out double t) => LengthParameter(s * GetLength(), out t);
 
         public bool IsPolyline() => true;
         public bool TryGetPolyline(out Polyline polyline) { polyline = new Polyline(_points); return true; }
-        public Polyline ToPolyline() => new Polyline(_points);
         public NurbsCurve ToNurbsCurve() => new NurbsCurve(_points, _t);
-        public Curve DuplicateCurve() => (Curve)Duplicate();
-        public bool Reverse()
-        {
-            _points.Reverse();
-            var d = Domain;
-            _t = _t.Select(t => d.T0 + d.T1 - t).Reverse().ToList();
-            return true;
-        }
 
-        /// <summary>The curve's pieces between the given parameters, in order.</summary>
-        public Curve[] Split(IEnumerable<double> parameters)
-        {
-            var cuts = parameters.Where(t => t > Domain.T0 && t < Domain.T1).Distinct().OrderBy(t => t).ToList();
-            var bounds = new List<double> { Domain.T0 };
-            bounds.AddRange(cuts);
-            bounds.Add(Domain.T1);
-            var pieces = new List<Curve>();
-            for (int k = 0; k < bounds.Count - 1; k++) pieces.Add(Trim(bounds[k], bounds[k + 1]));
-            return pieces.ToArray();
-        }
-        public Curve[] Split(double t) => Split(new[] { t });
-        public Curve Trim(double t0, double t1)
-        {
-            var pts = new List<Point3d> { PointAt(t0) };
-            var ts = new List<double> { t0 };
-            for (int i = 0; i < _t.Count; i++) if (_t[i] > t0 && _t[i] < t1) { pts.Add(_points[i]); ts.Add(_t[i]); }
-            pts.Add(PointAt(t1)); ts.Add(t1);
-            return pts.Count == 2 ? new LineCurve(new Line(pts[0], pts[1]), t0, t1) : new PolylineCurve(pts, ts);
-        }
 
         public override bool Transform(Transform xform) { for (int i = 0; i < _points.Count; i++) _points[i] = xform * _points[i]; return true; }
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(_points);
         protected T Copy<T>(T c) where T : Curve { c._points = new List<Point3d>(_points); c._t = new List<double>(_t); return c; }
 
-        public static Curve[] JoinCurves(IEnumerable<Curve> inputCurves) => inputCurves.ToArray();
     }
 
     public class LineCurve : Curve
     {
         public LineCurve(Line line) : base(new[] { line.From, line.To }, new[] { 0, line.Length }) { }
-        public LineCurve(Point3d from, Point3d to) : this(new Line(from, to)) { }
         public LineCurve(Line line, double t0, double t1) : base(new[] { line.From, line.To }, new[] { t0, t1 }) { }
-        public Line Line => new Line(PointAtStart, PointAtEnd);
-        public override GeometryBase Duplicate() => Copy(new LineCurve(Line));
+        public override GeometryBase Duplicate() => Copy(new LineCurve(new Line(PointAtStart, PointAtEnd)));
     }
 
     public class PolylineCurve : Curve
     {
         public PolylineCurve(IEnumerable<Point3d> points) : base(points, null) { }
         public PolylineCurve(IEnumerable<Point3d> points, IList<double> parameters) : base(points, parameters) { }
-        public int PointCount => _points.Count;
-        public Point3d Point(int index) => _points[index];
         public override GeometryBase Duplicate() => Copy(new PolylineCurve(_points));
     }
 
@@ -510,32 +379,21 @@ namespace Rhino.Geometry
     public class RTreeEventArgs : EventArgs
     {
         public int Id { get; internal set; }
-        public IntPtr IdPtr => new IntPtr(Id);
         public bool Cancel { get; set; }
-        public object Tag { get; set; }
-        public BoundingBox SearchBoundingBox { get; internal set; }
     }
 
     /// <summary>A spatial index of boxes with ids; searches report every box that meets the query.</summary>
     public class RTree
     {
         readonly List<(BoundingBox box, int id)> _items = new List<(BoundingBox, int)>();
-        public int Count => _items.Count;
-        public bool Insert(Point3d point, int elementId) => Insert(new BoundingBox(point, point), elementId);
         public bool Insert(BoundingBox box, int elementId) { _items.Add((box, elementId)); return true; }
-        public bool Insert(Point3d point, IntPtr elementId) => Insert(point, elementId.ToInt32());
-        public bool Remove(Point3d point, int elementId) => _items.RemoveAll(i => i.id == elementId && i.box.Min == point) > 0;
-        public bool Remove(BoundingBox box, int elementId) => _items.RemoveAll(i => i.id == elementId && i.box.Min == box.Min && i.box.Max == box.Max) > 0;
         public void Clear() => _items.Clear();
 
-        public bool Search(BoundingBox box, EventHandler<RTreeEventArgs> callback, object tag = null)
-            => Report(_items.Where(i => i.box.Overlaps(box)), box, callback, tag);
+        public bool Search(BoundingBox box, EventHandler<RTreeEventArgs> callback)
+            => Report(_items.Where(i => i.box.Overlaps(box)), callback);
 
-        public bool Search(Sphere sphere, EventHandler<RTreeEventArgs> callback, object tag = null)
-        {
-            var box = new BoundingBox(sphere.Center - new Vector3d(sphere.Radius, sphere.Radius, sphere.Radius), sphere.Center + new Vector3d(sphere.Radius, sphere.Radius, sphere.Radius));
-            return Report(_items.Where(i => Distance(i.box, sphere.Center) <= sphere.Radius), box, callback, tag);
-        }
+        public bool Search(Sphere sphere, EventHandler<RTreeEventArgs> callback)
+            => Report(_items.Where(i => Distance(i.box, sphere.Center) <= sphere.Radius), callback);
 
         static double Distance(BoundingBox b, Point3d p)
         {
@@ -545,12 +403,12 @@ namespace Rhino.Geometry
             return Math.Sqrt(dx * dx + dy * dy + dz * dz);
         }
 
-        bool Report(IEnumerable<(BoundingBox box, int id)> hits, BoundingBox box, EventHandler<RTreeEventArgs> callback, object tag)
+        bool Report(IEnumerable<(BoundingBox box, int id)> hits, EventHandler<RTreeEventArgs> callback)
         {
             var list = hits.ToList();
             foreach (var h in list)
             {
-                var e = new RTreeEventArgs { Id = h.id, Tag = tag, SearchBoundingBox = box };
+                var e = new RTreeEventArgs { Id = h.id };
                 callback(this, e);
                 if (e.Cancel) break;
             }
@@ -641,7 +499,7 @@ namespace Rhino.Geometry
             // The centre is where the perpendicular bisectors of the two chords meet.
             Vector3d a = startPoint - pointOnInterior, b = endPoint - pointOnInterior, n = Vector3d.CrossProduct(a, b);
             double n2 = n * n;
-            if (n2 == 0) { Center = Point3d.Unset; Radius = double.PositiveInfinity; return; }
+            if (n2 == 0) { Center = pointOnInterior; Radius = double.PositiveInfinity; return; }
             Vector3d c = (Vector3d.CrossProduct(n, a) * (b * b) + Vector3d.CrossProduct(b, n) * (a * a)) / (2 * n2);
             Center = pointOnInterior + c;
             Radius = c.Length;

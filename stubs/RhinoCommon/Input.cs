@@ -87,8 +87,7 @@ namespace Rhino.Input.Custom
         public string OffValue { get; }
         public string OnValue { get; }
         public bool CurrentValue { get; set; }
-        public bool InitialValue { get; }
-        public OptionToggle(bool initialValue, string offValue, string onValue) { CurrentValue = InitialValue = initialValue; OffValue = offValue; OnValue = onValue; }
+        public OptionToggle(bool initialValue, string offValue, string onValue) { CurrentValue = initialValue; OffValue = offValue; OnValue = onValue; }
     }
 
     public class OptionDouble
@@ -106,8 +105,6 @@ namespace Rhino.Input.Custom
     {
         readonly int _lower = int.MinValue, _upper = int.MaxValue;
         int _value;
-        public OptionInteger(int initialValue) { _value = initialValue; }
-        public OptionInteger(int initialValue, int lowerLimit, int upperLimit) { _value = initialValue; _lower = lowerLimit; _upper = upperLimit; }
         public OptionInteger(int initialValue, bool setLowerLimit, int limit) { _value = initialValue; if (setLowerLimit) _lower = limit; else _upper = limit; }
         public int CurrentValue { get => _value; set => _value = Math.Max(_lower, Math.Min(_upper, value)); }
         internal bool Accepts(int v) => v >= _lower && v <= _upper;
@@ -117,7 +114,6 @@ namespace Rhino.Input.Custom
     {
         public int Index { get; internal set; }
         public string EnglishName { get; internal set; }
-        public string LocalName => EnglishName;
         public int CurrentListOptionIndex { get; internal set; }
         internal OptionToggle Toggle;
         internal OptionDouble Double;
@@ -141,24 +137,20 @@ namespace Rhino.Input.Custom
         string _prompt = "";
         string _promptDefault;
         CommandLineOption _option;
-        protected bool _acceptNothing, _acceptNumber, _acceptString;
+        protected bool _acceptNothing, _acceptString;
         protected string _string;
         protected double _number = double.NaN;
 
         public void SetCommandPrompt(string prompt) => _prompt = prompt;
         public void SetCommandPromptDefault(string defaultValue) => _promptDefault = defaultValue;
         public void AcceptNothing(bool enable) => _acceptNothing = enable;
-        public void AcceptNumber(bool enable, bool acceptZero) => _acceptNumber = enable;
         public void AcceptString(bool enable) => _acceptString = enable;
-        public void ClearCommandOptions() => _options.Clear();
         public void Dispose() { }
 
         int Add(CommandLineOption o) { o.Index = _options.Count + 1; _options.Add(o); return o.Index; }
         public int AddOption(string englishOption) => Add(new CommandLineOption { EnglishName = englishOption });
-        public int AddOption(string englishOption, string englishOptionValue) => Add(new CommandLineOption { EnglishName = englishOption });
         public int AddOptionToggle(string englishName, ref OptionToggle toggleValue) => Add(new CommandLineOption { EnglishName = englishName, Toggle = toggleValue });
         public int AddOptionDouble(string englishName, ref OptionDouble numberValue) => Add(new CommandLineOption { EnglishName = englishName, Double = numberValue });
-        public int AddOptionDouble(string englishName, ref OptionDouble numberValue, string prompt) => AddOptionDouble(englishName, ref numberValue);
         public int AddOptionInteger(string englishName, ref OptionInteger intValue) => Add(new CommandLineOption { EnglishName = englishName, Integer = intValue });
         public int AddOptionList(string englishOptionName, IEnumerable<string> listValues, int listCurrentIndex)
             => Add(new CommandLineOption { EnglishName = englishOptionName, List = listValues.ToArray(), CurrentListOptionIndex = listCurrentIndex });
@@ -166,7 +158,6 @@ namespace Rhino.Input.Custom
         public CommandLineOption Option() => _option;
         public int OptionIndex() => _option?.Index ?? -1;
         public string StringResult() => _string;
-        public Rhino.Commands.Result CommandResult() => Rhino.Commands.Result.Success;
         /// <summary>The kind of the last answer.</summary>
         public GetResult Result() => _result;
         GetResult _result = GetResult.NoResult;
@@ -247,7 +238,6 @@ namespace Rhino.Input.Custom
             if (r == GetResult.Nothing && !_acceptNothing && _default != null) { _string = _default; return GetResult.String; }
             return r;
         }
-        public GetResult GetLiteralString() => Get();
     }
 
     public class GetNumber : GetBaseClass
@@ -272,21 +262,4 @@ namespace Rhino.Input.Custom
         }
     }
 
-    public class GetInteger : GetBaseClass
-    {
-        int? _default;
-        public void SetDefaultInteger(int defaultValue) => _default = defaultValue;
-        public int Number() => (int)_number;
-        public GetResult Get()
-        {
-            var r = Read(line => int.TryParse(line, out int i) ? (_number = i) == i ? GetResult.Number : null : null);
-            if (r == GetResult.Nothing && !_acceptNothing && _default.HasValue) { _number = _default.Value; return GetResult.Number; }
-            return r;
-        }
-    }
-
-    public class GetOption : GetBaseClass
-    {
-        public GetResult Get() => Read(line => null);
-    }
 }

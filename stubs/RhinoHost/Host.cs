@@ -117,7 +117,7 @@ namespace RhinoHost
         {
             var ids = Ids(doc, "Select objects to move");
             var v = (RhinoApp.ReadAnswer("Vector x,y,z") ?? "").Split(',').Select(s => double.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-            var xform = Transform.Translation(v[0], v[1], v.Length > 2 ? v[2] : 0);
+            var xform = Transform.Translation(new Vector3d(v[0], v[1], v.Length > 2 ? v[2] : 0));
             foreach (var id in ids) doc.Objects.Transform(id, xform, true);
             doc.Views.Redraw();
         }

@@ -35,6 +35,9 @@ namespace MELDETRA.Tests
         /// <summary>The id of the one object that carries the user string key.</summary>
         public static Guid Id(RhinoDoc doc, string key) => doc.Objects.Single(o => o.Attributes.GetUserString(key) != null).Id;
 
+        /// <summary>The user string name of the one object that carries the user string key.</summary>
+        public static string Of(RhinoDoc doc, string key, string name) => doc.Objects.Find(Id(doc, key)).Attributes.GetUserString(name);
+
         class Script : TextReader
         {
             readonly Queue<object> _items = new Queue<object>();

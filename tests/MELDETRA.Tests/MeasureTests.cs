@@ -16,8 +16,6 @@ namespace MELDETRA.Tests
             return path;
         }
 
-        static string Of(Rhino.RhinoDoc doc, string key, string name) => doc.Objects.Find(Id(doc, key)).Attributes.GetUserString(name);
-
         [Fact]
         public void NeighborsStandardDeviation()
         {

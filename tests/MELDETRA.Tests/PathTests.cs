@@ -11,8 +11,6 @@ namespace MELDETRA.Tests
     /// </summary>
     public class PathTests
     {
-        static string Of(Rhino.RhinoDoc doc, string key, string name) => doc.Objects.Find(Id(doc, key)).Attributes.GetUserString(name);
-
         /// <summary>Exponential decay with beta 0.001: an origin's share of d1 against d2.</summary>
         static double Share(double d1, double d2) => Math.Exp(-0.001 * d1) / (Math.Exp(-0.001 * d1) + Math.Exp(-0.001 * d2));
 
