@@ -19,6 +19,10 @@ namespace MELDETRA.Tests
             Assert.Equal(100, ((Curve)b.Geometry).GetLength(), 6);
             var pop = objects.Single(o => o.Attributes.GetUserString("pop") == "10");
             Assert.Equal(new Point3d(10, 5, 0), ((Point)pop.Geometry).Location);
+
+            // The path is kept: Enter alone imports the same file again.
+            HostRun.Run(out doc, HostRun.Import("streets.geojson", HostRun.Streets) + "meldetraImportGeometry\n\n");
+            Assert.Equal(10, doc.Objects.Count);
         }
 
         [Fact]

@@ -86,7 +86,8 @@ namespace LANMEREN.Core.Commands.Data
                     break;
                 }
             }
-            // The path is not saved back here, so the stored path value is what a later run reads.
+            // The chosen path is stored, so a later run reads it when no file is chosen.
+            Settings.SetString(doc, "MELDETRA.ImportGeometry_Path", lPath);
             Settings.SetBool(doc, "MELDETRA.ImportGeometry_Attribures", lLoadAttributes);
             Settings.SetBool(doc, "MELDETRA.ImportGeometry_Flat", lFlatten);
 
