@@ -859,14 +859,14 @@ namespace LANMEREN
         {
             foreach (var edge in _Edges)
             {
+                var attributes = doc.Objects.Find(edge.Key).Attributes.Duplicate();
+                if (keep_existing && attributes.GetUserString(weight_name) != null) continue;
                 double sum = 0;
                 foreach (Guid id in edge.Value.AccessKeys)
                 {
                     if (_AccessPoints[id].DistanceFromEdge > max_distance) continue;
                     sum += weight_name == "Count" ? 1 : _AccessPoints[id].Weight(weight_name);
                 }
-                var attributes = doc.Objects.Find(edge.Key).Attributes.Duplicate();
-                if (keep_existing && attributes.GetUserString(weight_name) != null) continue;
                 attributes.SetUserString(weight_name, sum.ToString());
                 doc.Objects.ModifyAttributes(edge.Key, attributes, true);
             }
@@ -962,14 +962,17 @@ namespace LANMEREN
             if (normalize && sum > 0)
                 foreach (Guid d in patronage.Keys.ToList()) patronage[d] /= sum;
 
+            if (save_results)
+            {
+                AddWeightName("Patronage");
+                if (!WeightPointMembers.ContainsKey("Patronage")) WeightPointMembers["Patronage"] = new HashSet<Guid>();
+            }
             var table = new System.Text.StringBuilder("GUID\tPatronage\n");
             foreach (var p in patronage)
             {
                 table.AppendFormat("{0}\t{1}\n", p.Key, p.Value);
                 if (!save_results) continue;
                 _AccessPoints[p.Key].SetWeight("Patronage", p.Value);
-                AddWeightName("Patronage");
-                if (!WeightPointMembers.ContainsKey("Patronage")) WeightPointMembers["Patronage"] = new HashSet<Guid>();
                 WeightPointMembers["Patronage"].Add(p.Key);
             }
             if (verbose) RhinoApp.Write(table.ToString());

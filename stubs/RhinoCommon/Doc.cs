@@ -82,7 +82,7 @@ namespace Rhino.DocObjects
 
     public class ObjectAttributes
     {
-        readonly NameValueCollection _strings = new NameValueCollection();
+        NameValueCollection _strings = new NameValueCollection();
         List<int> _groups = new List<int>();
         public int LayerIndex { get; set; }
         public string Name { get; set; } = "";
@@ -110,8 +110,7 @@ namespace Rhino.DocObjects
             var a = (ObjectAttributes)MemberwiseClone();
             a._groups = new List<int>(_groups);
             a.UserDictionary = UserDictionary.Clone();
-            var strings = typeof(ObjectAttributes).GetField(nameof(_strings), System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            strings.SetValue(a, new NameValueCollection(_strings));
+            a._strings = new NameValueCollection(_strings);
             return a;
         }
     }
