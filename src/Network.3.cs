@@ -206,6 +206,9 @@ namespace LANMEREN
             // Clearing and rebuilding the local maps has to happen before any search, because the
             // searches read node distance maps.
             if (clear_local_map) BuildNodeLocalDistanceMap(true);
+            Dictionary<int, Core.SimpleNode> gradient_nodes = new Dictionary<int, Core.SimpleNode>();
+            foreach (Guid destination_id in destinations)
+                BuildAccessGradient(destination_id, ref gradient_nodes, ref maps_edge);
             Rhino.UI.StatusBar.HideProgressMeter();
             int progress_meter = Rhino.UI.StatusBar.ShowProgressMeter(0, origins.Count, "Calculating OriginDistanceMap", true, true);
             foreach (Guid origin_id in origins)

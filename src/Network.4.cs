@@ -272,7 +272,7 @@ namespace LANMEREN
                             // The edge is expanded only if the node on the far side can still
                             // reach some remaining destination inside its limit, according to that
                             // node's NetworkDistanceMap. Otherwise the branch is cut.
-                            if (_Nodes[opposite_node].NetworkDistanceMap[kvp.Key] + path.Distance + edge_weight < neighbor_limit)
+                            if (_Nodes[opposite_node].NetworkDistanceMap[kvp.Key] + path.Distance + edge_weight < neighbor_limit + Tolerance)
                             {
                                 found_shorter_path = true;
                                 break;

@@ -665,7 +665,7 @@ namespace LANMEREN
                 {
                   // Which end of the first edge the path leaves from decides which side of the
                   // origin carries the traffic.
-                  int observerStart = (int)a_path.Nodes[k];
+                  int observerStart = (int)a_path.Nodes[k + 1];
                   if (Edges[p_edge_id].StartNode == observerStart)
                     firstmid += local_betweenness_contrib_int1;
                   if (Edges[p_edge_id].EndNode == observerStart)
@@ -674,7 +674,7 @@ namespace LANMEREN
                 }
                 else if (p_edge_id == lastEdgeGuid)
                 {
-                  int observerEnd = (int)a_path.Nodes[k - 1];
+                  int observerEnd = (int)a_path.Nodes[k];
                   if (Edges[p_edge_id].StartNode == observerEnd)
                     last += local_betweenness_contrib_int1;
                   if (Edges[p_edge_id].EndNode == observerEnd)

@@ -136,7 +136,7 @@ namespace LANMEREN
                         // branches instead.
                         if (eid == originEdge && i == 0)
                         {
-                            int node_id = p.Nodes[i];
+                            int node_id = p.Nodes[i + 1];
 
                             // The node where the route leaves the origin edge decides which side
                             // of the origin gets the flow. Leaving by the start node credits the
@@ -147,10 +147,9 @@ namespace LANMEREN
                         }
                         else if (eid == destinationEdge)
                         {
-                            // The destination edge is entered from the previous node. So p.Nodes
-                            // must hold one more entry than the edges walked before the
-                            // destination edge.
-                            int node_id = p.Nodes[i-1];
+                            // p.Nodes starts with the far end of the origin edge, so the
+                            // destination edge is entered from p.Nodes[i], the path's last node.
+                            int node_id = p.Nodes[i];
                             if (Edges[eid].StartNode == node_id) segment_dest_start_weight += path_weight;
                             if (Edges[eid].EndNode == node_id) segment_dest_end_weight += path_weight;
                         }
@@ -646,15 +645,15 @@ namespace LANMEREN
 
                                 if (eid == originEdge && i == 0)
                                 {
-                                    // p.Nodes[0] equals p.Nodes[i], because this branch runs only
-                                    // at i == 0.
-                                    int node_id = p.Nodes[0];
+                                    // p.Nodes[0] is the far end of the origin edge; the route leaves
+                                    // it at p.Nodes[1].
+                                    int node_id = p.Nodes[1];
                                     if (Edges[eid].StartNode == node_id) segment_origin_start_weight_count += 1;
                                     if (Edges[eid].EndNode == node_id) segment_origin_end_weight_count += 1;
                                 }
                                 else if (eid == destinationEdge)
                                 {
-                                    int node_id = p.Nodes[i - 1];
+                                    int node_id = p.Nodes[i];
                                     if (Edges[eid].StartNode == node_id) segment_dest_start_weight_count += 1;
                                     if (Edges[eid].EndNode == node_id) segment_dest_end_weight_count += 1;
                                 }
@@ -1096,13 +1095,13 @@ namespace LANMEREN
 
                                 if (eid == originEdge && i == 0)
                                 {
-                                    int node_id = p.Nodes[0];
+                                    int node_id = p.Nodes[1];
                                     if (Edges[eid].StartNode == node_id) segment_origin_start_weight_count += 1;
                                     if (Edges[eid].EndNode == node_id) segment_origin_end_weight_count += 1;
                                 }
                                 else if (eid == destinationEdge)
                                 {
-                                    int node_id = p.Nodes[i - 1];
+                                    int node_id = p.Nodes[i];
                                     if (Edges[eid].StartNode == node_id) segment_dest_start_weight_count += 1;
                                     if (Edges[eid].EndNode == node_id) segment_dest_end_weight_count += 1;
                                 }

@@ -75,19 +75,25 @@ namespace MELDETRA.Tests
         [Fact]
         public void ExportDistributeWeightsToObservers()
         {
-            // One street: the origin (o 7) and destination lie on it, the observer between them.
-            const string street = @"{""type"":""FeatureCollection"",""features"":[
-{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[0,0],[300,0]]}},
-{""type"":""Feature"",""properties"":{""o"":7},""geometry"":{""type"":""Point"",""coordinates"":[10,-5]}},
-{""type"":""Feature"",""properties"":{""d"":1},""geometry"":{""type"":""Point"",""coordinates"":[290,5]}},
-{""type"":""Feature"",""properties"":{""v"":1},""geometry"":{""type"":""Point"",""coordinates"":[150,5]}}
+            // Origin (o 4) on S1, destination on S5, two streets past S3; observers on S1 and S3
+            // lie on its path, the one on S2 off it: the origin's 4 is shared by the two.
+            const string streets = @"{""type"":""FeatureCollection"",""features"":[
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[0,0],[200,0]]}},
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[200,0],[200,150]]}},
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[200,0],[400,0]]}},
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[400,0],[500,0]]}},
+{""type"":""Feature"",""properties"":{""o"":4},""geometry"":{""type"":""Point"",""coordinates"":[50,-10]}},
+{""type"":""Feature"",""properties"":{""d"":1},""geometry"":{""type"":""Point"",""coordinates"":[450,5]}},
+{""type"":""Feature"",""properties"":{""v"":1},""geometry"":{""type"":""Point"",""coordinates"":[120,5]}},
+{""type"":""Feature"",""properties"":{""v"":2},""geometry"":{""type"":""Point"",""coordinates"":[300,5]}},
+{""type"":""Feature"",""properties"":{""v"":3},""geometry"":{""type"":""Point"",""coordinates"":[205,80]}}
 ]}";
             string path = Temp("distributed.txt");
-            HostRun.Run(Import("street.geojson", street) + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{o}\n\nmeldetraAddNDestinations\n{d}\n\n"
+            HostRun.Run(Import("streets.geojson", streets) + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{o}\n\nmeldetraAddNDestinations\n{d}\n\n"
                 + $"meldetraExportDistributeWeights\n\n\n{{v}}\nOriginID=o\nWeight=o\n\n{path}\n");
             var rows = System.IO.File.ReadAllLines(path);
             Assert.Equal("O_GUID\tO_ID\tX\tY\tVal", rows[0]);
-            Assert.EndsWith("\t7\t150\t5\t7", rows[1]);
+            Assert.Equal(new[] { "\t4\t120\t5\t2", "\t4\t300\t5\t2" }, rows.Skip(1).Select(r => r[r.IndexOf('\t')..]).OrderBy(r => r));
         }
 
         [Fact]

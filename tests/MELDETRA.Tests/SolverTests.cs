@@ -47,9 +47,11 @@ namespace MELDETRA.Tests
         public void BuildShortestPaths()
         {
             Assert.Contains("There are no origins", HostRun.Run("meldetraBuildShortestPaths\n"));
-            // The last origin's paths are printed: o2 reaches d2 from the end of its own street.
+            // The last origin's paths are printed: o2 reaches d2 from the end of its own street,
+            // and d1 two streets away.
             string output = HostRun.Run(Grid + "meldetraBuildAdjacency\n1000\nmeldetraBuildShortestPaths\n");
             Assert.Contains("110.00 \t (distance)", output);
+            Assert.Contains("240.00 \t (distance)", output);
         }
 
         [Fact]

@@ -100,6 +100,10 @@ namespace LANMEREN.Commands.Solvers
                 NetworkAnalyst.net.Nodes[key].NetworkDistanceMap.Clear();
             }
             NetworkAnalyst.net.BuildNodeLocalDistanceMap(true);
+            // The search reads each destination's distance from the nodes' network distance maps.
+            Dictionary<int, LANMEREN.Core.SimpleNode> gradient_nodes = new Dictionary<int, LANMEREN.Core.SimpleNode>();
+            foreach (var d in NetworkAnalyst.net.Destinations)
+                NetworkAnalyst.net.BuildAccessGradient(d, ref gradient_nodes, ref edgesVisited);
 
             foreach (var o in NetworkAnalyst.net.Origins)
             {
