@@ -826,8 +826,8 @@ namespace LANMEREN
             {
                 var origin = AccessPoints[origin_id];
                 // Both branches below add the edge, so every edge in the pair's map ends up on the
-                // path whatever its cost. Pairs come from PartialProbability, and each one must
-                // have an entry in edge_map and origin.Neighbors, or the indexing throws.
+                // path whatever its cost. Pairs come from PartialProbability; a pair with no whole
+                // street between them has no entry in edge_map, and its path is its two edges.
                 origin.RedundancyCoefficent = detour;
 
                 foreach (var item in origin.PartialProbability)
@@ -836,7 +836,7 @@ namespace LANMEREN
                     double distance = origin.Neighbors[destination_id];
                     double allowance = distance * detour + Tolerance;
 
-                    var edge_probability_map = edge_map[new Tuple<Guid, Guid>(origin_id, destination_id)];
+                    var edge_probability_map = edge_map.TryGetValue(new Tuple<Guid, Guid>(origin_id, destination_id), out var edges_between) ? edges_between : new Dictionary<Guid, double>();
                     origin.EdgesOnPath[destination_id] = new HashSet<Guid>();
                     origin.EdgesOnPath[destination_id].Add(origin.Edge);
                     origin.EdgesOnPath[destination_id].Add(AccessPoints[destination_id].Edge);

@@ -596,40 +596,43 @@ namespace LANMEREN
                     edge = _Edges[edge_id];
                     edge_other_node = edge.StartNode == node_id ? edge.EndNode : edge.StartNode;
 
-                    //Skip already visited nodes
-                    if (shortest_path.Nodes.Contains(edge_other_node)) continue;
-
-
+                    // The destination's street may be entered from a node already on the path.
                     if (destination_edge == edge_id)
                     {
-                        // Check if path to destination has been found
-                        shortest_path.Edges.Add(edge_id);
+                        // Check if path to destination has been found, on a copy: later branches
+                        // from this node start from the popped path.
+                        Path found_path = shortest_path;
+                        found_path.Edges = shortest_path.Edges.ToList();
+                        found_path.Edges.Add(edge_id);
 
                         // Identify direction of distance
                         if (node_id == edge.StartNode)
                         {
-                            shortest_path.Distance += destination.NetworkDistanceAlongEdge;
+                            found_path.Distance += destination.NetworkDistanceAlongEdge;
                         }
                         else
                         {
-                            shortest_path.Distance += edge.Cost - destination.NetworkDistanceAlongEdge;
+                            found_path.Distance += edge.Cost - destination.NetworkDistanceAlongEdge;
                         }
 
-                        shortest_path.Destination = destination_id;
+                        found_path.Destination = destination_id;
 
                         // Ensure this is the shortest path
-                        if (min_distance > shortest_path.Distance)
+                        if (min_distance > found_path.Distance)
                         {
-                            final_path = shortest_path;
-                            min_distance = shortest_path.Distance;
+                            final_path = found_path;
+                            min_distance = found_path.Distance;
 
-                            paths_all[destination_id] = shortest_path;
+                            paths_all[destination_id] = found_path;
 
                             visited_edges.Add(edge_id);
                         }
                     }
                     else
                     {
+                        //Skip already visited nodes
+                        if (shortest_path.Nodes.Contains(edge_other_node)) continue;
+
                         new_sum = shortest_path.Distance + edge.Cost + _Nodes[edge_other_node].Point.DistanceTo(pD);
                         // Pruning uses the estimated total, which includes the straight-line
                         // distance, so a path is dropped only when that estimate goes past the

@@ -762,6 +762,9 @@ namespace LANMEREN
                 //get the solution path for the given access point
                     Tuple<double,int> solution = PathsBetweenOrignAndDestination(origin_id, dest_id, ref solution_paths, turnPenalty, angleThreshold, turnPenaltyValue);
                     List<Path> adjusted_solution_paths = new List<Path>();
+                    // Item2 indexes the list before the filter below, or is -1 for a same-street
+                    // pair, whose shortest is the direct piece along the street.
+                    Path shortest_path = solution.Item2 >= 0 ? solution_paths[solution.Item2] : new Path { Distance = solution.Item1 };
 
 
 
@@ -777,8 +780,6 @@ namespace LANMEREN
                     }
                    
                     solution_paths = adjusted_solution_paths;
-
-                    Path shortest_path = solution_paths[solution.Item2];
 
                     total_shortest_cost += solution.Item1; //total network cost from origin access point to shortest destination (along edge)
 

@@ -171,7 +171,7 @@ namespace LANMEREN
                 // zero; the method writes a constant 1 per origin and skips the neighbour scan.
                 if (weight == "Count")
                 {
-                    _AccessPoints[k].AddWeight(attribute_name, 1, true);
+                    _AccessPoints[k].SetWeight(attribute_name, 1, true);
                 }
                 else
                 {
@@ -201,7 +201,7 @@ namespace LANMEREN
                     // This is the population standard deviation, dividing by n and not n-1. For
                     // example, values 2 and 4 give mean 3 and sqrt((1+1)/2) = 1.
                     if (neighbor_number > 0)
-                        _AccessPoints[k].AddWeight(attribute_name, Math.Sqrt(sd / neighbor_number), true);
+                        _AccessPoints[k].SetWeight(attribute_name, Math.Sqrt(sd / neighbor_number), true);
 
                     // Emit a status update (progress bar)
                     if (status_meter_id == 1)

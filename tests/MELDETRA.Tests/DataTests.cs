@@ -62,11 +62,13 @@ namespace MELDETRA.Tests
             HostRun.Run(out var doc, Points,
                 Step(d =>
                 {
-                    path = File("merge.tsv", $"__GUID\tjobs\t_hidden\n{Zone(d, "A").Id}\t40\tx\n{Guid.NewGuid()}\t50\tx\n");
+                    path = File("merge.tsv", $"__GUID\tjobs\tpop\t_hidden\n{Zone(d, "A").Id}\t40\t99\tx\n{Guid.NewGuid()}\t50\t99\tx\n");
                     return "meldetraMergeData";
                 }),
                 "File", Step(d => path), "", "");
             Assert.Equal("40", Zone(doc, "A").Attributes.GetUserString("jobs"));
+            // Override is off: a key the object has is kept.
+            Assert.Equal("5", Zone(doc, "A").Attributes.GetUserString("pop"));
             Assert.Null(Zone(doc, "A").Attributes.GetUserString("_hidden"));
             Assert.Null(Zone(doc, "B").Attributes.GetUserString("jobs"));
         }

@@ -19,8 +19,9 @@ namespace MELDETRA.Tests
         [Fact]
         public void NeighborsStandardDeviation()
         {
-            HostRun.Run(out var doc, Grid + "meldetraSolveNSD\nWeight=jobs\nRadius=1000\n\n");
-            // Both destinations (jobs 100 and 50) are in reach of each origin.
+            HostRun.Run(out var doc, Grid + "meldetraSolveNSD\nWeight=jobs\nRadius=1000\n\nmeldetraSolveNSD\nWeight=jobs\nRadius=1000\n\n");
+            // Both destinations (jobs 100 and 50) are in reach of each origin; a second run
+            // stores the same deviation.
             Assert.Equal("25", Of(doc, "o1", "NSD"));
         }
 
@@ -38,12 +39,14 @@ namespace MELDETRA.Tests
         public void OriginGradientLabelsNodeDistances()
         {
             Assert.Contains("You need to build centrality first", HostRun.Run(Grid + "meldetraOriginGradient\n1000\n"));
-            HostRun.Run(out var doc, Grid + "meldetraBuildAdjacency\n1000\nmeldetraOriginGradient\n1000\n");
+            HostRun.Run(out var doc, Grid + "meldetraBuildAdjacency\n1000\nmeldetraOriginGradient\n110\n");
             var labels = doc.Objects.Select(o => o.Geometry).OfType<Rhino.Geometry.TextDot>().Select(d => d.Text).ToList();
-            // From o1: node (0,0) at 10, (100,0) at 90, (0,100) at 110, (200,0) and (100,100) at 190.
+            // Within 110 of o1: node (0,0) at 10, (100,0) at 90, (0,100) at 110, not (200,0) and
+            // (100,100) at 190; of o2: (0,0) and (0,100) at 50. One arrow a dot.
             Assert.Contains("0 = 10.0", labels);
             Assert.Contains("3 = 110.0", labels);
-            Assert.Contains("4 = 190.0", labels);
+            Assert.Equal(5, labels.Count);
+            Assert.Equal(5, doc.Objects.Count(o => o.Attributes.ObjectDecoration == Rhino.DocObjects.ObjectDecoration.EndArrowhead));
         }
 
         [Fact]

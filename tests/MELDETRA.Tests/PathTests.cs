@@ -28,9 +28,12 @@ namespace MELDETRA.Tests
         {
             string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "meldetra-tests", "paths.tsv");
             System.IO.File.Delete(path);
-            HostRun.Run(Grid + $"meldetraPatronageBetweenness\n\n\n\nOriginsWeights=pop\nDesintationWeights=Count\nExport=On\n1000\n{path}\n",
+            HostRun.Run(Grid + $"meldetraPatronageBetweenness\n\n\n\nOriginsWeights=pop\nDesintationWeights=Count\nExport=On\nSaveResults=On\n1000\n{path}\nP\n"
+                + $"meldetraPatronageBetweenness\n\n\n\n1000\n{path}\nP\n",
                 Check(doc =>
                 {
+                    // Saved patronage is the same after the second run.
+                    Assert.Equal(10 * Share(180, 170) + 30 * Share(240, 110), double.Parse(Of(doc, "d1", "Patronage")), 9);
                     double Edge(string name) => NetworkAnalyst.net.Edges[doc.Objects.Single(o => o.Attributes.GetUserString("name") == name).Id].Betweenness;
                     double o1d1 = 10 * Share(180, 170), o2d1 = 30 * Share(240, 110);
                     Assert.Equal(o1d1 + o2d1, Edge("B"), 9);          // every trip to d1

@@ -63,6 +63,18 @@ namespace MELDETRA.Tests
                 var distances = output.Split('\n').Select(l => l.Trim()).Where(l => l is "180" or "170" or "240" or "110").ToList();
                 Assert.Equal(new[] { "180", "170", "240", "110" }, distances);
             }
+            // The best route enters the destination's curved street from its far end, through a
+            // node already on the path: 90 + 100 + 12.83 (the destination 12.83 from (200,0)).
+            const string curve = @"{""type"":""FeatureCollection"",""features"":[
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[0,0],[100,0]]}},
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[100,0],[150,80],[200,0]]}},
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[100,0],[200,0]]}},
+{""type"":""Feature"",""properties"":{""o"":1},""geometry"":{""type"":""Point"",""coordinates"":[10,5]}},
+{""type"":""Feature"",""properties"":{""d"":1},""geometry"":{""type"":""Point"",""coordinates"":[195,12]}}
+]}";
+            string astar = HostRun.Run(Import("curve.geojson", curve) + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{o}\n\nmeldetraAddNDestinations\n{d}\n\nmeldetraSolveAStar\n1000\n");
+            double found = double.Parse(astar.Split('\n').SkipWhile(l => !l.StartsWith("counter")).ElementAt(1));
+            Assert.Equal(190 + 1210 / Math.Sqrt(50 * 50 + 80 * 80), found, 6);
         }
 
         [Fact]
@@ -81,12 +93,14 @@ namespace MELDETRA.Tests
         [Fact]
         public void SolvePartialGravityProbabilities()
         {
-            HostRun.Run(Grid + "meldetraSolvePartialGrevity\nWeight=jobs\n1000\n", Check(doc =>
-            {
-                // The command passes no decay mode, so each destination draws by its jobs alone.
-                Assert.Equal(100.0 / 150, Point(doc, "o2").PartialProbability[Id(doc, "d1")], 9);
-                Assert.Equal(1, Point(doc, "o1").PartialProbability.Values.Sum(), 9);
-            }));
+            // Shares by jobs times e^(-beta d): o2 is 240 from d1 (100 jobs), 110 from d2 (50 jobs).
+            foreach (double beta in new[] { 0.001, 0.01 })
+                HostRun.Run(Grid + $"meldetraSolvePartialGrevity\nWeight=jobs\nBeta={beta}\n1000\n", Check(doc =>
+                {
+                    double d1 = 100 * Math.Exp(-beta * 240), d2 = 50 * Math.Exp(-beta * 110);
+                    Assert.Equal(d1 / (d1 + d2), Point(doc, "o2").PartialProbability[Id(doc, "d1")], 9);
+                    Assert.Equal(1, Point(doc, "o1").PartialProbability.Values.Sum(), 9);
+                }));
         }
 
         [Fact]
@@ -107,24 +121,43 @@ namespace MELDETRA.Tests
                 Assert.True(Point(doc, "o1").RedundancyIndex > 1);
                 Assert.Equal(1, Point(doc, "o2").RedundancyIndex);
             }));
+            // One destination on the origin's street (40 along it), one two streets away (230 by
+            // S2, 271.42 by the bend S2b): unique costs 40 + 130 + 100 + 141.42 over 40 + 230.
+            const string loop = @"{""type"":""FeatureCollection"",""features"":[
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[0,0],[100,0]]}},
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[100,0],[200,0]]}},
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[100,0],[150,50],[200,0]]}},
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[200,0],[300,0]]}},
+{""type"":""Feature"",""properties"":{""o"":1},""geometry"":{""type"":""Point"",""coordinates"":[20,5]}},
+{""type"":""Feature"",""properties"":{""d"":1},""geometry"":{""type"":""Point"",""coordinates"":[60,5]}},
+{""type"":""Feature"",""properties"":{""d"":2},""geometry"":{""type"":""Point"",""coordinates"":[250,5]}}
+]}";
+            HostRun.Run(Import("loop.geojson", loop) + "meldetraAddNCurves\nall\n\nmeldetraRedundancyIndex\n{o}\n{d}\nSearch=All\nDetourRatio=1.5\n\n", Check(doc =>
+                Assert.Equal((270 + 100 * Math.Sqrt(2)) / 270, Point(doc, "o").RedundancyIndex, 9)));
         }
 
         [Fact]
         public void DistributeWeightsAlongPaths()
         {
-            // Three streets in a line; the observer on the middle one lies on the only path.
-            const string line = @"{""type"":""FeatureCollection"",""features"":[
+            // The origin's street carries d2; d1 lies two streets away, by S2 (280) or by the bend
+            // S2b (336.2), which only a detour ratio of 1.5 admits: v1 on S2 and v2 on S2b share
+            // the origin's 10.
+            const string bend = @"{""type"":""FeatureCollection"",""features"":[
 {""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[0,0],[100,0]]}},
 {""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[100,0],[200,0]]}},
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[100,0],[150,60],[200,0]]}},
 {""type"":""Feature"",""properties"":{},""geometry"":{""type"":""LineString"",""coordinates"":[[200,0],[300,0]]}},
 {""type"":""Feature"",""properties"":{""o"":1,""pop"":10},""geometry"":{""type"":""Point"",""coordinates"":[10,-5]}},
 {""type"":""Feature"",""properties"":{""d"":1},""geometry"":{""type"":""Point"",""coordinates"":[290,5]}},
-{""type"":""Feature"",""properties"":{""v"":1},""geometry"":{""type"":""Point"",""coordinates"":[150,5]}}
+{""type"":""Feature"",""properties"":{""d"":2},""geometry"":{""type"":""Point"",""coordinates"":[50,5]}},
+{""type"":""Feature"",""properties"":{""v1"":1},""geometry"":{""type"":""Point"",""coordinates"":[150,5]}},
+{""type"":""Feature"",""properties"":{""v2"":1},""geometry"":{""type"":""Point"",""coordinates"":[150,65]}}
 ]}";
-            HostRun.Run(out var doc, Import("line.geojson", line)
+            HostRun.Run(out var doc, Import("bend.geojson", bend)
                 + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{o}\n\nmeldetraAddNDestinations\n{d}\n\n"
-                + "meldetraDistribureWeights\n{o}\n{d}\n{v}\nOriginsWeights=pop\n1000\n");
-            Assert.Equal("10", doc.Objects.Find(Id(doc, "v")).Attributes.GetUserString("pop"));
+                + "meldetraDistribureWeights\n{o}\n{d}\n{v1} {v2}\nOriginsWeights=pop\nDetourRatio=1.5\n1000\n");
+            Assert.Equal("5", Of(doc, "v1", "pop"));
+            Assert.Equal("5", Of(doc, "v2", "pop"));
         }
     }
 }

@@ -320,7 +320,7 @@ namespace LANMEREN.Commands.Data
                             {
                                 // With Override off, a key the object already has is kept
                                 // unchanged.
-                                if (!rhobj.Attributes.UserDictionary.ContainsKey(heads[j].Name))
+                                if (rhobj.Attributes.GetUserString(heads[j].Name) == null)
                                 {
                                     double value = 0;
                                     if (columns[j].Trim().Length == 0)

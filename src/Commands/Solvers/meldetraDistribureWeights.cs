@@ -73,7 +73,6 @@ namespace LANMEREN.Commands.Solvers
             if (decayIndex > 2) decayIndex = 0;
             if (decayIndex < 0) decayIndex = 0;
 
-            double detourRatio = Settings.GetDouble(doc, "MELDETRA.DistribureWeights_DetourRatio", 1);
             bool nearest = Settings.GetBool(doc, "MELDETRA.DistribureWeights_only_nearest", false);
 
 
@@ -470,7 +469,6 @@ namespace LANMEREN.Commands.Solvers
             Settings.SetDouble(doc, "MELDETRA.DistribureWeights_midpoint", midpoint);
             Settings.SetDouble(doc, "MELDETRA.DistribureWeights_growth_rate", growth_rate);
             Settings.SetInteger(doc, "MELDETRA.DistribureWeights_GravityMode_index", decayIndex);
-            Settings.SetDouble(doc, "MELDETRA.DistribureWeights_DetourRatio", detourRatio);
             Settings.SetBool(doc, "MELDETRA.DistribureWeights_only_nearest", nearest);
             Settings.SetString(doc, "MELDETRA.DistribureWeights_origin_weight_name", gravityWeightName);
             Settings.SetString(doc, "MELDETRA.DistribureWeights_destination_weight_name", weightName);
@@ -534,8 +532,8 @@ namespace LANMEREN.Commands.Solvers
             Dictionary<Tuple<Guid, Guid>, Dictionary<Guid, double>> validEdges = new Dictionary<Tuple<Guid, Guid>, Dictionary<Guid, double>>();
             // Candidate edges are built first and then filtered with the same detour ratio. The
             // distributed weight is computed from that filtered set.
-            NetworkAnalyst.net.BuildEdgeMap(ref validEdges, detourRatio, false, 45, 10);
-            NetworkAnalyst.net.CollectValidEdges(ref validEdges, detourRatio, false);
+            NetworkAnalyst.net.BuildEdgeMap(ref validEdges, cutpoint_s, false, 45, 10);
+            NetworkAnalyst.net.CollectValidEdges(ref validEdges, cutpoint_s, false);
 
             // The second argument is true only when a real destination weight is chosen rather
             // than "Count".

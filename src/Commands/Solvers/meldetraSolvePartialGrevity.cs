@@ -157,11 +157,11 @@ namespace LANMEREN.Commands.Solvers
             // from weightNames, the same array the option list was built from.
             if (_WeightIndex == NetworkAnalyst.net.WeightNames.IndexOf("Count"))
             {
-                NetworkAnalyst.net.BuildPartialGravityDev(NetworkAnalyst.net.Origins, _Radius, _Beta);
+                NetworkAnalyst.net.BuildPartialGravityDev(NetworkAnalyst.net.Origins, _Radius, _Beta, decayMode: (int)Network._betweeness_decay_mode.Exponential);
             }
             else
             {
-                NetworkAnalyst.net.BuildPartialGravityDev(NetworkAnalyst.net.Origins, _Radius, _Beta, 1, true, weightNames[_WeightIndex]);
+                NetworkAnalyst.net.BuildPartialGravityDev(NetworkAnalyst.net.Origins, _Radius, _Beta, 1, true, weightNames[_WeightIndex], decayMode: (int)Network._betweeness_decay_mode.Exponential);
             }
 
             NetworkAnalyst.e.IgnoreResults = false;

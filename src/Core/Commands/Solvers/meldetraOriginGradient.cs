@@ -62,6 +62,8 @@ namespace LANMEREN.Core.Commands.Solvers
                 // entry produces one arrow from the predecessor to that node.
                 foreach (KeyValuePair<int, Tuple<int, double>> a in NetworkAnalyst.net.AccessPoints[guid].Gradient)
                 {
+                    // Nodes farther than the crop radius are left out.
+                    if (a.Value.Item2 > _Radius) continue;
                     int to = a.Key;
                     int from = a.Value.Item1;
                     double curDistScaled = a.Value.Item2;

@@ -771,12 +771,14 @@ namespace LANMEREN.Core.Commands.Solvers
 
 
 
-            // Redundancy and betweenness on access points and edges are reset before every run.
-            // Without this, results from an earlier run would be added to the new ones.
+            // Redundancy, betweenness and saved patronage on access points and edges are reset
+            // before every run. Without this, results from an earlier run would be added to the
+            // new ones.
             foreach (AccessPoint ap in NetworkAnalyst.net.AccessPoints.Values)
             {
                 ap.CleanRedundancy();
                 ap.CleanBetweenness();
+                if (save_results_bool) ap.RemoveWeight("Patronage");
             }
 
 
