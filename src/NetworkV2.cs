@@ -18,7 +18,6 @@ using LANMEREN;
 using System.Xml.Linq;
 using LANMEREN.Core.Utilities.Visualization;
 using LANMEREN.Core;
-using static LANMEREN.sDebug;
 using LANMEREN.Commands.Interfaces;
 
 namespace LANMEREN
@@ -819,9 +818,20 @@ namespace LANMEREN
         public void plotdAdjacencyTable()
         {
             RhinoApp.WriteLine("Origin\tDestination\tDistance");
-            foreach (var origin in _Origins)
-                foreach (var neighbor in _AccessPoints[origin].Neighbors.OrderBy(n => n.Value))
-                    RhinoApp.WriteLine("{0}\t{1}\t{2}", origin, neighbor.Key, neighbor.Value);
+            foreach (Guid origin in _Origins)
+            {
+                // Tuples sort by their distance first, so the nearest neighbour comes first.
+                List<Tuple<double, Guid>> neighbors = new List<Tuple<double, Guid>>();
+                foreach (KeyValuePair<Guid, double> neighbor in _AccessPoints[origin].Neighbors)
+                {
+                    neighbors.Add(new Tuple<double, Guid>(neighbor.Value, neighbor.Key));
+                }
+                neighbors.Sort();
+                foreach (Tuple<double, Guid> neighbor in neighbors)
+                {
+                    RhinoApp.WriteLine("{0}\t{1}\t{2}", origin, neighbor.Item2, neighbor.Item1);
+                }
+            }
         }
 
         /// <summary>
@@ -835,9 +845,11 @@ namespace LANMEREN
         public void plotAccessNodes()
         {
             RhinoApp.WriteLine("Point\tOrigin\tDestination\tObserver\tEdge\tAlongEdge\tFromEdge");
-            foreach (var access in _AccessPoints)
+            foreach (KeyValuePair<Guid, AccessPoint> access in _AccessPoints)
+            {
                 RhinoApp.WriteLine("{0}\t{1}\t{2}\t{3}\t{4}\t{5}\t{6}", access.Key, access.Value.IsOrigin, access.Value.IsDestination,
                     access.Value.IsObserver, access.Value.Edge, access.Value.NetworkDistanceAlongEdge, access.Value.DistanceFromEdge);
+            }
         }
 
         /// <summary>
@@ -846,26 +858,29 @@ namespace LANMEREN
         public void drawSpatialIndex(RhinoDoc doc)
         {
             foreach (var boundary in _SpatialIndexBoundary)
+            {
                 doc.Objects.AddPolyline(boundary.ToPolyline());
+            }
             doc.Views.Redraw();
         }
 
         /// <summary>
         /// Writes on each network curve the sum of weight_name ("Count": the number) over the
         /// access points on it that lie within max_distance of it. With keep_existing, a curve
-        /// that already holds the key keeps its value. group_name "_Empty" means no grouping.
+        /// that already holds the key keeps its value. group_name is not read.
         /// </summary>
         public void SumWeightsBySegment(string weight_name, string group_name, RhinoDoc doc, bool keep_existing, double max_distance)
         {
-            foreach (var edge in _Edges)
+            foreach (KeyValuePair<Guid, NetworkEdge> edge in _Edges)
             {
-                var attributes = doc.Objects.Find(edge.Key).Attributes.Duplicate();
+                ObjectAttributes attributes = doc.Objects.Find(edge.Key).Attributes.Duplicate();
                 if (keep_existing && attributes.GetUserString(weight_name) != null) continue;
                 double sum = 0;
                 foreach (Guid id in edge.Value.AccessKeys)
                 {
                     if (_AccessPoints[id].DistanceFromEdge > max_distance) continue;
-                    sum += weight_name == "Count" ? 1 : _AccessPoints[id].Weight(weight_name);
+                    if (weight_name == "Count") sum += 1;
+                    else sum += _AccessPoints[id].Weight(weight_name);
                 }
                 attributes.SetUserString(weight_name, sum.ToString());
                 doc.Objects.ModifyAttributes(edge.Key, attributes, true);
@@ -879,21 +894,26 @@ namespace LANMEREN
         /// </summary>
         public Dictionary<int, HashSet<Guid>> BuildClusters(RhinoDoc doc, HashSet<Guid> origins, HashSet<Guid> destinations, double radius, int min_points, bool mark)
         {
-            var clusters = new Dictionary<int, HashSet<Guid>>();
-            var cluster_of = new Dictionary<Guid, int>();
-            HashSet<Guid> around(Guid id)
+            Dictionary<int, HashSet<Guid>> clusters = new Dictionary<int, HashSet<Guid>>();
+            Dictionary<Guid, int> cluster_of = new Dictionary<Guid, int>();
+            // Each origin with the destinations within radius of it, itself included.
+            Dictionary<Guid, HashSet<Guid>> near_by = new Dictionary<Guid, HashSet<Guid>>();
+            foreach (Guid id in origins)
             {
-                var near = new HashSet<Guid> { id };
-                foreach (var neighbor in _AccessPoints[id].Neighbors)
+                HashSet<Guid> near = new HashSet<Guid>();
+                near.Add(id);
+                foreach (KeyValuePair<Guid, double> neighbor in _AccessPoints[id].Neighbors)
+                {
                     if (neighbor.Value <= radius && destinations.Contains(neighbor.Key)) near.Add(neighbor.Key);
-                return near;
+                }
+                near_by[id] = near;
             }
             foreach (Guid id in origins)
             {
-                if (cluster_of.ContainsKey(id) || around(id).Count < min_points) continue;
+                if (cluster_of.ContainsKey(id) || near_by[id].Count < min_points) continue;
                 int cluster = clusters.Count;
                 clusters[cluster] = new HashSet<Guid>();
-                var queue = new Queue<Guid>();
+                Queue<Guid> queue = new Queue<Guid>();
                 queue.Enqueue(id);
                 while (queue.Count > 0)
                 {
@@ -901,13 +921,21 @@ namespace LANMEREN
                     if (cluster_of.ContainsKey(p)) continue;
                     cluster_of[p] = cluster;
                     clusters[cluster].Add(p);
-                    var near = around(p);
-                    if (near.Count >= min_points && origins.Contains(p))
-                        foreach (Guid q in near) if (!cluster_of.ContainsKey(q)) queue.Enqueue(q);
+                    // Only an origin with enough destinations around it grows the cluster.
+                    if (!near_by.ContainsKey(p) || near_by[p].Count < min_points) continue;
+                    foreach (Guid q in near_by[p])
+                    {
+                        if (!cluster_of.ContainsKey(q)) queue.Enqueue(q);
+                    }
                 }
             }
             if (mark)
-                foreach (var member in cluster_of) _AccessPoints[member.Key].SetWeight("Cluster", member.Value);
+            {
+                foreach (KeyValuePair<Guid, int> member in cluster_of)
+                {
+                    _AccessPoints[member.Key].SetWeight("Cluster", member.Value);
+                }
+            }
             return clusters;
         }
 
@@ -922,22 +950,48 @@ namespace LANMEREN
         public Dictionary<Guid, double> SolvePatronageByOrigin(Guid origin_id, string origin_weight_name, string destination_weight_name, bool weight_patronage, double alpha,
             bool save_results, bool use_partial_gravity, bool normalize, bool apply_impedance, bool apply_origin_weight, bool verbose)
         {
-            var origin = _AccessPoints[origin_id];
-            var destinations = (use_partial_gravity ? origin.PartialProbability.Keys : origin.Neighbors.Keys).Where(d => _Destinations.Contains(d)).ToList();
-            double attraction(Guid d) => weight_patronage && destination_weight_name != "Count" ? Math.Pow(_AccessPoints[d].Weight(destination_weight_name, 0), alpha) : 1;
-            double total_attraction = destinations.Sum(attraction);
-            double origin_weight = apply_origin_weight ? origin.Weight(origin_weight_name, 0) : 1;
+            AccessPoint origin = _AccessPoints[origin_id];
+            IEnumerable<Guid> candidates = origin.Neighbors.Keys;
+            if (use_partial_gravity) candidates = origin.PartialProbability.Keys;
 
-            var visits = new Dictionary<Guid, double>();
-            foreach (Guid d in destinations)
+            // The attraction of each destination among the candidates.
+            Dictionary<Guid, double> attraction = new Dictionary<Guid, double>();
+            double total_attraction = 0;
+            foreach (Guid d in candidates)
             {
-                double share = apply_impedance ? origin.PartialProbability.GetValueOrDefault(d) : (total_attraction > 0 ? attraction(d) / total_attraction : 0);
-                visits[d] = origin_weight * share;
+                if (!_Destinations.Contains(d)) continue;
+                attraction[d] = 1;
+                if (weight_patronage && destination_weight_name != "Count")
+                    attraction[d] = Math.Pow(_AccessPoints[d].Weight(destination_weight_name, 0), alpha);
+                total_attraction += attraction[d];
             }
-            double sum = visits.Values.Sum();
+            double origin_weight = 1;
+            if (apply_origin_weight) origin_weight = origin.Weight(origin_weight_name, 0);
+
+            Dictionary<Guid, double> visits = new Dictionary<Guid, double>();
+            double sum = 0;
+            foreach (KeyValuePair<Guid, double> destination in attraction)
+            {
+                double share = 0;
+                if (apply_impedance)
+                {
+                    if (origin.PartialProbability.ContainsKey(destination.Key)) share = origin.PartialProbability[destination.Key];
+                }
+                else if (total_attraction > 0)
+                {
+                    share = destination.Value / total_attraction;
+                }
+                visits[destination.Key] = origin_weight * share;
+                sum += visits[destination.Key];
+            }
             if (normalize && sum > 0)
-                foreach (Guid d in destinations) visits[d] /= sum;
-            foreach (var visit in visits)
+            {
+                foreach (Guid d in attraction.Keys)
+                {
+                    visits[d] /= sum;
+                }
+            }
+            foreach (KeyValuePair<Guid, double> visit in visits)
             {
                 if (save_results) _AccessPoints[visit.Key].AddWeight("Patronage", visit.Value);
                 if (verbose) RhinoApp.WriteLine("{0}\t{1}\t{2}", origin_id, visit.Key, visit.Value);
@@ -954,21 +1008,38 @@ namespace LANMEREN
         public Statistics SolvePatronage(RhinoDoc doc, string origin_weight_name, string destination_weight_name, bool weight_patronage, double alpha,
             bool copy_to_memory, bool save_results, bool normalize, bool apply_impedance, bool apply_origin_weight, bool verbose)
         {
-            var patronage = _Destinations.ToDictionary(d => d, d => 0.0);
+            Dictionary<Guid, double> patronage = new Dictionary<Guid, double>();
+            foreach (Guid d in _Destinations)
+            {
+                patronage[d] = 0;
+            }
             foreach (Guid origin_id in _Origins)
-                foreach (var visit in SolvePatronageByOrigin(origin_id, origin_weight_name, destination_weight_name, weight_patronage, alpha, false, true, false, apply_impedance, apply_origin_weight, false))
+            {
+                foreach (KeyValuePair<Guid, double> visit in SolvePatronageByOrigin(origin_id, origin_weight_name, destination_weight_name, weight_patronage, alpha, false, true, false, apply_impedance, apply_origin_weight, false))
+                {
                     patronage[visit.Key] += visit.Value;
-            double sum = patronage.Values.Sum();
+                }
+            }
+            double sum = 0;
+            foreach (double value in patronage.Values)
+            {
+                sum += value;
+            }
             if (normalize && sum > 0)
-                foreach (Guid d in patronage.Keys.ToList()) patronage[d] /= sum;
+            {
+                foreach (Guid d in _Destinations)
+                {
+                    patronage[d] /= sum;
+                }
+            }
 
             if (save_results)
             {
                 AddWeightName("Patronage");
                 if (!WeightPointMembers.ContainsKey("Patronage")) WeightPointMembers["Patronage"] = new HashSet<Guid>();
             }
-            var table = new System.Text.StringBuilder("GUID\tPatronage\n");
-            foreach (var p in patronage)
+            System.Text.StringBuilder table = new System.Text.StringBuilder("GUID\tPatronage\n");
+            foreach (KeyValuePair<Guid, double> p in patronage)
             {
                 table.AppendFormat("{0}\t{1}\n", p.Key, p.Value);
                 if (!save_results) continue;
@@ -978,8 +1049,12 @@ namespace LANMEREN
             if (verbose) RhinoApp.Write(table.ToString());
             if (copy_to_memory) new Eto.Forms.Clipboard().Text = table.ToString();
 
-            var statistics = new Statistics();
-            if (patronage.Count == 0) { statistics.IsEmpty = true; return statistics; }
+            Statistics statistics = new Statistics();
+            if (patronage.Count == 0)
+            {
+                statistics.IsEmpty = true;
+                return statistics;
+            }
             statistics.Min = patronage.Values.Min();
             statistics.Max = patronage.Values.Max();
             statistics.Average = patronage.Values.Average();
@@ -1003,11 +1078,21 @@ namespace LANMEREN
         /// </summary>
         public void BuildActiveWeightGradient(string weight_name, bool update_statistics, bool update_colors, bool points, bool edges)
         {
-            var values = new List<double>();
+            List<double> values = new List<double>();
             if (points && WeightPointMembers.ContainsKey(weight_name))
-                foreach (var id in WeightPointMembers[weight_name]) values.Add(_AccessPoints[id].Weight(weight_name));
+            {
+                foreach (Guid id in WeightPointMembers[weight_name])
+                {
+                    values.Add(_AccessPoints[id].Weight(weight_name));
+                }
+            }
             if (edges && WeightEdgeMembers.ContainsKey(weight_name))
-                foreach (var id in WeightEdgeMembers[weight_name]) values.Add(_Edges[id].Weight(weight_name));
+            {
+                foreach (Guid id in WeightEdgeMembers[weight_name])
+                {
+                    values.Add(_Edges[id].Weight(weight_name));
+                }
+            }
             if (values.Count == 0) return;
 
             if (update_statistics)
@@ -1021,21 +1106,25 @@ namespace LANMEREN
             }
             if (!update_colors || ActiveGradient == null) return;
             if (points && WeightPointMembers.ContainsKey(weight_name))
-                foreach (var id in WeightPointMembers[weight_name])
+            {
+                foreach (Guid id in WeightPointMembers[weight_name])
                 {
-                    var access = _AccessPoints[id];
+                    AccessPoint access = _AccessPoints[id];
                     access.ActiveWeightName = weight_name;
                     access.ActiveWeight = access.Weight(weight_name);
                     access.ActiveColor = ActiveGradient.Color(access.ActiveWeight);
                 }
+            }
             if (edges && WeightEdgeMembers.ContainsKey(weight_name))
-                foreach (var id in WeightEdgeMembers[weight_name])
+            {
+                foreach (Guid id in WeightEdgeMembers[weight_name])
                 {
-                    var edge = _Edges[id];
+                    NetworkEdge edge = _Edges[id];
                     edge.ActiveWeightName = weight_name;
                     edge.ActiveWeight = edge.Weight(weight_name);
                     edge.ActiveColor = ActiveGradient.Color(edge.ActiveWeight);
                 }
+            }
         }
 
 

@@ -13,8 +13,6 @@ namespace Rhino
 {
     public class DocumentEventArgs : EventArgs
     {
-        public RhinoDoc Document { get; }
-        public DocumentEventArgs(RhinoDoc doc) { Document = doc; }
     }
 
     public class RhinoDoc
@@ -44,10 +42,10 @@ namespace Rhino
 
         internal void OnAdd(RhinoObject o) => AddRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o));
         internal void OnDelete(RhinoObject o) => DeleteRhinoObject?.Invoke(this, new RhinoObjectEventArgs(o));
-        internal void OnReplace(RhinoObject oldObject, RhinoObject newObject) => ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs(oldObject, newObject));
+        internal void OnReplace(RhinoObject oldObject) => ReplaceRhinoObject?.Invoke(this, new RhinoReplaceObjectEventArgs(oldObject));
 
         /// <summary>Closes the document, as Rhino does when a file is closed.</summary>
-        public void Close() => CloseDocument?.Invoke(this, new DocumentEventArgs(this));
+        public void Close() => CloseDocument?.Invoke(this, new DocumentEventArgs());
     }
 }
 
@@ -75,9 +73,8 @@ namespace Rhino.DocObjects
     public class RhinoReplaceObjectEventArgs : EventArgs
     {
         public RhinoObject OldRhinoObject { get; }
-        public RhinoObject NewRhinoObject { get; }
         public Guid ObjectId => OldRhinoObject.Id;
-        public RhinoReplaceObjectEventArgs(RhinoObject oldObject, RhinoObject newObject) { OldRhinoObject = oldObject; NewRhinoObject = newObject; }
+        public RhinoReplaceObjectEventArgs(RhinoObject oldObject) { OldRhinoObject = oldObject; }
     }
 
     public class ObjectAttributes
@@ -133,7 +130,6 @@ namespace Rhino.DocObjects
             _ => ObjectType.None
         };
 
-        public int Select(bool on) { Selected = on; return on ? 1 : 0; }
         public int IsSelected(bool checkSubObjects) => Selected ? 2 : 0;
     }
 
@@ -146,7 +142,6 @@ namespace Rhino.DocObjects
 
         /// <summary>The object with this id now in the document (a replaced object has a new one), else the one referred to.</summary>
         public RhinoObject Object() => _object?.Doc?.Objects.Find(ObjectId) ?? _object;
-        public GeometryBase Geometry() => Object()?.Geometry;
         public Curve Curve() => Object()?.Geometry as Curve;
         public Point Point() => Object()?.Geometry as Point;
         public PointCloud PointCloud() => Object()?.Geometry as PointCloud;
@@ -199,7 +194,7 @@ namespace Rhino.DocObjects.Tables
         public Guid AddPolyline(IEnumerable<Point3d> points, ObjectAttributes attributes = null) => Add(new PolylineCurve(points), attributes);
         public Guid AddTextDot(string text, Point3d location, ObjectAttributes attributes = null) => Add(new TextDot(text, location), attributes);
         public Guid AddText(string text, Plane plane, double height, string fontName, bool bold, bool italic, ObjectAttributes attributes = null)
-            => Add(new TextEntity { PlainText = text, Plane = plane, TextHeight = height }, attributes);
+            => Add(new TextEntity { PlainText = text, Plane = plane }, attributes);
 
         public bool Delete(Guid id, bool quiet)
         {
@@ -218,7 +213,7 @@ namespace Rhino.DocObjects.Tables
             var old = Find(id);
             if (old == null || geometry == null) return false;
             var o = new RhinoObject { Doc = _doc, Id = id, Geometry = geometry.Duplicate(), Attributes = old.Attributes, Selected = old.Selected };
-            _doc.OnReplace(old, o);
+            _doc.OnReplace(old);
             _objects[_objects.IndexOf(old)] = o;
             _doc.OnDelete(old);
             _doc.OnAdd(o);
@@ -258,12 +253,6 @@ namespace Rhino.DocObjects.Tables
         public IEnumerator<Layer> GetEnumerator() => _layers.GetEnumerator();
         IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        public int Add(string name, System.Drawing.Color color)
-        {
-            if (_layers.Any(l => l.Name == name && l.ParentLayerId == Guid.Empty)) return -1;
-            _layers.Add(new Layer { Name = name, Color = color, Index = _layers.Count });
-            return _layers.Count - 1;
-        }
         public int Add(Layer layer) { if (_layers.Any(l => l.Name == layer.Name && l.ParentLayerId == layer.ParentLayerId)) return -1; layer.Index = _layers.Count; _layers.Add(layer); return layer.Index; }
         public Layer FindName(string name) => _layers.FirstOrDefault(l => string.Equals(l.Name, name, StringComparison.OrdinalIgnoreCase));
     }
@@ -271,7 +260,13 @@ namespace Rhino.DocObjects.Tables
     public class GroupTable
     {
         readonly List<string> _names = new List<string>();
-        public int Add(string name) { _names.Add(name); return _names.Count - 1; }
+        /// <summary>The new group's index, or -1 when a group of this name is already there.</summary>
+        public int Add(string name)
+        {
+            if (_names.Contains(name)) return -1;
+            _names.Add(name);
+            return _names.Count - 1;
+        }
         /// <summary>The index of the group with this name, or -1.</summary>
         public int Find(string name, bool ignoreDeletedGroups) => _names.IndexOf(name);
     }

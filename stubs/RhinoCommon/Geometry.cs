@@ -29,7 +29,6 @@ namespace Rhino.Geometry
         public double Z { get; set; }
         public Point3d(double x, double y, double z) { X = x; Y = y; Z = z; }
         public Point3d(Point3d p) { X = p.X; Y = p.Y; Z = p.Z; }
-        public static Point3d Origin => new Point3d(0, 0, 0);
         public bool IsValid => !double.IsNaN(X) && !double.IsNaN(Y) && !double.IsNaN(Z) && X > -1e308;
         public double DistanceTo(Point3d other) => Math.Sqrt(DistanceToSquared(other));
         public double DistanceToSquared(Point3d o) => (X - o.X) * (X - o.X) + (Y - o.Y) * (Y - o.Y) + (Z - o.Z) * (Z - o.Z);
@@ -51,9 +50,6 @@ namespace Rhino.Geometry
         public double Y { get; set; }
         public double Z { get; set; }
         public Vector3d(double x, double y, double z) { X = x; Y = y; Z = z; }
-        public static Vector3d XAxis => new Vector3d(1, 0, 0);
-        public static Vector3d YAxis => new Vector3d(0, 1, 0);
-        public static Vector3d ZAxis => new Vector3d(0, 0, 1);
         public double Length => Math.Sqrt(X * X + Y * Y + Z * Z);
         public bool Unitize()
         {
@@ -144,28 +140,7 @@ namespace Rhino.Geometry
     public struct Plane
     {
         public Point3d Origin { get; set; }
-        public Vector3d XAxis { get; set; }
-        public Vector3d YAxis { get; set; }
-        public Vector3d ZAxis { get; set; }
-        public Plane(Point3d origin, Vector3d normal)
-        {
-            Origin = origin;
-            normal.Unitize();
-            ZAxis = normal;
-            var x = Math.Abs(normal.Z) > 0.9 ? Vector3d.CrossProduct(Vector3d.YAxis, normal) : Vector3d.CrossProduct(Vector3d.ZAxis, normal);
-            if (Math.Abs(normal.Z) > 0.9 && normal.Z > 0) x = Vector3d.XAxis;
-            x.Unitize();
-            XAxis = x;
-            YAxis = Vector3d.CrossProduct(normal, x);
-        }
-        public Plane(Point3d origin, Vector3d xDirection, Vector3d yDirection)
-        {
-            Origin = origin;
-            xDirection.Unitize(); yDirection.Unitize();
-            XAxis = xDirection; YAxis = yDirection;
-            var z = Vector3d.CrossProduct(xDirection, yDirection); z.Unitize();
-            ZAxis = z;
-        }
+        public Plane(Point3d origin, Vector3d normal) { Origin = origin; }
     }
 
     public struct BoundingBox
@@ -255,7 +230,6 @@ namespace Rhino.Geometry
     {
         public string PlainText { get; set; }
         public Plane Plane { get; set; }
-        public double TextHeight { get; set; }
         public override GeometryBase Duplicate() => (TextEntity)MemberwiseClone();
         public override bool Transform(Transform xform) { var p = Plane; p.Origin = xform * p.Origin; Plane = p; return true; }
         public override BoundingBox GetBoundingBox(bool accurate) => new BoundingBox(Plane.Origin, Plane.Origin);
@@ -358,7 +332,6 @@ namespace Rhino.Geometry
     public class LineCurve : Curve
     {
         public LineCurve(Line line) : base(new[] { line.From, line.To }, new[] { 0, line.Length }) { }
-        public LineCurve(Line line, double t0, double t1) : base(new[] { line.From, line.To }, new[] { t0, t1 }) { }
         public override GeometryBase Duplicate() => Copy(new LineCurve(new Line(PointAtStart, PointAtEnd)));
     }
 
@@ -440,8 +413,6 @@ namespace Rhino.Geometry.Intersect
     {
         public Point3d PointA { get; internal set; }
         public Point3d PointB { get; internal set; }
-        public double ParameterA { get; internal set; }
-        public double ParameterB { get; internal set; }
     }
 
     public class CurveIntersections : List<IntersectionEvent> { }
@@ -460,8 +431,7 @@ namespace Rhino.Geometry.Intersect
                     if (!ClosestParameters(new Line(a[i], a[i + 1]), new Line(b[j], b[j + 1]), out double s, out double t)) continue;
                     var pa = a[i] + (a[i + 1] - a[i]) * s; var pb = b[j] + (b[j + 1] - b[j]) * t;
                     if (pa.DistanceTo(pb) > tol || result.Exists(e => e.PointA.DistanceTo(pa) <= tol)) continue;
-                    curveA.ClosestPoint(pa, out double ta); curveB.ClosestPoint(pb, out double tb);
-                    result.Add(new IntersectionEvent { PointA = pa, PointB = pb, ParameterA = ta, ParameterB = tb });
+                    result.Add(new IntersectionEvent { PointA = pa, PointB = pb });
                 }
             return result;
         }

@@ -1,5 +1,5 @@
 // Stand-in for RhinoCommon's command-line input: every prompt takes the next typed line (see
-// shared/HOST.md): a word, a number, an option by name or Name=Value, object ids or "all";
+// README.md): a word, a number, an option by name or Name=Value, object ids or "all";
 // an empty line is Enter, the end of input is Escape.
 using System;
 using System.Collections.Generic;

@@ -31,8 +31,10 @@ namespace MELDETRA.Tests
         [Fact]
         public void AddTagWeightAndText()
         {
-            string output = HostRun.Run(out var doc, Points + "meldetraAddTag\nall\nshop\n\nmeldetraAddWeight\nall\nbad name\narea\n12.5\nmeldetraAddText\nall\nlabel\nhello\n");
-            Assert.Contains("bad name is not a valid name.", output);
+            // Names with whitespace, a leading _, a reserved name or a number are refused.
+            string output = HostRun.Run(out var doc, Points + "meldetraAddTag\nall\nshop\n\nmeldetraAddWeight\nall\nbad name\n_edge\nCount\n12.5\narea\n12.5\nmeldetraAddText\nall\nlabel\nhello\n");
+            foreach (string name in new[] { "bad name", "_edge", "Count", "12.5" })
+                Assert.Contains($"{name} is not a valid name.", output);
             Assert.All(doc.Objects, o =>
             {
                 Assert.Equal("true", o.Attributes.GetUserString("shop"));

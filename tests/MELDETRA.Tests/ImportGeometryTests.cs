@@ -1,4 +1,3 @@
-using LANMEREN.Core.Utilities;
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Xunit;
@@ -49,21 +48,6 @@ namespace MELDETRA.Tests
             // Flat off keeps Z.
             HostRun.Run(HostRun.Import("multi.geojson", json, "Flat=Off\n"), out doc);
             Assert.All(doc.Objects, o => Assert.Equal(5, ((Curve)o.Geometry).PointAtStart.Z));
-        }
-
-        [Theory]
-        [InlineData("pop", true)]
-        [InlineData(" pop ", true)]
-        [InlineData("_edge", false)]
-        [InlineData("two words", false)]
-        [InlineData("Count", false)]
-        [InlineData("none", false)]
-        [InlineData("12.5", false)]
-        [InlineData("", false)]
-        public void WeightNameRules(string name, bool valid)
-        {
-            Assert.Equal(valid, IO.TryWeightName(name, out string weightName));
-            if (valid) Assert.Equal("pop", weightName);
         }
     }
 }

@@ -6,8 +6,8 @@ using Newtonsoft.Json;
 namespace LANMEREN.Commands.Data
 {
     /// <summary>
-    /// Copies each access point's reach, gravity, straightness and betweenness values into a
-    /// duplicate of its object attributes.
+    /// Writes each access point's reach, gravity, straightness and betweenness values to its
+    /// object's user strings.
     /// </summary>
     public class meldetraSaveCentrality : Command
     {

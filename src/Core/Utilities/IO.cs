@@ -17,14 +17,20 @@ namespace LANMEREN.Core.Utilities
         {
             weightName = (name ?? "").Trim();
             if (weightName.Length == 0 || weightName.StartsWith("_")) return false;
-            foreach (char c in weightName) if (char.IsWhiteSpace(c)) return false;
+            foreach (char c in weightName)
+            {
+                if (char.IsWhiteSpace(c)) return false;
+            }
             if (weightName.Equals("Count", StringComparison.OrdinalIgnoreCase) || weightName.Equals("None", StringComparison.OrdinalIgnoreCase)) return false;
-            return !double.TryParse(weightName, NumberStyles.Float, CultureInfo.InvariantCulture, out _);
+            double number;
+            return !double.TryParse(weightName, NumberStyles.Float, CultureInfo.InvariantCulture, out number);
         }
 
         /// <summary>A weight value is a number, read the same on every machine.</summary>
         public static bool TryWeightValue(string text, out double value)
-            => double.TryParse((text ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+        {
+            return double.TryParse((text ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+        }
 
         /// <summary>
         /// Reads a table whose first row names the columns. Each row whose __GUID cell is an id
@@ -40,9 +46,13 @@ namespace LANMEREN.Core.Utilities
             for (int i = 1; i < lines.Length; i++)
             {
                 string[] cells = lines[i].Split(splitter);
-                if (cells.Length != heads.Length || !Guid.TryParse(cells[id_column], out Guid id)) continue;
-                var row = new Dictionary<string, string>();
-                for (int j = 0; j < heads.Length; j++) if (j != id_column) row[heads[j]] = cells[j];
+                Guid id;
+                if (cells.Length != heads.Length || !Guid.TryParse(cells[id_column], out id)) continue;
+                Dictionary<string, string> row = new Dictionary<string, string>();
+                for (int j = 0; j < heads.Length; j++)
+                {
+                    if (j != id_column) row[heads[j]] = cells[j];
+                }
                 map[id] = row;
             }
             return true;
