@@ -310,17 +310,16 @@ namespace LANMEREN.Core.Commands.Solvers
             }
             var redundancyMaps = new Dictionary<Tuple<Guid, Guid>, System.Collections.Generic.HashSet<Guid>>();
             NetworkAnalyst.net.BuildAccessAdjacency(1000, 7);
-            // The route search prunes on the origins' and destinations' gradients, which the
-            // adjacency above leaves empty; they start from the local maps cleared above.
-            NetworkAnalyst.net.BuildNodeLocalDistanceMap(true);
-            var gradient_nodes = new Dictionary<int, SimpleNode>();
-            var gradient_edges = new HashSet<Guid>();
-            foreach (var id in NetworkAnalyst.net.Origins.Concat(NetworkAnalyst.net.Destinations))
-                NetworkAnalyst.net.BuildAccessGradient_NG(id, ref gradient_nodes, ref gradient_edges);
             var dMax = Double.PositiveInfinity;
             // Only Radius mode limits the search; Nearest and All search without a distance bound.
             if (iSearch == 1) dMax = dRadius;
             NetworkAnalyst.net.BuildNodeDistanceMap(ref redundancyMaps, iSearch == 0, dDetour, dMax, doc);
+            // The route search prunes on the origins' and destinations' gradients, which the
+            // adjacency above leaves empty; they start from the local maps built just above.
+            var gradient_nodes = new Dictionary<int, SimpleNode>();
+            var gradient_edges = new HashSet<Guid>();
+            foreach (var id in NetworkAnalyst.net.Origins.Concat(NetworkAnalyst.net.Destinations))
+                NetworkAnalyst.net.BuildAccessGradient_NG(id, ref gradient_nodes, ref gradient_edges);
             NetworkAnalyst.net.BuildRedundancyIndex(ref redundancyMaps, dDetour, false, doc, true);
             // The redundancy maps are only needed while the index is built; dropping the reference
             // here lets them be collected before the export.
