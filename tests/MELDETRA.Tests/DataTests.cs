@@ -46,8 +46,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void ExportToFileAndToMemory()
         {
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "meldetra-tests", "out.tsv");
-            System.IO.File.Delete(path);
+            string path = Temp("out.tsv");
             string output = HostRun.Run(out var doc, Points + $"meldetraExport\nall\nExportType=file\nFormat=tsv\n\n{path}\nmeldetraExport\nall\nExportType=memory\nFormat=geojson\n\n");
             var rows = System.IO.File.ReadAllLines(path);
             Assert.Equal("__GUID\tpop\tz\tzone", rows[0]);

@@ -59,12 +59,20 @@ namespace MELDETRA.Tests
             }
         }
 
-        /// <summary>Writes a file of the test's own into a temporary folder and returns its path.</summary>
-        public static string File(string name, string content)
+        /// <summary>A path in the tests' temporary folder, with no file there yet.</summary>
+        public static string Temp(string name)
         {
             string dir = Path.Combine(Path.GetTempPath(), "meldetra-tests");
             Directory.CreateDirectory(dir);
             string path = Path.Combine(dir, name);
+            System.IO.File.Delete(path);
+            return path;
+        }
+
+        /// <summary>Writes a file of the test's own into a temporary folder and returns its path.</summary>
+        public static string File(string name, string content)
+        {
+            string path = Temp(name);
             System.IO.File.WriteAllText(path, content);
             return path;
         }

@@ -9,13 +9,6 @@ namespace MELDETRA.Tests
     /// <summary>Measures and exports on the grid of SolverTests.</summary>
     public class MeasureTests
     {
-        static string Temp(string name)
-        {
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "meldetra-tests", name);
-            System.IO.File.Delete(path);
-            return path;
-        }
-
         [Fact]
         public void NeighborsStandardDeviation()
         {

@@ -26,8 +26,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void PatronageBetweennessOnEdgesAndExport()
         {
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "meldetra-tests", "paths.tsv");
-            System.IO.File.Delete(path);
+            string path = Temp("paths.tsv");
             HostRun.Run(Grid + $"meldetraPatronageBetweenness\n\n\n\nOriginsWeights=pop\nDesintationWeights=Count\nExport=On\nSaveResults=On\n1000\n{path}\nP\n"
                 + $"meldetraPatronageBetweenness\n\n\n\n1000\n{path}\nP\n",
                 Check(doc =>

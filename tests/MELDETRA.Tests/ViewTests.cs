@@ -54,8 +54,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void ExportODCostTable()
         {
-            string path = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "meldetra-tests", "cost.tsv");
-            System.IO.File.Delete(path);
+            string path = Temp("cost.tsv");
             HostRun.Run(Grid + $"meldetraExportODCostTabel\n\n\nOriginId=o1\nDestinationId=jobs\nDistance=FromPoint\n1000\n{path}\n");
             var rows = System.IO.File.ReadAllLines(path).Skip(1).Select(r => r.Split('\t')).Where(r => r[1] == "1").ToList();
             // From the points themselves: the network distance plus 5 off the street at each end.
