@@ -110,6 +110,8 @@ namespace LANMEREN
 
             double ds;
             int neighbor_count;
+            AddWeightName(attribute_name);
+            if (!WeightPointMembers.ContainsKey(attribute_name)) WeightPointMembers[attribute_name] = new HashSet<Guid>();
 
             foreach (Guid k in origins)
             {
@@ -127,10 +129,13 @@ namespace LANMEREN
                     }
                 }
 
-                // AddWeight runs only when at least one neighbour was in range. Origins with none
-                // keep whatever value attribute_name already had.
+                // The weight is set only when at least one neighbour was in range. Origins with
+                // none keep whatever value attribute_name already had.
                 if (neighbor_count > 0)
-                    _AccessPoints[k].AddWeight(attribute_name, ds, true);
+                {
+                    _AccessPoints[k].SetWeight(attribute_name, ds, true);
+                    WeightPointMembers[attribute_name].Add(k);
+                }
 
                 // Emit a status update (progress bar)
                 if (status_meter_id == 1)
@@ -164,6 +169,8 @@ namespace LANMEREN
             int neighbor_number;
 
             List<double> l = new List<double>();
+            AddWeightName(attribute_name);
+            if (!WeightPointMembers.ContainsKey(attribute_name)) WeightPointMembers[attribute_name] = new HashSet<Guid>();
 
             foreach (Guid k in origins)
             {
@@ -172,6 +179,7 @@ namespace LANMEREN
                 if (weight == "Count")
                 {
                     _AccessPoints[k].SetWeight(attribute_name, 1, true);
+                    WeightPointMembers[attribute_name].Add(k);
                 }
                 else
                 {
@@ -201,7 +209,10 @@ namespace LANMEREN
                     // This is the population standard deviation, dividing by n and not n-1. For
                     // example, values 2 and 4 give mean 3 and sqrt((1+1)/2) = 1.
                     if (neighbor_number > 0)
+                    {
                         _AccessPoints[k].SetWeight(attribute_name, Math.Sqrt(sd / neighbor_number), true);
+                        WeightPointMembers[attribute_name].Add(k);
+                    }
 
                     // Emit a status update (progress bar)
                     if (status_meter_id == 1)

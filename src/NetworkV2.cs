@@ -931,9 +931,12 @@ namespace LANMEREN
             }
             if (mark)
             {
+                AddWeightName("Cluster");
+                if (!WeightPointMembers.ContainsKey("Cluster")) WeightPointMembers["Cluster"] = new HashSet<Guid>();
                 foreach (KeyValuePair<Guid, int> member in cluster_of)
                 {
                     _AccessPoints[member.Key].SetWeight("Cluster", member.Value);
+                    WeightPointMembers["Cluster"].Add(member.Key);
                 }
             }
             return clusters;
@@ -991,9 +994,18 @@ namespace LANMEREN
                     visits[d] /= sum;
                 }
             }
+            if (save_results)
+            {
+                AddWeightName("Patronage");
+                if (!WeightPointMembers.ContainsKey("Patronage")) WeightPointMembers["Patronage"] = new HashSet<Guid>();
+            }
             foreach (KeyValuePair<Guid, double> visit in visits)
             {
-                if (save_results) _AccessPoints[visit.Key].AddWeight("Patronage", visit.Value);
+                if (save_results)
+                {
+                    _AccessPoints[visit.Key].AddWeight("Patronage", visit.Value);
+                    WeightPointMembers["Patronage"].Add(visit.Key);
+                }
                 if (verbose) RhinoApp.WriteLine("{0}\t{1}\t{2}", origin_id, visit.Key, visit.Value);
             }
             return visits;

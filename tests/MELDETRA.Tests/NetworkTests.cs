@@ -52,6 +52,16 @@ namespace MELDETRA.Tests
         }
 
         [Fact]
+        public void RemovePointsAfterCommandsThatSaveWeights()
+        {
+            string output = HostRun.Run(SolverTests.Grid + "meldetraDistanceSum\n\n\nRadius=1000\n\nmeldetraSolveNSD\nRadius=1000\n\n"
+                + "meldetraSolveClusters\n\n\nMinClusterSize=2\nGroupAndCopy=Off\nSaveWeight=On\n1000\n"
+                + "meldetraPatronageBetweenness\n\n\n\nSaveResults=On\n1000\nP\nmeldetraRemoveOrigins\n{o1}\nmeldetraRemoveDestinations\n{d1}\n",
+                Check(doc => Assert.Equal(2, Net.AccessPoints.Count)));
+            Assert.DoesNotContain("failed", output);
+        }
+
+        [Fact]
         public void RemoveCurvesAndNetwork()
         {
             HostRun.Run(Network + "meldetraRemoveNCurves\n{speed}\n",

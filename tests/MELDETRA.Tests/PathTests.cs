@@ -28,9 +28,11 @@ namespace MELDETRA.Tests
         {
             string path = Temp("paths.tsv");
             HostRun.Run(Grid + $"meldetraPatronageBetweenness\n\n\n\nOriginsWeights=pop\nDesintationWeights=Count\nExport=On\nSaveResults=On\n1000\n{path}\nP\n"
-                + $"meldetraPatronageBetweenness\n\n\n\n1000\n{path}\nP\n",
+                + $"meldetraPatronageBetweenness\n\n\n\n1000\n{path}\n\n",
                 Check(doc =>
                 {
+                    // The second run keeps the typed prefix.
+                    Assert.DoesNotContain(doc.Objects, o => o.Attributes.GetUserString("Prefix_B1000m") != null);
                     // Saved patronage is the same after the second run.
                     Assert.Equal(10 * Share(180, 170) + 30 * Share(240, 110), double.Parse(Of(doc, "d1", "Patronage")), 9);
                     double Edge(string name) => NetworkAnalyst.net.Edges[doc.Objects.Single(o => o.Attributes.GetUserString("name") == name).Id].Betweenness;
@@ -90,8 +92,11 @@ namespace MELDETRA.Tests
         [Fact]
         public void DistanceSumOfInverseSquares()
         {
-            HostRun.Run(out var doc, Grid + "meldetraDistanceSum\n\n\nRadius=1000\nCoefficent=2\n\n");
+            // A second run stores the same sum, and the results are drawn again after it.
+            string output = HostRun.Run(out var doc, Grid + "meldetraSolveCentrality\n\n\n1000\n"
+                + "meldetraDistanceSum\n\n\nRadius=1000\nCoefficent=2\n\nmeldetraDistanceSum\n\n\n\nmeldetraGraphics\n\n");
             Assert.Equal(1 / (110.0 * 110) + 1 / (240.0 * 240), double.Parse(Of(doc, "o2", "DistanceSum")), 12);
+            Assert.Contains("draw text \"r:2\"", output[output.LastIndexOf("Command: meldetraGraphics")..]);
         }
 
         [Fact]

@@ -47,11 +47,10 @@ namespace MELDETRA.Tests
         public void BuildShortestPaths()
         {
             Assert.Contains("There are no origins", HostRun.Run("meldetraBuildShortestPaths\n"));
-            // The last origin's paths are printed: o2 reaches d2 from the end of its own street,
-            // and d1 two streets away.
+            // Every origin's paths are printed; o2 reaches d1 two streets away.
             string output = HostRun.Run(Grid + "meldetraBuildAdjacency\n1000\nmeldetraBuildShortestPaths\n");
-            Assert.Contains("110.00 \t (distance)", output);
-            Assert.Contains("240.00 \t (distance)", output);
+            var distances = output.Split('\n').Where(l => l.EndsWith("(distance)")).Select(l => l.Split(' ')[0]).OrderBy(d => d);
+            Assert.Equal(new[] { "110.00", "170.00", "180.00", "240.00" }, distances);
         }
 
         [Fact]
@@ -115,12 +114,16 @@ namespace MELDETRA.Tests
         [Fact]
         public void RedundancyIndexCountsDetours()
         {
-            HostRun.Run(Grid + "meldetraRedundancyIndex\n{o1} {o2}\n{d1} {d2}\nSearch=Radius\n1000\nDetourRatio=1.5\n\n", Check(doc =>
+            HostRun.Run(Grid + "meldetraRedundancyIndex\n{o1} {o2}\n{d1} {d2}\nSearch=Nearest\nDetourRatio=1.5\n\n", Check(doc =>
             {
-                // o1 has a second way to d2 within 1.5 x 170 (230, round the block); o2 has none.
+                // o1 has a second way to its nearest, d2, within 1.5 x 170 (230, round the block);
+                // o2 has none to d2.
                 Assert.True(Point(doc, "o1").RedundancyIndex > 1);
                 Assert.Equal(1, Point(doc, "o2").RedundancyIndex);
             }));
+            // Radius scores every destination in reach: o2 has a second way to d1 (340 within 1.5 x 240).
+            HostRun.Run(Grid + "meldetraRedundancyIndex\n{o1} {o2}\n{d1} {d2}\nSearch=Radius\n1000\nDetourRatio=1.5\n\n", Check(doc =>
+                Assert.True(Point(doc, "o2").RedundancyIndex > 1)));
             // One destination on the origin's street (40 along it), one two streets away (230 by
             // S2, 271.42 by the bend S2b): unique costs 40 + 130 + 100 + 141.42 over 40 + 230.
             const string loop = @"{""type"":""FeatureCollection"",""features"":[

@@ -101,9 +101,8 @@ namespace LANMEREN.Commands.Data
                 }
             }
 
-            // The name is written under "MELDETRA.AddWeight__Name", with two underscores, which is not
-            // the key read above.
-            MELDETRA.Core.Settings.SetString(doc, "MELDETRA.AddWeight__Name", _Name);
+            // The name is written under the key it is read from above.
+            MELDETRA.Core.Settings.SetString(doc, "MELDETRA.AddWeight_Name", _Name);
 
             //Name assigned and is an acceptable name.
             

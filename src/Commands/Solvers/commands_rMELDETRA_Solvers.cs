@@ -105,14 +105,17 @@ namespace LANMEREN.Commands.Solvers
             foreach (var d in NetworkAnalyst.net.Destinations)
                 NetworkAnalyst.net.BuildAccessGradient(d, ref gradient_nodes, ref edgesVisited);
 
+            List<KeyValuePair<Guid, Path>> allPaths = new List<KeyValuePair<Guid, Path>>();
             foreach (var o in NetworkAnalyst.net.Origins)
             {
-                // All origins share the same paths and visited sets, so the output below is the
-                // union over all origins. The search uses a fixed distance of 600.
+                // Each search clears paths, so every origin's paths are gathered in allPaths and
+                // the output below is the union over all origins. The search uses a fixed distance
+                // of 600.
                 NetworkAnalyst.net.BuildShortesPaths_byOriginNeigbors(o, ref paths, ref edgesVisited, ref DEBUG_nodesVisited, performance, distance, false);
+                allPaths.AddRange(paths);
             }
 
-            foreach (var path in paths)
+            foreach (var path in allPaths)
             {
                 // Prints only the first five characters of each origin and destination GUID to
                 // keep the output short.

@@ -208,7 +208,7 @@ namespace LANMEREN.Commands.Solvers
             NetworkAnalyst.net.BuildAdjacencyDev(maxDistance * DetourRatio, true, false, TurnEnabled, turnAngle, turnPenalty);
 
             var circles = new List<Path>();
-            NetworkAnalyst.net.BuildRedundancyIndex_wShortesPath(DetourRatio, TurnEnabled, turnAngle, turnPenalty, DetourRatio, SearchMode == 1);
+            NetworkAnalyst.net.BuildRedundancyIndex_wShortesPath(DetourRatio, TurnEnabled, turnAngle, turnPenalty, DetourRatio, SearchMode == 0);
 
             NetworkAnalyst.e.IgnoreResults = false;
             doc.Views.Redraw();

@@ -170,7 +170,8 @@ namespace LANMEREN.Core.Commands.Solvers
             if (span.TotalMilliseconds > 500)
                 RhinoApp.WriteLine("Centrality was calculated in {0:0.000} [s]", span.TotalSeconds);
 
-            // IgnoreResults was set true at line 647 and is not reset before this return.
+            NetworkAnalyst.e.IgnoreResults = false;
+            doc.Views.Redraw();
             return Result.Success;
         }
         #endregion

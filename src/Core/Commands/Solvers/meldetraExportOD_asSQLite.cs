@@ -153,6 +153,8 @@ namespace LANMEREN.Core.Commands.Solvers
                 if (!System.IO.File.Exists(path))
                 {
                     // Handle case where file doesn't exist
+                    NetworkAnalyst.e.IgnoreResults = false;
+                    doc.Views.Redraw();
                     return Result.Cancel;
                 }
 
@@ -277,6 +279,7 @@ namespace LANMEREN.Core.Commands.Solvers
                     }
                 }
             }
+            NetworkAnalyst.e.IgnoreResults = false;
             doc.Views.Redraw();
             License.Tick("Export");
             return Result.Success;

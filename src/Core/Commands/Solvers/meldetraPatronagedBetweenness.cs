@@ -677,7 +677,7 @@ namespace LANMEREN.Core.Commands.Solvers
 
 
 
-            string attrPrefix = MELDETRA.Core.Settings.GetString(doc, "attrPrefix", "Prefix");
+            string attrPrefix = MELDETRA.Core.Settings.GetString(doc, "MELDETRA.PatronageBetweenness_attrPrefix", "Prefix");
             if (save_results_bool)
             {
 

@@ -171,6 +171,8 @@ namespace LANMEREN.Core.Commands.Solvers
 
             License.Tick("NSD");
 
+            NetworkAnalyst.e.IgnoreResults = false;
+            doc.Views.Redraw();
             return Result.Success;
         }
     }

@@ -58,8 +58,7 @@ namespace LANMEREN.Core.Commands.Utilities
 			NetworkAnalyst.e.InSelection = false;
 
 
-			// IgnoreResults is set before the prompt loop and is reset on cancel or when origins
-			// or destinations are missing. Other early returns leave it set.
+			// IgnoreResults is set before the prompt loop and is reset at every return after it.
 			NetworkAnalyst.e.IgnoreResults = true;
 
 			doc.Views.Redraw();
@@ -228,6 +227,8 @@ namespace LANMEREN.Core.Commands.Utilities
                 // sfd_path is still empty at this point, so cancelling the dialog always ends the
                 // command.
                 if (!System.IO.File.Exists(sfd_path)) {
+                    NetworkAnalyst.e.IgnoreResults = false;
+                    doc.Views.Redraw();
                     return Result.Cancel;
                 }
             }
@@ -285,6 +286,7 @@ namespace LANMEREN.Core.Commands.Utilities
 			if (diff.TotalMilliseconds > 500) RhinoApp.WriteLine("Centrality was calculated in {0:0.000} [s]", diff.TotalSeconds);
 			#endregion
 
+			NetworkAnalyst.e.IgnoreResults = false;
 			doc.Views.Redraw();
 			// License.Tick is reached only after a successful export.
 			License.Tick("Export");
