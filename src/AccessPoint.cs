@@ -551,12 +551,10 @@ namespace LANMEREN
                     var temp = val.ToString();
                     bool result;
                     if (Boolean.TryParse(temp, out result)) {
-                        // The original key, not spec_key, is stored, so a renamed key is held
-                        // under its old name in memory.
-                        names.Add(key);
+                        names.Add(spec_key);
                         // SetFlag saves by default, so each parsed flag also causes a document
                         // attribute update.
-                        SetFlag(key, result);
+                        SetFlag(spec_key, result);
                         _HasFlags = true;
                     }
                 }

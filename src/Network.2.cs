@@ -462,7 +462,7 @@ namespace LANMEREN
                             var t_edge = _AccessPoints[access_id].Edge;
                             endNode = (_Edges[t_edge].StartNode == startNode) ? _Edges[t_edge].EndNode : _Edges[t_edge].StartNode;
                             simple_node.From = endNode;
-                            dir = _Nodes[endNode].Point - _Nodes[startNode].Point;
+                            dir = _Nodes[startNode].Point - _Nodes[endNode].Point;
                         }
                         collection.Add(new Tuple<int, double, Rhino.Geometry.Vector3d>(startNode, simple_node.CumulativeDistance, dir));
                     }
@@ -882,9 +882,8 @@ namespace LANMEREN
                     double distance = origin.Neighbors[destination_id];
                     double allowance = distance * detour + Tolerance;
 
-                    // Indexing requires BuildEdgeMap to have produced at least one edge for every
-                    // reachable pair. A pair with no qualifying edge has no entry and throws here.
-                    var edge_probability_map = edge_map[new Tuple<Guid, Guid>(origin_id, destination_id)];
+                    // A pair with no qualifying edge in BuildEdgeMap keeps only its two end edges.
+                    var edge_probability_map = edge_map.TryGetValue(new Tuple<Guid, Guid>(origin_id, destination_id), out var edges_between) ? edges_between : new Dictionary<Guid, double>();
                     origin.EdgesOnPath[destination_id] = new HashSet<Guid>();
                     // The edges holding the two access points are always included, since a path
                     // starts and ends partway along them.

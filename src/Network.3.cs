@@ -546,7 +546,7 @@ namespace LANMEREN
                 shortest_path.Destination = destination_id;
                 shortest_path.Edges = new List<Guid>();
                 shortest_path.Edges.Add(origin.Edge);
-                shortest_path.Distance = Math.Abs(destination.NetworkDistanceAlongEdge - origin.NetworkDistanceAlongEdge);
+                shortest_path.Distance = Math.Abs(destination.NetworkDistanceAlongEdge - origin.NetworkDistanceAlongEdge) / Edges[origin.Edge].CurveLength * Edges[origin.Edge].Cost;
                 if (shortest_path.Distance < search_radius + Tolerance)
                 {
                     final_path = shortest_path;
@@ -562,10 +562,9 @@ namespace LANMEREN
             shortest_path.Edges.Add(origin.Edge);
             shortest_path.Nodes = new List<int>();
             shortest_path.Nodes.Add(edge.StartNode);
-            shortest_path.Distance = origin.NetworkDistanceAlongEdge;
-            // Two starting paths leave the origin towards either end of its edge; the start side
-            // uses NetworkDistanceAlongEdge and the end side uses Cost minus that value, so the
-            // two sides are measured on different scales when Cost differs from the curve length.
+            shortest_path.Distance = origin.NetworkDistanceAlongEdge / edge.CurveLength * edge.Cost;
+            // Two starting paths leave the origin towards either end of its edge, both measured in
+            // the edge's cost.
             shortest_path.Sum = shortest_path.Distance + _Nodes[edge.StartNode].Point.DistanceTo(pD);
             paths.Add(shortest_path);
 
@@ -576,7 +575,7 @@ namespace LANMEREN
             shortest_path.Edges.Add(origin.Edge);
             shortest_path.Nodes = new List<int>();
             shortest_path.Nodes.Add(edge.EndNode);
-            shortest_path.Distance = edge.Cost - origin.NetworkDistanceAlongEdge;
+            shortest_path.Distance = edge.Cost - origin.NetworkDistanceAlongEdge / edge.CurveLength * edge.Cost;
             shortest_path.Sum = shortest_path.Distance + _Nodes[edge.EndNode].Point.DistanceTo(pD);
             paths.Add(shortest_path);
 
@@ -608,11 +607,11 @@ namespace LANMEREN
                         // Identify direction of distance
                         if (node_id == edge.StartNode)
                         {
-                            found_path.Distance += destination.NetworkDistanceAlongEdge;
+                            found_path.Distance += destination.NetworkDistanceAlongEdge / edge.CurveLength * edge.Cost;
                         }
                         else
                         {
-                            found_path.Distance += edge.Cost - destination.NetworkDistanceAlongEdge;
+                            found_path.Distance += edge.Cost - destination.NetworkDistanceAlongEdge / edge.CurveLength * edge.Cost;
                         }
 
                         found_path.Destination = destination_id;
@@ -705,7 +704,7 @@ namespace LANMEREN
                 shortest_path.Destination = destination_id;
                 shortest_path.Edges = new List<Guid>();
                 shortest_path.Edges.Add(origin.Edge);
-                shortest_path.Distance = Math.Abs(destination.NetworkDistanceAlongEdge - origin.NetworkDistanceAlongEdge);
+                shortest_path.Distance = Math.Abs(destination.NetworkDistanceAlongEdge - origin.NetworkDistanceAlongEdge) / Edges[origin.Edge].CurveLength * Edges[origin.Edge].Cost;
                 if (shortest_path.Distance < search_radius + Tolerance)
                 {
                     final_path = shortest_path;
@@ -721,7 +720,7 @@ namespace LANMEREN
             shortest_path.Edges.Add(origin.Edge);
             shortest_path.Nodes = new List<int>();
             shortest_path.Nodes.Add(edge.StartNode);
-            shortest_path.Distance = origin.NetworkDistanceAlongEdge;
+            shortest_path.Distance = origin.NetworkDistanceAlongEdge / edge.CurveLength * edge.Cost;
             shortest_path.Sum = shortest_path.Distance + _Nodes[edge.StartNode].Point.DistanceTo(pD);
             paths.Add(shortest_path);
 
@@ -732,7 +731,7 @@ namespace LANMEREN
             shortest_path.Edges.Add(origin.Edge);
             shortest_path.Nodes = new List<int>();
             shortest_path.Nodes.Add(edge.EndNode);
-            shortest_path.Distance = edge.Cost - origin.NetworkDistanceAlongEdge;
+            shortest_path.Distance = edge.Cost - origin.NetworkDistanceAlongEdge / edge.CurveLength * edge.Cost;
             shortest_path.Sum = shortest_path.Distance + _Nodes[edge.EndNode].Point.DistanceTo(pD);
             paths.Add(shortest_path);
 
@@ -756,28 +755,31 @@ namespace LANMEREN
 
                     if (destination_edge == edge_id)
                     {
-                        // Check if path to destination has been found
-                        shortest_path.Edges.Add(edge_id);
+                        // Check if path to destination has been found, on a copy: later branches
+                        // from this node start from the popped path.
+                        Path found_path = shortest_path;
+                        found_path.Edges = shortest_path.Edges.ToList();
+                        found_path.Edges.Add(edge_id);
 
                         // Identify direction of distance
                         if (node_id == edge.StartNode)
                         {
-                            shortest_path.Distance += destination.NetworkDistanceAlongEdge;
+                            found_path.Distance += destination.NetworkDistanceAlongEdge / edge.CurveLength * edge.Cost;
                         }
                         else
                         {
-                            shortest_path.Distance += edge.Cost - destination.NetworkDistanceAlongEdge;
+                            found_path.Distance += edge.Cost - destination.NetworkDistanceAlongEdge / edge.CurveLength * edge.Cost;
                         }
 
-                        shortest_path.Destination = destination_id;
+                        found_path.Destination = destination_id;
 
                         // Ensure this is the shortest path
-                        if (min_distance > shortest_path.Distance)
+                        if (min_distance > found_path.Distance)
                         {
-                            final_path = shortest_path;
-                            min_distance = shortest_path.Distance;
+                            final_path = found_path;
+                            min_distance = found_path.Distance;
 
-                            paths_all[destination_id] = shortest_path;
+                            paths_all[destination_id] = found_path;
 
                             visited_edges.Add(edge_id);
                         }
@@ -863,7 +865,7 @@ namespace LANMEREN
                 start_path.Destination = destination_id;
                 start_path.Edges = new List<Guid>();
                 start_path.Edges.Add(origin.Edge);
-                start_path.Distance = Math.Abs(destination.NetworkDistanceAlongEdge - origin.NetworkDistanceAlongEdge);
+                start_path.Distance = Math.Abs(destination.NetworkDistanceAlongEdge - origin.NetworkDistanceAlongEdge) / Edges[origin.Edge].CurveLength * Edges[origin.Edge].Cost;
                 if (start_path.Distance < search_radius + Tolerance)
                 {
                     final_path = start_path;
@@ -879,7 +881,7 @@ namespace LANMEREN
             start_path.Edges.Add(origin.Edge);
             start_path.Nodes = new List<int>();
             start_path.Nodes.Add(edge.StartNode);
-            start_path.Distance = origin.NetworkDistanceAlongEdge;
+            start_path.Distance = origin.NetworkDistanceAlongEdge / edge.CurveLength * edge.Cost;
             // Unlike the A* version, Sum here holds only the straight-line distance from the node
             // and leaves out the distance already travelled.
             start_path.Sum = _Nodes[edge.StartNode].Point.DistanceTo(pD);
@@ -892,7 +894,7 @@ namespace LANMEREN
             start_path.Edges.Add(origin.Edge);
             start_path.Nodes = new List<int>();
             start_path.Nodes.Add(edge.EndNode);
-            start_path.Distance = edge.Cost - origin.NetworkDistanceAlongEdge;
+            start_path.Distance = edge.Cost - origin.NetworkDistanceAlongEdge / edge.CurveLength * edge.Cost;
             start_path.Sum = _Nodes[edge.EndNode].Point.DistanceTo(pD);
             paths.Add(start_path);
 
@@ -920,28 +922,32 @@ namespace LANMEREN
 
                     if (destination_edge == edge_id)
                     {
-                        // Check if path to destination has been found
-                        start_path.Edges.Add(edge_id);
+                        // Check if path to destination has been found, on a copy: the path itself
+                        // is extended further below.
+                        Path found_path = start_path;
+                        found_path.Nodes = start_path.Nodes.ToList();
+                        found_path.Edges = start_path.Edges.ToList();
+                        found_path.Edges.Add(edge_id);
 
                         // Identify direction of distance
                         if (start_node_id == edge.StartNode)
                         {
-                            start_path.Distance += destination.NetworkDistanceAlongEdge;
+                            found_path.Distance += destination.NetworkDistanceAlongEdge / edge.CurveLength * edge.Cost;
                         }
                         else
                         {
-                            start_path.Distance += edge.Cost - destination.NetworkDistanceAlongEdge;
+                            found_path.Distance += edge.Cost - destination.NetworkDistanceAlongEdge / edge.CurveLength * edge.Cost;
                         }
 
-                        start_path.Destination = destination_id;
+                        found_path.Destination = destination_id;
 
                         // Ensure this is the shortest path
-                        if (min_distance > start_path.Distance)
+                        if (min_distance > found_path.Distance)
                         {
-                            final_path = start_path;
-                            min_distance = start_path.Distance;
+                            final_path = found_path;
+                            min_distance = found_path.Distance;
 
-                            paths_all[destination_id] = start_path;
+                            paths_all[destination_id] = found_path;
 
                             visited_edges.Add(edge_id);
                         }
@@ -979,8 +985,7 @@ namespace LANMEREN
                     start_path.FullEdgeDistance = start_path.FullEdgeDistance + best_extra;
                     start_path.Distance = start_path.Distance + best_extra;
                     start_path.Sum = best_sum;
-                    // The same path object is extended in place and put back on the frontier; any
-                    // Path stored as final_path earlier is therefore changed as well.
+                    // The same path is extended in place and put back on the frontier.
                     paths.Add(start_path);
                     visited_edges.Add(best_edge_id);
                 }

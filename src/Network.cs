@@ -73,6 +73,7 @@ namespace LANMEREN{
             bar_id = StatusBar.ShowProgressMeter(0, _Nodes.Count(), "BuildEdgeTopology", true, true);
             _NodesSpatialIndex.Clear();
             _SpatialIndexBoundary.Clear();
+            _EdgeLengths.Clear();
             Vector3d X = new Vector3d(1.0, 0.0, 0.0);
             Vector3d Y = new Vector3d(0.0, 1.0, 0.0);
             double max_edge = 0;
@@ -99,7 +100,7 @@ namespace LANMEREN{
             }
             if (bar_id == 1) StatusBar.HideProgressMeter();
             //Save average network length for later as radius of spatial search.
-            _EdgeLength = _EdgeLengths.Average();
+            if (_EdgeLengths.Count > 0) _EdgeLength = _EdgeLengths.Average();
 
             //Tell our system the networ toplogy is clean.
             IsNetworkDirty = false;

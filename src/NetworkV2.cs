@@ -337,6 +337,10 @@ namespace LANMEREN
                 if (!_AccessPoints.ContainsKey(p_o.ObjectId) | rebuild)
                 {
                     new_access_point = new AccessPoint(doc, p_o);
+                    // A rebuilt point keeps the roles that the role sets still hold for it.
+                    new_access_point.IsOrigin = _Origins.Contains(point_guid);
+                    new_access_point.IsDestination = _Destinations.Contains(point_guid);
+                    new_access_point.IsObserver = _Observers.Contains(point_guid);
                     _AccessPoints[point_guid] = new_access_point;
                     new_point = true;
                     new_access_point.MinDistance = min_distance;
@@ -546,7 +550,7 @@ namespace LANMEREN
                         _AccessPoints[item].IsDestination = false;
                         id = _AccessPoints[item].Edge;
                         SetCalculationsDirty();
-                        if (_Edges[id].RemoveDestination(item))
+                        if (_AccessPoints[item].IsConnected && _Edges[id].RemoveDestination(item))
                         {
                             IsAdjacencyDirty = true;
                             had_point = true;
@@ -607,7 +611,7 @@ namespace LANMEREN
                         _AccessPoints[item].IsOrigin = false;
                         id = _AccessPoints[item].Edge;
                         SetCalculationsDirty();
-                        if (_Edges[id].RemoveOrigin(item))
+                        if (_AccessPoints[item].IsConnected && _Edges[id].RemoveOrigin(item))
                         {
                             IsAdjacencyDirty = true;
                             
@@ -658,7 +662,7 @@ namespace LANMEREN
                         id = _AccessPoints[item].Edge;
                         // Removing an observer only affects betweenness and redundancy, and only
                         // if results had been computed for this point.
-                        if (_Edges[id].RemoveObserver(item))
+                        if (_AccessPoints[item].IsConnected && _Edges[id].RemoveObserver(item))
                         {
                             if (_AccessPoints[item].HasBetweenness)
                             {

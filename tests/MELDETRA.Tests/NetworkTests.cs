@@ -49,6 +49,11 @@ namespace MELDETRA.Tests
                 }),
                 "meldetraRemoveObservers\nall\n",
                 Check(doc => Assert.Empty(Net.AccessPoints)));
+            // Points added before any curves are on no edge: each role comes off all the same.
+            string output = HostRun.Run(HostRun.Import("streets.geojson", HostRun.Streets)
+                + "meldetraAddNOrigins\n{pop}\n\nmeldetraAddNDestinations\n{pop}\n\nmeldetraRemoveDestinations\n{pop}\nmeldetraRemoveOrigins\n{pop}\n",
+                Check(doc => Assert.Empty(Net.AccessPoints)));
+            Assert.DoesNotContain("failed", output);
         }
 
         [Fact]

@@ -61,6 +61,15 @@ namespace MELDETRA.Tests
                 string output = HostRun.Run(Grid + $"{command}\n1000\n");
                 var distances = output.Split('\n').Select(l => l.Trim()).Where(l => l is "180" or "170" or "240" or "110").ToList();
                 Assert.Equal(new[] { "180", "170", "240", "110" }, distances);
+                // With a cost weight, the origin's part of its street is measured in cost too:
+                // 90% of 50 on the first street, 90% of 100 on the second.
+                const string cost = @"{""type"":""FeatureCollection"",""features"":[
+{""type"":""Feature"",""properties"":{""cost"":50},""geometry"":{""type"":""LineString"",""coordinates"":[[0,0],[100,0]]}},
+{""type"":""Feature"",""properties"":{""cost"":100},""geometry"":{""type"":""LineString"",""coordinates"":[[100,0],[200,0]]}},
+{""type"":""Feature"",""properties"":{""o"":1},""geometry"":{""type"":""Point"",""coordinates"":[10,5]}},
+{""type"":""Feature"",""properties"":{""d"":1},""geometry"":{""type"":""Point"",""coordinates"":[190,5]}}]}";
+                output = HostRun.Run(Import("cost.geojson", cost) + $"meldetraAddNCurves\nall\nWeight=cost\n\nmeldetraAddNOrigins\n{{o}}\n\nmeldetraAddNDestinations\n{{d}}\n\n{command}\n1000\n");
+                Assert.Equal("135", output.Split('\n').SkipWhile(l => !l.StartsWith("counter")).ElementAt(1).Trim());
             }
             // The best route enters the destination's curved street from its far end, through a
             // node already on the path: 90 + 100 + 12.83 (the destination 12.83 from (200,0)).
