@@ -96,7 +96,7 @@ namespace LANMEREN
             //everything besides the trivial cases(direct path, on edge), will be examened as usually
             NetworkEdge origin_edge = Edges[origin.Edge];
             Path path;
-            foreach (System.Collections.Generic.KeyValuePair<Guid, double> ngb in destination_ids)
+            foreach (System.Collections.Generic.KeyValuePair<Guid, double> ngb in destination_ids.ToList())
             {
                 Guid destination_id = ngb.Key;
                 double neighbor_distance = ngb.Value;
@@ -610,7 +610,7 @@ namespace LANMEREN
                     // The search stops when every destination has a path and none of them, times
                     // detour, exceeds the current open path. Any further path would be longer than
                     // every allowed detour.
-                    if (shortest_paths.Count == destination_ids.Count)
+                    if (destination_ids.All(shortest_paths.ContainsKey))
                     {
                         bool all_done = true;
                         foreach (System.Collections.Generic.KeyValuePair<Guid, Path> path_pair in shortest_paths)
@@ -818,9 +818,11 @@ namespace LANMEREN
                     }
                 }
 
+                // An origin that reaches no destination gets no index, as in the nearist branch.
+                if (total_shortest_cost == 0 && total_unique_cost == 0)
+                    continue;
                 // The index is the unique edge cost over the shortest cost. Example: 250 / 100 =
-                // 2.5. When no destination contributes, both totals are 0 and the double division
-                // gives NaN.
+                // 2.5.
                 AccessPoints[origin_id].RedundancyIndex = total_unique_cost  /  total_shortest_cost;
 
 

@@ -98,8 +98,7 @@ namespace LANMEREN
           Guid destinationNetworkEdge = _AccessPoints[destinationAccessPointNetworkEdge].Edge;
           Tuple<Guid, Guid> OD = new Tuple<Guid, Guid>(origin_id, destinationAccessPointNetworkEdge);
 
-          // Ps.First() throws when no path was found; the message above is written first.
-          if(Ps.First().Nodes.Count>0)
+          if(Ps.Count>0 && Ps.First().Nodes.Count>0)
           {
 
             // first node on the path 
@@ -108,6 +107,11 @@ namespace LANMEREN
             int far_side_node = Edges[originNetworkEdge].StartNode == fristNode ? Edges[originNetworkEdge].EndNode : Edges[originNetworkEdge].StartNode;
 
 
+            RhinoApp.WriteLine("I am here!");
+            // The origin edge is counted once: by the origin's gradient where it holds the first
+            // node, else by the node distance maps.
+            if (_AccessPoints[origin_id].Gradient.ContainsKey(fristNode))
+            {
             if (_AccessPoints[destinationAccessPointNetworkEdge].Gradient.ContainsKey(far_side_node) && _AccessPoints[origin_id].Gradient.ContainsKey(far_side_node))
             {
               // If reaching the far end of the origin edge keeps the trip within the threshold,
@@ -125,13 +129,10 @@ namespace LANMEREN
             {
               redundant += _AccessPoints[origin_id].Gradient[fristNode].Item2;
             }
-
-
-            RhinoApp.WriteLine("I am here!");
-            if (Nodes[far_side_node].NetworkDistanceMap.ContainsKey(destinationAccessPointNetworkEdge))
+            }
+            else if (Nodes[far_side_node].NetworkDistanceMap.ContainsKey(destinationAccessPointNetworkEdge))
             {
-              // Same test as the gradient check above but on node distance maps, so the origin
-              // edge is counted a second time.
+              // Same test as the gradient check above but on node distance maps.
               if (Nodes[far_side_node].NetworkDistanceMap[destinationAccessPointNetworkEdge] + Nodes[far_side_node].NetworkDistanceMap[origin_id] < threshold + Tolerance)
               {
                 redundant += Edges[originNetworkEdge].Cost;
@@ -185,7 +186,7 @@ namespace LANMEREN
                 continue;
               if (pair.Key == originNetworkEdge)
                 continue;
-              if (pair.Key == destinationAccessPointNetworkEdge)
+              if (pair.Key == destinationNetworkEdge)
                 continue;
               redundant += Edges[pair.Key].Cost;
             }
@@ -199,12 +200,12 @@ namespace LANMEREN
 
 
         }
-        // potential is 0 when no neighbour lies within search_radius, which gives NaN, or infinity
-        // if redundant is above 0.
-        origin.RedundancyIndex = redundant / potential;
+        // An origin with no neighbour within search_radius (potential 0) gets no index.
+        if (potential > 0)
+          origin.RedundancyIndex = redundant / potential;
         origin.RedundancyCoefficent = detour;
         // build the statistics....
-        if (build_stats)
+        if (build_stats && potential > 0)
           listIndex.Add(origin.RedundancyIndex);
       }
       if (m == 1) Rhino.UI.StatusBar.HideProgressMeter();
@@ -696,8 +697,8 @@ namespace LANMEREN
           }
           num_of_paths = list_a_paths.Count;
 
-          // Throws no error but gives infinity when no path was found, because num_of_paths is 0.
-          double factor = 1.0 / (double)num_of_paths;
+          // With no path found, nothing is credited.
+          double factor = num_of_paths > 0 ? 1.0 / (double)num_of_paths : 0;
           local_betweenness_contrib_nr = _AccessPoints[originGuid].Weight(weight_name, 0.0);
 
           if (use_weights == true)

@@ -109,9 +109,8 @@ namespace LANMEREN
 
                     count = paths_between.Count();
                     // fraction splits one unit of flow evenly across the redundant paths, for
-                    // example 4 paths give 0.25 each. If paths_between is empty, count is 0 and
-                    // fraction becomes +Infinity.
-                    fraction = (1.0d / count);
+                    // example 4 paths give 0.25 each; with no path, nothing is credited.
+                    fraction = count > 0 ? (1.0d / count) : 0;
 
                     single_edge_paths = 0;
 
@@ -143,16 +142,17 @@ namespace LANMEREN
                             // position.
                             if (mem_edge == path_edge0_id)
                             {
-                                int fromNode; if (!(path.Nodes.Count > index_edg)) { fromNode = path.Nodes.Last(); RhinoApp.WriteLine("origin_id {0}", origin_id.ToString()); RhinoApp.WriteLine("Bug out of scope : @BuildDistributedWeight"); } else { fromNode = path.Nodes[index_edg]; }
+                                // path.Nodes starts with the far end of the origin edge; the path
+                                // leaves the edge at the next node.
+                                int fromNode; if (!(path.Nodes.Count > index_edg + 1)) { fromNode = path.Nodes.Last(); RhinoApp.WriteLine("origin_id {0}", origin_id.ToString()); RhinoApp.WriteLine("Bug out of scope : @BuildDistributedWeight"); } else { fromNode = path.Nodes[index_edg + 1]; }
                                 if (Edges[mem_edge].StartNode == fromNode) observer_to_edge0s++;
                                 if (Edges[mem_edge].EndNode == fromNode) observer_to_edge0m++;
                             }
                             else if (mem_edge == path_edge1_id)
                             {
-                                // The last edge is entered from the node before it in Nodes. This
-                                // requires index_edg ≥ 1, which holds because single-edge paths
-                                // were skipped.
-                                int fromNode = path.Nodes[index_edg - 1];
+                                // The last edge is entered from path.Nodes[index_edg], the path's
+                                // last node.
+                                int fromNode = path.Nodes[index_edg];
                                 if (Edges[mem_edge].StartNode == fromNode) observer_to_edge1s++;
                                 if (Edges[mem_edge].EndNode == fromNode) observer_to_edge1m++;
                             }
@@ -491,14 +491,11 @@ namespace LANMEREN
             {
                 if (origin_selection.Count > 0 && origin_selection.Contains(origin_id) == false) continue;
 
-                // poly_attributes is cleared per origin, not per destination. Polylines from
-                // earlier destinations of the same origin are therefore added again for each later
-                // destination.
-                poly_attributes.Clear();
-
                 foreach (KeyValuePair<Guid, double> kp in this.AccessPoints[origin_id].Neighbors)
                 {
                     if (destination_selection.Count > 0 && !destination_selection.Contains(kp.Key)) continue;
+                    // Each destination adds only its own polylines.
+                    poly_attributes.Clear();
                     Tuple<double, int> paths_computed = PathsBetweenOrignAndDestination(origin_id, kp.Key, ref paths_between , turnPenalty , angleThreshold, turnPenaltyValue);
                     double shortet_paths_length = paths_computed.Item1;
                     List<Path> new_paths= new List<Path>();
@@ -1122,8 +1119,10 @@ namespace LANMEREN
                 segments.Clear();
 
 
+                // path.Nodes starts with the far end of the origin edge, which the path does not
+                // walk: it leaves the edge at path.Nodes[1].
                 p0 = this._AccessPoints[path.Origin].PointOnEdge;
-                p1 = this._Nodes[path.Nodes[0]].Point;
+                p1 = this._Nodes[path.Nodes[1]].Point;
 
                 // Zero-length end segments are skipped because VectorAngle on a zero vector gives
                 // no meaningful turn.
@@ -1134,7 +1133,7 @@ namespace LANMEREN
                 
                 Point3d last_point = p1;
 
-                for (int j = 1; j < path.Nodes.Count; j++)
+                for (int j = 2; j < path.Nodes.Count; j++)
                 {
                     p1 = this._Nodes[path.Nodes[j]].Point;
                     segments.Add(p1 - last_point);

@@ -174,11 +174,11 @@ namespace LANMEREN
 
             foreach (Guid k in origins)
             {
-                // In "Count" mode every neighbour has the same value, so the deviation would be
-                // zero; the method writes a constant 1 per origin and skips the neighbour scan.
+                // In "Count" mode every neighbour has the same value, so the deviation is zero;
+                // the method writes it per origin and skips the neighbour scan.
                 if (weight == "Count")
                 {
-                    _AccessPoints[k].SetWeight(attribute_name, 1, true);
+                    _AccessPoints[k].SetWeight(attribute_name, 0, true);
                     WeightPointMembers[attribute_name].Add(k);
                 }
                 else
@@ -705,8 +705,8 @@ namespace LANMEREN
             at = origins.Count;
 
             // dx is the progress step, in percent, between console reports. It shrinks as the
-            // radius or the origin count grows.
-            dx = (100 / ((double)search_distance * at / 10000));
+            // radius or the origin count grows; with no radius, every step is reported.
+            dx = (100 / (search_distance.GetValueOrDefault(double.PositiveInfinity) * at / 10000));
             done = 0;
             doneLast = 0;
 
@@ -1010,7 +1010,7 @@ namespace LANMEREN
             }
 
             // From O Do
-            foreach (Guid k0 in _Origins)
+            foreach (Guid k0 in origins)
             {
                 current_point = _AccessPoints[k0];
 

@@ -16,6 +16,9 @@ namespace MELDETRA.Tests
             // Both destinations (jobs 100 and 50) are in reach of each origin; a second run
             // stores the same deviation.
             Assert.Equal("25", Of(doc, "o1", "NSD"));
+            // Counted, every neighbour is the same 1: no deviation.
+            HostRun.Run(out doc, Grid + "meldetraSolveNSD\nWeight=Count\nRadius=1000\n\n");
+            Assert.Equal("0", Of(doc, "o1", "NSD"));
         }
 
         [Fact]

@@ -83,10 +83,12 @@ namespace MELDETRA.Tests
         public void AlternativePathsWithinTheDetour()
         {
             HostRun.Run(out var doc, Grid + "meldetraAlternativePaths\n\n\nSearchMode=All\nDetourRatio=1.5\n\n");
-            var paths = doc.Objects.Where(o => o.Attributes.GetUserString("Origin") == Id(doc, "o1").ToString()
-                && o.Attributes.GetUserString("Destination") == Id(doc, "d2").ToString()).ToList();
+            List<Rhino.DocObjects.RhinoObject> Paths(string d) => doc.Objects.Where(o => o.Attributes.GetUserString("Origin") == Id(doc, "o1").ToString()
+                && o.Attributes.GetUserString("Destination") == Id(doc, d).ToString()).ToList();
             // o1 to d2: 170 along C and D, and 230 round by E; both are within 1.5 x 170.
-            Assert.Equal(new[] { 170.0, 230.0 }, paths.Select(p => Math.Round(((Rhino.Geometry.Curve)p.Geometry).GetLength(), 6)).OrderBy(l => l));
+            Assert.Equal(new[] { 170.0, 230.0 }, Paths("d2").Select(p => Math.Round(((Rhino.Geometry.Curve)p.Geometry).GetLength(), 6)).OrderBy(l => l));
+            // o1 to d1 has one way, drawn once.
+            Assert.Single(Paths("d1"));
         }
 
         [Fact]

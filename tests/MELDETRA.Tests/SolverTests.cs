@@ -133,6 +133,9 @@ namespace MELDETRA.Tests
             // Radius scores every destination in reach: o2 has a second way to d1 (340 within 1.5 x 240).
             HostRun.Run(Grid + "meldetraRedundancyIndex\n{o1} {o2}\n{d1} {d2}\nSearch=Radius\n1000\nDetourRatio=1.5\n\n", Check(doc =>
                 Assert.True(Point(doc, "o2").RedundancyIndex > 1)));
+            // o1 reaches no destination within 100 x 1.5: it gets no index.
+            HostRun.Run(Grid + "meldetraRedundancyIndex\n{o1} {o2}\n{d1} {d2}\nSearch=Radius\n100\n\n", Check(doc =>
+                Assert.False(double.IsNaN(Point(doc, "o1").RedundancyIndex))));
             // One destination on the origin's street (40 along it), one two streets away (230 by
             // S2, 271.42 by the bend S2b): unique costs 40 + 130 + 100 + 141.42 over 40 + 230.
             const string loop = @"{""type"":""FeatureCollection"",""features"":[
