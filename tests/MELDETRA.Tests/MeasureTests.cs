@@ -29,6 +29,9 @@ namespace MELDETRA.Tests
                 double d1 = Math.Sqrt(180 * 180 + 10 * 10) / 180, d2 = Math.Sqrt(50 * 50 + 110 * 110) / 170;
                 Assert.Equal((d1 + d2) / 2, NetworkAnalyst.net.AccessPoints[Id(doc, "o1")].Straightness, 9);
             }));
+            // d1 lies in network reach but beyond 150 in a straight line: only d2 counts.
+            HostRun.Run(Grid + "meldetraSolveStraightness\n\n\n150\n", Check(doc =>
+                Assert.Equal(Math.Sqrt(50 * 50 + 110 * 110) / 170, NetworkAnalyst.net.AccessPoints[Id(doc, "o1")].Straightness, 9)));
         }
 
         [Fact]
@@ -106,6 +109,8 @@ namespace MELDETRA.Tests
             Assert.Equal(3, copies.Count);
             Assert.Single(copies.Select(o => o.Attributes.GetGroupList()[0]).Distinct());
             Assert.DoesNotContain(copies, o => ((Rhino.Geometry.Point)o.Geometry).Location == new Rhino.Geometry.Point3d(190, 5, 0));
+            // As many origins as destinations, but not the same points.
+            Assert.Contains("There is an origin point, which is not part of destination", HostRun.Run(Grid + "meldetraSolveClusters\n\n\n120\n"));
         }
     }
 }

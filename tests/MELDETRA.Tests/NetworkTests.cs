@@ -60,8 +60,8 @@ namespace MELDETRA.Tests
         public void RemovePointsAfterCommandsThatSaveWeights()
         {
             string output = HostRun.Run(SolverTests.Grid + "meldetraDistanceSum\n\n\nRadius=1000\n\nmeldetraSolveNSD\nRadius=1000\n\n"
-                + "meldetraSolveClusters\n\n\nMinClusterSize=2\nGroupAndCopy=Off\nSaveWeight=On\n1000\n"
-                + "meldetraPatronageBetweenness\n\n\n\nSaveResults=On\n1000\nP\nmeldetraRemoveOrigins\n{o1}\nmeldetraRemoveDestinations\n{d1}\n",
+                + "meldetraSolveClusters\n{o1} {o2} {d1} {d2}\n{o1} {o2} {d1} {d2}\nMinClusterSize=2\nGroupAndCopy=Off\nSaveWeight=On\n1000\n"
+                + "meldetraPatronageBetweenness\n\n\n\nSaveResults=On\n1000\nP\nmeldetraRemoveOrigins\n{o1} {d1}\nmeldetraRemoveDestinations\n{o1} {d1}\n",
                 Check(doc => Assert.Equal(2, Net.AccessPoints.Count)));
             Assert.DoesNotContain("failed", output);
         }

@@ -21,6 +21,10 @@ namespace MELDETRA.Tests
             double d1 = 10 * Share(180, 170) + 30 * Share(240, 110);
             Assert.Equal(d1, double.Parse(Of(doc, "d1", "Patronage")), 9);
             Assert.Equal(40 - d1, double.Parse(Of(doc, "d2", "Patronage")), 9);
+            // Without o1 its weight name goes, and the next run still weighs the origins by pop.
+            HostRun.Run(out doc, Grid + "meldetraFindPatronage\n\n\nOriginsWeights=pop\nDesintationWeights=Count\n1000\n"
+                + "meldetraRemoveOrigins\n{o1}\nmeldetraFindPatronage\n\n\n1000\n");
+            Assert.Equal(30 * Share(240, 110), double.Parse(Of(doc, "d1", "Patronage")), 9);
         }
 
         [Fact]
@@ -95,7 +99,7 @@ namespace MELDETRA.Tests
         public void DistanceSumOfInverseSquares()
         {
             // A second run stores the same sum, and the results are drawn again after it.
-            string output = HostRun.Run(out var doc, Grid + "meldetraSolveCentrality\n\n\n1000\n"
+            string output = HostRun.Run(out var doc, Grid + "meldetraSolveCentrality\n\n\nWeight=Count\n1000\n"
                 + "meldetraDistanceSum\n\n\nRadius=1000\nCoefficent=2\n\nmeldetraDistanceSum\n\n\n\nmeldetraGraphics\n\n");
             Assert.Equal(1 / (110.0 * 110) + 1 / (240.0 * 240), double.Parse(Of(doc, "o2", "DistanceSum")), 12);
             Assert.Contains("draw text \"r:2\"", output[output.LastIndexOf("Command: meldetraGraphics")..]);

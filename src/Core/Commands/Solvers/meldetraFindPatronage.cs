@@ -50,12 +50,12 @@ namespace LANMEREN.Core.Commands.Solvers
                 return Result.Success;
             }
             // The weight selections live in static fields and carry over between runs. A stored
-            // name that is empty or no longer in WeightNames drops its index to -1, so it falls
-            // back to the default below.
+            // name is looked up again in WeightNames; one that is empty or no longer there drops
+            // its index to -1, so it falls back to the default below.
+            origin_weight_index_value = NetworkAnalyst.net.WeightNames.IndexOf(origin_weight_name);
+            destination_weight_index_value = NetworkAnalyst.net.WeightNames.IndexOf(destination_weight_name);
             if (origin_weight_name == "") origin_weight_index_value = -1;
             if (destination_weight_name == "") destination_weight_index_value = -1;
-            if (!NetworkAnalyst.net.WeightNames.Contains(origin_weight_name)) origin_weight_index_value = -1;
-            if (!NetworkAnalyst.net.WeightNames.Contains(destination_weight_name)) destination_weight_index_value = -1;
             // The fallback is the "Count" weight. Both indices end up as positions in the current
             // WeightNames list.
             if (origin_weight_index_value == -1)

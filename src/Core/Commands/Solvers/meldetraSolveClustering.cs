@@ -162,7 +162,7 @@ namespace LANMEREN.Core.Commands.Solvers
 
             foreach (Guid i in NetworkAnalyst.net.Origins)
             {
-                if (!unified_points.Contains(i))
+                if (!NetworkAnalyst.net.Destinations.Contains(i))
                 {
                     RhinoApp.WriteLine("There is an origin point, which is not part of destination");
                     NetworkAnalyst.e.IgnoreResults = false;
@@ -173,7 +173,7 @@ namespace LANMEREN.Core.Commands.Solvers
 
             foreach (Guid i in NetworkAnalyst.net.Destinations)
             {
-                if (!unified_points.Contains(i))
+                if (!NetworkAnalyst.net.Origins.Contains(i))
                 {
                     RhinoApp.WriteLine("There is an destination point, which is not part of origins");
                     NetworkAnalyst.e.IgnoreResults = false;

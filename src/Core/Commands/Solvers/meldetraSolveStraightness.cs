@@ -244,8 +244,7 @@ namespace LANMEREN.Core.Commands.Solvers
             //Make sure we have valid seaches
             double maxdirect = lRadius * lSearchMultiplier;
 
-            // The turn settings chosen above are not passed here; the call uses fixed values.
-            NetworkAnalyst.net.BuildAdjacencyDev(maxdirect, true, false, false, 45, 10);
+            NetworkAnalyst.net.BuildAdjacencyDev(maxdirect, true, false, lUseTurnPenalty, lTunrThreshold, lTurnPenalty);
             double searchDistance = lRadius * lSearchMultiplier, maxNetworkDistance = lRadius * lSearchMultiplier;
             HashSet<Guid> OutOfReach = new HashSet<Guid>();
             foreach (var o in NetworkAnalyst.net.Origins)
@@ -259,6 +258,7 @@ namespace LANMEREN.Core.Commands.Solvers
                     G = doc.Groups.Add(o.ToString());
                 }
                 double avgLength_i = 0;
+                int counted = 0;
                 foreach (var r in NetworkAnalyst.net.AccessPoints[o].Neighbors)
                 {
                     double nd = r.Value;
@@ -277,6 +277,7 @@ namespace LANMEREN.Core.Commands.Solvers
                     // the selection multiplier.
                     double avgLength_B = (nd / directD);
                     ciX += avgLength_i;
+                    counted++;
 
                     if (avgLength_B > lSelectionMultiplier)
                     {
@@ -300,10 +301,9 @@ namespace LANMEREN.Core.Commands.Solvers
                     }
                 }
                 #region Transform to weight
-                // The sum is divided by all neighbors, including those skipped for zero distance
-                // or being beyond the radius, so skipped pairs pull the mean down. With no
-                // neighbors the score is 0.
-                if (NetworkAnalyst.net.AccessPoints[o].Neighbors.Count > 0) NetworkAnalyst.net.AccessPoints[o].Straightness = (ciX / NetworkAnalyst.net.AccessPoints[o].Neighbors.Count);
+                // The sum is divided by the neighbors counted above, leaving out those skipped for
+                // zero distance or being beyond the radius. With none the score is 0.
+                if (counted > 0) NetworkAnalyst.net.AccessPoints[o].Straightness = (ciX / counted);
                 else NetworkAnalyst.net.AccessPoints[o].Straightness = 0;
                 vals.Add(NetworkAnalyst.net.AccessPoints[o].Straightness);
                 #endregion Transform to weight
