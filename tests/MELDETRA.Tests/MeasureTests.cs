@@ -96,6 +96,11 @@ namespace MELDETRA.Tests
             var rows = System.IO.File.ReadAllLines(path);
             Assert.Equal("O_GUID\tO_ID\tX\tY\tVal", rows[0]);
             Assert.Equal(new[] { "\t4\t120\t5\t2", "\t4\t300\t5\t2" }, rows.Skip(1).Select(r => r[r.IndexOf('\t')..]).OrderBy(r => r));
+            // The coefficient scales what is shared; a cancelled save shows the results again.
+            HostRun.Run(Import("streets.geojson", streets) + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{o}\n\nmeldetraAddNDestinations\n{d}\n\n"
+                + $"meldetraExportDistributeWeights\n\n\n{{v}}\nOriginID=o\nWeight=o\nCoefficient=2\n\n{path}\nmeldetraExportDistributeWeights\n\n\n{{v}}\n\n\n",
+                Check(doc => Assert.False(NetworkAnalyst.e.IgnoreResults)));
+            Assert.All(System.IO.File.ReadAllLines(path).Skip(1), r => Assert.EndsWith("\t4", r));
         }
 
         [Fact]

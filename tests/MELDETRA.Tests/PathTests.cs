@@ -51,7 +51,10 @@ namespace MELDETRA.Tests
                 {
                     var a = doc.Objects.First();
                     Assert.Equal(NetworkAnalyst.net.Edges[a.Id].Betweenness.ToString(), a.Attributes.GetUserString("flow"));
-                }));
+                }),
+                // A cancelled export shows the results again.
+                "meldetraPatronageBetweenness\n\n\n\n1000\n\n",
+                Check(doc => Assert.False(NetworkAnalyst.e.IgnoreResults)));
             var rows = System.IO.File.ReadAllLines(path);
             Assert.StartsWith("Path_nr\tEdge_sq\tEdge_ID", rows[0]);
             // Four pairs, one shortest path each: 2 + 3 + 3 + 2 edges.

@@ -61,6 +61,8 @@ namespace MELDETRA.Tests
                 string output = HostRun.Run(Grid + $"{command}\n1000\n");
                 var distances = output.Split('\n').Select(l => l.Trim()).Where(l => l is "180" or "170" or "240" or "110").ToList();
                 Assert.Equal(new[] { "180", "170", "240", "110" }, distances);
+                // Escape at the radius prompt searches nothing.
+                Assert.DoesNotContain("counter", HostRun.Run(Grid + $"{command}\n"));
                 // With a cost weight, the origin's part of its street is measured in cost too:
                 // 90% of 50 on the first street, 90% of 100 on the second.
                 const string cost = @"{""type"":""FeatureCollection"",""features"":[
@@ -118,6 +120,8 @@ namespace MELDETRA.Tests
             // Both origins are nearest to d2 (170 and 110).
             Assert.Equal("2", doc.Objects.Find(Id(doc, "d2")).Attributes.GetUserString("SumCount"));
             Assert.Equal("0", doc.Objects.Find(Id(doc, "d1")).Attributes.GetUserString("SumCount"));
+            // With no network built, the command stops and shows the results again.
+            Assert.Contains("Build network before", HostRun.Run("meldetraFindClosestFacility\n\n\n", Check(doc => Assert.False(NetworkAnalyst.e.IgnoreResults))));
         }
 
         [Fact]
@@ -173,6 +177,11 @@ namespace MELDETRA.Tests
                 + "meldetraDistribureWeights\n{o}\n{d}\n{v1} {v2}\nOriginsWeights=pop\nDetourRatio=1.5\n1000\n");
             Assert.Equal("5", Of(doc, "v1", "pop"));
             Assert.Equal("5", Of(doc, "v2", "pop"));
+            // With Nearest, the origin's trips all go to d2 on its own street, past neither.
+            HostRun.Run(out doc, Import("bend.geojson", bend)
+                + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{o}\n\nmeldetraAddNDestinations\n{d}\n\n"
+                + "meldetraDistribureWeights\n{o}\n{d}\n{v1} {v2}\nOriginsWeights=pop\nDetourRatio=1.5\nNearest=On\n1000\n");
+            Assert.Null(Of(doc, "v1", "pop"));
         }
     }
 }

@@ -339,6 +339,18 @@ namespace LANMEREN.Commands.Solvers
                     {
                         distInc2 = opdistInc.CurrentValue;
                     }
+                    else if (opIndexR == op_Beta)
+                    {
+                        alpha = opBeta.CurrentValue;
+                    }
+                    else if (opIndexR == opPlateau)
+                    {
+                        plateau = opStart.CurrentValue;
+                    }
+                    else if (opIndexR == opcNearest)
+                    {
+                        nearest = opNearest.CurrentValue;
+                    }
                     else if (opIndexR == opDecayMode)
                     {
                         GetString gs2 = new GetString();

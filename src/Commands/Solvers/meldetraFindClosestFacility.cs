@@ -78,6 +78,8 @@ namespace LANMEREN.Commands.Solvers
 			if (NetworkAnalyst.net.IsNetworkDirty)
 			{
 				RhinoApp.WriteLine("Error: Build network before running meldetraFindClosestFacility");
+				NetworkAnalyst.e.IgnoreResults = false;
+				doc.Views.Redraw();
 				return Result.Failure;
 			}
 

@@ -30,9 +30,8 @@ namespace LANMEREN.Commands.Solvers
 
 		protected override Result RunCommand(RhinoDoc doc, RunMode mode)
 		{
-			// A failed or cancelled radius prompt only prints "Exit"; the searches still run with
-			// the previous radius.
-			if (RhinoGet.GetNumber("Radius", false, ref this.radius) != Result.Success) RhinoApp.WriteLine("Exit");
+			// A failed or cancelled radius prompt prints "Exit" and stops the command.
+			if (RhinoGet.GetNumber("Radius", false, ref this.radius) != Result.Success) { RhinoApp.WriteLine("Exit"); return Result.Cancel; }
 
 			var PIDs = new HashSet<Guid>();
 

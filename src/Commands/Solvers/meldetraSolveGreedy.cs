@@ -39,11 +39,12 @@ namespace LANMEREN.Commands.Solvers
 
         protected override Result RunCommand(RhinoDoc doc, RunMode mode)
         {
-            // A failed or cancelled prompt only prints "Exit"; the loop still runs with the
-            // previous radius, which starts at 300 and is kept across runs of this instance.
+            // A failed or cancelled prompt prints "Exit" and stops the command. The radius starts
+            // at 300 and is kept across runs of this instance.
             if (RhinoGet.GetNumber("Radius", false, ref radius) != Rhino.Commands.Result.Success)
             {
                 RhinoApp.WriteLine("Exit");
+                return Result.Cancel;
             }
 
             // Shared by every origin/destination pair and passed by ref, so the selection built up

@@ -273,6 +273,8 @@ namespace LANMEREN.Core.Commands.Solvers
                 if (!File.Exists(path))
                 {
                     // Handle case where file doesn't exist
+                    NetworkAnalyst.e.IgnoreResults = false;
+                    doc.Views.Redraw();
                     return Result.Cancel;
                 }
             }
@@ -326,7 +328,7 @@ namespace LANMEREN.Core.Commands.Solvers
             redundancyMaps = null;
 
             var resultMap = new Dictionary<Guid, List<Tuple<Point3d, double>>>();
-            NetworkAnalyst.net.DistributedWeight_ByOrigin(sWeight, ref resultMap, true, 1);
+            NetworkAnalyst.net.DistributedWeight_ByOrigin(sWeight, ref resultMap, true, dCoefficient);
             var sb = new StringBuilder();
             string header = $"O_GUID\tO_ID\tX\tY\tVal";
             sb.AppendLine(header);

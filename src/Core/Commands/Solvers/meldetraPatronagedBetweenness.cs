@@ -662,7 +662,9 @@ namespace LANMEREN.Core.Commands.Solvers
                     else
                     {
                         // The command returns Cancel here, after the options have been read but
-                        // before they are saved to the settings.
+                        // before they are saved to the settings, and shows the results again.
+                        NetworkAnalyst.e.IgnoreResults = false;
+                        doc.Views.Redraw();
                         return Result.Cancel;
                     }
                     tsv_dir_path = System.IO.Path.GetDirectoryName(path);
