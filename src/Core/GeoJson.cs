@@ -64,6 +64,11 @@ namespace LANMEREN.Core
                     {
                         keys.Add(str);
                     }
+                    // User strings, as Parse writes them, are exported too.
+                    foreach (var str in obj.Object().Attributes.GetUserStrings().AllKeys)
+                    {
+                        keys.Add(str);
+                    }
                 }
             }
 
@@ -143,6 +148,12 @@ namespace LANMEREN.Core
                                     {
                                         feature["properties"][key] = curveref.Object().Attributes.UserDictionary[key].ToString();
                                     }
+                                }
+                                else if (curveref.Object().Attributes.GetUserString(key) != null)
+                                {
+                                    string text = curveref.Object().Attributes.GetUserString(key);
+                                    if (double.TryParse(text, out double d)) feature["properties"][key] = d;
+                                    else feature["properties"][key] = text;
                                 }
                                 else
                                 {
@@ -273,6 +284,12 @@ namespace LANMEREN.Core
                                 }
 
                             }
+                            else if (curveref.Object().Attributes.GetUserString(key) != null)
+                            {
+                                string text = curveref.Object().Attributes.GetUserString(key);
+                                if (double.TryParse(text, out double d)) feature["properties"][key] = d;
+                                else feature["properties"][key] = text;
+                            }
                             else
                             {
                                 feature["properties"][key] = 0;
@@ -336,7 +353,8 @@ namespace LANMEREN.Core
 
                 if (TYPE != "Feature") continue;
 
-                JObject Properties = (JObject)s["properties"];
+                // A feature whose properties are null has no attributes.
+                JObject Properties = s["properties"] as JObject ?? new JObject();
 
                 foreach (JToken child in Properties.Children())
                 {
@@ -426,7 +444,8 @@ namespace LANMEREN.Core
 
                 if (TYPE != "Feature") continue;
 
-                JObject Properties = (JObject)s["properties"];
+                // A feature whose properties are null has no attributes.
+                JObject Properties = s["properties"] as JObject ?? new JObject();
 
                 try
                 {
@@ -760,19 +779,20 @@ namespace LANMEREN.Core
                         else
                         {
                             int group = doc.Groups.Add("polygon-" + Guid.NewGuid().ToString());
-                            // at is reused across polygons, so each polygon after the first also
-                            // joins every earlier group and keeps the last name set.
-                            at.AddToGroup(group);
+                            // Each polygon gets its own copy of at, so it joins only its own
+                            // group and the next polygon keeps the feature's name.
+                            var pat = at.Duplicate();
+                            pat.AddToGroup(group);
 
-                            at.Name = "Exterior";
+                            pat.Name = "Exterior";
                             Polyline pl = new Polyline(pph.exterior);
-                            doc.Objects.AddPolyline(pl, at);
+                            doc.Objects.AddPolyline(pl, pat);
 
-                            at.Name = "Hole";
+                            pat.Name = "Hole";
 
                             foreach (List<Point3d> _p in pph.holes)
                             {
-                                if (AddPolyline(_p, doc, at) == System.Guid.Empty) 
+                                if (AddPolyline(_p, doc, pat) == System.Guid.Empty) 
                                 {
                                     RhinoApp.WriteLine("Error on adding polyline");
                                 }

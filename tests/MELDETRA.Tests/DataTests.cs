@@ -26,6 +26,10 @@ namespace MELDETRA.Tests
             Assert.Equal("A", layer.Name);
             Assert.Equal(doc.Layers.FindName("MELDETRA_Point_Import").Id, layer.ParentLayerId);
             Assert.NotEqual(a.Attributes.LayerIndex, Zone(doc, "B").Attributes.LayerIndex);
+            // An empty header cell keeps its column; a missing file is reported.
+            HostRun.Run(out doc, "meldetraImportPoints\nFile\n" + File("gap.tsv", "id\t\tx\ty\n7\tq\t1\t2\n") + "\n\nX=x\nY=y\n\n");
+            Assert.Equal(new Point3d(1, 2, 0), ((Point)doc.Objects.Single().Geometry).Location);
+            Assert.Contains("File is not readable", HostRun.Run("meldetraImportPoints\nFile\n" + Temp("none.tsv") + "\n\n"));
         }
 
         [Fact]
@@ -41,6 +45,8 @@ namespace MELDETRA.Tests
                 Assert.Equal("12.5", o.Attributes.GetUserString("area"));
                 Assert.Equal("hello", o.Attributes.GetUserString("label"));
             });
+            // Escape at the name prompt cancels the command.
+            Assert.Contains("meldetraAddTag: Cancel", HostRun.Run(Points + "meldetraAddTag\nall\nbad name\n"));
         }
 
         [Fact]
@@ -54,6 +60,17 @@ namespace MELDETRA.Tests
             // GeoJSON goes to the clipboard.
             Assert.Contains("\"type\": \"FeatureCollection\"", output);
             Assert.Contains("2 rows were copied to memory", output);
+            // CSV coordinates keep their point under a culture that writes decimal commas.
+            var culture = System.Globalization.CultureInfo.CurrentCulture;
+            path = Temp("out.csv");
+            try
+            {
+                HostRun.Run("meldetraImportPoints\nFile\n" + File("dec.tsv", "x\ty\n1.5\t2\n") + "\n\nX=x\nY=y\n\n",
+                    Step(d => { System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE"); return "meldetraExport"; }),
+                    $"all\nExportType=file\nFormat=csv\nCoordinates=Include\n\n{path}\n");
+            }
+            finally { System.Globalization.CultureInfo.CurrentCulture = culture; }
+            Assert.Contains(",1.5,2,0", System.IO.File.ReadAllLines(path)[1]);
         }
 
         [Fact]
@@ -63,7 +80,8 @@ namespace MELDETRA.Tests
             HostRun.Run(out var doc, Points,
                 Step(d =>
                 {
-                    path = File("merge.tsv", $"__GUID\tjobs\tpop\t_hidden\n{Zone(d, "A").Id}\t40\t99\tx\n{Guid.NewGuid()}\t50\t99\tx\n");
+                    // Windows line endings; B's row ends in empty cells.
+                    path = File("merge.tsv", $"__GUID\tjobs\tpop\t_hidden\tnote\r\n{Zone(d, "A").Id}\t40\t99\tx\tnew\r\n{Guid.NewGuid()}\t50\t99\tx\tx\r\n{Zone(d, "B").Id}\t60\t\t\t\r\n");
                     return "meldetraMergeData";
                 }),
                 "File", Step(d => path), "", "");
@@ -71,7 +89,9 @@ namespace MELDETRA.Tests
             // Override is off: a key the object has is kept.
             Assert.Equal("5", Zone(doc, "A").Attributes.GetUserString("pop"));
             Assert.Null(Zone(doc, "A").Attributes.GetUserString("_hidden"));
-            Assert.Null(Zone(doc, "B").Attributes.GetUserString("jobs"));
+            Assert.Equal("new", Zone(doc, "A").Attributes.GetUserString("note"));
+            Assert.Equal("60", Zone(doc, "B").Attributes.GetUserString("jobs"));
+            Assert.Contains("File is not readable", HostRun.Run("meldetraMergeData\nFile\n" + Temp("none.tsv") + "\n\n\n"));
         }
 
         [Fact]

@@ -48,6 +48,15 @@ namespace MELDETRA.Tests
             // Flat off keeps Z.
             HostRun.Run(HostRun.Import("multi.geojson", json, "Flat=Off\n"), out doc);
             Assert.All(doc.Objects, o => Assert.Equal(5, ((Curve)o.Geometry).PointAtStart.Z));
+
+            // Null properties; a MultiPolygon whose first polygon has a hole and whose second has none.
+            const string polygons = @"{""type"":""FeatureCollection"",""features"":[
+{""type"":""Feature"",""properties"":null,""geometry"":{""type"":""MultiPolygon"",""coordinates"":[
+[[[0,0],[10,0],[10,10],[0,0]],[[2,1],[8,1],[8,7],[2,1]]],[[[20,0],[30,0],[30,10],[20,0]]]]}}]}";
+            HostRun.Run(HostRun.Import("polygons.geojson", polygons), out doc);
+            var second = doc.Objects.Single(o => ((Curve)o.Geometry).PointAtStart.X == 20);
+            Assert.Null(second.Attributes.GetGroupList());
+            Assert.NotEqual("Hole", second.Attributes.Name);
         }
     }
 }

@@ -68,11 +68,10 @@ namespace LANMEREN.Commands.Data
                     _Name = "";
 
                 }
-                // Cancel also leaves the loop, so the current name is still applied below, even if
-                // it is empty.
+                // Cancel at the name prompt stops the command; nothing is written.
                 if (gr == GetResult.Cancel)
                 {
-                    break;
+                    return Result.Cancel;
                 }
                 if (gr == GetResult.String)
                 {

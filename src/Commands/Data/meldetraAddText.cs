@@ -63,11 +63,10 @@ namespace LANMEREN.Commands.Data
                     _Name = "";
 
                 }
-                // Cancel at the name prompt still goes on to the text prompt with the current
-                // name.
+                // Cancel at the name prompt stops the command; nothing is written.
                 if (gr == GetResult.Cancel)
                 {
-                    break;
+                    return Result.Cancel;
                 }
                 if (gr == GetResult.String)
                 {

@@ -77,11 +77,10 @@ namespace LANMEREN.Commands.Data
                     _Name = "";
 
                 }
-                // Cancel leaves the loop and still reaches the weight prompt with the current
-                // name.
+                // Cancel at the name prompt stops the command; nothing is written.
                 if (gr == GetResult.Cancel) //Happens when ESC is pressed.
                 {
-                    break;
+                    return Result.Cancel;
                 }
                 if (gr == GetResult.String) //happens when there is an input (not an empty/null value)
                 {

@@ -243,10 +243,8 @@ namespace LANMEREN.Commands.Data
 
                     }
 
-                // This checks the raw selection and not the filtered list. An export where
-                // everything was filtered out still goes ahead and writes only the header or an
-                // empty feature collection.
-                if (objRefs.Length == 0)
+                // An export where everything was filtered out writes nothing.
+                if (objRefList.Count == 0)
                 {
                     RhinoApp.WriteLine("There is no objects to export");
                     return Rhino.Commands.Result.Success;
@@ -580,7 +578,7 @@ namespace LANMEREN.Commands.Data
                                 // 0 so the columns still line up.
                                 if (objRef.Object().ObjectType == ObjectType.Point)
                                     row.Append(string.Format("{0}" + delimetr + "{1}" + delimetr + "{2}" + delimetr,
-                                    objRef.Point().Location.X.ToString(), objRef.Point().Location.Y.ToString(), objRef.Point().Location.Z.ToString()));
+                                    objRef.Point().Location.X.ToString(System.Globalization.CultureInfo.InvariantCulture), objRef.Point().Location.Y.ToString(System.Globalization.CultureInfo.InvariantCulture), objRef.Point().Location.Z.ToString(System.Globalization.CultureInfo.InvariantCulture)));
                                 else
                                     row.Append("0" + delimetr + "0" + delimetr + "0" + delimetr);
                             }
@@ -589,7 +587,7 @@ namespace LANMEREN.Commands.Data
                                 if (objRef.Object().ObjectType == ObjectType.Point)
                                     row.Append("0" + delimetr);
                                 else
-                                    row.Append(string.Format("{0}" + delimetr, objRef.Curve().GetLength().ToString()));
+                                    row.Append(string.Format("{0}" + delimetr, objRef.Curve().GetLength().ToString(System.Globalization.CultureInfo.InvariantCulture)));
                             }
 
 

@@ -124,7 +124,16 @@ namespace LANMEREN.Commands.Data
                 return Result.Success;
             }
 
-            string s = System.IO.File.ReadAllText(Path);
+            string s;
+            try
+            {
+                s = System.IO.File.ReadAllText(Path);
+            }
+            catch (System.IO.IOException)
+            {
+                RhinoApp.WriteLine("File is not readable");
+                return Result.Success;
+            }
 
             char splitter = '\t';
             Dictionary<Guid, Dictionary<string, string>> map = new Dictionary<Guid, Dictionary<string, string>>();
@@ -149,8 +158,9 @@ namespace LANMEREN.Commands.Data
                 titles = lines[0].Split(new char[] { splitter });
                 string name, lastname = "";
                 int g = 0, m = 0;
-                // g counts every header cell and m counts only the names kept, so a cell that
-                // strips to empty leaves m below g.
+                // g counts every header cell and m counts the names kept. A cell that strips to
+                // empty keeps its column under a placeholder name, so option indices stay column
+                // indices.
                 for (int i = 0; i < titles.Length; i++)
                 {
                     g++;
@@ -169,8 +179,6 @@ namespace LANMEREN.Commands.Data
                         }
                         else break;
                     }
-                    if (name.Length == 0)
-                        continue;
 
 
                     if (LANMEREN.Core.Utilities.IO.TryWeightName(name, out lastname))

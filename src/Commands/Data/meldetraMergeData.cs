@@ -128,7 +128,16 @@ namespace LANMEREN.Commands.Data
                 return Result.Success;
             }
 
-            string s = System.IO.File.ReadAllText(_Path);
+            string s;
+            try
+            {
+                s = System.IO.File.ReadAllText(_Path);
+            }
+            catch (System.IO.IOException)
+            {
+                RhinoApp.WriteLine("File is not readable");
+                return Result.Success;
+            }
 
             char splitter = '\t';
             Dictionary<Guid, Dictionary<string, string>> map = new Dictionary<Guid, Dictionary<string, string>>();
@@ -164,8 +173,8 @@ namespace LANMEREN.Commands.Data
             }
 
             // Read the first line 
-            // Trim off any training '\n' , '\t' or ' ' characters
-            lines[0] = lines[0].TrimEnd('\n', '\t',' ');
+            // Trim off any training '\r', '\n' , '\t' or ' ' characters
+            lines[0] = lines[0].TrimEnd('\r', '\n', '\t',' ');
             string[] columns = lines[0].Split(splitter);
             ColumnHead[] heads = new ColumnHead[columns.Length];
 
@@ -243,10 +252,10 @@ namespace LANMEREN.Commands.Data
             for (int i = 1; i < lines.Length; i++)
             {
                 ++rows_readed;
-                lines[i] = lines[i].TrimEnd('\n', '\t', ' ');
+                lines[i] = lines[i].TrimEnd('\r', '\n');
                 columns = lines[i].Split(splitter);
-                // Rows are trimmed like the header so that trailing separators do not change the
-                // field count.
+                // Only the line ending is trimmed from rows, so empty cells at the end keep their
+                // separators and the field count.
                 if(columns.Length != heads.Length)
                 {
                     RhinoApp.WriteLine("Columns do not match with first row!");
@@ -279,6 +288,8 @@ namespace LANMEREN.Commands.Data
                         // Reset for each row, so the weight update below reacts only to this
                         // object's changes.
                         Nets_RepaintWeight = false;
+                        // Values are set on a copy, which is written back to the object below.
+                        var atts = rhobj.Attributes.Duplicate();
                         for (int j = 0; j < heads.Length; j++)
                         {
                             if (heads[j].Ignore)
@@ -293,14 +304,14 @@ namespace LANMEREN.Commands.Data
                                 double value = 0;
                                 if (LANMEREN.Core.Utilities.IO.TryWeightValue(columns[j],out value))
                                 {
-                                    rhobj.Attributes.SetUserString(heads[j].Name, value.ToString());
+                                    atts.SetUserString(heads[j].Name, value.ToString());
                                     Nets_RepaintWeight = true;
                                 }
                                 else
                                 {
                                     if(columns[j].ToLower()== "true")
                                     {
-                                        rhobj.Attributes.SetUserString(heads[j].Name, true.ToString());
+                                        atts.SetUserString(heads[j].Name, true.ToString());
                                         Nets_RepaintWeight = true;
                                     }
                                     else if (columns[j].ToLower()== "false")
@@ -309,7 +320,7 @@ namespace LANMEREN.Commands.Data
                                     }
                                     else
                                     {
-                                        rhobj.Attributes.SetUserString(heads[j].Name, columns[j].ToString());
+                                        atts.SetUserString(heads[j].Name, columns[j].ToString());
                                         Nets_RepaintWeight = true;
                                     }
                                     
@@ -320,21 +331,21 @@ namespace LANMEREN.Commands.Data
                             {
                                 // With Override off, a key the object already has is kept
                                 // unchanged.
-                                if (rhobj.Attributes.GetUserString(heads[j].Name) == null)
+                                if (atts.GetUserString(heads[j].Name) == null)
                                 {
                                     double value = 0;
                                     if (columns[j].Trim().Length == 0)
                                         continue;
                                     if (LANMEREN.Core.Utilities.IO.TryWeightValue(columns[j], out value))
                                     {
-                                        rhobj.Attributes.SetUserString(heads[j].Name, value.ToString());
+                                        atts.SetUserString(heads[j].Name, value.ToString());
                                         Nets_RepaintWeight = true;
                                     }
                                     else
                                     {
                                         if (columns[j].ToLower() == "true")
                                         {
-                                            rhobj.Attributes.SetUserString(heads[j].Name, true.ToString());
+                                            atts.SetUserString(heads[j].Name, true.ToString());
                                             Nets_RepaintWeight = true;
                                         }
                                         else if (columns[j].ToLower() == "false")
@@ -343,7 +354,7 @@ namespace LANMEREN.Commands.Data
                                         }
                                         else
                                         {
-                                            rhobj.Attributes.SetUserString(heads[j].Name, columns[j].ToString());
+                                            atts.SetUserString(heads[j].Name, columns[j].ToString());
                                             Nets_RepaintWeight = true;
                                         }
                                     }
@@ -354,6 +365,8 @@ namespace LANMEREN.Commands.Data
                             }
                             
                         }
+                        if (Nets_RepaintWeight)
+                            doc.Objects.ModifyAttributes(_id, atts, true);
                         // An access point that received new values re-parses its weights so the
                         // network learns new weight names and their members.
                         if (Nets_RepaintWeight)

@@ -80,7 +80,9 @@ namespace MELDETRA.Core
             string tempVal = doc.Strings.GetValue(key);
             if (tempVal != null)
             {
-                if (double.TryParse(tempVal, out val))
+                // Read as written by SetDouble; a value saved in the machine's own format is read
+                // that way.
+                if (double.TryParse(tempVal, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out val) || double.TryParse(tempVal, out val))
                 {
                     return val;
                 }
@@ -100,7 +102,8 @@ namespace MELDETRA.Core
         //! Sets the double value in file
         public static void SetDouble(RhinoDoc doc, string key, double value)
         {
-            doc.Strings.SetString(key, value.ToString());
+            // Written the same on every machine, e.g. 1.5 and never 1,5.
+            doc.Strings.SetString(key, value.ToString(System.Globalization.CultureInfo.InvariantCulture));
         }
             
         // !=============================================
