@@ -123,6 +123,9 @@ namespace MELDETRA.Tests
             HostRun.Run(out var doc, Points + "meldetraArrangeObjectToLayers_byUserdata\nall\nAttribute=pop\nL-\n");
             Assert.Equal("L-5", doc.Layers[Zone(doc, "A").Attributes.LayerIndex].Name);
             Assert.Equal("L-7", doc.Layers[Zone(doc, "B").Attributes.LayerIndex].Name);
+            string bare = HostRun.Import("bare.geojson", @"{""type"":""FeatureCollection"",""features"":[
+{""type"":""Feature"",""properties"":{},""geometry"":{""type"":""Point"",""coordinates"":[1,1]}}]}");
+            Assert.Contains("The selected objects have no attributes", HostRun.Run(bare + "meldetraArrangeObjectToLayers_byUserdata\nall\n"));
         }
 
         [Fact]

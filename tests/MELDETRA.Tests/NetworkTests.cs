@@ -29,6 +29,14 @@ namespace MELDETRA.Tests
             // On redraw the network draws its connections: origins blue, destinations red.
             Assert.Contains("draw line 10,0,0 10,5,0 Blue", output);
             Assert.Contains("draw line 190,0,0 190,5,0 Red", output);
+            // Adding curves again draws the network once; a key that is trimmed to its weight
+            // name is counted under that name.
+            const string spaced = @"{""type"":""FeatureCollection"",""features"":[
+{""type"":""Feature"",""properties"":{"" w"":3},""geometry"":{""type"":""LineString"",""coordinates"":[[200,0],[300,0]]}}]}";
+            int Draws(string text) => text[text.LastIndexOf("Command: meldetraGraphics")..].Split('\n').Count(l => l == "draw line 10,0,0 10,5,0 Blue");
+            string again = HostRun.Run(Network + HostRun.Import("spaced.geojson", spaced) + "meldetraAddNCurves\nall\n\nmeldetraGraphics\n\n",
+                Check(doc => Assert.Single(Net.WeightEdgeMembers["w"])));
+            Assert.Equal(Draws(output), Draws(again));
         }
 
         [Fact]
@@ -113,12 +121,19 @@ namespace MELDETRA.Tests
         public void SaveResultAsWeightGraphicsAndBakeColors()
         {
             string output = HostRun.Run(out var doc, Network + "meldetraSolveCentrality\nall\nall\nWeight=Count\n1000\n"
-                + "meldetraSaveAsWeight\nall\nreached\nmeldetraGraphics\nMode=PointWeight\nWeight=pop\nColor=RedToBlue\n\nmeldetraBakeWeightColor\n");
+                + "meldetraSaveAsWeight\nall\nreached\nmeldetraGraphics\nMode=PointWeight\n\n",
+                // With the weight list at None, point weight mode shows no weight.
+                Check(d => Assert.Equal("", Net.ActiveWeightName)),
+                "meldetraGraphics\nWeight=pop\nColor=RedToBlue\n\nmeldetraBakeWeightColor\n");
             var pop = doc.Objects.Single(o => o.Attributes.GetUserString("pop") != null);
             // One destination is within reach of the origin.
             Assert.Equal("1", pop.Attributes.GetUserString("reached"));
             Assert.Equal(System.Drawing.Color.Red.ToArgb(), pop.Attributes.ObjectColor.ToArgb());
             Assert.Contains("draw point 10,5,0 #FF0000", output);
+            // With Override off, a point keeps the value it has under that name.
+            HostRun.Run(out doc, Network + "meldetraSolveCentrality\nall\nall\nWeight=Count\n1000\nmeldetraSaveAsWeight\nall\nOverride=Off\npop\n"
+                + "meldetraSaveAsWeight\nall\nOverride=On\nreached\n");
+            Assert.Equal("10", doc.Objects.Single(o => o.Attributes.GetUserString("pop") != null && o.Attributes.GetUserString("jobs") == null && o.ObjectType == Rhino.DocObjects.ObjectType.Point).Attributes.GetUserString("pop"));
         }
 
         [Fact]

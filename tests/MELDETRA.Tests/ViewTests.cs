@@ -65,6 +65,9 @@ namespace MELDETRA.Tests
         public void NetworkClusterCountsConnectedParts()
         {
             Assert.Contains("Number of clusters 1", HostRun.Run(Grid + "meldetraNetworkCluster\n"));
+            // A second run puts the streets in the same group again.
+            HostRun.Run(out var doc, Grid + "meldetraNetworkCluster\nmeldetraNetworkCluster\n");
+            Assert.All(doc.Objects.Where(o => o.ObjectType == Rhino.DocObjects.ObjectType.Curve), o => Assert.Equal(new[] { 0 }, o.Attributes.GetGroupList()));
         }
 
         [Fact]
@@ -76,6 +79,14 @@ namespace MELDETRA.Tests
             HostRun.Run(out doc, Grid + "meldetraSelectByValue\nall\nWeight=pop\n30\n");
             Assert.True(Selected(doc, "o2"));
             Assert.False(Selected(doc, "o1"));
+            // A key that reads as the weight name once trimmed is found under that name.
+            string spaced = Import("spaced.geojson", @"{""type"":""FeatureCollection"",""features"":[
+{""type"":""Feature"",""properties"":{"" w"":4},""geometry"":{""type"":""Point"",""coordinates"":[1,1]}}]}");
+            foreach (string select in new[] { "meldetraSelectByValue\nall\nWeight=w\n4\n", "meldetraSelectByRange\nall\nWeight=w\nMinVal=0\nMaxVal=10\n\n" })
+            {
+                HostRun.Run(out doc, spaced + select);
+                Assert.True(doc.Objects.Single().IsSelected(false) > 0);
+            }
         }
 
         [Fact]

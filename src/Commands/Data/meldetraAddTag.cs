@@ -94,7 +94,9 @@ namespace LANMEREN.Commands.Data
             foreach (var objRef in objRefs)
             {
                 // The tag key is _Name rather than the validated output of TryWeightName.
-                objRef.Object().Attributes.SetUserString(_Name, "true");
+                var atts = objRef.Object().Attributes.Duplicate();
+                atts.SetUserString(_Name, "true");
+                doc.Objects.ModifyAttributes(objRef, atts, true);
             }
             return Result.Success;
         }

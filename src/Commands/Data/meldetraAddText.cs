@@ -94,7 +94,9 @@ namespace LANMEREN.Commands.Data
             foreach (var objRef in objRefs)
             {
                 // The key is _Name rather than the validated name returned by TryWeightName.
-                objRef.Object().Attributes.SetUserString(_Name, text);
+                var atts = objRef.Object().Attributes.Duplicate();
+                atts.SetUserString(_Name, text);
+                doc.Objects.ModifyAttributes(objRef, atts, true);
             }
             return Result.Success;
         }

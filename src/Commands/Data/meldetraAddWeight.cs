@@ -113,7 +113,9 @@ namespace LANMEREN.Commands.Data
             foreach (var objRef in objRefs)
             {
                 // The number is saved as text in the current culture's format.
-                objRef.Object().Attributes.SetUserString(_Name, _Value.ToString());
+                var atts = objRef.Object().Attributes.Duplicate();
+                atts.SetUserString(_Name, _Value.ToString());
+                doc.Objects.ModifyAttributes(objRef, atts, true);
                 updated_ids.Add(objRef.ObjectId);
             }
             // The network is updated only if it has points or edges; ids that are not in the

@@ -137,8 +137,14 @@ namespace LANMEREN.Commands.Interfaces
                 }
             }
 
-            // The document and display handlers are added on every run, so running this command
-            // twice adds each handler twice.
+            // The document and display handlers are removed before they are added, so each is
+            // added once however often this command runs.
+            Rhino.RhinoDoc.ReplaceRhinoObject -= NetworkAnalyst.e.OnChange;
+            Rhino.RhinoDoc.DeleteRhinoObject -= NetworkAnalyst.e.OnObjectDeleting;
+            Rhino.RhinoDoc.AddRhinoObject -= NetworkAnalyst.e.OnObjectAdding;
+            Rhino.RhinoApp.Idle -= NetworkAnalyst.e.OnIdle;
+            Rhino.RhinoDoc.CloseDocument -= NetworkAnalyst.e.OnClosing;
+            Rhino.Display.DisplayPipeline.DrawForeground -= NetworkAnalyst.e.OnDrawing;
             Rhino.RhinoDoc.ReplaceRhinoObject += new System.EventHandler<Rhino.DocObjects.RhinoReplaceObjectEventArgs>(NetworkAnalyst.e.OnChange);
             Rhino.RhinoDoc.DeleteRhinoObject += new System.EventHandler<Rhino.DocObjects.RhinoObjectEventArgs>(NetworkAnalyst.e.OnObjectDeleting);
             Rhino.RhinoDoc.AddRhinoObject += new System.EventHandler<Rhino.DocObjects.RhinoObjectEventArgs>(NetworkAnalyst.e.OnObjectAdding);
@@ -175,9 +181,8 @@ namespace LANMEREN.Commands.Interfaces
                     string value = text.ToString();
                     if (double.TryParse(value, out double num))
                     {
-                        // names gets the raw key but weightsByName gets the normalised pName, so
-                        // the two can hold different spellings of one weight.
-                        names.Add(key);
+                        // names and weightsByName both get the normalised pName.
+                        names.Add(pName);
                         weightsByName[pName] = num;
                     }
 

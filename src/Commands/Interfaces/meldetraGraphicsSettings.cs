@@ -241,8 +241,9 @@ NetworkAnalyst.net.VisualizationIndex);
 
                             RhinoApp.WriteLine("There are no weights on points");
 
-                            // Uses the last stored weight index; with "None" at index 0 this
-                            // activates the name "None".
+                            // Uses the last stored weight index; "None" at index 0 clears the
+                            // active weight, as in the weight list.
+                            if (StoredWeightIndex == 0) { NetworkAnalyst.net.ActiveWeightName = ""; continue; }
                             NetworkAnalyst.net.ActiveWeightName = availableWeightNames[StoredWeightIndex];
                             NetworkAnalyst.net.BuildActiveWeightGradient(NetworkAnalyst.net.ActiveWeightName, true, true, VizMode == 0, VizMode == 1);
                         }
@@ -257,6 +258,7 @@ NetworkAnalyst.net.VisualizationIndex);
 
                             RhinoApp.WriteLine("There are no weights on points");
 
+                            if (StoredWeightIndex == 0) { NetworkAnalyst.net.ActiveWeightName = ""; continue; }
                             NetworkAnalyst.net.ActiveWeightName = availableWeightNames[StoredWeightIndex];
                             NetworkAnalyst.net.BuildActiveWeightGradient(NetworkAnalyst.net.ActiveWeightName, true, true, VizMode == 0, VizMode == 1);
                         }

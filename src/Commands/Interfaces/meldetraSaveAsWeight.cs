@@ -164,7 +164,7 @@ namespace LANMEREN.Commands.Interfaces
                 {
                     // With Override off, objects that already carry a value under this name keep
                     // it untouched.
-                    if (!override_values && ref_item.Object().Attributes.UserDictionary.ContainsKey(weight_name))
+                    if (!override_values && ref_item.Object().Attributes.GetUserString(weight_name) != null)
                     {
                         continue;
                     }
@@ -183,7 +183,9 @@ namespace LANMEREN.Commands.Interfaces
                         }
                         if (point_item.HasCentrality) saved_result = point_item.Reach;
                         // The value is stored as text in the current culture's number format.
-                        ref_item.Object().Attributes.SetUserString(weight_name, saved_result.ToString());
+                        var atts = ref_item.Object().Attributes.Duplicate();
+                        atts.SetUserString(weight_name, saved_result.ToString());
+                        doc.Objects.ModifyAttributes(ref_item, atts, true);
                         updated_ids.Add(item_id);
                         is_points_updated = true;
                         continue;
@@ -198,7 +200,9 @@ namespace LANMEREN.Commands.Interfaces
                             }
                         }
                         if (point_item.HasCentrality) saved_result = point_item.Gravity;
-                        ref_item.Object().Attributes.SetUserString(weight_name, saved_result.ToString());
+                        var atts = ref_item.Object().Attributes.Duplicate();
+                        atts.SetUserString(weight_name, saved_result.ToString());
+                        doc.Objects.ModifyAttributes(ref_item, atts, true);
                         updated_ids.Add(item_id);
                         is_points_updated = true;
                         continue;
@@ -213,7 +217,9 @@ namespace LANMEREN.Commands.Interfaces
                             }
                         }
                         if (point_item.HasCentrality) saved_result = point_item.Closeness;
-                        ref_item.Object().Attributes.SetUserString(weight_name, saved_result.ToString());
+                        var atts = ref_item.Object().Attributes.Duplicate();
+                        atts.SetUserString(weight_name, saved_result.ToString());
+                        doc.Objects.ModifyAttributes(ref_item, atts, true);
                         updated_ids.Add(item_id);
                         is_points_updated = true;
                         continue;
@@ -228,7 +234,9 @@ namespace LANMEREN.Commands.Interfaces
                             }
                         }
                         if (point_item.HasCentrality) saved_result = point_item.Straightness;
-                        ref_item.Object().Attributes.SetUserString(weight_name, saved_result.ToString());
+                        var atts = ref_item.Object().Attributes.Duplicate();
+                        atts.SetUserString(weight_name, saved_result.ToString());
+                        doc.Objects.ModifyAttributes(ref_item, atts, true);
                         updated_ids.Add(item_id);
                         is_points_updated = true;
                         continue;
@@ -243,7 +251,9 @@ namespace LANMEREN.Commands.Interfaces
                             }
                         }
                         if (point_item.HasBetweenness) saved_result = point_item.Betweenness;
-                        ref_item.Object().Attributes.SetUserString(weight_name, saved_result.ToString());
+                        var atts = ref_item.Object().Attributes.Duplicate();
+                        atts.SetUserString(weight_name, saved_result.ToString());
+                        doc.Objects.ModifyAttributes(ref_item, atts, true);
                         updated_ids.Add(item_id);
                         is_points_updated = true;
                         continue;
@@ -258,7 +268,9 @@ namespace LANMEREN.Commands.Interfaces
                             }
                         }
                         if (point_item.HasRedundacy) saved_result = point_item.RedundandPathCount;
-                        ref_item.Object().Attributes.SetUserString(weight_name, saved_result.ToString());
+                        var atts = ref_item.Object().Attributes.Duplicate();
+                        atts.SetUserString(weight_name, saved_result.ToString());
+                        doc.Objects.ModifyAttributes(ref_item, atts, true);
                         updated_ids.Add(item_id);
                         is_points_updated = true;
                         continue;
@@ -273,7 +285,9 @@ namespace LANMEREN.Commands.Interfaces
                             }
                         }
                         if (point_item.HasRedundacy) saved_result = point_item.RedundancyIndex;
-                        ref_item.Object().Attributes.SetUserString(weight_name, saved_result.ToString());
+                        var atts = ref_item.Object().Attributes.Duplicate();
+                        atts.SetUserString(weight_name, saved_result.ToString());
+                        doc.Objects.ModifyAttributes(ref_item, atts, true);
                         updated_ids.Add(item_id);
                         is_points_updated = true;
                         continue;
@@ -282,7 +296,7 @@ namespace LANMEREN.Commands.Interfaces
                 // Edges only carry betweenness, so any other chosen result leaves edges unchanged.
                 if (NetworkAnalyst.net.Edges.ContainsKey(item_id))
                 {
-                    if (!override_values && ref_item.Object().Attributes.UserDictionary.ContainsKey(weight_name))
+                    if (!override_values && ref_item.Object().Attributes.GetUserString(weight_name) != null)
                     {
                         continue;
                     }
@@ -298,7 +312,9 @@ namespace LANMEREN.Commands.Interfaces
                             }
                         }
                         if (edge_item.HasBetweenness) saved_result = edge_item.Betweenness;
-                        ref_item.Object().Attributes.SetUserString(weight_name, saved_result.ToString());
+                        var atts = ref_item.Object().Attributes.Duplicate();
+                        atts.SetUserString(weight_name, saved_result.ToString());
+                        doc.Objects.ModifyAttributes(ref_item, atts, true);
                         updated_ids.Add(item_id);
                         // This flag is also set for edges, so UpdateWeight runs whenever any point
                         // or edge was written.

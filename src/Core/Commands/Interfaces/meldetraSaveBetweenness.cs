@@ -168,7 +168,9 @@ namespace LANMEREN.Core.Commands.Interfaces
                     // UseDefault is on; otherwise they are left out.
                     if (!lUseDefault && !edge.HasBetweenness) continue;
                     if (edge.HasBetweenness) value = edge.Betweenness;
-                    _obj.Object().Attributes.SetUserString(lWeightName, value.ToString());
+                    var atts = _obj.Object().Attributes.Duplicate();
+                    atts.SetUserString(lWeightName, value.ToString());
+                    doc.Objects.ModifyAttributes(_obj, atts, true);
                     changed.Add(gg);
                     exportStatus = true;
                     continue;

@@ -46,6 +46,8 @@ namespace LANMEREN.Core.Commands.Utilities
 
             if (!NetworkAnalyst.net.AccessPoints.ContainsKey(sourceId)) return Result.Cancel;
             if (!NetworkAnalyst.net.AccessPoints.ContainsKey(destinationId)) return Result.Cancel;
+            // The two points must be neighbours, since their network distance is compared below.
+            if (!NetworkAnalyst.net.AccessPoints[sourceId].Neighbors.ContainsKey(destinationId)) return Result.Cancel;
 
             foreach (var nodeGradTuple in NetworkAnalyst.net.AccessPoints[sourceId].Gradient)
             {
@@ -53,8 +55,7 @@ namespace LANMEREN.Core.Commands.Utilities
                 if (!NetworkAnalyst.net.AccessPoints[destinationId].Gradient.ContainsKey(nodeGradTuple.Key)) continue;
                 // The added 0.1 means a node whose path exactly equals the neighbour distance is
                 // coloured green, not red. Example: neighbour 100, source 40 plus destination 60
-                // gives 100 < 100.1, so green. This indexer fails when the destination is not in
-                // the origin's Neighbors.
+                // gives 100 < 100.1, so green.
                 var conn_OrDist = NetworkAnalyst.net.AccessPoints[sourceId].Neighbors[destinationId]+0.1;
                 var sourceNode  = nodeGradTuple.Key;
                 var source_dist = nodeGradTuple.Value.Item2;

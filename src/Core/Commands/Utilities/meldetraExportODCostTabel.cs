@@ -49,8 +49,8 @@ namespace LANMEREN.Core.Commands.Utilities
 			}
 
 			var dirty = true;
-			// InSelection stays true only while origins and destinations are replaced. An early
-			// return here leaves it set.
+			// InSelection stays true only while origins and destinations are replaced; a
+			// cancelled replacement resets it itself.
 			NetworkAnalyst.e.InSelection = true;
 			doc.Objects.UnselectAll();
 			if (!CommandHelper.ReplaceOrigins(doc, ref dirty)) return Result.Success;

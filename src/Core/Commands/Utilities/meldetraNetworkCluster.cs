@@ -76,11 +76,14 @@ namespace LANMEREN.Core.Commands.Utilities
 			{
 				var groupName = "NetworkCluster-" + clusterKey.ToString();
 				var groupIndex = doc.Groups.Add(groupName);
+				// A second run finds the group of the first.
+				if (groupIndex < 0) groupIndex = doc.Groups.Find(groupName, true);
 				foreach(var cid in clusters[clusterKey])
 				{
-					// Edge keys are used as document object ids. Find returns null if the object
-					// was deleted, and the next line then fails.
+					// Edge keys are used as document object ids; an object deleted since is
+					// skipped.
 					var rhObj = doc.Objects.Find(cid);
+					if (rhObj == null) continue;
 					var attribs = rhObj.Attributes.Duplicate();
 					attribs.AddToGroup(groupIndex);
 					doc.Objects.ModifyAttributes(rhObj.Id, attribs, true);

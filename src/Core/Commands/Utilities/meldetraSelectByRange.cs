@@ -112,10 +112,11 @@ namespace LANMEREN.Core.Commands.Utilities
             foreach (ObjRef item in input)
             {
                 ObjectAttributes atts = item.Object().Attributes;
-                // The lookup uses the name as given by TryWeightName, while ParseWeights renamed
-                // keys only on a duplicate, so objects still holding the original key are skipped
-                // here.
-                var value = atts.GetUserString(weightName);
+                // ParseWeights renamed keys only on a duplicate, so the key may be spelled
+                // otherwise than the weight name it reads as.
+                string value = null;
+                foreach (var key in atts.GetUserStrings().AllKeys)
+                    if (IO.TryWeightName(key, out string key_name) && key_name == weightName) value = atts.GetUserString(key);
                 if (value == null) { continue; }
                 else
                 {

@@ -101,7 +101,10 @@ namespace LANMEREN.Core.Commands.Utilities
             foreach (ObjRef item in input)
             {
                 ObjectAttributes atts = item.Object().Attributes;
-                var value = atts.GetUserString(weightName);
+                // The key may be spelled otherwise than the weight name it reads as.
+                string value = null;
+                foreach (var key in atts.GetUserStrings().AllKeys)
+                    if (IO.TryWeightName(key, out string key_name) && key_name == weightName) value = atts.GetUserString(key);
                 if (value == null) { continue; }
                 else
                 {

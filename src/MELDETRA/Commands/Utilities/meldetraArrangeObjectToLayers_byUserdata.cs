@@ -62,6 +62,12 @@ namespace MELDETRA.Commands.Utilities
             List<string> attnameList = new List<string>(attnames);
             // Sorting keeps the option list in the same order from run to run.
             attnameList.Sort();
+            // Objects with no user strings give nothing to arrange by.
+            if (attnameList.Count == 0)
+            {
+                RhinoApp.WriteLine("The selected objects have no attributes");
+                return Result.Success;
+            }
 
             //4) Determine if the attribute found in the Settings exists in this Rhino prototype file.
             //  If so, set the dropdown in the dialog to that name. This allows the user to change it if they need to.
