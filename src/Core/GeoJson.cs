@@ -135,25 +135,22 @@ namespace LANMEREN.Core
                             foreach (var key in header_list)
                             {
 
-                                if (curveref.Object().Attributes.UserDictionary.ContainsKey(key))
+                                // The user dictionary is read first, then the user strings that
+                                // Parse writes.
+                                string text = curveref.Object().Attributes.UserDictionary.ContainsKey(key) ? curveref.Object().Attributes.UserDictionary[key].ToString() : curveref.Object().Attributes.GetUserString(key);
+                                if (text != null)
                                 {
                                     // Values that parse as numbers are written as JSON numbers,
                                     // anything else as strings; a text such as "007" therefore
                                     // becomes 7.
-                                    if (double.TryParse(curveref.Object().Attributes.UserDictionary[key].ToString(), out double d))
+                                    if (double.TryParse(text, out double d))
                                     {
                                         feature["properties"][key] = d;
                                     }
                                     else
                                     {
-                                        feature["properties"][key] = curveref.Object().Attributes.UserDictionary[key].ToString();
+                                        feature["properties"][key] = text;
                                     }
-                                }
-                                else if (curveref.Object().Attributes.GetUserString(key) != null)
-                                {
-                                    string text = curveref.Object().Attributes.GetUserString(key);
-                                    if (double.TryParse(text, out double d)) feature["properties"][key] = d;
-                                    else feature["properties"][key] = text;
                                 }
                                 else
                                 {
@@ -272,23 +269,18 @@ namespace LANMEREN.Core
                         foreach (var key in header_list)
                         {
 
-                            if (curveref.Object().Attributes.UserDictionary.ContainsKey(key))
+                            string text = curveref.Object().Attributes.UserDictionary.ContainsKey(key) ? curveref.Object().Attributes.UserDictionary[key].ToString() : curveref.Object().Attributes.GetUserString(key);
+                            if (text != null)
                             {
-                                if (double.TryParse(curveref.Object().Attributes.UserDictionary[key].ToString(), out double d))
+                                if (double.TryParse(text, out double d))
                                 {
                                     feature["properties"][key] = d;
                                 }
                                 else
                                 {
-                                    feature["properties"][key] = curveref.Object().Attributes.UserDictionary[key].ToString();
+                                    feature["properties"][key] = text;
                                 }
 
-                            }
-                            else if (curveref.Object().Attributes.GetUserString(key) != null)
-                            {
-                                string text = curveref.Object().Attributes.GetUserString(key);
-                                if (double.TryParse(text, out double d)) feature["properties"][key] = d;
-                                else feature["properties"][key] = text;
                             }
                             else
                             {

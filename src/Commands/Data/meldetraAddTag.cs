@@ -94,9 +94,7 @@ namespace LANMEREN.Commands.Data
             foreach (var objRef in objRefs)
             {
                 // The tag key is _Name rather than the validated output of TryWeightName.
-                var atts = objRef.Object().Attributes.Duplicate();
-                atts.SetUserString(_Name, "true");
-                doc.Objects.ModifyAttributes(objRef, atts, true);
+                LANMEREN.Core.Utilities.RhinoInterface.ObjectUserString(doc, objRef.ObjectId, _Name, "true");
             }
             return Result.Success;
         }

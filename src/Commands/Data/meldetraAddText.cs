@@ -94,9 +94,7 @@ namespace LANMEREN.Commands.Data
             foreach (var objRef in objRefs)
             {
                 // The key is _Name rather than the validated name returned by TryWeightName.
-                var atts = objRef.Object().Attributes.Duplicate();
-                atts.SetUserString(_Name, text);
-                doc.Objects.ModifyAttributes(objRef, atts, true);
+                LANMEREN.Core.Utilities.RhinoInterface.ObjectUserString(doc, objRef.ObjectId, _Name, text);
             }
             return Result.Success;
         }

@@ -113,9 +113,7 @@ namespace LANMEREN.Commands.Data
             foreach (var objRef in objRefs)
             {
                 // The number is saved as text in the current culture's format.
-                var atts = objRef.Object().Attributes.Duplicate();
-                atts.SetUserString(_Name, _Value.ToString());
-                doc.Objects.ModifyAttributes(objRef, atts, true);
+                LANMEREN.Core.Utilities.RhinoInterface.ObjectUserString(doc, objRef.ObjectId, _Name, _Value.ToString());
                 updated_ids.Add(objRef.ObjectId);
             }
             // The network is updated only if it has points or edges; ids that are not in the

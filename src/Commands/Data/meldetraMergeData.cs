@@ -365,12 +365,11 @@ namespace LANMEREN.Commands.Data
                             }
                             
                         }
-                        if (Nets_RepaintWeight)
-                            doc.Objects.ModifyAttributes(_id, atts, true);
                         // An access point that received new values re-parses its weights so the
                         // network learns new weight names and their members.
                         if (Nets_RepaintWeight)
                         {
+                            doc.Objects.ModifyAttributes(_id, atts, true);
                             if (NetworkAnalyst.net.AccessPoints.ContainsKey(_id))
                             {
                                 if(NetworkAnalyst.net.AccessPoints[_id].ParseWeights(out List<string> weights))

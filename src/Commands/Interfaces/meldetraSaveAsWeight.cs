@@ -183,9 +183,7 @@ namespace LANMEREN.Commands.Interfaces
                         }
                         if (point_item.HasCentrality) saved_result = point_item.Reach;
                         // The value is stored as text in the current culture's number format.
-                        var atts = ref_item.Object().Attributes.Duplicate();
-                        atts.SetUserString(weight_name, saved_result.ToString());
-                        doc.Objects.ModifyAttributes(ref_item, atts, true);
+                        LANMEREN.Core.Utilities.RhinoInterface.ObjectUserString(doc, ref_item.ObjectId, weight_name, saved_result.ToString());
                         updated_ids.Add(item_id);
                         is_points_updated = true;
                         continue;
@@ -200,9 +198,7 @@ namespace LANMEREN.Commands.Interfaces
                             }
                         }
                         if (point_item.HasCentrality) saved_result = point_item.Gravity;
-                        var atts = ref_item.Object().Attributes.Duplicate();
-                        atts.SetUserString(weight_name, saved_result.ToString());
-                        doc.Objects.ModifyAttributes(ref_item, atts, true);
+                        LANMEREN.Core.Utilities.RhinoInterface.ObjectUserString(doc, ref_item.ObjectId, weight_name, saved_result.ToString());
                         updated_ids.Add(item_id);
                         is_points_updated = true;
                         continue;
@@ -217,9 +213,7 @@ namespace LANMEREN.Commands.Interfaces
                             }
                         }
                         if (point_item.HasCentrality) saved_result = point_item.Closeness;
-                        var atts = ref_item.Object().Attributes.Duplicate();
-                        atts.SetUserString(weight_name, saved_result.ToString());
-                        doc.Objects.ModifyAttributes(ref_item, atts, true);
+                        LANMEREN.Core.Utilities.RhinoInterface.ObjectUserString(doc, ref_item.ObjectId, weight_name, saved_result.ToString());
                         updated_ids.Add(item_id);
                         is_points_updated = true;
                         continue;
@@ -234,9 +228,7 @@ namespace LANMEREN.Commands.Interfaces
                             }
                         }
                         if (point_item.HasCentrality) saved_result = point_item.Straightness;
-                        var atts = ref_item.Object().Attributes.Duplicate();
-                        atts.SetUserString(weight_name, saved_result.ToString());
-                        doc.Objects.ModifyAttributes(ref_item, atts, true);
+                        LANMEREN.Core.Utilities.RhinoInterface.ObjectUserString(doc, ref_item.ObjectId, weight_name, saved_result.ToString());
                         updated_ids.Add(item_id);
                         is_points_updated = true;
                         continue;
@@ -251,9 +243,7 @@ namespace LANMEREN.Commands.Interfaces
                             }
                         }
                         if (point_item.HasBetweenness) saved_result = point_item.Betweenness;
-                        var atts = ref_item.Object().Attributes.Duplicate();
-                        atts.SetUserString(weight_name, saved_result.ToString());
-                        doc.Objects.ModifyAttributes(ref_item, atts, true);
+                        LANMEREN.Core.Utilities.RhinoInterface.ObjectUserString(doc, ref_item.ObjectId, weight_name, saved_result.ToString());
                         updated_ids.Add(item_id);
                         is_points_updated = true;
                         continue;
@@ -268,9 +258,7 @@ namespace LANMEREN.Commands.Interfaces
                             }
                         }
                         if (point_item.HasRedundacy) saved_result = point_item.RedundandPathCount;
-                        var atts = ref_item.Object().Attributes.Duplicate();
-                        atts.SetUserString(weight_name, saved_result.ToString());
-                        doc.Objects.ModifyAttributes(ref_item, atts, true);
+                        LANMEREN.Core.Utilities.RhinoInterface.ObjectUserString(doc, ref_item.ObjectId, weight_name, saved_result.ToString());
                         updated_ids.Add(item_id);
                         is_points_updated = true;
                         continue;
@@ -285,9 +273,7 @@ namespace LANMEREN.Commands.Interfaces
                             }
                         }
                         if (point_item.HasRedundacy) saved_result = point_item.RedundancyIndex;
-                        var atts = ref_item.Object().Attributes.Duplicate();
-                        atts.SetUserString(weight_name, saved_result.ToString());
-                        doc.Objects.ModifyAttributes(ref_item, atts, true);
+                        LANMEREN.Core.Utilities.RhinoInterface.ObjectUserString(doc, ref_item.ObjectId, weight_name, saved_result.ToString());
                         updated_ids.Add(item_id);
                         is_points_updated = true;
                         continue;
@@ -312,9 +298,7 @@ namespace LANMEREN.Commands.Interfaces
                             }
                         }
                         if (edge_item.HasBetweenness) saved_result = edge_item.Betweenness;
-                        var atts = ref_item.Object().Attributes.Duplicate();
-                        atts.SetUserString(weight_name, saved_result.ToString());
-                        doc.Objects.ModifyAttributes(ref_item, atts, true);
+                        LANMEREN.Core.Utilities.RhinoInterface.ObjectUserString(doc, ref_item.ObjectId, weight_name, saved_result.ToString());
                         updated_ids.Add(item_id);
                         // This flag is also set for edges, so UpdateWeight runs whenever any point
                         // or edge was written.

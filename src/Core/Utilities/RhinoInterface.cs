@@ -6,7 +6,7 @@ using Rhino.DocObjects;
 namespace LANMEREN.Core.Utilities
 {
     /// <summary>
-    /// Layer helpers over the Rhino document.
+    /// Layer and attribute helpers over the Rhino document.
     /// </summary>
     public static class RhinoInterface
     {
@@ -34,6 +34,18 @@ namespace LANMEREN.Core.Utilities
             bool done = doc.Objects.ModifyAttributes(id, attributes, true);
             if (redraw) doc.Views.Redraw();
             return done;
+        }
+
+        /// <summary>
+        /// Sets the user string on a copy of the object's attributes and writes the copy back.
+        /// </summary>
+        public static bool ObjectUserString(RhinoDoc doc, Guid id, string key, string value)
+        {
+            var obj = doc.Objects.Find(id);
+            if (obj == null) return false;
+            var attributes = obj.Attributes.Duplicate();
+            attributes.SetUserString(key, value);
+            return doc.Objects.ModifyAttributes(id, attributes, true);
         }
     }
 }

@@ -168,9 +168,7 @@ namespace LANMEREN.Core.Commands.Interfaces
                     // UseDefault is on; otherwise they are left out.
                     if (!lUseDefault && !edge.HasBetweenness) continue;
                     if (edge.HasBetweenness) value = edge.Betweenness;
-                    var atts = _obj.Object().Attributes.Duplicate();
-                    atts.SetUserString(lWeightName, value.ToString());
-                    doc.Objects.ModifyAttributes(_obj, atts, true);
+                    LANMEREN.Core.Utilities.RhinoInterface.ObjectUserString(doc, _obj.ObjectId, lWeightName, value.ToString());
                     changed.Add(gg);
                     exportStatus = true;
                     continue;

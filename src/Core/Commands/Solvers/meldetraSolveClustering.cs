@@ -156,10 +156,6 @@ namespace LANMEREN.Core.Commands.Solvers
             }
 
 
-            HashSet<Guid> unified_points = new HashSet<Guid>();
-            unified_points.UnionWith(NetworkAnalyst.net.Origins);
-            unified_points.UnionWith(NetworkAnalyst.net.Destinations);
-
             foreach (Guid i in NetworkAnalyst.net.Origins)
             {
                 if (!NetworkAnalyst.net.Destinations.Contains(i))
