@@ -509,9 +509,9 @@ namespace LANMEREN
             }
 
             // Delete previous statistics
-            MELDETRAIndexStatistics.Remove(0);
-            MELDETRAIndexStatistics.Remove(1);
-            MELDETRAIndexStatistics.Remove(2);
+            MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.Reach);
+            MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.Gravity);
+            MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.Straightness);
 
             // Compute statistics for centrality measures
             if (reach_list.Count > 0)
@@ -522,14 +522,14 @@ namespace LANMEREN
                 r.Max = reach_list.Last();
                 r.Average = reach_list.Average();
                 r.StandardDeviation = r.buildSampleStandardDeviation(reach_list.ToArray(), r.Average);
-                MELDETRAIndexStatistics[0] = r;
+                MELDETRAIndexStatistics[(int)MELDETRAIndices.Reach] = r;
                 // The first available measure, in the order reach, gravity, straightness, becomes
                 // the visualised one. Later blocks leave it unchanged.
                 if(!canVizualize)
                 {
                     // Change visualization to reach at build time this entries in the global settings
                     canVizualize = true;
-                    VisualizationIndex = 0;
+                    VisualizationIndex = (int)MELDETRAIndices.Reach;
                 }
             }
 
@@ -541,12 +541,12 @@ namespace LANMEREN
                 r.Max = gravity_list.Last();
                 r.Average = gravity_list.Average();
                 r.StandardDeviation = r.buildSampleStandardDeviation(gravity_list.ToArray(), r.Average);
-                MELDETRAIndexStatistics[1] = r;
+                MELDETRAIndexStatistics[(int)MELDETRAIndices.Gravity] = r;
                 if (!canVizualize)
                 {
                     // Change visualization to gravity at build time this entries in the global settings
                     canVizualize = true;
-                    VisualizationIndex = 1;
+                    VisualizationIndex = (int)MELDETRAIndices.Gravity;
                 }
             }
 
@@ -558,12 +558,12 @@ namespace LANMEREN
                 r.Max = straighness_list.Last();
                 r.Average = straighness_list.Average();
                 r.StandardDeviation = r.buildSampleStandardDeviation(straighness_list.ToArray(), r.Average);
-                MELDETRAIndexStatistics[2] = r;
+                MELDETRAIndexStatistics[(int)MELDETRAIndices.Straightness] = r;
                 if (!canVizualize)
                 {
                     // Change visualization to straightness at build time this entries in the global settings
                     canVizualize = true;
-                    VisualizationIndex = 2;
+                    VisualizationIndex = (int)MELDETRAIndices.Straightness;
                 }
             }
 
@@ -894,9 +894,9 @@ namespace LANMEREN
             }
 
             // Delete previous statistics
-            MELDETRAIndexStatistics.Remove(0);            
-            MELDETRAIndexStatistics.Remove(1);           
-            MELDETRAIndexStatistics.Remove(2);
+            MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.Reach);            
+            MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.Gravity);           
+            MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.Straightness);
 
             bool canVizualize = false;
 
@@ -909,11 +909,11 @@ namespace LANMEREN
                 r.Max = reach_list.Last();
                 r.Average = reach_list.Average();
                 r.StandardDeviation = r.buildSampleStandardDeviation(reach_list.ToArray(), r.Average);
-                MELDETRAIndexStatistics[0] = r;
+                MELDETRAIndexStatistics[(int)MELDETRAIndices.Reach] = r;
                 if(!canVizualize)
                 {
                     canVizualize = true;
-                    VisualizationIndex = 0;
+                    VisualizationIndex = (int)MELDETRAIndices.Reach;
                 }
             }
 
@@ -925,11 +925,11 @@ namespace LANMEREN
                 r.Max = gravity_list.Last();
                 r.Average = gravity_list.Average();
                 r.StandardDeviation = r.buildSampleStandardDeviation(gravity_list.ToArray(), r.Average);
-                MELDETRAIndexStatistics[1] = r;
+                MELDETRAIndexStatistics[(int)MELDETRAIndices.Gravity] = r;
                 if (!canVizualize)
                 {
                     canVizualize = true;
-                    VisualizationIndex = 1;
+                    VisualizationIndex = (int)MELDETRAIndices.Gravity;
                 }
             }
 
@@ -941,11 +941,11 @@ namespace LANMEREN
                 r.Max = straighness_list.Last();
                 r.Average = straighness_list.Average();
                 r.StandardDeviation = r.buildSampleStandardDeviation(straighness_list.ToArray(), r.Average);
-                MELDETRAIndexStatistics[2] = r;
+                MELDETRAIndexStatistics[(int)MELDETRAIndices.Straightness] = r;
                 if (!canVizualize)
                 {
                     canVizualize = true;
-                    VisualizationIndex = 2;
+                    VisualizationIndex = (int)MELDETRAIndices.Straightness;
                 }
             }
 
@@ -1125,9 +1125,9 @@ namespace LANMEREN
             // Partial values change the basis of the indices, so centrality is marked dirty and
             // the cached statistics are dropped.
             IsCentralityDirty = true;
-            MELDETRAIndexStatistics.Remove(0);
-            MELDETRAIndexStatistics.Remove(1);
-            MELDETRAIndexStatistics.Remove(2);
+            MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.Reach);
+            MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.Gravity);
+            MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.Straightness);
         }
     }
 }

@@ -505,8 +505,8 @@ namespace LANMEREN
 
             // Old statistics at keys 3 and 5 are removed first. When nothing is collected, the
             // keys stay absent rather than keeping stale values.
-            MELDETRAIndexStatistics.Remove(3);
-            MELDETRAIndexStatistics.Remove(5);
+            MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.Betweenness);
+            MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.RedundancyCount);
 
             if(betweennesses.Count > 0)
             {
@@ -515,10 +515,10 @@ namespace LANMEREN
                 betweenness_stats.Max = betweennesses.Last();
                 betweenness_stats.Average = betweennesses.Average();
                 betweenness_stats.StandardDeviation = betweenness_stats.buildSampleStandardDeviation(betweennesses.ToArray(), betweenness_stats.Average);
-                MELDETRAIndexStatistics[3] = betweenness_stats;
+                MELDETRAIndexStatistics[(int)MELDETRAIndices.Betweenness] = betweenness_stats;
                 // Index 3 is selected for display, and the gradient spans exactly the betweenness
                 // min to max.
-                VisualizationIndex = 3;
+                VisualizationIndex = (int)MELDETRAIndices.Betweenness;
                 VisualizationGradient = new Core.Utilities.Visualization.ColorGradient(NetworkAnalyst.net.VisualizationColorSchemeIndex,betweenness_stats.Min, betweenness_stats.Max);
             }
 
@@ -531,7 +531,7 @@ namespace LANMEREN
                 pathCountStats.Max = ODPathCounts.Last();
                 pathCountStats.Average = ODPathCounts.Average();
                 pathCountStats.StandardDeviation = pathCountStats.buildSampleStandardDeviation(ODPathCounts.ToArray(), pathCountStats.Average);
-                MELDETRAIndexStatistics[5] = pathCountStats;
+                MELDETRAIndexStatistics[(int)MELDETRAIndices.RedundancyCount] = pathCountStats;
                 
             }
 

@@ -124,7 +124,7 @@ namespace LANMEREN
         public bool IsCentralityDirty = true, IsRedundancyDirty = true, IsBetweennessDirty = true;
         public string CentralityWeight = "";
         public int VisualizationColorSchemeIndex = 8;
-        public int VisualizationIndex = 0;
+        public int VisualizationIndex = (int)MELDETRAIndices.Reach;
 
 
         #endregion

@@ -212,9 +212,9 @@ namespace LANMEREN
 
 
 
-      // Slot 4 holds redundancy statistics; it is cleared first so a run with no values leaves no
+      // The redundancy statistics are cleared first so a run with no values leaves no
       // old figures behind.
-      MELDETRAIndexStatistics.Remove(4);
+      MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.RedundancyIndex);
       if (build_stats)
       {
         if (listIndex.Count > 0)
@@ -226,8 +226,8 @@ namespace LANMEREN
           idxStats.Max = listIndex.Last();
           idxStats.Average = listIndex.Average();
           idxStats.StandardDeviation = idxStats.buildSampleStandardDeviation(listIndex.ToArray(), idxStats.Average);
-          MELDETRAIndexStatistics[4] = idxStats;
-          VisualizationIndex = 4;
+          MELDETRAIndexStatistics[(int)MELDETRAIndices.RedundancyIndex] = idxStats;
+          VisualizationIndex = (int)MELDETRAIndices.RedundancyIndex;
           VisualizationGradient = new ColorGradient(NetworkAnalyst.net.VisualizationColorSchemeIndex, idxStats.Min, idxStats.Max);
         }
       }
@@ -294,7 +294,7 @@ namespace LANMEREN
           listIndex.Add(origin.RedundancyIndex);
       }
       if (m == 1) Rhino.UI.StatusBar.HideProgressMeter();
-      MELDETRAIndexStatistics.Remove(4);
+      MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.RedundancyIndex);
       if (build_statistics)
       {
         if (listIndex.Count > 0)
@@ -305,8 +305,8 @@ namespace LANMEREN
           idxStats.Max = listIndex.Last();
           idxStats.Average = listIndex.Average();
           idxStats.StandardDeviation = idxStats.buildSampleStandardDeviation(listIndex.ToArray(), idxStats.Average);
-          MELDETRAIndexStatistics[4] = idxStats;
-          VisualizationIndex = 4;
+          MELDETRAIndexStatistics[(int)MELDETRAIndices.RedundancyIndex] = idxStats;
+          VisualizationIndex = (int)MELDETRAIndices.RedundancyIndex;
           VisualizationGradient = new ColorGradient(NetworkAnalyst.net.VisualizationColorSchemeIndex, idxStats.Min, idxStats.Max);
         }
       }
@@ -513,7 +513,7 @@ namespace LANMEREN
 
       }
       if (m == 1) Rhino.UI.StatusBar.HideProgressMeter();
-      MELDETRAIndexStatistics.Remove(4);
+      MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.RedundancyIndex);
       if (build_statistics)
       {
         if (listIndex.Count > 0)
@@ -524,8 +524,8 @@ namespace LANMEREN
           idxStats.Max = listIndex.Last();
           idxStats.Average = listIndex.Average();
           idxStats.StandardDeviation = idxStats.buildSampleStandardDeviation(listIndex.ToArray(), idxStats.Average);
-          MELDETRAIndexStatistics[4] = idxStats;
-          VisualizationIndex = 4;
+          MELDETRAIndexStatistics[(int)MELDETRAIndices.RedundancyIndex] = idxStats;
+          VisualizationIndex = (int)MELDETRAIndices.RedundancyIndex;
           VisualizationGradient = new ColorGradient(NetworkAnalyst.net.VisualizationColorSchemeIndex, idxStats.Min, idxStats.Max);
         }
       }
@@ -962,9 +962,9 @@ namespace LANMEREN
       // sort
       listBuildStats.Sort();
 
-      // Slot 5 is cleared with slot 3 and is not refilled here.
-      MELDETRAIndexStatistics.Remove(3);
-      MELDETRAIndexStatistics.Remove(5);
+      // The redundancy count is cleared with the betweenness and is not refilled here.
+      MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.Betweenness);
+      MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.RedundancyCount);
       if (listBuildStats.Count > 0)
       {
         Statistics b = new Statistics();
@@ -972,8 +972,8 @@ namespace LANMEREN
         b.Max = listBuildStats.Last();
         b.Average = listBuildStats.Average();
         b.StandardDeviation = b.buildSampleStandardDeviation(listBuildStats.ToArray(), b.Average);
-        MELDETRAIndexStatistics[3] = b;
-        VisualizationIndex = 3;
+        MELDETRAIndexStatistics[(int)MELDETRAIndices.Betweenness] = b;
+        VisualizationIndex = (int)MELDETRAIndices.Betweenness;
         VisualizationGradient = new ColorGradient(NetworkAnalyst.net.VisualizationColorSchemeIndex, b.Min, b.Max);
       }
 

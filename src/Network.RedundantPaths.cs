@@ -599,9 +599,9 @@ namespace LANMEREN
 
 
 
-            // Slot 5 holds the redundancy index statistics. It is removed first so that an empty
-            // selection leaves no stale statistics behind.
-            this.MELDETRAIndexStatistics.Remove(5); //Redundandancy index
+            // The redundant path count statistics are removed first so that an empty selection
+            // leaves no stale statistics behind.
+            this.MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.RedundancyCount);
             if (iog_list.Count > 0)
             {
                 iog_list.Sort();
@@ -614,9 +614,9 @@ namespace LANMEREN
                 // The sample standard deviation is taken on the sorted per-origin redundant path
                 // counts. Min and Max rely on that sort.
                 statistics.StandardDeviation = statistics.buildSampleStandardDeviation(iog_list.ToArray(), statistics.Average);
-                this.MELDETRAIndexStatistics[5] = statistics;
+                this.MELDETRAIndexStatistics[(int)MELDETRAIndices.RedundancyCount] = statistics;
 
-                this.VisualizationIndex = 5;
+                this.VisualizationIndex = (int)MELDETRAIndices.RedundancyCount;
                 this.VisualizationGradient = new LANMEREN.Core.Utilities.Visualization.ColorGradient(NetworkAnalyst.net.VisualizationColorSchemeIndex, statistics.Min, statistics.Max);
             }
 

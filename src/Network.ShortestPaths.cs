@@ -837,7 +837,7 @@ namespace LANMEREN
 
             // Old redundancy statistics are removed first so that an empty run does not leave
             // stale values behind.
-            MELDETRAIndexStatistics.Remove(4);
+            MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.RedundancyIndex);
             if (build_statistics)
             {
                 if (all_scores.Count > 0)
@@ -849,8 +849,8 @@ namespace LANMEREN
                     stats.Max = all_scores.Last();
                     stats.Average = all_scores.Average();
                     stats.StandardDeviation = stats.buildSampleStandardDeviation(all_scores.ToArray(), stats.Average);
-                    MELDETRAIndexStatistics[4] = stats; //4 means redundancy
-                    VisualizationIndex = 4;
+                    MELDETRAIndexStatistics[(int)MELDETRAIndices.RedundancyIndex] = stats;
+                    VisualizationIndex = (int)MELDETRAIndices.RedundancyIndex;
                     // The gradient spans the observed score range so that colours follow the
                     // spread of this run.
                     VisualizationGradient = new ColorGradient(NetworkAnalyst.net.VisualizationColorSchemeIndex,stats.Min, stats.Max);
