@@ -561,7 +561,7 @@ namespace LANMEREN
                 flag_names = names.ToList();
                 return true;
             }
-            catch (Exception e) { flag_names = new List<string>(); return false; }
+            catch (Exception) { flag_names = new List<string>(); return false; }
         }
 
         public void SetFlag(string flag_name, bool flag, bool save = true) {
@@ -717,7 +717,7 @@ namespace LANMEREN
                 key_names = names.ToList();
                 return true;
             }
-            catch (Exception e) { key_names = new List<string>(); return false; }
+            catch (Exception) { key_names = new List<string>(); return false; }
         }
 
         public void CleanKeys()

@@ -29,19 +29,14 @@ namespace LANMEREN
 
             List<double> L = new List<double>();
             double dist;
-            double weight = 0;
-            int neighbor_count;
 
             int status_meter_id = StatusBar.ShowProgressMeter(0, origins.Count, "ClosestDestanation", true, true);
 
             foreach (Guid k in origins)
             {
-                neighbor_count = 0;
                 dist = double.PositiveInfinity;
                 foreach (KeyValuePair<Guid, double> wid in _AccessPoints[k].Neighbors)
                 {
-                    weight = 1;
-
                     // The limit is inclusive, so a neighbour exactly at search_distance still
                     // counts. With the default of positive infinity every neighbour qualifies.
                     if (wid.Value <= search_distance)
@@ -768,7 +763,7 @@ namespace LANMEREN
                         reach += f;
                         _AccessPoints[k].ReachedAccessNodes.Add(j);
                         if (compute_gravity)
-                            gravity += f * Math.Exp(-c * (double)beta);
+                            gravity += f * Math.Exp(-c * beta);
                         if (compute_closeness)
                             closeness += f * c;
 

@@ -42,14 +42,12 @@ namespace LANMEREN
             int paths_length;
             double per_path_weight;
             double path_weight = 1; 
-            double shortest_path_between_edges = 0;
             double originNetworkDistance = -1;
             double destinationNetworkDistance = -1;
 
             double otherPointNetworkDistance;
             Guid otherEdgeID;
 
-            double tmp_double_1, tmp_double_2, tmp_double_3, tmp_double_4, tmp_double_5;
 
             HashSet<Guid> ODPathEdges = new HashSet<Guid>();
             HashSet<Guid> IntermediateEdges = new HashSet<Guid>();
@@ -105,7 +103,6 @@ namespace LANMEREN
             double segment_origin_start_weight = 0;
             double segment_origin_end_weight = 0;
 
-            double segment_dest_weight = 0;
             double segment_dest_start_weight = 0;
             double segment_dest_end_weight = 0;
 
@@ -180,7 +177,7 @@ namespace LANMEREN
                 // The pair's weight is split evenly across the qualifying routes. For example, 4
                 // routes and weight 2 give 0.5 per route. With no routes the share stays 0, so
                 // every credit below adds nothing.
-                per_path_weight = 1.0 / (double)paths_length;
+                per_path_weight = 1.0 / paths_length;
 
                 per_path_weight *= weight;
             }
@@ -567,7 +564,6 @@ namespace LANMEREN
             double destinationNetworkDistance = -1;
 
 
-            double tmp_double_1, tmp_double_2, tmp_double_3, tmp_double_4, tmp_double_5;
 
             HashSet<Guid> ODPathEdges = new HashSet<Guid>();
             HashSet<Guid> IntermediateEdges = new HashSet<Guid>();
@@ -615,15 +611,13 @@ namespace LANMEREN
                     // Each route gets an equal share of 1 for the destination, independent of the
                     // origin weight, which is applied only at normalisation. This expects at least
                     // one route per destination.
-                    per_path_weight = 1.0 / (double)paths_length;
+                    per_path_weight = 1.0 / paths_length;
 
                     int non_leg_segment_weight_count = 0;
 
-                    int segment_origin_weight_count = 0;
                     int segment_origin_start_weight_count = 0;
                     int segment_origin_end_weight_count = 0;
 
-                    int segment_dest_weight_count = 0;
                     int segment_dest_start_weight_count = 0;
                     int segment_dest_end_weight_count = 0;
                     edgeToCounts.Clear();
@@ -1021,7 +1015,6 @@ namespace LANMEREN
                 double destinationNetworkDistance = -1;
 
 
-                double tmp_double_1, tmp_double_2, tmp_double_3, tmp_double_4, tmp_double_5;
 
                 HashSet<Guid> ODPathEdges = new HashSet<Guid>();
                 HashSet<Guid> IntermediateEdges = new HashSet<Guid>();
@@ -1067,15 +1060,13 @@ namespace LANMEREN
                     paths_length = paths.Count();
                     // Each destination contributes a total share of 1 spread over its routes. This
                     // expects at least one route.
-                    per_path_weight = 1.0 / (double)paths_length;
+                    per_path_weight = 1.0 / paths_length;
 
                     int non_leg_segment_weight_count = 0;
 
-                    int segment_origin_weight_count = 0;
                     int segment_origin_start_weight_count = 0;
                     int segment_origin_end_weight_count = 0;
 
-                    int segment_dest_weight_count = 0;
                     int segment_dest_start_weight_count = 0;
                     int segment_dest_end_weight_count = 0;
                     edgeToCounts.Clear();

@@ -534,7 +534,6 @@ namespace LANMEREN
         public void RemoveDestinations(HashSet<Guid> destinations, bool allow_adjacency_solving = true,
              bool allow_weight_solving = true)
         {
-            bool had_point = false;
             bool had_gravity = false;
             var id = new Guid();
             // Iterates a copy so the caller may pass a set that is also modified during removal.
@@ -553,7 +552,6 @@ namespace LANMEREN
                         if (_AccessPoints[item].IsConnected && _Edges[id].RemoveDestination(item))
                         {
                             IsAdjacencyDirty = true;
-                            had_point = true;
                         }
                     }
                     else
@@ -575,7 +573,6 @@ namespace LANMEREN
                         _AccessPoints.Remove(item);
                         
                         if (is_connected) _Edges[id].RemoveAccess(item);
-                        had_point = true;
                         IsAdjacencyDirty = true;
                         SetCalculationsDirty();
                     }

@@ -26,7 +26,7 @@ namespace LANMEREN
             double gradient_distance_start, gradient_distance_end;
             Guid edge_key;
             NetworkEdge net_edge;
-            double cal_distance, option1_distance, option2_distance, min_dist;
+            double option1_distance, option2_distance, min_dist;
 
             DateTime before = DateTime.Now;
             DateTime after;
@@ -250,7 +250,6 @@ namespace LANMEREN
             Rhino.Geometry.Vector3d dir = new Rhino.Geometry.Vector3d(0, 0, 0);
             Rhino.Geometry.Vector3d dir_temp = new Rhino.Geometry.Vector3d(0, 0, 0);
             double turn = 0;
-            double right = Math.PI / 2.0;
             double angleThresholdRadian = Rhino.RhinoMath.ToRadians(angleThreshold);
 
             var sw = new System.Diagnostics.Stopwatch();
@@ -435,7 +434,6 @@ namespace LANMEREN
             Rhino.Geometry.Vector3d dir = new Rhino.Geometry.Vector3d(0, 0, 0);
             Rhino.Geometry.Vector3d dir_temp = new Rhino.Geometry.Vector3d(0, 0, 0);
             double turn = 0;
-            double right = Math.PI / 2.0;
             double angleThresholdRadian = Rhino.RhinoMath.ToRadians(angleThreshold);
 
             DateTime before = DateTime.Now;

@@ -20,17 +20,14 @@ namespace LANMEREN
         {
             bool debug_values = false;
             bool debug_indicies = false;
-            bool DEBUG_segments = false;
             bool DEBUG_paths = false;
 
             HashSet<Guid> origins = _Origins;
             HashSet<Guid> destinations = _Destinations;
 
-            bool quota_active = false;
             double quota = 0;
             if (quota_raw != null)
             {
-                quota_active = true;
                 quota = (double) quota_raw;
             }
 
@@ -184,11 +181,9 @@ namespace LANMEREN
             HashSet<Guid> origins = _Origins;
             HashSet<Guid> destinations = _Destinations;
 
-            bool quota_active = false;
             double quota = 0;
             if (quota_raw != null)
             {
-                quota_active = true;
                 quota = (double) quota_raw;
             }
 
@@ -831,7 +826,6 @@ namespace LANMEREN
             Path final_path = new Path();
             Path start_path;
 
-            Path new_path;
             NetworkEdge edge;
             Rhino.Geometry.Point3d pS, pD;
             AccessPoint origin, destination;

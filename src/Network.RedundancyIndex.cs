@@ -247,7 +247,6 @@ namespace LANMEREN
       double redundant;
       double potential;
       Path path;
-      NetworkEdge firstNetworkEdge, lastNetworkEdge, edge;
       HashSet<Guid> redundantEdges = new HashSet<Guid>();
       AccessPoint origin;
       Guid key;
@@ -329,7 +328,6 @@ namespace LANMEREN
       AccessPoint origin;
       AccessPoint destination;
       double total_distance;
-      Guid destinationAccessPointNetworkEdge;
       NetworkEdge destinationNetworkEdge;
       List<double> listIndex = new List<double>();
 
@@ -666,7 +664,7 @@ namespace LANMEREN
                 {
                   // Which end of the first edge the path leaves from decides which side of the
                   // origin carries the traffic.
-                  int observerStart = (int)a_path.Nodes[k + 1];
+                  int observerStart = a_path.Nodes[k + 1];
                   if (Edges[p_edge_id].StartNode == observerStart)
                     firstmid += local_betweenness_contrib_int1;
                   if (Edges[p_edge_id].EndNode == observerStart)
@@ -675,7 +673,7 @@ namespace LANMEREN
                 }
                 else if (p_edge_id == lastEdgeGuid)
                 {
-                  int observerEnd = (int)a_path.Nodes[k];
+                  int observerEnd = a_path.Nodes[k];
                   if (Edges[p_edge_id].StartNode == observerEnd)
                     last += local_betweenness_contrib_int1;
                   if (Edges[p_edge_id].EndNode == observerEnd)
@@ -698,7 +696,7 @@ namespace LANMEREN
           num_of_paths = list_a_paths.Count;
 
           // With no path found, nothing is credited.
-          double factor = num_of_paths > 0 ? 1.0 / (double)num_of_paths : 0;
+          double factor = num_of_paths > 0 ? 1.0 / num_of_paths : 0;
           local_betweenness_contrib_nr = _AccessPoints[originGuid].Weight(weight_name, 0.0);
 
           if (use_weights == true)
