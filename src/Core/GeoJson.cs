@@ -839,7 +839,7 @@ namespace LANMEREN.Core
 
                 return obj_guid;
             }
-            catch (Exception e)
+            catch (Exception)
             {
                 return Guid.Empty;
             }
