@@ -632,7 +632,7 @@ namespace LANMEREN.Core{
         /// </summary>
         public void OnFindingLines(object sender, Rhino.Geometry.RTreeEventArgs e)
         {
-            NetworkAnalyst.net.NodesAroundAccessPoint.Add((int)e.Id);
+            NetworkAnalyst.net.NodesAroundAccessPoint.Add(e.Id);
         }
     }
 }
