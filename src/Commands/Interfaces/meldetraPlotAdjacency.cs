@@ -1,7 +1,7 @@
 using Rhino;
 using Rhino.Commands;
 
-namespace LANMEREN.Commands.Interfacess
+namespace LANMEREN.Commands.Interfaces
 {
     public class meldetraPlotAdjacency : Command
     {

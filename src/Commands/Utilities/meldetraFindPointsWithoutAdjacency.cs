@@ -6,7 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 
-namespace LANMEREN.Commands.Utility
+namespace LANMEREN.Commands.Utilities
 {
     [Guid("bbf27391-cf0a-48c0-8f9b-5908da312e9f")]
     public class meldetraFindPointsWithoutAdjacency : Command
