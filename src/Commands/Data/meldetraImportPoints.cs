@@ -150,7 +150,6 @@ namespace LANMEREN.Commands.Data
                     return Result.Success;
 
                 string[] titles;
-                double weight;
                 double x, y, z;
                 Point3d pt;
                 List<string> titleOptions = new List<string>();
@@ -303,19 +302,17 @@ namespace LANMEREN.Commands.Data
                         continue;
                     }
                     
-                    // The variables weight, x and y hold the X, Y and Z column values. They become
-                    // the point's x, y and z at the AddPoint step.
-                    weight = 0;
-                    if (XName != "None")
-                        if (!LANMEREN.Core.Utilities.IO.TryWeightValue(titles[XIndex], out weight) && !FixCoordinates)
-                            continue;
                     x = 0;
-                    if (YName != "None")
-                        if (!LANMEREN.Core.Utilities.IO.TryWeightValue(titles[YIndex], out x) && !FixCoordinates)
+                    if (XName != "None")
+                        if (!LANMEREN.Core.Utilities.IO.TryWeightValue(titles[XIndex], out x) && !FixCoordinates)
                             continue;
                     y = 0;
+                    if (YName != "None")
+                        if (!LANMEREN.Core.Utilities.IO.TryWeightValue(titles[YIndex], out y) && !FixCoordinates)
+                            continue;
+                    z = 0;
                     if (ZName != "None")
-                        if (!LANMEREN.Core.Utilities.IO.TryWeightValue(titles[ZIndex], out y) && !FixCoordinates)
+                        if (!LANMEREN.Core.Utilities.IO.TryWeightValue(titles[ZIndex], out z) && !FixCoordinates)
                             continue;
 
 
@@ -346,7 +343,7 @@ namespace LANMEREN.Commands.Data
                             attribute.SetUserString(titleOptions[j], titles[j].Trim());
                         }
                     }
-                    pt = new Point3d(weight, x, y);
+                    pt = new Point3d(x, y, z);
                     Guid id = doc.Objects.AddPoint(pt, attribute);
                     if (LayerName != "None")
                     {

@@ -81,7 +81,6 @@ namespace LANMEREN.Commands.Interfaces
             IsNodeDrawn = Settings.GetBool(doc, "MELDETRA.Graphics.IsNodeDrawn", true);
 
 
-            int weightIndex = -1;
             List<string> availableWeightNames = new List<string>();
 
             // colordefinitons 

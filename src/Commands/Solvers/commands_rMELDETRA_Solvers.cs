@@ -84,7 +84,6 @@ namespace LANMEREN.Commands.Solvers
 
             double distance = 600.0;
 
-            double factor = 1.1;
             bool performance = false;
             Dictionary<Guid, Path> paths = new Dictionary<Guid, Path>();
             Dictionary<Guid, List<Guid>> pathsToDestinations = new Dictionary<Guid, List<Guid>>();

@@ -80,7 +80,6 @@ namespace LANMEREN.Commands.Solvers
                 return Result.Success;
             }
 
-            bool changed = false;
             // InSelection is set around UnselectAll so the selection-change handlers can tell this
             // clearing from a user selection.
             NetworkAnalyst.e.InSelection = true;
