@@ -59,17 +59,15 @@ namespace LANMEREN.Commands.Interfaces
                 bool pass;
 
 
-                // theIndex is a copy of viz_index and is not read below.
-                int theIndex = NetworkAnalyst.net.VisualizationIndex;
                 int viz_index = NetworkAnalyst.net.VisualizationIndex;
                 // These indices follow the order of the Results list in meldetraGraphicsSettings:
                 // Reach, Gravity, Straitness, Betweenness, RedundancyIndex, RedundancyCount.
-                int reach_index = 0;
-                int grav_index = 1;
-                int strait_index = 2;
-                int betw_index = 3;
-                int redun_ind_index = 4;
-                int redun_count_index = 5;
+                int reach_index = (int)Network.MELDETRAIndices.Reach;
+                int grav_index = (int)Network.MELDETRAIndices.Gravity;
+                int strait_index = (int)Network.MELDETRAIndices.Straightness;
+                int betw_index = (int)Network.MELDETRAIndices.Betweenness;
+                int redun_ind_index = (int)Network.MELDETRAIndices.RedundancyIndex;
+                int redun_count_index = (int)Network.MELDETRAIndices.RedundancyCount;
 
              // Points are only recoloured while connections are current; a dirty network skips all
              // points.

@@ -460,13 +460,13 @@ namespace LANMEREN.Commands.Solvers
 			{
 				centralityStats = NetworkAnalyst.net.BuildCentralityDev(NetworkAnalyst.net.Origins, compute_reach,
 					compute_gravity, compute_closeness, compute_straitness, radius_value, beta,
-					false, "", 0, alpha, plateau, intercept, midpoint, gravityMode, only_nearest, true, 45, 1, 1);
+					false, "", (int)Network.MELDETRAIndices.Reach, alpha, plateau, intercept, midpoint, gravityMode, only_nearest, true, 45, 1, 1);
 			}
 			else
 			{
 				centralityStats = NetworkAnalyst.net.BuildCentralityDev(NetworkAnalyst.net.Origins, compute_reach,
 					compute_gravity, compute_closeness, compute_straitness, radius_value, beta,
-					true, weights[_WeightIndex], 0, alpha, plateau, intercept, midpoint, gravityMode, only_nearest, true, 45, 1, 1);
+					true, weights[_WeightIndex], (int)Network.MELDETRAIndices.Reach, alpha, plateau, intercept, midpoint, gravityMode, only_nearest, true, 45, 1, 1);
 			}
 			var timerG2 = DateTime.Now;
 			var span = timerG2 - timerG;
