@@ -138,7 +138,6 @@ namespace LANMEREN.Core.Commands.Interfaces
             #endregion User input
             #region validation
             HashSet<Guid> changed = new HashSet<Guid>();
-            Boolean exportStatus = false;
             // Selection may succeed with zero objects, so this guards an empty array before the
             // loop.
             if (objref.Length == 0)
@@ -170,7 +169,6 @@ namespace LANMEREN.Core.Commands.Interfaces
                     if (edge.HasBetweenness) value = edge.Betweenness;
                     LANMEREN.Core.Utilities.RhinoInterface.ObjectUserString(doc, _obj.ObjectId, lWeightName, value.ToString());
                     changed.Add(gg);
-                    exportStatus = true;
                     continue;
                 }
             }

@@ -50,9 +50,7 @@ namespace LANMEREN.Core.Commands.Solvers
                 RhinoApp.WriteLine("You need to build centrality first");
                 return Result.Cancel;
             }
-            Rhino.Geometry.Line line;
             ObjectAttributes attributes;
-            Plane plane;
             Vector3d normal = new Vector3d(0, 0, 1);
             foreach (Guid guid in NetworkAnalyst.net.Origins)
             {

@@ -75,7 +75,6 @@ namespace LANMEREN.Core.Commands.Solvers
 
             // Options are read once per process; the radius lives in a static field rather than
             // document settings, so it resets when Rhino restarts.
-            bool have_replaced = true;
             NetworkAnalyst.e.InSelection = true;
             doc.Objects.UnselectAll();
 

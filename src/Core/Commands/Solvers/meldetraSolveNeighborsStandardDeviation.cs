@@ -57,7 +57,6 @@ namespace LANMEREN.Core.Commands.Solvers
 
 
 
-            bool have_replaced = false;
 
             doc.Objects.UnselectAll();
             NetworkAnalyst.e.InSelection = true;

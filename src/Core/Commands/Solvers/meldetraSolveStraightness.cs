@@ -316,9 +316,9 @@ namespace LANMEREN.Core.Commands.Solvers
             end = DateTime.Now;
             TimeSpan calculationTime = end - start;
             if (calculationTime.TotalMilliseconds > 500) RhinoApp.WriteLine("Centrality was calculated in {0:0.000} [s]", calculationTime.TotalSeconds);
-            // Index 2 holds straightness statistics; old ones are removed so a run with no values
-            // leaves no stale entry.
-            NetworkAnalyst.net.MELDETRAIndexStatistics.Remove(2);
+            // Old straightness statistics are removed so a run with no values leaves no stale
+            // entry.
+            NetworkAnalyst.net.MELDETRAIndexStatistics.Remove((int)Network.MELDETRAIndices.Straightness);
             if (vals.Count > 0)
             {
                 // Sorting lets the first and last elements serve as min and max.
@@ -328,17 +328,16 @@ namespace LANMEREN.Core.Commands.Solvers
                 stats.Max = vals.Last();
                 stats.Average = vals.Average();
                 stats.StandardDeviation = stats.buildSampleStandardDeviation(vals.ToArray(), stats.Average);
-                NetworkAnalyst.net.MELDETRAIndexStatistics[2] = stats;
+                NetworkAnalyst.net.MELDETRAIndexStatistics[(int)Network.MELDETRAIndices.Straightness] = stats;
                 #region Make active layer
-                bool Status = true;
-                NetworkAnalyst.net.VisualizationIndex = 2;
+                NetworkAnalyst.net.VisualizationIndex = (int)Network.MELDETRAIndices.Straightness;
                 NetworkAnalyst.net.IsCentralityDirty = false;
 
                 // The gradient is built from the statistics of the visualization index just set,
                 // so it spans the new straightness range.
                 stats = NetworkAnalyst.net.MELDETRAIndexStatistics[NetworkAnalyst.net.VisualizationIndex];
                 NetworkAnalyst.net.VisualizationGradient = new Core.Utilities.Visualization.ColorGradient(NetworkAnalyst.net.VisualizationColorSchemeIndex, stats.Min, stats.Max);
-                if (NetworkAnalyst.net.MELDETRAIndexStatistics.ContainsKey(2))
+                if (NetworkAnalyst.net.MELDETRAIndexStatistics.ContainsKey((int)Network.MELDETRAIndices.Straightness))
                 {
                     LANMEREN.Commands.Interfaces.meldetraGraphicsSettings.UseLiveResults = true;
                     LANMEREN.Commands.Interfaces.meldetraGraphicsSettings.VizMode = 2;
