@@ -112,7 +112,7 @@ namespace LANMEREN.Commands.Interfaces
             Settings.SetBool(doc, "MELDETRA.AddNCurves_fallback_toLegth", fallback_type);
 
 
-            NetworkAnalyst.net.AddCurves(doc, Element, weightsByName, false,true, weight_name, (double)1);
+            NetworkAnalyst.net.AddCurves(doc, Element, weightsByName, false,true, weight_name, 1.0);
             RhinoApp.WriteLine("{0:0} curves added to network", Element.Length);
 
 
