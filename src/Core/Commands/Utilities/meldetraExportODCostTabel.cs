@@ -156,7 +156,7 @@ namespace LANMEREN.Core.Commands.Utilities
 
                         // The angle threshold is bounded from 0 to 90. The penalty value only has
                         // a lower bound of 0.
-                        var optionJoin = new OptionDouble(turnAngle, (double)0.0, (double)90.0);
+                        var optionJoin = new OptionDouble(turnAngle, 0.0, 90.0);
                         var optionIdJoin = getT.AddOptionDouble("AngleThreshold", ref optionJoin);
 
                         while (true)
