@@ -34,10 +34,10 @@ namespace LANMEREN.Core.Commands.Utilities
 
 		protected override Result RunCommand(RhinoDoc doc, RunMode mode)
 		{
-			ObjRef[] lineRefs;
+			ObjRef[] pointRefs;
 			// Pressing Escape or any other non-success result ends the command quietly with
 			// Success.
-			Result rc = RhinoGet.GetMultipleObjects("Points", true, Rhino.DocObjects.ObjectType.Point, out lineRefs);
+			Result rc = RhinoGet.GetMultipleObjects("Points", true, Rhino.DocObjects.ObjectType.Point, out pointRefs);
 			if (rc != Result.Success)
 				return Result.Success;
 
@@ -46,7 +46,7 @@ namespace LANMEREN.Core.Commands.Utilities
 			if (rc != Result.Success)
 				return Result.Success;
 
-			foreach (ObjRef r in lineRefs)
+			foreach (ObjRef r in pointRefs)
 			{
 				ObjectAttributes attrs = r.Object().Attributes.Duplicate();
 				// Each picked point gets the picked curve's id under "_edge" in its user
