@@ -24,8 +24,6 @@ namespace MELDETRA.Tests
             return output.ToString();
         }
 
-        public static string Run(string lines, out RhinoDoc doc) => Run(out doc, lines);
-
         /// <summary>A step of a script: its answer is typed as a line.</summary>
         public static Func<RhinoDoc, string> Step(Func<RhinoDoc, string> step) => step;
 

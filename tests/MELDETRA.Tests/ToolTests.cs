@@ -32,7 +32,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void PlotAccessNodesAndFindPointsWithoutAdjacency()
         {
-            string output = HostRun.Run(Grid + "meldetraBuildAdjacency\n1000\nmeldetraPlotAccessNodes\nmeldetraFindPointsWithoutAdjacency\n", out var doc);
+            string output = HostRun.Run(out var doc, Grid + "meldetraBuildAdjacency\n1000\nmeldetraPlotAccessNodes\nmeldetraFindPointsWithoutAdjacency\n");
             Assert.Matches(@"\tTrue\tFalse\tFalse\t[0-9a-f-]{36}\t10\t5", output);
             // Destinations get no neighbours of their own.
             Assert.Matches(@"meldetraFindPointsWithoutAdjacency\n[0-9a-f-]{36}\n[0-9a-f-]{36}\nCommand", output.Replace("\r", ""));
