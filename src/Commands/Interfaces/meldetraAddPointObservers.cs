@@ -40,19 +40,19 @@ namespace LANMEREN.Commands.Interfaces
 
         protected override Rhino.Commands.Result RunCommand(Rhino.RhinoDoc doc, Rhino.Commands.RunMode mode)
         {
-            Rhino.DocObjects.ObjRef[] originRefs = new Rhino.DocObjects.ObjRef[0];
+            Rhino.DocObjects.ObjRef[] observerRefs = new Rhino.DocObjects.ObjRef[0];
             doc.Objects.UnselectAll();
             doc.Views.Redraw();
             // The true argument lets an existing selection be used, but the selection is cleared
             // above, so the user always picks again.
-            Result result = RhinoGet.GetMultipleObjects("Add points as observers", true, ObjectType.Point, out originRefs);
+            Result result = RhinoGet.GetMultipleObjects("Add points as observers", true, ObjectType.Point, out observerRefs);
 
             // A cancelled pick still returns Success, so nothing is added and no error is
             // reported.
             if (result == Rhino.Commands.Result.Cancel)
                 return Rhino.Commands.Result.Success;
 
-            if (originRefs == null)
+            if (observerRefs == null)
                 return Rhino.Commands.Result.Success;
 
             GetString gs = new GetString();
@@ -107,7 +107,7 @@ namespace LANMEREN.Commands.Interfaces
             // Only reached after Enter, so points are added with whatever toggles were last
             // chosen.
             NetworkAnalyst.net.AddAccessPoints(doc,
-                originRefs,
+                observerRefs,
                 true,
                 WeightState,
                 UserEdgeState,
