@@ -369,15 +369,15 @@ namespace LANMEREN
                         if (compute_gravity)
                         {
                             double impedance = 1.0;
-                            if (decayMode == 0)
+                            if (decayMode == (int)_betweeness_decay_mode.Exponential)
                             {
                                 impedance = Core.Utilities.Formulas.Gravity_byExponential(w, plateau, search_distance, beta);
                             }
-                            if (decayMode == 1)
+                            if (decayMode == (int)_betweeness_decay_mode.Logistic)
                             {
                                 impedance = Core.Utilities.Formulas.Gravity_byLogistic(w, plateau, search_distance, midpoint);
                             }
-                            if (decayMode == 2)
+                            if (decayMode == (int)_betweeness_decay_mode.Linear)
                             {
                                 impedance = Core.Utilities.Formulas.Gravity_byLinear(w, plateau, search_distance, intercept_distance);
                             }
@@ -426,15 +426,15 @@ namespace LANMEREN
                             if (compute_gravity)
                             {
                                 double impedance = 1.0;
-                                if (decayMode == 0)
+                                if (decayMode == (int)_betweeness_decay_mode.Exponential)
                                 {
                                     impedance = Core.Utilities.Formulas.Gravity_byExponential(wid.Value, plateau, search_distance, beta);
                                 }
-                                if (decayMode == 1)
+                                if (decayMode == (int)_betweeness_decay_mode.Logistic)
                                 {
                                     impedance = Core.Utilities.Formulas.Gravity_byLogistic(wid.Value, plateau, search_distance, midpoint);
                                 }
-                                if (decayMode == 2)
+                                if (decayMode == (int)_betweeness_decay_mode.Linear)
                                 {
                                     impedance = Core.Utilities.Formulas.Gravity_byLinear(wid.Value, plateau, search_distance, intercept_distance);
                                 }
@@ -1039,15 +1039,15 @@ namespace LANMEREN
                         f = 1;
                    
                     double impedance = 1;
-                    if (decayMode == 0)
+                    if (decayMode == (int)_betweeness_decay_mode.Exponential)
                     {
                         impedance = Core.Utilities.Formulas.Gravity_byExponential(neighbor.Value, plateau, search_radius, beta);
                     }
-                    if (decayMode == 1)
+                    if (decayMode == (int)_betweeness_decay_mode.Logistic)
                     {
                         impedance = Core.Utilities.Formulas.Gravity_byLogistic(neighbor.Value, plateau, search_radius, midpoint);
                     }
-                    if (decayMode == 2)
+                    if (decayMode == (int)_betweeness_decay_mode.Linear)
                     {
                         impedance = Core.Utilities.Formulas.Gravity_byLinear(neighbor.Value, plateau, search_radius, intercept_distance);
                     }
