@@ -97,8 +97,8 @@ namespace LANMEREN.Commands.Solvers
 			// Gravity mode indexes the list Exponential (0), Logistic (1), Linear (2); stored
 			// values outside 0 to 2 fall back to 0.
 			var gravityMode = MELDETRA.Core.Settings.GetInteger(doc, "MELDETRA.SolveCentrality_GravityMode_index", 0);
-			if (gravityMode > 2) gravityMode = 0;
-			if (gravityMode < 0) gravityMode = 0;
+			if (gravityMode > (int)Network._betweeness_decay_mode.Linear) gravityMode = (int)Network._betweeness_decay_mode.Exponential;
+			if (gravityMode < 0) gravityMode = (int)Network._betweeness_decay_mode.Exponential;
 
 			var turnPenalty = MELDETRA.Core.Settings.GetBool(doc, "MELDETRA.SolveCentrality_turnPenalty", false);
 			var turnAngleThreshold = MELDETRA.Core.Settings.GetDouble(doc, "MELDETRA.SolveCentrality_turnAngleThreshold", 45);
@@ -244,7 +244,7 @@ namespace LANMEREN.Commands.Solvers
 
 						// Only the parameter matching the current decay mode is offered: beta for
 						// exponential, midpoint for logistic, intercept for linear.
-						if (gravityMode == 0)
+						if (gravityMode == (int)Network._betweeness_decay_mode.Exponential)
 						{
 							var acBeta = new Rhino.Input.Custom.OptionDouble(beta);
 							int idBeta = gs.AddOptionDouble("Beta", ref acBeta);
@@ -281,7 +281,7 @@ namespace LANMEREN.Commands.Solvers
 							}
 						}
 
-						if (gravityMode == 1)
+						if (gravityMode == (int)Network._betweeness_decay_mode.Logistic)
 						{
 							var acMidpoint = new Rhino.Input.Custom.OptionDouble(midpoint);
 							int idMidpoint = gs.AddOptionDouble("Midpoint", ref acMidpoint);
@@ -318,7 +318,7 @@ namespace LANMEREN.Commands.Solvers
 							}
 						}
 
-						if (gravityMode == 2)
+						if (gravityMode == (int)Network._betweeness_decay_mode.Linear)
 						{
 							var acIntercept = new Rhino.Input.Custom.OptionDouble(intercept);
 							int idIntercept = gs.AddOptionDouble("Intercept", ref acIntercept);
