@@ -56,13 +56,13 @@ namespace LANMEREN.Core.Commands.Solvers
 
             // Only three gravity modes exist (0 Exponential, 1 Logistic, 2 Linear). Any other
             // stored value is reset to Exponential.
-            if (gravity_mode_index > 2)
+            if (gravity_mode_index > (int)Network._betweeness_decay_mode.Linear)
             {
-                gravity_mode_index = 0;
+                gravity_mode_index = (int)Network._betweeness_decay_mode.Exponential;
             }
             if (gravity_mode_index < 0)
             {
-                gravity_mode_index = 0;
+                gravity_mode_index = (int)Network._betweeness_decay_mode.Exponential;
             }
             double radius_value = MELDETRA.Core.Settings.GetDouble(doc, "MELDETRA.PatronageBetweenness_radius_value", 800);
             double beta_value = MELDETRA.Core.Settings.GetDouble(doc, "MELDETRA.PatronageBetweenness_beta", 0.001);
@@ -387,7 +387,7 @@ namespace LANMEREN.Core.Commands.Solvers
                             GetString gg = new GetString();
                             gg.AcceptNothing(true);
                             gg.SetCommandPrompt("Options");
-                            if (gravity_mode_index == 0)
+                            if (gravity_mode_index == (int)Network._betweeness_decay_mode.Exponential)
                             {
                                 Rhino.Input.Custom.OptionDouble beta_option = new Rhino.Input.Custom.OptionDouble(beta_value);
 
@@ -442,7 +442,7 @@ namespace LANMEREN.Core.Commands.Solvers
 
                             }
 
-                            if (gravity_mode_index == 1)
+                            if (gravity_mode_index == (int)Network._betweeness_decay_mode.Logistic)
                             {
 
                                 Rhino.Input.Custom.OptionDouble midpoint_option = new Rhino.Input.Custom.OptionDouble(midpoint_value);
@@ -492,7 +492,7 @@ namespace LANMEREN.Core.Commands.Solvers
                                 }
 
                             }
-                            if (gravity_mode_index == 2)
+                            if (gravity_mode_index == (int)Network._betweeness_decay_mode.Linear)
                             {
                                 Rhino.Input.Custom.OptionDouble intercept_option = new Rhino.Input.Custom.OptionDouble(intercept_value);
 
