@@ -98,8 +98,8 @@ namespace LANMEREN.Core.Commands.Solvers
             // The mode index must stay within 0..2 to match the Exponential, Logistic and Linear
             // entries offered under DecayMode. A stored value outside that range resets to
             // Exponential.
-            if (GravityMode_index > 2) GravityMode_index = 0;
-            if (GravityMode_index < 0) GravityMode_index = 0;
+            if (GravityMode_index > (int)Network._betweeness_decay_mode.Linear) GravityMode_index = (int)Network._betweeness_decay_mode.Exponential;
+            if (GravityMode_index < 0) GravityMode_index = (int)Network._betweeness_decay_mode.Exponential;
             double beta = Settings.GetDouble(doc, "MELDETRA.FindPatronage_beta", 0.001);
             double alpha = Settings.GetDouble(doc, "MELDETRA.FindPatronage_alpha", 1.0);
             bool only_nearest = Settings.GetBool(doc, "MELDETRA.FindPatronage_only_nearest", false);
@@ -234,7 +234,7 @@ namespace LANMEREN.Core.Commands.Solvers
                         // Only the parameter of the active mode is offered: beta for exponential,
                         // midpoint for logistic and intercept for linear. Growth rate is never
                         // prompted and is saved back unchanged.
-                        if (GravityMode_index == 0)
+                        if (GravityMode_index == (int)Network._betweeness_decay_mode.Exponential)
                         {
                             OptionDouble BetaOption0 = new OptionDouble(beta);
                             int betaOptionIndex = options.AddOptionDouble("Beta", ref BetaOption0);
@@ -263,7 +263,7 @@ namespace LANMEREN.Core.Commands.Solvers
                                     }
                                 }
                         }
-                        if (GravityMode_index == 1)
+                        if (GravityMode_index == (int)Network._betweeness_decay_mode.Logistic)
                         {
                             OptionDouble MidpointOption0 = new OptionDouble(midpoint);
                             int midpointIndex = options.AddOptionDouble("Midpoint", ref MidpointOption0);
@@ -292,7 +292,7 @@ namespace LANMEREN.Core.Commands.Solvers
                                 }
                             }
                         }
-                        if (GravityMode_index == 2)
+                        if (GravityMode_index == (int)Network._betweeness_decay_mode.Linear)
                         {
                             OptionDouble InterceptOption0 = new OptionDouble(intercept);
                             int interceptOptionIndex = options.AddOptionDouble("Intercept", ref InterceptOption0);
