@@ -70,8 +70,8 @@ namespace LANMEREN.Commands.Solvers
             int decayIndex = Settings.GetInteger(doc, "MELDETRA.DistribureWeights_GravityMode_index", 0);
             // The decay index selects from Exponential, Logistic and Linear, which are indices 0
             // to 2. Any stored value outside that range falls back to Exponential.
-            if (decayIndex > 2) decayIndex = 0;
-            if (decayIndex < 0) decayIndex = 0;
+            if (decayIndex > (int)Network._betweeness_decay_mode.Linear) decayIndex = (int)Network._betweeness_decay_mode.Exponential;
+            if (decayIndex < 0) decayIndex = (int)Network._betweeness_decay_mode.Exponential;
 
             bool nearest = Settings.GetBool(doc, "MELDETRA.DistribureWeights_only_nearest", false);
 
@@ -384,7 +384,7 @@ namespace LANMEREN.Commands.Solvers
                         gs2.SetCommandPrompt("Options");
                         // Only the parameter used by the current decay mode is offered: Beta for
                         // exponential, Midpoint for logistic, and Intercept for linear.
-                        if (decayIndex == 0)
+                        if (decayIndex == (int)Network._betweeness_decay_mode.Exponential)
                         {
                             OptionDouble opCutPoint = new OptionDouble(beta);
                             int opCutPointInt = gs2.AddOptionDouble("Beta", ref opCutPoint);
@@ -409,7 +409,7 @@ namespace LANMEREN.Commands.Solvers
                                 }
                             }
                         }
-                        if (decayIndex == 1)
+                        if (decayIndex == (int)Network._betweeness_decay_mode.Logistic)
                         {
                             OptionDouble opCutPoint = new OptionDouble(midpoint);
                             int opCutPointInt = gs2.AddOptionDouble("Midpoint", ref opCutPoint);
@@ -434,7 +434,7 @@ namespace LANMEREN.Commands.Solvers
                                 }
                             }
                         }
-                        if (decayIndex == 2)
+                        if (decayIndex == (int)Network._betweeness_decay_mode.Linear)
                         {
                             OptionDouble opCutPoint = new OptionDouble(intercept);
                             int opCutPointInt = gs2.AddOptionDouble("Intercept", ref opCutPoint);
