@@ -407,13 +407,13 @@ namespace LANMEREN
                     {
                        
                         var edgeGUID = p_o.Object().Attributes.UserDictionary[key_name_edge];
-                        Guid test;
-                        if (Guid.TryParse(edgeGUID.ToString(), out test))
+                        Guid saved_edge;
+                        if (Guid.TryParse(edgeGUID.ToString(), out saved_edge))
                         {
-                            var testObj = doc.Objects.Find(test);
-                            if(testObj != null)
+                            var saved_edge_object = doc.Objects.Find(saved_edge);
+                            if(saved_edge_object != null)
                             {
-                                new_access_point.SavedEdge = test;
+                                new_access_point.SavedEdge = saved_edge;
                             }
                         }
                     }
@@ -774,8 +774,7 @@ namespace LANMEREN
 
         public void UpdateAccessPoint(Guid point_id, Point3d point)
         {
-            var test = _AccessPoints[point_id];
-            UpdateAccessPoint(test, point);
+            UpdateAccessPoint(_AccessPoints[point_id], point);
         }
 
         public void UpdateAccessPoint(AccessPoint access_point, Point3d point)

@@ -315,14 +315,10 @@ namespace LANMEREN
 
             #region NG-Dijkstra
 
-            int iteration_count = 0, test = 0;
             
             while (collection.Count > 0)
             {
 
-                if (collection.Count > test)
-                    test = collection.Count;
-                iteration_count++;
                 
 
                 // The frontier is re-sorted in full on each pop, so taking the first element gives
@@ -514,14 +510,10 @@ namespace LANMEREN
                 visited_edges.Add(_AccessPoints[access_id].Edge);
 
             #region NG-Dijkstra
-            int iteration_count = 0, test = 0;
 
             while (collection.Count > 0)
             {
 
-                if (collection.Count > test)
-                    test = collection.Count;
-                iteration_count++;
 
                 collection = collection.OrderBy(x => x.Item2).ToList();
                 start_distance = collection[0].Item2;
