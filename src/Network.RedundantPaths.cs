@@ -50,8 +50,8 @@ namespace LANMEREN
             int observer_to_edge1s = 0;
 
 
-            System.Collections.Generic.HashSet<Guid> touched_nodes = new HashSet<Guid>();
-            System.Collections.Generic.HashSet<Guid> touched_observers = new HashSet<Guid>();
+            HashSet<Guid> touched_nodes = new HashSet<Guid>();
+            HashSet<Guid> touched_observers = new HashSet<Guid>();
             bool computeObservers = this._Observers.Count > 0;
             List<double> iog_list = new List<double>();
 
@@ -59,7 +59,7 @@ namespace LANMEREN
             save_weight_as = save_weight_as.Replace(' ', '_');
 
             HashSet<Guid> redundancy_wp_members = new HashSet<Guid>();
-            System.Collections.Generic.HashSet<Guid> touched_wp = new HashSet<Guid>();
+            HashSet<Guid> touched_wp = new HashSet<Guid>();
 
             var touched_weights2 = new Dictionary<Guid, double>();
 

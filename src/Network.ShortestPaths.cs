@@ -24,8 +24,8 @@ namespace LANMEREN
         /// <param name="only_nearest"></param>
         /// <param name="search_quota"></param>
         /// <param name="use_edge_weights"></param>
-        public void BuildShortesPaths_byOriginNeigbors(Guid origin_id, ref System.Collections.Generic.Dictionary<Guid, Path> shortest_paths,
-            ref System.Collections.Generic.HashSet<Guid> visited_edges, ref System.Collections.Generic.HashSet<int> visited_nodes, bool only_nearest = false, double? search_quota = null, bool use_edge_weights = false)
+        public void BuildShortesPaths_byOriginNeigbors(Guid origin_id, ref Dictionary<Guid, Path> shortest_paths,
+            ref HashSet<Guid> visited_edges, ref HashSet<int> visited_nodes, bool only_nearest = false, double? search_quota = null, bool use_edge_weights = false)
         {
             // Detour is fixed at 1.0 in this method, so the clamp below never changes it here.
             double detour = 1.0;
@@ -37,16 +37,16 @@ namespace LANMEREN
             visited_edges.Clear();
             visited_nodes.Clear();
 
-            System.Collections.Generic.List<Path> solution_paths = new System.Collections.Generic.List<Path>();
+            List<Path> solution_paths = new List<Path>();
 
             AccessPoint origin = _AccessPoints[origin_id];
             visited_edges.Add(origin.Edge);
 
-            System.Collections.Generic.Dictionary<Guid, double> destination_ids = new System.Collections.Generic.Dictionary<Guid, double>();
+            Dictionary<Guid, double> destination_ids = new Dictionary<Guid, double>();
             int skipped_count = 0;
 
             if (detour < 1.0) detour = 1.0;
-            foreach (System.Collections.Generic.KeyValuePair<Guid, double> ngb in origin.Neighbors)
+            foreach (KeyValuePair<Guid, double> ngb in origin.Neighbors)
             {
                 if (search_quota != null)
                 {
@@ -64,8 +64,8 @@ namespace LANMEREN
 
             }
 
-            System.Collections.Generic.List<System.Tuple<Guid, double>> derivative_tuple = new System.Collections.Generic.List<System.Tuple<Guid, double>>();
-            foreach (System.Collections.Generic.KeyValuePair<Guid, double> tup in destination_ids)
+            List<System.Tuple<Guid, double>> derivative_tuple = new List<System.Tuple<Guid, double>>();
+            foreach (KeyValuePair<Guid, double> tup in destination_ids)
             {
                 derivative_tuple.Add(new System.Tuple<Guid, double>(tup.Key, tup.Value));
             }
@@ -96,7 +96,7 @@ namespace LANMEREN
             //everything besides the trivial cases(direct path, on edge), will be examened as usually
             NetworkEdge origin_edge = Edges[origin.Edge];
             Path path;
-            foreach (System.Collections.Generic.KeyValuePair<Guid, double> ngb in destination_ids.ToList())
+            foreach (KeyValuePair<Guid, double> ngb in destination_ids.ToList())
             {
                 Guid destination_id = ngb.Key;
                 double neighbor_distance = ngb.Value;
@@ -107,7 +107,7 @@ namespace LANMEREN
                     path = new Path();
                     path.Origin = origin_id;
                     path.Destination = destination_id;
-                    path.Edges = new System.Collections.Generic.List<Guid>();
+                    path.Edges = new List<Guid>();
                     path.Edges.Add(origin.Edge);
                     if (origin_edge.HasImpedanceCost)
                     {
@@ -137,9 +137,9 @@ namespace LANMEREN
             origin_edge = Edges[origin.Edge];//the edge that the given origin was on
             path = new Path();
             path.Origin = origin_id;
-            path.Edges = new System.Collections.Generic.List<Guid>();
+            path.Edges = new List<Guid>();
             path.Edges.Add(origin.Edge);//both the path start and curr edge are the same
-            path.Nodes = new System.Collections.Generic.List<int>();
+            path.Nodes = new List<int>();
             //navigate to the first node of the edge the origin was on
             path.Nodes.Add(origin_edge.StartNode);
             if (origin_edge.HasImpedanceCost)
@@ -160,9 +160,9 @@ namespace LANMEREN
             origin_edge = Edges[origin.Edge];//the edge that the given origin was on
             path = new Path();//create new path object
             path.Origin = origin_id;
-            path.Edges = new System.Collections.Generic.List<Guid>();
+            path.Edges = new List<Guid>();
             path.Edges.Add(origin.Edge);//both the path start and curr edge are the same
-            path.Nodes = new System.Collections.Generic.List<int>();
+            path.Nodes = new List<int>();
             //navigate to the last node of the edge the origin was on
             path.Nodes.Add(origin_edge.EndNode);
             if (origin_edge.HasImpedanceCost)
@@ -192,7 +192,7 @@ namespace LANMEREN
                 //see if under the current path that we can reach a destination without any further searching
                 if (Nodes[path.Nodes.Last()].LocalDistanceMap.Count > 0)
                 {
-                    foreach (System.Collections.Generic.KeyValuePair<Guid, double> distance2destination in Nodes[path.Nodes.Last()].LocalDistanceMap)
+                    foreach (KeyValuePair<Guid, double> distance2destination in Nodes[path.Nodes.Last()].LocalDistanceMap)
                     {
                         Guid destination_id = distance2destination.Key;
                         double local_distance = distance2destination.Value;
@@ -260,7 +260,7 @@ namespace LANMEREN
 
                     //see if any of the terminals would shorten any of the known paths by going thorough opposite node
                     bool found_shorter_path = false;
-                    foreach (System.Collections.Generic.KeyValuePair<Guid, double> kvp in destination_ids)
+                    foreach (KeyValuePair<Guid, double> kvp in destination_ids)
                     {
                         double neighbor_limit = origin.Neighbors[kvp.Key] * detour;
                         // This skips a destination whose limit is already passed just by crossing
@@ -324,8 +324,8 @@ namespace LANMEREN
         /// <param name="search_quota"></param>
         /// <param name="use_edge_weights"></param>
         /// <param name="detour"></param>
-        public void BuildShortestPaths(Guid origin_id, System.Collections.Generic.HashSet<Guid> destination_ids,
-            ref System.Collections.Generic.Dictionary<Guid, Path> shortest_paths, ref System.Collections.Generic.HashSet<Guid> visited_edges, ref System.Collections.Generic.HashSet<int> visited_nodes, bool only_nearest = false,
+        public void BuildShortestPaths(Guid origin_id, HashSet<Guid> destination_ids,
+            ref Dictionary<Guid, Path> shortest_paths, ref HashSet<Guid> visited_edges, ref HashSet<int> visited_nodes, bool only_nearest = false,
             double detour = 1.0, double? search_quota = null, bool use_edge_weights = false)
         {
             shortest_paths.Clear();
@@ -372,21 +372,21 @@ namespace LANMEREN
             //Finally you will want to remove these destinations from the valid destination set
             //so that the edge(that the orign is on) will not be examined later in the algorithm. Everything else, ie
             //everything besides the trivial cases(direct path, on edge), will be examened as usually
-            System.Collections.Generic.Dictionary<Guid, double> neighbors = new System.Collections.Generic.Dictionary<Guid, double>();
+            Dictionary<Guid, double> neighbors = new Dictionary<Guid, double>();
             // Access points lying on the origin's own edge are collected from both its origin and
             // destination lists. Their value is their position along that edge.
-            foreach (System.Collections.Generic.KeyValuePair<Guid, double> kvp in _Edges[origin.Edge].Origins)
+            foreach (KeyValuePair<Guid, double> kvp in _Edges[origin.Edge].Origins)
             {
                 if (destination_ids.Contains(kvp.Key)) neighbors[kvp.Key] = kvp.Value;
             }
 
-            foreach (System.Collections.Generic.KeyValuePair<Guid, double> kvp in _Edges[origin.Edge].Destinations)
+            foreach (KeyValuePair<Guid, double> kvp in _Edges[origin.Edge].Destinations)
             {
                 if (destination_ids.Contains(kvp.Key)) neighbors[kvp.Key] = kvp.Value;
             }
 
             NetworkEdge origin_edge;
-            foreach (System.Collections.Generic.KeyValuePair<Guid, double> kvp in neighbors)
+            foreach (KeyValuePair<Guid, double> kvp in neighbors)
             {
                 Guid neighbor_id = kvp.Key;
                 double neighbor_distance = kvp.Value;
@@ -394,7 +394,7 @@ namespace LANMEREN
                 Path straight_path = new Path();
                 straight_path.Origin = origin_id;
                 straight_path.Destination = neighbor_id;
-                straight_path.Edges = new System.Collections.Generic.List<Guid>();
+                straight_path.Edges = new List<Guid>();
                 straight_path.Edges.Add(origin.Edge);
                 if (origin_edge.HasImpedanceCost)
                 {
@@ -460,12 +460,12 @@ namespace LANMEREN
 
             ////////////////origin edge start point//////////
             origin_edge = Edges[origin.Edge];//the edge that the given origin was on
-            System.Collections.Generic.List<Path> sp_progress = new System.Collections.Generic.List<Path>();
+            List<Path> sp_progress = new List<Path>();
             Path path = new Path();
             path.Origin = origin_id;
-            path.Edges = new System.Collections.Generic.List<Guid>();
+            path.Edges = new List<Guid>();
             path.Edges.Add(origin.Edge);//both the path start and curr edge are the same
-            path.Nodes = new System.Collections.Generic.List<int>();
+            path.Nodes = new List<int>();
             //navigate to the first node of the edge the origin was on
             path.Nodes.Add(origin_edge.StartNode);
             if (origin_edge.HasImpedanceCost)
@@ -483,9 +483,9 @@ namespace LANMEREN
             origin_edge = Edges[origin.Edge];//the edge that the given origin was on
             path = new Path();//create new path object
             path.Origin = origin_id;
-            path.Edges = new System.Collections.Generic.List<Guid>();
+            path.Edges = new List<Guid>();
             path.Edges.Add(origin.Edge);//both the path start and curr edge are the same
-            path.Nodes = new System.Collections.Generic.List<int>();
+            path.Nodes = new List<int>();
             //navigate to the last node of the edge the origin was on
             path.Nodes.Add(origin_edge.EndNode);
             if (origin_edge.HasImpedanceCost)
@@ -510,7 +510,7 @@ namespace LANMEREN
                 //see if under the current path that we can reach a destination without any further searching
                 if (Nodes[path.Nodes.Last()].LocalDistanceMap.Count > 0)
                 {
-                    foreach (System.Collections.Generic.KeyValuePair<Guid, double> distance2destination in Nodes[path.Nodes.Last()].LocalDistanceMap)
+                    foreach (KeyValuePair<Guid, double> distance2destination in Nodes[path.Nodes.Last()].LocalDistanceMap)
                     {
                         Guid destination_id = distance2destination.Key;
                         double local_distance = distance2destination.Value;
@@ -613,7 +613,7 @@ namespace LANMEREN
                     if (destination_ids.All(shortest_paths.ContainsKey))
                     {
                         bool all_done = true;
-                        foreach (System.Collections.Generic.KeyValuePair<Guid, Path> path_pair in shortest_paths)
+                        foreach (KeyValuePair<Guid, Path> path_pair in shortest_paths)
                         {
                             if (path_pair.Value.Distance * detour > path.Distance)
                             {
@@ -684,9 +684,9 @@ namespace LANMEREN
             }
         }
 
-        public void BuildRedundancyIndex(ref System.Collections.Generic.Dictionary<Tuple<Guid, Guid>, System.Collections.Generic.HashSet<Guid>> edge_map, double detour = 1.0, bool draw_edges = false, RhinoDoc doc = null, bool build_statistics = true)
+        public void BuildRedundancyIndex(ref Dictionary<Tuple<Guid, Guid>, HashSet<Guid>> edge_map, double detour = 1.0, bool draw_edges = false, RhinoDoc doc = null, bool build_statistics = true)
         {
-            System.Collections.Generic.List<Guid> visited_origins = new System.Collections.Generic.List<Guid>();
+            List<Guid> visited_origins = new List<Guid>();
             // This overload starts with an empty list of visited origins.
             BuildRedundancyIndex(ref edge_map, detour,draw_edges,doc,build_statistics, visited_origins);
 
@@ -695,7 +695,7 @@ namespace LANMEREN
         public void BuildRedundancyIndex_wShortesPath(double search_radius, bool turnPenalty = false, double angleThreshold = 45.0,double turnPenaltyValue = 10.0, double detour = 1.0, bool nearist = false)
         {
             bool build_statistics = true;
-            System.Collections.Generic.List<double> all_scores = new System.Collections.Generic.List<double>();
+            List<double> all_scores = new List<double>();
 
 
             int progress_meter = StatusBar.ShowProgressMeter(0, Origins.Count, "RedundancyIndex", true, true);
@@ -715,10 +715,10 @@ namespace LANMEREN
 
                 // This refers to the shared Destinations set, not a copy. The nearist branch
                 // replaces it with a new one-element set instead of changing it.
-                System.Collections.Generic.HashSet<Guid> available_destinations = Destinations;
+                HashSet<Guid> available_destinations = Destinations;
                 if (nearist)
                 {
-                    available_destinations = new System.Collections.Generic.HashSet<Guid>();
+                    available_destinations = new HashSet<Guid>();
                     // An origin with no neighbours gets no index and adds no score to the
                     // statistics.
                     if (AccessPoints[origin_id].Neighbors.Count() == 0)
@@ -729,7 +729,7 @@ namespace LANMEREN
                     Guid nearNeigbor = new Guid();
 
 
-                    foreach (System.Collections.Generic.KeyValuePair<Guid, double> ngb in AccessPoints[origin_id].Neighbors)
+                    foreach (KeyValuePair<Guid, double> ngb in AccessPoints[origin_id].Neighbors)
                     {
                         Guid id = ngb.Key;
                         double val = ngb.Value;
