@@ -310,7 +310,7 @@ namespace LANMEREN.Core.Commands.Solvers
             {
                 item.CleanBetweenness();
             }
-            var redundancyMaps = new Dictionary<Tuple<Guid, Guid>, System.Collections.Generic.HashSet<Guid>>();
+            var redundancyMaps = new Dictionary<Tuple<Guid, Guid>, HashSet<Guid>>();
             NetworkAnalyst.net.BuildAccessAdjacency(1000, 7);
             var dMax = Double.PositiveInfinity;
             // Only Radius mode limits the search; Nearest and All search without a distance bound.
