@@ -17,7 +17,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void ImportPointsFromATable()
         {
-            HostRun.Run(out var doc, Points);
+            Run(out var doc, Points);
             var a = Zone(doc, "A");
             Assert.Equal(new Point3d(1, 2, 0), ((Point)a.Geometry).Location);
             Assert.Equal("5", a.Attributes.GetUserString("pop"));
@@ -27,16 +27,16 @@ namespace MELDETRA.Tests
             Assert.Equal(doc.Layers.FindName("MELDETRA_Point_Import").Id, layer.ParentLayerId);
             Assert.NotEqual(a.Attributes.LayerIndex, Zone(doc, "B").Attributes.LayerIndex);
             // An empty header cell keeps its column; a missing file is reported.
-            HostRun.Run(out doc, "meldetraImportPoints\nFile\n" + File("gap.tsv", "id\t\tx\ty\n7\tq\t1\t2\n") + "\n\nX=x\nY=y\n\n");
+            Run(out doc, "meldetraImportPoints\nFile\n" + File("gap.tsv", "id\t\tx\ty\n7\tq\t1\t2\n") + "\n\nX=x\nY=y\n\n");
             Assert.Equal(new Point3d(1, 2, 0), ((Point)doc.Objects.Single().Geometry).Location);
-            Assert.Contains("File is not readable", HostRun.Run("meldetraImportPoints\nFile\n" + Temp("none.tsv") + "\n\n"));
+            Assert.Contains("File is not readable", Run("meldetraImportPoints\nFile\n" + Temp("none.tsv") + "\n\n"));
         }
 
         [Fact]
         public void AddTagWeightAndText()
         {
             // Names with whitespace, a leading _, a reserved name or a number are refused.
-            string output = HostRun.Run(out var doc, Points + "meldetraAddTag\nall\nshop\n\nmeldetraAddWeight\nall\nbad name\n_edge\nCount\n12.5\narea\n12.5\nmeldetraAddText\nall\nlabel\nhello\n");
+            string output = Run(out var doc, Points + "meldetraAddTag\nall\nshop\n\nmeldetraAddWeight\nall\nbad name\n_edge\nCount\n12.5\narea\n12.5\nmeldetraAddText\nall\nlabel\nhello\n");
             foreach (string name in new[] { "bad name", "_edge", "Count", "12.5" })
                 Assert.Contains($"{name} is not a valid name.", output);
             Assert.All(doc.Objects, o =>
@@ -46,14 +46,14 @@ namespace MELDETRA.Tests
                 Assert.Equal("hello", o.Attributes.GetUserString("label"));
             });
             // Escape at the name prompt cancels the command.
-            Assert.Contains("meldetraAddTag: Cancel", HostRun.Run(Points + "meldetraAddTag\nall\nbad name\n"));
+            Assert.Contains("meldetraAddTag: Cancel", Run(Points + "meldetraAddTag\nall\nbad name\n"));
         }
 
         [Fact]
         public void ExportToFileAndToMemory()
         {
             string path = Temp("out.tsv");
-            string output = HostRun.Run(out var doc, Points + $"meldetraExport\nall\nExportType=file\nFormat=tsv\n\n{path}\nmeldetraExport\nall\nExportType=memory\nFormat=geojson\n\n");
+            string output = Run(out var doc, Points + $"meldetraExport\nall\nExportType=file\nFormat=tsv\n\n{path}\nmeldetraExport\nall\nExportType=memory\nFormat=geojson\n\n");
             var rows = System.IO.File.ReadAllLines(path);
             Assert.Equal("__GUID\tpop\tz\tzone", rows[0]);
             Assert.Contains($"{Zone(doc, "B").Id}\t7\t0\tB", rows);
@@ -65,7 +65,7 @@ namespace MELDETRA.Tests
             path = Temp("out.csv");
             try
             {
-                HostRun.Run("meldetraImportPoints\nFile\n" + File("dec.tsv", "x\ty\n1.5\t2\n") + "\n\nX=x\nY=y\n\n",
+                Run("meldetraImportPoints\nFile\n" + File("dec.tsv", "x\ty\n1.5\t2\n") + "\n\nX=x\nY=y\n\n",
                     Step(d => { System.Globalization.CultureInfo.CurrentCulture = new System.Globalization.CultureInfo("de-DE"); return "meldetraExport"; }),
                     $"all\nExportType=file\nFormat=csv\nCoordinates=Include\n\n{path}\n");
             }
@@ -77,7 +77,7 @@ namespace MELDETRA.Tests
         public void MergeDataByGuid()
         {
             string path = "";
-            HostRun.Run(out var doc, Points,
+            Run(out var doc, Points,
                 Step(d =>
                 {
                     // Windows line endings; B's row ends in empty cells.
@@ -91,13 +91,13 @@ namespace MELDETRA.Tests
             Assert.Null(Zone(doc, "A").Attributes.GetUserString("_hidden"));
             Assert.Equal("new", Zone(doc, "A").Attributes.GetUserString("note"));
             Assert.Equal("60", Zone(doc, "B").Attributes.GetUserString("jobs"));
-            Assert.Contains("File is not readable", HostRun.Run("meldetraMergeData\nFile\n" + Temp("none.tsv") + "\n\n\n"));
+            Assert.Contains("File is not readable", Run("meldetraMergeData\nFile\n" + Temp("none.tsv") + "\n\n\n"));
         }
 
         [Fact]
         public void UserStringsToUserDataAndBack()
         {
-            HostRun.Run(out var doc, Points + "meldetraUserString2UserData\nall\n",
+            Run(out var doc, Points + "meldetraUserString2UserData\nall\n",
                 Check(d =>
                 {
                     // Numbers become numbers; the user strings are gone.
@@ -112,7 +112,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void RemoveAttributeFromUserData()
         {
-            string output = HostRun.Run(out var doc, Points + "meldetraUserString2UserData\nall\nmeldetraRemoveAttribute\nall\npop\n");
+            string output = Run(out var doc, Points + "meldetraUserString2UserData\nall\nmeldetraRemoveAttribute\nall\npop\n");
             Assert.Contains("Attribute pop is removed from 2 objects.", output);
             Assert.All(doc.Objects, o => Assert.False(o.Attributes.UserDictionary.ContainsKey("pop")));
         }
@@ -120,18 +120,18 @@ namespace MELDETRA.Tests
         [Fact]
         public void ArrangeObjectsToLayersByUserString()
         {
-            HostRun.Run(out var doc, Points + "meldetraArrangeObjectToLayers_byUserdata\nall\nAttribute=pop\nL-\n");
+            Run(out var doc, Points + "meldetraArrangeObjectToLayers_byUserdata\nall\nAttribute=pop\nL-\n");
             Assert.Equal("L-5", doc.Layers[Zone(doc, "A").Attributes.LayerIndex].Name);
             Assert.Equal("L-7", doc.Layers[Zone(doc, "B").Attributes.LayerIndex].Name);
-            string bare = HostRun.Import("bare.geojson", @"{""type"":""FeatureCollection"",""features"":[
+            string bare = Import("bare.geojson", @"{""type"":""FeatureCollection"",""features"":[
 {""type"":""Feature"",""properties"":{},""geometry"":{""type"":""Point"",""coordinates"":[1,1]}}]}");
-            Assert.Contains("The selected objects have no attributes", HostRun.Run(bare + "meldetraArrangeObjectToLayers_byUserdata\nall\n"));
+            Assert.Contains("The selected objects have no attributes", Run(bare + "meldetraArrangeObjectToLayers_byUserdata\nall\n"));
         }
 
         [Fact]
         public void FindByGuidThenMarkAndCopyGuid()
         {
-            string output = HostRun.Run(out var doc, Points,
+            string output = Run(out var doc, Points,
                 Step(d => "meldetraFindObjectByGUID"), Step(d => Zone(d, "B").Id.ToString()),
                 "meldetraMarker\nMarked\nmeldetraCopyGUID\n");
             var b = Zone(doc, "B");
@@ -140,13 +140,13 @@ namespace MELDETRA.Tests
             Assert.Equal(new Point3d(3, 4, 0), text.Plane.Origin);
             // CopyGUID takes the selection too.
             Assert.Contains($"Clipboard: {b.Id}", output);
-            Assert.Contains("There is no object with GUID", HostRun.Run($"meldetraFindObjectByGUID\n{Guid.NewGuid()}\n"));
+            Assert.Contains("There is no object with GUID", Run($"meldetraFindObjectByGUID\n{Guid.NewGuid()}\n"));
         }
 
         [Fact]
         public void SaveCentralityToUserStrings()
         {
-            HostRun.Run(out var doc, NetworkTests.Network + "meldetraSolveCentrality\nall\nall\nWeight=Count\n1000\nmeldetraSaveCentrality\n");
+            Run(out var doc, NetworkTests.Network + "meldetraSolveCentrality\nall\nall\nWeight=Count\n1000\nmeldetraSaveCentrality\n");
             var pop = doc.Objects.Single(o => o.Attributes.GetUserString("pop") != null);
             Assert.Equal("1", pop.Attributes.GetUserString(NetworkAnalyst.net.key_name_reach));
         }

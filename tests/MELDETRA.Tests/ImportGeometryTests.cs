@@ -1,6 +1,7 @@
 using Rhino.DocObjects;
 using Rhino.Geometry;
 using Xunit;
+using static MELDETRA.Tests.HostRun;
 
 namespace MELDETRA.Tests
 {
@@ -9,7 +10,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void ImportsFeaturesWithTheirProperties()
         {
-            string output = HostRun.Run(out var doc, HostRun.Import("streets.geojson", HostRun.Streets) + "What\n");
+            string output = Run(out var doc, Import("streets.geojson", Streets) + "What\n");
             Assert.Contains("5 object(s)", output);
             var objects = doc.Objects.ToList();
             Assert.Equal(3, objects.Count(o => o.ObjectType == ObjectType.Curve));
@@ -20,14 +21,14 @@ namespace MELDETRA.Tests
             Assert.Equal(new Point3d(10, 5, 0), ((Point)pop.Geometry).Location);
 
             // The path is kept: Enter alone imports the same file again.
-            HostRun.Run(out doc, HostRun.Import("streets.geojson", HostRun.Streets) + "meldetraImportGeometry\n\n");
+            Run(out doc, Import("streets.geojson", Streets) + "meldetraImportGeometry\n\n");
             Assert.Equal(10, doc.Objects.Count);
         }
 
         [Fact]
         public void WithoutAFileThereIsNothingToImport()
         {
-            Assert.Contains("There is no file to import", HostRun.Run("meldetraImportGeometry\n\n"));
+            Assert.Contains("There is no file to import", Run("meldetraImportGeometry\n\n"));
         }
 
         [Fact]
@@ -38,7 +39,7 @@ namespace MELDETRA.Tests
 {""type"":""Feature"",""properties"":{},""geometry"":{""type"":""GeometryCollection"",""geometries"":[]}}
 ]}";
             // Attributes off: no user strings; Flat on (the default): Z is dropped.
-            string output = HostRun.Run(out var doc, HostRun.Import("multi.geojson", json, "Attributes=Off\n"));
+            string output = Run(out var doc, Import("multi.geojson", json, "Attributes=Off\n"));
             Assert.Contains("Geometry type GeometryCollection is not supported", output);
             var curves = doc.Objects.Select(o => (Curve)o.Geometry).ToList();
             Assert.Equal(2, curves.Count);
@@ -46,14 +47,14 @@ namespace MELDETRA.Tests
             Assert.All(doc.Objects, o => Assert.Equal(0, o.Attributes.UserStringCount));
 
             // Flat off keeps Z.
-            HostRun.Run(out doc, HostRun.Import("multi.geojson", json, "Flat=Off\n"));
+            Run(out doc, Import("multi.geojson", json, "Flat=Off\n"));
             Assert.All(doc.Objects, o => Assert.Equal(5, ((Curve)o.Geometry).PointAtStart.Z));
 
             // Null properties; a MultiPolygon whose first polygon has a hole and whose second has none.
             const string polygons = @"{""type"":""FeatureCollection"",""features"":[
 {""type"":""Feature"",""properties"":null,""geometry"":{""type"":""MultiPolygon"",""coordinates"":[
 [[[0,0],[10,0],[10,10],[0,0]],[[2,1],[8,1],[8,7],[2,1]]],[[[20,0],[30,0],[30,10],[20,0]]]]}}]}";
-            HostRun.Run(out doc, HostRun.Import("polygons.geojson", polygons));
+            Run(out doc, Import("polygons.geojson", polygons));
             var second = doc.Objects.Single(o => ((Curve)o.Geometry).PointAtStart.X == 20);
             Assert.Null(second.Attributes.GetGroupList());
             Assert.NotEqual("Hole", second.Attributes.Name);

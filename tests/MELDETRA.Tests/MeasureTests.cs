@@ -12,33 +12,33 @@ namespace MELDETRA.Tests
         [Fact]
         public void NeighborsStandardDeviation()
         {
-            HostRun.Run(out var doc, Grid + "meldetraSolveNSD\nWeight=jobs\nRadius=1000\n\nmeldetraSolveNSD\nWeight=jobs\nRadius=1000\n\n");
+            Run(out var doc, Grid + "meldetraSolveNSD\nWeight=jobs\nRadius=1000\n\nmeldetraSolveNSD\nWeight=jobs\nRadius=1000\n\n");
             // Both destinations (jobs 100 and 50) are in reach of each origin; a second run
             // stores the same deviation.
             Assert.Equal("25", Of(doc, "o1", "NSD"));
             // Counted, every neighbour is the same 1: no deviation.
-            HostRun.Run(out doc, Grid + "meldetraSolveNSD\nWeight=Count\nRadius=1000\n\n");
+            Run(out doc, Grid + "meldetraSolveNSD\nWeight=Count\nRadius=1000\n\n");
             Assert.Equal("0", Of(doc, "o1", "NSD"));
         }
 
         [Fact]
         public void StraightnessIsCrowFliesOverNetworkDistance()
         {
-            HostRun.Run(Grid + "meldetraSolveStraightness\n\n\n1000\n", Check(doc =>
+            Run(Grid + "meldetraSolveStraightness\n\n\n1000\n", Check(doc =>
             {
                 double d1 = Math.Sqrt(180 * 180 + 10 * 10) / 180, d2 = Math.Sqrt(50 * 50 + 110 * 110) / 170;
                 Assert.Equal((d1 + d2) / 2, NetworkAnalyst.net.AccessPoints[Id(doc, "o1")].Straightness, 9);
             }));
             // d1 lies in network reach but beyond 150 in a straight line: only d2 counts.
-            HostRun.Run(Grid + "meldetraSolveStraightness\n\n\n150\n", Check(doc =>
+            Run(Grid + "meldetraSolveStraightness\n\n\n150\n", Check(doc =>
                 Assert.Equal(Math.Sqrt(50 * 50 + 110 * 110) / 170, NetworkAnalyst.net.AccessPoints[Id(doc, "o1")].Straightness, 9)));
         }
 
         [Fact]
         public void OriginGradientLabelsNodeDistances()
         {
-            Assert.Contains("You need to build centrality first", HostRun.Run(Grid + "meldetraOriginGradient\n1000\n"));
-            HostRun.Run(out var doc, Grid + "meldetraBuildAdjacency\n1000\nmeldetraOriginGradient\n110\n");
+            Assert.Contains("You need to build centrality first", Run(Grid + "meldetraOriginGradient\n1000\n"));
+            Run(out var doc, Grid + "meldetraBuildAdjacency\n1000\nmeldetraOriginGradient\n110\n");
             var labels = doc.Objects.Select(o => o.Geometry).OfType<Rhino.Geometry.TextDot>().Select(d => d.Text).ToList();
             // Within 110 of o1: node (0,0) at 10, (100,0) at 90, (0,100) at 110, not (200,0) and
             // (100,100) at 190; of o2: (0,0) and (0,100) at 50. One arrow a dot.
@@ -52,7 +52,7 @@ namespace MELDETRA.Tests
         public void CollectTagsWritesDestinationTagsByOrigin()
         {
             string path = Temp("tags.json");
-            HostRun.Run(Grid + $"meldetraCollectTags\nOriginTag=o1\nDestinationTag=jobs\n175\n{path}\n");
+            Run(Grid + $"meldetraCollectTags\nOriginTag=o1\nDestinationTag=jobs\n175\n{path}\n");
             var tags = Newtonsoft.Json.JsonConvert.DeserializeObject<Dictionary<string, List<string>>>(System.IO.File.ReadAllText(path));
             // Only d2 (jobs 50) lies within 175 of o1.
             Assert.Equal(new[] { "50" }, tags["1"]);
@@ -62,7 +62,7 @@ namespace MELDETRA.Tests
         public void ExportOriginDestinationTableAsSQLite()
         {
             string path = Temp("od.SQLite");
-            HostRun.Run(Grid + $"meldetraExportOD_asSQLite\n\n\nOriginId=o1\nDestinationId=jobs\n1000\n{path}\n");
+            Run(Grid + $"meldetraExportOD_asSQLite\n\n\nOriginId=o1\nDestinationId=jobs\n1000\n{path}\n");
             var rows = new List<(string, string, double)>();
             using (var con = new SQLiteConnection("Data Source=" + path))
             {
@@ -91,13 +91,13 @@ namespace MELDETRA.Tests
 {""type"":""Feature"",""properties"":{""v"":3},""geometry"":{""type"":""Point"",""coordinates"":[205,80]}}
 ]}";
             string path = Temp("distributed.txt");
-            HostRun.Run(Import("streets.geojson", streets) + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{o}\n\nmeldetraAddNDestinations\n{d}\n\n"
+            Run(Import("streets.geojson", streets) + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{o}\n\nmeldetraAddNDestinations\n{d}\n\n"
                 + $"meldetraExportDistributeWeights\n\n\n{{v}}\nOriginID=o\nWeight=o\n\n{path}\n");
             var rows = System.IO.File.ReadAllLines(path);
             Assert.Equal("O_GUID\tO_ID\tX\tY\tVal", rows[0]);
             Assert.Equal(new[] { "\t4\t120\t5\t2", "\t4\t300\t5\t2" }, rows.Skip(1).Select(r => r[r.IndexOf('\t')..]).OrderBy(r => r));
             // The coefficient scales what is shared; a cancelled save shows the results again.
-            HostRun.Run(Import("streets.geojson", streets) + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{o}\n\nmeldetraAddNDestinations\n{d}\n\n"
+            Run(Import("streets.geojson", streets) + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{o}\n\nmeldetraAddNDestinations\n{d}\n\n"
                 + $"meldetraExportDistributeWeights\n\n\n{{v}}\nOriginID=o\nWeight=o\nCoefficient=2\n\n{path}\nmeldetraExportDistributeWeights\n\n\n{{v}}\n\n\n",
                 Check(doc => Assert.False(NetworkAnalyst.e.IgnoreResults)));
             Assert.All(System.IO.File.ReadAllLines(path).Skip(1), r => Assert.EndsWith("\t4", r));
@@ -108,14 +108,14 @@ namespace MELDETRA.Tests
         {
             // All four points are origins and destinations. Within 120: o1-o2 (60) and o2-d2 (110).
             string all = "{o1} {o2} {d1} {d2}";
-            HostRun.Run(out var doc, Import("grid.geojson", GridJson) + $"meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{all}\n\nmeldetraAddNDestinations\n{all}\n\n"
+            Run(out var doc, Import("grid.geojson", GridJson) + $"meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{all}\n\nmeldetraAddNDestinations\n{all}\n\n"
                 + "meldetraSolveClusters\n\n\nMinClusterSize=2\nGroupAndCopy=On\n120\n");
             var copies = doc.Objects.Where(o => o.Attributes.GetGroupList() != null).ToList();
             Assert.Equal(3, copies.Count);
             Assert.Single(copies.Select(o => o.Attributes.GetGroupList()[0]).Distinct());
             Assert.DoesNotContain(copies, o => ((Rhino.Geometry.Point)o.Geometry).Location == new Rhino.Geometry.Point3d(190, 5, 0));
             // As many origins as destinations, but not the same points.
-            Assert.Contains("There is an origin point, which is not part of destination", HostRun.Run(Grid + "meldetraSolveClusters\n\n\n120\n"));
+            Assert.Contains("There is an origin point, which is not part of destination", Run(Grid + "meldetraSolveClusters\n\n\n120\n"));
         }
     }
 }

@@ -8,7 +8,7 @@ namespace MELDETRA.Tests
     public class NetworkTests
     {
         /// <summary>Streets as network curves, the pop point an origin, the jobs point a destination.</summary>
-        public static string Network => HostRun.Import("streets.geojson", HostRun.Streets)
+        public static string Network => Import("streets.geojson", Streets)
             + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{pop}\n\nmeldetraAddNDestinations\n{jobs}\n\n";
 
         static Network Net => NetworkAnalyst.net;
@@ -16,7 +16,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void AddCurvesOriginsAndDestinations()
         {
-            string output = HostRun.Run(Network + "meldetraGraphics\n\n", Check(doc =>
+            string output = Run(Network + "meldetraGraphics\n\n", Check(doc =>
             {
                 Assert.Equal(3, Net.Edges.Count);
                 Assert.Equal(4, Net.Nodes.Count);
@@ -34,7 +34,7 @@ namespace MELDETRA.Tests
             const string spaced = @"{""type"":""FeatureCollection"",""features"":[
 {""type"":""Feature"",""properties"":{"" w"":3},""geometry"":{""type"":""LineString"",""coordinates"":[[200,0],[300,0]]}}]}";
             int Draws(string text) => text[text.LastIndexOf("Command: meldetraGraphics")..].Split('\n').Count(l => l == "draw line 10,0,0 10,5,0 Blue");
-            string again = HostRun.Run(Network + HostRun.Import("spaced.geojson", spaced) + "meldetraAddNCurves\nall\n\nmeldetraGraphics\n\n",
+            string again = Run(Network + Import("spaced.geojson", spaced) + "meldetraAddNCurves\nall\n\nmeldetraGraphics\n\n",
                 Check(doc => Assert.Single(Net.WeightEdgeMembers["w"])));
             Assert.Equal(Draws(output), Draws(again));
         }
@@ -42,13 +42,13 @@ namespace MELDETRA.Tests
         [Fact]
         public void AddPointObservers()
         {
-            HostRun.Run(Network + "meldetraAddPointObservers\nall\n\n", Check(doc => Assert.Equal(2, Net.Observers.Count)));
+            Run(Network + "meldetraAddPointObservers\nall\n\n", Check(doc => Assert.Equal(2, Net.Observers.Count)));
         }
 
         [Fact]
         public void RemoveOriginsDestinationsObservers()
         {
-            HostRun.Run(Network + "meldetraAddPointObservers\nall\n\nmeldetraRemoveOrigins\nall\nmeldetraRemoveDestinations\nall\n",
+            Run(Network + "meldetraAddPointObservers\nall\n\nmeldetraRemoveOrigins\nall\nmeldetraRemoveDestinations\nall\n",
                 Check(doc =>
                 {
                     Assert.Empty(Net.Origins);
@@ -58,7 +58,7 @@ namespace MELDETRA.Tests
                 "meldetraRemoveObservers\nall\n",
                 Check(doc => Assert.Empty(Net.AccessPoints)));
             // Points added before any curves are on no edge: each role comes off all the same.
-            string output = HostRun.Run(HostRun.Import("streets.geojson", HostRun.Streets)
+            string output = Run(Import("streets.geojson", Streets)
                 + "meldetraAddNOrigins\n{pop}\n\nmeldetraAddNDestinations\n{pop}\n\nmeldetraRemoveDestinations\n{pop}\nmeldetraRemoveOrigins\n{pop}\n",
                 Check(doc => Assert.Empty(Net.AccessPoints)));
             Assert.DoesNotContain("failed", output);
@@ -67,7 +67,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void RemovePointsAfterCommandsThatSaveWeights()
         {
-            string output = HostRun.Run(SolverTests.Grid + "meldetraDistanceSum\n\n\nRadius=1000\n\nmeldetraSolveNSD\nRadius=1000\n\n"
+            string output = Run(SolverTests.Grid + "meldetraDistanceSum\n\n\nRadius=1000\n\nmeldetraSolveNSD\nRadius=1000\n\n"
                 + "meldetraSolveClusters\n{o1} {o2} {d1} {d2}\n{o1} {o2} {d1} {d2}\nMinClusterSize=2\nGroupAndCopy=Off\nSaveWeight=On\n1000\n"
                 + "meldetraPatronageBetweenness\n\n\n\nSaveResults=On\n1000\nP\nmeldetraRemoveOrigins\n{o1} {d1}\nmeldetraRemoveDestinations\n{o1} {d1}\n",
                 Check(doc => Assert.Equal(2, Net.AccessPoints.Count)));
@@ -77,7 +77,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void RemoveCurvesAndNetwork()
         {
-            HostRun.Run(Network + "meldetraRemoveNCurves\n{speed}\n",
+            Run(Network + "meldetraRemoveNCurves\n{speed}\n",
                 Check(doc => Assert.Single(Net.Edges)),
                 "meldetraRemoveNetwork\n",
                 Check(doc => Assert.Empty(Net.Edges)));
@@ -87,9 +87,9 @@ namespace MELDETRA.Tests
         public void EditedCurvesUpdateTheNetwork()
         {
             Guid c = Guid.Empty;
-            string output = HostRun.Run(Network,
-                HostRun.Step(doc => { c = doc.Objects.Single(o => o.Attributes.GetUserString("name") == "C").Id; return "Move"; }),
-                HostRun.Step(doc => $"{c} {Id(doc, "jobs")}"), "0,10,0",
+            string output = Run(Network,
+                Step(doc => { c = doc.Objects.Single(o => o.Attributes.GetUserString("name") == "C").Id; return "Move"; }),
+                Step(doc => $"{c} {Id(doc, "jobs")}"), "0,10,0",
                 Check(doc =>
                 {
                     Assert.Equal(3, Net.Edges.Count);
@@ -97,7 +97,7 @@ namespace MELDETRA.Tests
                     Assert.Equal(5, Net.Nodes.Count);
                     Assert.Equal(new Rhino.Geometry.Point3d(190, 10, 0), Net.AccessPoints[Id(doc, "jobs")].PointOnEdge);
                 }),
-                "Delete", HostRun.Step(doc => c.ToString()),
+                "Delete", Step(doc => c.ToString()),
                 Check(doc => Assert.Equal(2, Net.Edges.Count)));
             Assert.Contains("draw line 190,10,0 190,15,0 Red", output);
         }
@@ -106,7 +106,7 @@ namespace MELDETRA.Tests
         public void RebuildAndSaveAllWeights()
         {
             static void SetPop(Rhino.RhinoDoc doc, string value) => doc.Objects.Find(Id(doc, "pop")).Attributes.SetUserString("pop", value);
-            HostRun.Run(Network,
+            Run(Network,
                 Check(doc => SetPop(doc, "25")), "meldetraRebuildWeights",
                 Check(doc =>
                 {
@@ -120,7 +120,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void SaveResultAsWeightGraphicsAndBakeColors()
         {
-            string output = HostRun.Run(out var doc, Network + "meldetraSolveCentrality\nall\nall\nWeight=Count\n1000\n"
+            string output = Run(out var doc, Network + "meldetraSolveCentrality\nall\nall\nWeight=Count\n1000\n"
                 + "meldetraSaveAsWeight\nall\nreached\nmeldetraGraphics\nMode=PointWeight\n\n",
                 // With the weight list at None, point weight mode shows no weight.
                 Check(d => Assert.Equal("", Net.ActiveWeightName)),
@@ -131,7 +131,7 @@ namespace MELDETRA.Tests
             Assert.Equal(System.Drawing.Color.Red.ToArgb(), pop.Attributes.ObjectColor.ToArgb());
             Assert.Contains("draw point 10,5,0 #FF0000", output);
             // With Override off, a point keeps the value it has under that name.
-            HostRun.Run(out doc, Network + "meldetraSolveCentrality\nall\nall\nWeight=Count\n1000\nmeldetraSaveAsWeight\nall\nOverride=Off\npop\n"
+            Run(out doc, Network + "meldetraSolveCentrality\nall\nall\nWeight=Count\n1000\nmeldetraSaveAsWeight\nall\nOverride=Off\npop\n"
                 + "meldetraSaveAsWeight\nall\nOverride=On\nreached\n");
             Assert.Equal("10", doc.Objects.Single(o => o.Attributes.GetUserString("pop") != null && o.Attributes.GetUserString("jobs") == null && o.ObjectType == Rhino.DocObjects.ObjectType.Point).Attributes.GetUserString("pop"));
         }
@@ -139,7 +139,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void BuildAndPlotAdjacency()
         {
-            string output = HostRun.Run(Network + "meldetraBuildAdjacency\n1000\nmeldetraPlotAdjacency\n");
+            string output = Run(Network + "meldetraBuildAdjacency\n1000\nmeldetraPlotAdjacency\n");
             Assert.Matches(@"[0-9a-f-]{36}\t[0-9a-f-]{36}\t180\b", output);
         }
     }

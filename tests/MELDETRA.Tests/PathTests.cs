@@ -17,12 +17,12 @@ namespace MELDETRA.Tests
         [Fact]
         public void FindPatronageOfEachDestination()
         {
-            HostRun.Run(out var doc, Grid + "meldetraFindPatronage\n\n\nOriginsWeights=pop\nDesintationWeights=Count\n1000\n");
+            Run(out var doc, Grid + "meldetraFindPatronage\n\n\nOriginsWeights=pop\nDesintationWeights=Count\n1000\n");
             double d1 = 10 * Share(180, 170) + 30 * Share(240, 110);
             Assert.Equal(d1, double.Parse(Of(doc, "d1", "Patronage")), 9);
             Assert.Equal(40 - d1, double.Parse(Of(doc, "d2", "Patronage")), 9);
             // Without o1 its weight name goes, and the next run still weighs the origins by pop.
-            HostRun.Run(out doc, Grid + "meldetraFindPatronage\n\n\nOriginsWeights=pop\nDesintationWeights=Count\n1000\n"
+            Run(out doc, Grid + "meldetraFindPatronage\n\n\nOriginsWeights=pop\nDesintationWeights=Count\n1000\n"
                 + "meldetraRemoveOrigins\n{o1}\nmeldetraFindPatronage\n\n\n1000\n");
             Assert.Equal(30 * Share(240, 110), double.Parse(Of(doc, "d1", "Patronage")), 9);
         }
@@ -31,7 +31,7 @@ namespace MELDETRA.Tests
         public void PatronageBetweennessOnEdgesAndExport()
         {
             string path = Temp("paths.tsv");
-            HostRun.Run(Grid + $"meldetraPatronageBetweenness\n\n\n\nOriginsWeights=pop\nDesintationWeights=Count\nExport=On\nSaveResults=On\n1000\n{path}\nP\n"
+            Run(Grid + $"meldetraPatronageBetweenness\n\n\n\nOriginsWeights=pop\nDesintationWeights=Count\nExport=On\nSaveResults=On\n1000\n{path}\nP\n"
                 + $"meldetraPatronageBetweenness\n\n\n\n1000\n{path}\n\n",
                 Check(doc =>
                 {
@@ -64,7 +64,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void ServiceAreaSelectsWhatIsInReach()
         {
-            HostRun.Run(out var doc, Grid + "meldetraServiceArea\n\n\nSelectPoints=On\n175\n");
+            Run(out var doc, Grid + "meldetraServiceArea\n\n\nSelectPoints=On\n175\n");
             // d2 is 170 from o1; d1 is 180 from the nearest origin.
             Assert.True(doc.Objects.Find(Id(doc, "d2")).IsSelected(false) > 0);
             Assert.False(doc.Objects.Find(Id(doc, "d1")).IsSelected(false) > 0);
@@ -73,7 +73,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void ClosestDestinationDistance()
         {
-            HostRun.Run(out var doc, Grid + "meldetraSolveClosestDestination\n\n\n1000\n");
+            Run(out var doc, Grid + "meldetraSolveClosestDestination\n\n\n1000\n");
             Assert.Equal("170", Of(doc, "o1", "_ClosestDestinationDist"));
             Assert.Equal("110", Of(doc, "o2", "_ClosestDestinationDist"));
         }
@@ -81,15 +81,15 @@ namespace MELDETRA.Tests
         [Fact]
         public void SolvePathByID()
         {
-            string output = HostRun.Run(Grid, Step(doc => "meldetraSolvePathByID"), Step(doc => Id(doc, "o2").ToString()), Step(doc => Id(doc, "d1").ToString()));
+            string output = Run(Grid, Step(doc => "meldetraSolvePathByID"), Step(doc => Id(doc, "o2").ToString()), Step(doc => Id(doc, "d1").ToString()));
             Assert.Contains("Distance: 240", output);
-            Assert.Contains("Both IDs have to be access points of the network", HostRun.Run(Grid + "meldetraSolvePathByID\nnot-an-id\n{d1}\n"));
+            Assert.Contains("Both IDs have to be access points of the network", Run(Grid + "meldetraSolvePathByID\nnot-an-id\n{d1}\n"));
         }
 
         [Fact]
         public void AlternativePathsWithinTheDetour()
         {
-            HostRun.Run(out var doc, Grid + "meldetraAlternativePaths\n\n\nSearchMode=All\nDetourRatio=1.5\n\n");
+            Run(out var doc, Grid + "meldetraAlternativePaths\n\n\nSearchMode=All\nDetourRatio=1.5\n\n");
             List<Rhino.DocObjects.RhinoObject> Paths(string d) => doc.Objects.Where(o => o.Attributes.GetUserString("Origin") == Id(doc, "o1").ToString()
                 && o.Attributes.GetUserString("Destination") == Id(doc, d).ToString()).ToList();
             // o1 to d2: 170 along C and D, and 230 round by E; both are within 1.5 x 170.
@@ -102,7 +102,7 @@ namespace MELDETRA.Tests
         public void DistanceSumOfInverseSquares()
         {
             // A second run stores the same sum, and the results are drawn again after it.
-            string output = HostRun.Run(out var doc, Grid + "meldetraSolveCentrality\n\n\nWeight=Count\n1000\n"
+            string output = Run(out var doc, Grid + "meldetraSolveCentrality\n\n\nWeight=Count\n1000\n"
                 + "meldetraDistanceSum\n\n\nRadius=1000\nCoefficent=2\n\nmeldetraDistanceSum\n\n\n\nmeldetraGraphics\n\n");
             Assert.Equal(1 / (110.0 * 110) + 1 / (240.0 * 240), double.Parse(Of(doc, "o2", "DistanceSum")), 12);
             Assert.Contains("draw text \"r:2\"", output[output.LastIndexOf("Command: meldetraGraphics")..]);
@@ -111,7 +111,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void SaveWeightsToCurvesSumsPointsOnEachStreet()
         {
-            HostRun.Run(out var doc, Grid + "meldetraSaveWeightsToCurves\nWeight=pop\n\n");
+            Run(out var doc, Grid + "meldetraSaveWeightsToCurves\nWeight=pop\n\n");
             string On(string name) => doc.Objects.Single(o => o.Attributes.GetUserString("name") == name).Attributes.GetUserString("pop");
             Assert.Equal("10", On("A"));
             Assert.Equal("30", On("C"));
@@ -121,7 +121,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void BetweennessIsDeprecated()
         {
-            Assert.Contains("meldetraBetweenness is deprecated use meldetraPatronageBetweenness", HostRun.Run("meldetraBetweenness\n"));
+            Assert.Contains("meldetraBetweenness is deprecated use meldetraPatronageBetweenness", Run("meldetraBetweenness\n"));
         }
     }
 }

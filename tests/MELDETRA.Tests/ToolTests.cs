@@ -13,7 +13,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void DrawAdjacencyAddsAnArcPerNeighbour()
         {
-            HostRun.Run(out var doc, Grid + "meldetraBuildAdjacency\n1000\nmeldetraDrawAdjacency\n");
+            Run(out var doc, Grid + "meldetraBuildAdjacency\n1000\nmeldetraDrawAdjacency\n");
             var names = doc.Objects.Where(o => o.Geometry is ArcCurve).Select(o => o.Attributes.Name).ToList();
             Assert.Equal(4, names.Count);
             Assert.Contains(names, n => n.EndsWith(" = 110"));
@@ -22,7 +22,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void DrawSpatialIndexAddsEachNodesBox()
         {
-            HostRun.Run(out var doc, Grid + "meldetraDrawSpatialIndex\n");
+            Run(out var doc, Grid + "meldetraDrawSpatialIndex\n");
             var boxes = Added<Curve>(doc).Where(c => c.IsClosed).ToList();
             Assert.Equal(5, boxes.Count);
             // The node at the origin, whose longest street is 100 long.
@@ -32,7 +32,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void PlotAccessNodesAndFindPointsWithoutAdjacency()
         {
-            string output = HostRun.Run(out var doc, Grid + "meldetraBuildAdjacency\n1000\nmeldetraPlotAccessNodes\nmeldetraFindPointsWithoutAdjacency\n");
+            string output = Run(out var doc, Grid + "meldetraBuildAdjacency\n1000\nmeldetraPlotAccessNodes\nmeldetraFindPointsWithoutAdjacency\n");
             Assert.Matches(@"\tTrue\tFalse\tFalse\t[0-9a-f-]{36}\t10\t5", output);
             // Destinations get no neighbours of their own.
             Assert.Matches(@"meldetraFindPointsWithoutAdjacency\n[0-9a-f-]{36}\n[0-9a-f-]{36}\nCommand", output.Replace("\r", ""));
@@ -41,7 +41,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void BakeConnectionsAndNodeIds()
         {
-            HostRun.Run(out var doc, Grid + "meldetraBakeConnections\nmeldetraBakeNode_IDs\n");
+            Run(out var doc, Grid + "meldetraBakeConnections\nmeldetraBakeNode_IDs\n");
             Assert.Contains(Added<Curve>(doc), c => c.PointAtStart == new Point3d(10, 0, 0) && c.PointAtEnd == new Point3d(10, -5, 0));
             Assert.Contains(Added<Point>(doc), p => p.Location == new Point3d(60, 100, 0));
             Assert.Contains(Added<TextDot>(doc), d => d.Text == "4" && d.Point == new Point3d(100, 100, 0));
@@ -50,7 +50,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void GraphDrawsAGradient()
         {
-            HostRun.Run(out var doc, "meldetraGraph\n");
+            Run(out var doc, "meldetraGraph\n");
             var points = doc.Objects.Where(o => o.Attributes.Name == "Test").ToList();
             Assert.Equal(200, points.Count);
             Assert.Equal(System.Drawing.Color.Red.ToArgb(), points[0].Attributes.ObjectColor.ToArgb());
@@ -66,7 +66,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void SplitPolylinesWithLinesAddsTheCrossings()
         {
-            HostRun.Run(out var doc, Import("lines.geojson", Lines) + "meldetraSplitPolylinesWithLines\n{poly}\n{cut}\n");
+            Run(out var doc, Import("lines.geojson", Lines) + "meldetraSplitPolylinesWithLines\n{poly}\n{cut}\n");
             var poly = (Curve)doc.Objects.Single(o => o.Attributes.GetUserString("poly") != null).Geometry;
             Assert.Equal(new[] { new Point3d(0, 0, 0), new Point3d(50, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 50, 0), new Point3d(100, 100, 0) }, poly.Vertices);
         }
@@ -74,7 +74,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void PopulatePointsAlongCurves()
         {
-            HostRun.Run(out var doc, Import("lines.geojson", Lines) + "meldetraPopulatePoints\n{poly}\n50\n");
+            Run(out var doc, Import("lines.geojson", Lines) + "meldetraPopulatePoints\n{poly}\n50\n");
             // Every 50 along the 200-long polyline, ends included.
             var added = Added<Point>(doc).Select(p => p.Location).Where(p => p != new Point3d(5, 5, 0)).ToList();
             Assert.Equal(new[] { new Point3d(0, 0, 0), new Point3d(50, 0, 0), new Point3d(100, 0, 0), new Point3d(100, 50, 0), new Point3d(100, 100, 0) }, added);
@@ -83,7 +83,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void BindEdgeStoresTheCurveOnThePoints()
         {
-            HostRun.Run(out var doc, Import("lines.geojson", Lines) + "meldetraBindEdge\n{pt}\n{poly}\n");
+            Run(out var doc, Import("lines.geojson", Lines) + "meldetraBindEdge\n{pt}\n{poly}\n");
             var point = doc.Objects.Single(o => o.Attributes.GetUserString("pt") != null);
             Assert.Equal(Id(doc, "poly"), point.Attributes.UserDictionary["_edge"]);
         }
@@ -91,7 +91,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void VersionCheckAndSandbox()
         {
-            string output = HostRun.Run("meldetraVersion\nmeldetraCheck\nmeldetraSandbox\nRegistry=Off\n\n");
+            string output = Run("meldetraVersion\nmeldetraCheck\nmeldetraSandbox\nRegistry=Off\n\n");
             Assert.Contains("Version: ", output);
             Assert.Contains("Ping\nCheck\n", output.Replace("\r", ""));
             // The isolated store is written and read back.

@@ -17,7 +17,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void DrawDistanceGradientFromAnOrigin()
         {
-            HostRun.Run(out var doc, Adjacent + "meldetraDrawDistanceGradient\n{o1}\n");
+            Run(out var doc, Adjacent + "meldetraDrawDistanceGradient\n{o1}\n");
             // Node 3, (0,100), is 110 from o1.
             Assert.Contains("3 (110.0)", Dots(doc));
             Assert.Equal(5, doc.Objects.Count(o => o.Attributes.ObjectDecoration == Rhino.DocObjects.ObjectDecoration.EndArrowhead));
@@ -26,7 +26,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void BakeNodesWithTheAccessGradient()
         {
-            HostRun.Run(out var doc, Adjacent + "meldetraBakeNodes_wAccessGradient\n{o2}\n");
+            Run(out var doc, Adjacent + "meldetraBakeNodes_wAccessGradient\n{o2}\n");
             // From o2: (0,0) 50, (0,100) 50, (100,0) 150, (100,100) 150, (200,0) 250.
             Assert.Equal(new[] { "150", "150", "250", "50", "50" }, Dots(doc).OrderBy(t => t));
         }
@@ -34,11 +34,11 @@ namespace MELDETRA.Tests
         [Fact]
         public void DrawODPathAndDifferenceMarkDetours()
         {
-            HostRun.Run(out var doc, Adjacent + "meldetraDrawODPath\n{o1}\n{d2}\n");
+            Run(out var doc, Adjacent + "meldetraDrawODPath\n{o1}\n{d2}\n");
             // Through (0,100) o1 to d2 is 110 + 60 = 170, the shortest; through (100,100) 190 + 40.
             Assert.Contains("3 (170.0) + 0.0", Dots(doc));
             Assert.Contains("4 (230.0) + 60.0", Dots(doc));
-            HostRun.Run(out doc, Adjacent + "meldetraDrawDistanceDifGradient\n{o1}\n{d2}\n");
+            Run(out doc, Adjacent + "meldetraDrawDistanceDifGradient\n{o1}\n{d2}\n");
             var green = doc.Objects.Where(o => o.Attributes.ObjectColor == System.Drawing.Color.Green).Select(o => ((TextDot)o.Geometry).Point).ToList();
             Assert.Contains(new Point3d(0, 100, 0), green);
             Assert.DoesNotContain(new Point3d(100, 100, 0), green);
@@ -47,7 +47,7 @@ namespace MELDETRA.Tests
         [Fact]
         public void DrawEdgeLength()
         {
-            HostRun.Run(out var doc, Grid + "meldetraDrawEdgeLength\n");
+            Run(out var doc, Grid + "meldetraDrawEdgeLength\n");
             Assert.Equal(Enumerable.Repeat("100.0", 5), Dots(doc));
         }
 
@@ -55,7 +55,7 @@ namespace MELDETRA.Tests
         public void ExportODCostTable()
         {
             string path = Temp("cost.tsv");
-            HostRun.Run(Grid + $"meldetraExportODCostTabel\n\n\nOriginId=o1\nDestinationId=jobs\nDistance=FromPoint\n1000\n{path}\n");
+            Run(Grid + $"meldetraExportODCostTabel\n\n\nOriginId=o1\nDestinationId=jobs\nDistance=FromPoint\n1000\n{path}\n");
             var rows = System.IO.File.ReadAllLines(path).Skip(1).Select(r => r.Split('\t')).Where(r => r[1] == "1").ToList();
             // From the points themselves: the network distance plus 5 off the street at each end.
             Assert.Equal(new[] { "190", "180" }, rows.Select(r => r[4]).OrderByDescending(d => d));
@@ -64,19 +64,19 @@ namespace MELDETRA.Tests
         [Fact]
         public void NetworkClusterCountsConnectedParts()
         {
-            Assert.Contains("Number of clusters 1", HostRun.Run(Grid + "meldetraNetworkCluster\n"));
+            Assert.Contains("Number of clusters 1", Run(Grid + "meldetraNetworkCluster\n"));
             // A second run puts the streets in the same group again.
-            HostRun.Run(out var doc, Grid + "meldetraNetworkCluster\nmeldetraNetworkCluster\n");
+            Run(out var doc, Grid + "meldetraNetworkCluster\nmeldetraNetworkCluster\n");
             Assert.All(doc.Objects.Where(o => o.ObjectType == Rhino.DocObjects.ObjectType.Curve), o => Assert.Equal(new[] { 0 }, o.Attributes.GetGroupList()));
         }
 
         [Fact]
         public void SelectByRangeAndByValue()
         {
-            HostRun.Run(out var doc, Grid + "meldetraSelectByRange\nall\nWeight=jobs\nMinVal=60\nMaxVal=200\n\n");
+            Run(out var doc, Grid + "meldetraSelectByRange\nall\nWeight=jobs\nMinVal=60\nMaxVal=200\n\n");
             Assert.True(Selected(doc, "d1"));
             Assert.False(Selected(doc, "d2"));
-            HostRun.Run(out doc, Grid + "meldetraSelectByValue\nall\nWeight=pop\n30\n");
+            Run(out doc, Grid + "meldetraSelectByValue\nall\nWeight=pop\n30\n");
             Assert.True(Selected(doc, "o2"));
             Assert.False(Selected(doc, "o1"));
             // A key that reads as the weight name once trimmed is found under that name.
@@ -84,7 +84,7 @@ namespace MELDETRA.Tests
 {""type"":""Feature"",""properties"":{"" w"":4},""geometry"":{""type"":""Point"",""coordinates"":[1,1]}}]}");
             foreach (string select in new[] { "meldetraSelectByValue\nall\nWeight=w\n4\n", "meldetraSelectByRange\nall\nWeight=w\nMinVal=0\nMaxVal=10\n\n" })
             {
-                HostRun.Run(out doc, spaced + select);
+                Run(out doc, spaced + select);
                 Assert.True(doc.Objects.Single().IsSelected(false) > 0);
             }
         }
@@ -94,10 +94,10 @@ namespace MELDETRA.Tests
         {
             // o1 and o2 are 5 off their streets; d1 is added no farther than 1 away and stays unconnected.
             string network = Import("grid.geojson", GridJson) + "meldetraAddNCurves\nall\n\nmeldetraAddNOrigins\n{o1} {o2}\n\nmeldetraAddNDestinations\n{d1}\nMaxDistance=1\n\n";
-            HostRun.Run(out var doc, network + "meldetraSelectLongConnections\n4\n");
+            Run(out var doc, network + "meldetraSelectLongConnections\n4\n");
             Assert.True(Selected(doc, "o1") && Selected(doc, "o2"));
             Assert.False(Selected(doc, "d1"));
-            HostRun.Run(out doc, network + "meldetraSelectNotConnectedAccesspoints\n");
+            Run(out doc, network + "meldetraSelectNotConnectedAccesspoints\n");
             Assert.True(Selected(doc, "d1"));
             Assert.False(Selected(doc, "o1"));
         }
