@@ -47,5 +47,18 @@ namespace LANMEREN.Core.Utilities
             attributes.SetUserString(key, value);
             return doc.Objects.ModifyAttributes(id, attributes, true);
         }
+
+        /// <summary>
+        /// The user string whose key reads as this weight name (see IO.TryWeightName), or null.
+        /// ParseWeights renames keys only on a duplicate, so the key may be spelled otherwise than
+        /// the weight name.
+        /// </summary>
+        public static string WeightUserString(ObjectAttributes attributes, string weight_name)
+        {
+            string value = null;
+            foreach (var key in attributes.GetUserStrings().AllKeys)
+                if (IO.TryWeightName(key, out string key_name) && key_name == weight_name) value = attributes.GetUserString(key);
+            return value;
+        }
     }
 }

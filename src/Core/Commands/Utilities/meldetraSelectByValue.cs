@@ -101,10 +101,7 @@ namespace LANMEREN.Core.Commands.Utilities
             foreach (ObjRef item in input)
             {
                 ObjectAttributes atts = item.Object().Attributes;
-                // The key may be spelled otherwise than the weight name it reads as.
-                string value = null;
-                foreach (var key in atts.GetUserStrings().AllKeys)
-                    if (IO.TryWeightName(key, out string key_name) && key_name == weightName) value = atts.GetUserString(key);
+                var value = RhinoInterface.WeightUserString(atts, weightName);
                 if (value == null) { continue; }
                 else
                 {
