@@ -500,8 +500,8 @@ namespace LANMEREN
             // Sorting lets First and Last serve as min and max.
             betweennesses.Sort();
 
-            // Old statistics at keys 3 and 5 are removed first. When nothing is collected, the
-            // keys stay absent rather than keeping stale values.
+            // Old betweenness and redundancy count statistics are removed first. When nothing is
+            // collected, they stay absent rather than keeping stale values.
             MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.Betweenness);
             MELDETRAIndexStatistics.Remove((int)MELDETRAIndices.RedundancyCount);
 
@@ -513,8 +513,8 @@ namespace LANMEREN
                 betweenness_stats.Average = betweennesses.Average();
                 betweenness_stats.StandardDeviation = betweenness_stats.buildSampleStandardDeviation(betweennesses.ToArray(), betweenness_stats.Average);
                 MELDETRAIndexStatistics[(int)MELDETRAIndices.Betweenness] = betweenness_stats;
-                // Index 3 is selected for display, and the gradient spans exactly the betweenness
-                // min to max.
+                // Betweenness is selected for display, and the gradient spans exactly its min to
+                // max.
                 VisualizationIndex = (int)MELDETRAIndices.Betweenness;
                 VisualizationGradient = new Core.Utilities.Visualization.ColorGradient(NetworkAnalyst.net.VisualizationColorSchemeIndex,betweenness_stats.Min, betweenness_stats.Max);
             }
