@@ -124,16 +124,8 @@ namespace LANMEREN.Commands.Data
                 return Result.Success;
             }
 
-            string s;
-            try
-            {
-                s = System.IO.File.ReadAllText(Path);
-            }
-            catch (System.IO.IOException)
-            {
-                RhinoApp.WriteLine("File is not readable");
-                return Result.Success;
-            }
+            string s = LANMEREN.Core.Utilities.IO.ReadText(Path);
+            if (s == null) return Result.Success;
 
             char splitter = '\t';
             Dictionary<Guid, Dictionary<string, string>> map = new Dictionary<Guid, Dictionary<string, string>>();

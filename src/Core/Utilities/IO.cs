@@ -5,7 +5,8 @@ using System.Globalization;
 namespace LANMEREN.Core.Utilities
 {
     /// <summary>
-    /// Rules for weight names and values read from user strings and tables.
+    /// Reading table files, and the rules for weight names and values read from user strings and
+    /// tables.
     /// </summary>
     public static class IO
     {
@@ -30,6 +31,22 @@ namespace LANMEREN.Core.Utilities
         public static bool TryWeightValue(string text, out double value)
         {
             return double.TryParse((text ?? "").Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+        }
+
+        /// <summary>
+        /// The file's text; null, with "File is not readable" written, when it cannot be read.
+        /// </summary>
+        public static string ReadText(string path)
+        {
+            try
+            {
+                return System.IO.File.ReadAllText(path);
+            }
+            catch (System.IO.IOException)
+            {
+                Rhino.RhinoApp.WriteLine("File is not readable");
+                return null;
+            }
         }
 
         /// <summary>
